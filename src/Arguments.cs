@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-public enum ArgumentsResult {
-    OK,
-    UnmatchedOpenParens,
-    ExtraCloseParens,
-    UnmatchedQuote
-}
-
 /// <summary>
 /// Splits a range at top-level commas. Results live in static buffers, so calls must not overlap or
 /// nest.
@@ -40,19 +33,6 @@ public class Arguments {
     /// Shared array, returned on failure and when there are no arguments.
     /// </summary>
     private static speedstr[] EMPTY_ARGUMENT_LIST = new speedstr[0];
-
-    [Flags]
-    public enum ArgumentsStyle {
-        Madlib = 0x1,
-        ProcessBuiltInFunctions = 0x4,
-        ProcessScriptFunctions = 0x8,
-        StripWhitespace = 0x10,
-        HideMadlibErrors = 0x20,
-
-        NoProcessing = 0x0,
-        Deluxe = StripWhitespace | ProcessBuiltInFunctions | ProcessScriptFunctions | Madlib,
-        Fancy = StripWhitespace | ProcessScriptFunctions,
-    }
 
     public static bool FTrySplitArgs(speedstr str, out speedstr[] aStr, ArgumentsStyle style = ArgumentsStyle.Deluxe) {
         // A null string is treated as empty and yields no arguments.

@@ -1588,7 +1588,7 @@ public class BodyBuilder : MonoBehaviour
 			if( hashSoundLast != hashSound )
 			{
 				if( hashSoundLast != 0 && m_sndsrc != null )
-					m_sndsrc.StopSound(strSoundKey);
+					m_sndsrc.StopSound(strSoundKey, false);
 
 				if( hashSound == 0 )
 				{
@@ -2239,7 +2239,7 @@ public class BodyBuilder : MonoBehaviour
 			{
 				DepthSortingElement.DepthGroup dg = tfnFloor == TFN.True
 					? DepthSortingElement.DepthGroup.FloorElements 
-					: DepthSortingElement.DepthGroup.MainElements;
+					: DepthSortingElement.DepthGroup.Elements;
 
 				// If the root gets replaced, this could become a problem.
 				DepthSortingElement dse = repreq.gobjProp.GetComponent<DepthSortingElement>();
@@ -2511,7 +2511,7 @@ public class BodyBuilder : MonoBehaviour
 				comp.xExpression = (string)eqX;
 				comp.yExpression = (string)eqY;
 				comp.angleExpression = (string)eqAngle;
-				comp.divisor = speedstr.IsNullOrEmpty(eqDivisor) ? 0f : MExpression.Evaluate(eqDivisor);
+				comp.divisor = speedstr.IsNullOrEmpty(eqDivisor) ? 0 : MExpression.Evaluate(eqDivisor);
 				comp.snap = fSnap;
 				if( fFast )
 				{

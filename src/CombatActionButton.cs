@@ -65,7 +65,7 @@ public class CombatActionButton : MonoBehaviour {
         // as the target check) add nothing to the description.
         m_strbDescription = new System.Text.StringBuilder();
         m_fDisallowedByScript = false;
-        bool fDidRun = CombatManager.instance.RunScriptDesc(ACTION_DESCRIPTION_SCRIPT, null, HandleCommandButtonDescription, pchType, data);
+        bool fDidRun = CombatManager.instance.RunScriptDesc(ACTION_DESCRIPTION_SCRIPT, null, HandleCommandButtonDescription, pchType, data) != Result.FailInternal;
         
         description = m_strbDescription.ToString();
         m_strbDescription = null;
@@ -103,7 +103,7 @@ public class CombatActionButton : MonoBehaviour {
             // The flag is reset first so a refusal left over from an earlier target check doesn't
             // carry into this one.
             m_fDisallowedByScript = false;
-            bool fDidRun = CombatManager.instance.RunScriptDesc((string)Madlib.Str(script), "desc", HandleCommandButtonDescription, type, self);
+            bool fDidRun = CombatManager.instance.RunScriptDesc((string)Madlib.Str(script), "desc", HandleCommandButtonDescription, type, self) != Result.FailInternal;
 
             return !m_fDisallowedByScript;
         }

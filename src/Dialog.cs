@@ -451,7 +451,7 @@ public class Dialog : MonoBehaviour, IScriptHandler
                             // fires per frame.
                             if (m_uidClicked == UID_INVALID)
                             {
-                                if (Controls.dialog.GetKeyDown(cButtons == 0 ? Key.Dialog_Confirm : Key.Dialog_Decline))
+                                if (Controls.dialog.GetKeyDown(cButtons == 0 ? Key.Interact : Key.Dialog_SecondOption))
                                 {
                                     btn.onClick.Invoke();
                                 }
@@ -500,7 +500,7 @@ public class Dialog : MonoBehaviour, IScriptHandler
                 }
                 if (m_uidClicked == UID_INVALID)
                 {
-                    Key keySelect = stype == ScriptType.Popup ? Key.Dialog_Confirm : Key.Dialog_Select;
+                    Key keySelect = Key.Interact;
                     bool fSingle = true;
                     OptionButton optionSingle = null;
                     Button btnClick = null;

@@ -21,7 +21,7 @@ public class DialogState : GameState {
         m_dialog = dialogTarget;
         if (m_dialog != null) {
             switch (m_dialog.stype) {
-                case ScriptType.Normal:
+                case ScriptType.Dialog:
                 case ScriptType.Combat_Normal:
                 case ScriptType.Combat_Popover:
                 // Unknown script types get the full blocking dialog flags.

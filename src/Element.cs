@@ -1048,7 +1048,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 		var dse = m_bodybuilder.DseEnsure();
 		if( dse != null )
 		{
-			dse.depthGroup = isTerrain ? DepthSortingElement.DepthGroup.Terrain : (isFloorDecal ? DepthSortingElement.DepthGroup.Floors : (isBackWall ? DepthSortingElement.DepthGroup.Walls : DepthSortingElement.DepthGroup.Objects));
+			dse.depthGroup = isTerrain ? DepthSortingElement.DepthGroup.Terrain : (isFloorDecal ? DepthSortingElement.DepthGroup.FloorElements : (isBackWall ? DepthSortingElement.DepthGroup.Walls : DepthSortingElement.DepthGroup.Elements));
 			dse.sortPositionTransform = positionTransform;
 		}
 		
@@ -1325,7 +1325,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 		speedstr[] arystrShootable;
 		if( !Arguments.FTrySplitArgs( strShootable, out arystrShootable, ArgumentsStyle.Deluxe ) )
 		{
-			Arguments.Result er = Arguments.lastResult;
+			ArgumentsResult er = Arguments.lastResult;
 			return false;
 		}
 

@@ -1,35 +1,7 @@
 using UnityEngine;
 
-//Three(Optional) Field Names
 /// <summary>
-/// TFN <para></para>
-/// By default we want set values to be resolve to false.
-/// <para></para>
-/// But in some cases you may prefer resolving values to true by default.
-/// <para></para>
-/// i.e. When a response condition has not been set but is checked.
-/// <para></para>
-/// See the extension method in the
-/// <para></para>
-/// TFNMethods class below.
-/// </summary>
-public enum TFN
-{
-    /// <summary>
-    /// True
-    /// </summary>
-    T = 1,
-    /// <summary>
-    /// False
-    /// </summary>
-    F = 0,
-    /// <summary>
-    /// Not Specified
-    /// </summary>
-    Nil = 2
-}
-/// <summary>
-/// Extension method for TFN class above.
+/// Extension methods for TFN (TFN.cs).
 /// </summary>
 public static class TFNMethods
 {
@@ -44,10 +16,16 @@ public static class TFNMethods
         // Nil is the only value that falls back to fDefault.
         if( tfn == TFN.Nil )
             return fDefault;
-        if( tfn == TFN.F )
+        if( tfn == TFN.False )
             return false;
         // Reached for T and also for any cast number outside the enum, such as 5, so unknown
         // values resolve to true.
         return true;
+    }
+
+    // fTrue wins over fFalse; neither gives Nil.
+    public static TFN Create( bool fTrue, bool fFalse )
+    {
+        return fTrue ? TFN.True : fFalse ? TFN.False : TFN.Nil;
     }
 }

@@ -4,36 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-[Flags]
-public enum GameStateFlags
-{
-	None = 				0,
-	Default = 			1 << 1,
-	BlurWorld = 		1 << 2,
-	DialogRelated = 	1 << 3,
-	DialogPrompt =		1 << 4,
-	DialogExempt = 		1 << 5,
-	PauseWorld = 		1 << 6,
-	PauseDialog =		1 << 7,
-	FadeWorld = 		1 << 8,
-	FadeUI =			1 << 9,
-	DisableUIInput =	1 << 10,
-	UseMouse = 			1 << 11,
-	DisablePlayerInput=	1 << 12,
-	NewControlLegendGroup = 1 << 13,
-	HideUIAtPush = 		1 << 14,
-	HideWorldAtPush = 	1 << 15,
-	HideWorldTrays =	1 << 16,
-	AllowDebugOverlay =	1 << 17,
-	DescribableAudioMix=	1 << 18,
-	RunApplicationInBackground = 1 << 19,
-
-	// generally transitions are a super class that intend to do the above flags
-	IsTransition = 		(1 << 20) | Default | BlurWorld | FadeWorld | HideUIAtPush | HideWorldAtPush | HideWorldTrays,
-
-	DefaultDialog = 	IsTransition | DialogRelated | DisableUIInput | PauseDialog | FadeWorld | UseMouse,
-}
-
 public class GameState
 {
 	public readonly string name;

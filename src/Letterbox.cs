@@ -27,7 +27,7 @@ public class Letterbox : MonoBehaviour {
 				xfmLeft.localEulerAngles = new Vector3(0f, 180f, 0f);
 				m_sprendLeft = goLeft.GetComponent<SpriteRenderer>();
 				m_sprendLeft.sprite = sprite;
-				m_sprendLeft.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.WorldFxHigh];
+				m_sprendLeft.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Letterbox];
 				m_sprendLeft.sortingOrder = 32767; /// Max order in layer.
 			}
 			if (m_sprendRight == null) {
@@ -40,7 +40,7 @@ public class Letterbox : MonoBehaviour {
 					1f);
 				m_sprendRight = goRight.GetComponent<SpriteRenderer>();
 				m_sprendRight.sprite = sprite;
-				m_sprendRight.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.WorldFxHigh];
+				m_sprendRight.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Letterbox];
 				m_sprendRight.sortingOrder = 32767;
 			}
 			m_sprendLeft.gameObject.SetActive(true);
@@ -69,7 +69,7 @@ public class Letterbox : MonoBehaviour {
 				1f);
 			m_sprendBottom = goBottom.GetComponent<SpriteRenderer>();
 			m_sprendBottom.sprite = sprite;
-			m_sprendBottom.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.WorldFxHigh];
+			m_sprendBottom.sortingLayerName = DepthSortingElement.s_mpDgroupLayerName[(int)DepthSortingElement.DepthGroup.Letterbox];
 			m_sprendBottom.sortingOrder = 32767;
 		}
 		m_sprendBottom.transform.position = new Vector3((xLeftWaa + xRightWaa)*0.5f, -256f, 0f);

@@ -36,7 +36,7 @@ public class LoadMenuItem : MonoBehaviour
 		using (new Lc("describing save ".Add(strFile)))
 		{
 			DescriptionProxy.RunScript(
-				descriptionParent, -1, DESCRIBE_SAVE_FILE_SCRIPT);
+				descriptionParent, -1, DESCRIBE_SAVE_FILE_SCRIPT, null);
 		}
 
 		// The GameObject name is used as the character name in the delete confirmation.

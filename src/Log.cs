@@ -12,8 +12,17 @@ using UnityEngine.Assertions;
 
 public struct Lc : IDisposable
 {
+	public Lc(string str)
+	{
+	}
+
 	public void Dispose()
 	{
+	}
+
+	public static Lc ErrorFrame(string str)
+	{
+		return default(Lc);
 	}
 
 	public static Lc LcStringCombo2<T>(T str)

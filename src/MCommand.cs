@@ -220,6 +220,12 @@ public class MCommand
         PARTICLEBURST,
         RIPPLE,
         WORMHOLE,
+
+        // read only by description callbacks and the parser (MSkill, MItem, MEffect, ScriptParser)
+        ALERT, ALERTHOLD, ALERTCHOICE, ALERTCHOICEHOLD, SAYHOLD, SAYCHOICE, SAYCHOICEHOLD,
+        PROMPTTEXT, PROMPTNUMBER, PROMPTCHOICE,
+        SAYPLAYER, SAYNPC, BARKPLAYER, BARKNPC, ENQUEPLAYER, ENQUENPC,
+        SHOWBLUELINE, SHOWGREENLINE, SHOWLINE, SHOWSTAT, SHOWREDLINE, SHOWTITLE, DISPLAYLINE,
     }
 
     public struct PartDescription
@@ -2200,7 +2206,7 @@ public class MCommand
                 int ctItems = argCount > 1 ? NArg(1) : 1;
                 if (ctItems <= 0)
                     break;
-                TFN tfnEquip = argCount > 2 ? (FArg(2) ? TFN.True : TFN.False) : TFN.Null;
+                TFN tfnEquip = argCount > 2 ? (FArg(2) ? TFN.True : TFN.False) : TFN.Nil;
                 // Unknown item names are ignored, and the callback is not called for them.
                 if (ModelManager.IsItem(strItem))
                 {

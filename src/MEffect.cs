@@ -199,13 +199,13 @@ public class MEffect : MData
     {
         switch (cmd.op)
         {
-        case MCommand.Op.showblueline:
-        case MCommand.Op.showgreenline:
-        case MCommand.Op.showline:
-        case MCommand.Op.showstat:
-        case MCommand.Op.showredline:
-        case MCommand.Op.showtitle:
-        case MCommand.Op.displayline:
+        case MCommand.Op.SHOWBLUELINE:
+        case MCommand.Op.SHOWGREENLINE:
+        case MCommand.Op.SHOWLINE:
+        case MCommand.Op.SHOWSTAT:
+        case MCommand.Op.SHOWREDLINE:
+        case MCommand.Op.SHOWTITLE:
+        case MCommand.Op.DISPLAYLINE:
         {
             // Each shown line is separated by a newline, with none before the first.
             if (s_strbDesc.Length > 0)

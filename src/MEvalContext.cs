@@ -130,7 +130,7 @@ public class MEvalContext
 	/// </summary>
 	static bool FTryResolveContextInternal(speedstr strKey, out speedstr strKeyOut, out MData dataOut, bool fErrorIfMissing, bool fIncludeTail)
 	{
-		var data = s_dataroot;
+		MData data = s_dataroot;
 		speedstr strKeyRest = strKey;
 
 		var iStart = strKeyRest.IndexOf('.');
@@ -543,7 +543,7 @@ public class MEvalContext
 		return uid.ToString();
 	}}
 
-	public MEvalContext(string strPurpose, ScriptRunFlags srf)
+	public MEvalContext(string strPurpose, ScriptRunFlags srf = ScriptRunFlags.None)
 	{
 		uid = s_uidNext++;
 		rootThreadUid = uid;
@@ -1175,7 +1175,7 @@ public class MEvalContext
 
 			// Queued commands get an event id so that the queue can wait for the animation to
 			// finish.
-			var eidAnimation = cmd.isQueuified ? ScriptQueue.EidCreate(strAni, el.gameObject.name) : ScriptQueue.EventID.INVALID;
+			var eidAnimation = cmd.isQueuified ? ScriptQueue.EidCreate(strAni, el.gameObject.name) : ScriptQueue.EventID.None;
 			bb.FTryTriggerAnimation(strAni, eidAnimation, fSnapAtEnd, fForce, fNotImportant, flKnown, nKnown);
 			break;
 		}
@@ -1408,7 +1408,7 @@ public class MEvalContext
 					strFacing = str;
 			}
 
-			var eidMovement = cmd.isQueuified ? ScriptQueue.EidCreate("move", el.gameObject.name) : ScriptQueue.EventID.INVALID;
+			var eidMovement = cmd.isQueuified ? ScriptQueue.EidCreate("move", el.gameObject.name) : ScriptQueue.EventID.None;
 			switch (cmd.op)
 			{
 			default:
@@ -1603,7 +1603,7 @@ public class MEvalContext
 			}
 
 			var proj = Projectile.Create(mproj);
-			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("projectile", mproj.id) : ScriptQueue.EventID.INVALID;
+			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("projectile", mproj.id) : ScriptQueue.EventID.None;
 
 			bool dontDestroy = cmd.argCount > 3 ? cmd.FArg(3) : false;
 			bool fAttach = cmd.argCount > 4 ? cmd.FArg(4) : false;
@@ -1647,7 +1647,7 @@ public class MEvalContext
 				vPosTgt = el.bodybuilder.PosProjectileTarget();
 			}
 
-			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("projectile", proj.id) : ScriptQueue.EventID.INVALID;
+			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("projectile", proj.id) : ScriptQueue.EventID.None;
 
 			bool dontDestroy = cmd.argCount > 2 ? cmd.FArg(2) : false;
 			// The attach flag is read from the fifth argument, the same slot used by
@@ -1712,7 +1712,7 @@ public class MEvalContext
 
 			var beam = BeamEmitter.Create(mpsys);
 
-			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("beam", mpsys.id) : ScriptQueue.EventID.INVALID;
+			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("beam", mpsys.id) : ScriptQueue.EventID.None;
 
 			beam.startTransform = xfmSrcPart;
 			beam.startPosition = vPosSrc;
@@ -1920,7 +1920,7 @@ public class MEvalContext
 				fluffHold = fluff;
 			}
 
-			var eidFade = cmd.isQueuified ? ScriptQueue.EidCreate("fade", strFadeToPattern ?? "default") : ScriptQueue.EventID.INVALID;
+			var eidFade = cmd.isQueuified ? ScriptQueue.EidCreate("fade", strFadeToPattern ?? "default") : ScriptQueue.EventID.None;
 			(fUi ? FadeState.instance.uiFader : FadeState.instance.worldFader).StartFadeFromScript(
 				ms, fOverrideWorldBlock, eidFade, fluff, strFadePattern, fluffHold, strFadeToPattern);
 

@@ -25,7 +25,7 @@ public class MExpression
 		get {
 			if ( s_ectxNoContext == null ) {
 				s_ectxNoContext = new MEvalContext( "expression eval" );
-				s_ectxNoContext.scriptHandler = new CallbackScriptHandler();
+				s_ectxNoContext.scriptHandler = new CallbackScriptHandler(null);
 			} else {
 				s_ectxNoContext.Reset();
 			}
@@ -813,7 +813,7 @@ public class MExpression
 					strWrapperName = strDlcFunc.Substring( 0, iCh );
 					strDlcFunc = strDlcFunc.Substring( iCh + 1 );
 				}
-				if ( Result.Invalid != ScriptContext.CallFunction( strWrapperName, strDlcFunc, args, out speedstr strResult ) )
+				if ( Result.FailInternal != ScriptContext.CallFunction( strWrapperName, strDlcFunc, args, out speedstr strResult ) )
 				{
 					n = NEvalExpression( strResult );
 				}

@@ -238,13 +238,13 @@ public class MItem : MData
 	{
 		switch (cmd.op)
 		{
-			case MCommand.Op.say: // hack to use the bark system instead of the dialog system
-			case MCommand.Op.sayplayer:
-			case MCommand.Op.saynpc:
-			case MCommand.Op.barkplayer:
-			case MCommand.Op.barknpc:
-			case MCommand.Op.enqueplayer:
-			case MCommand.Op.enquenpc:
+			case MCommand.Op.SAY: // hack to use the bark system instead of the dialog system
+			case MCommand.Op.SAYPLAYER:
+			case MCommand.Op.SAYNPC:
+			case MCommand.Op.BARKPLAYER:
+			case MCommand.Op.BARKNPC:
+			case MCommand.Op.ENQUEPLAYER:
+			case MCommand.Op.ENQUENPC:
 				// Each spoken line is put on its own line of the description. Returning false
 				// hands every other command back to the script runner.
 				if (s_strbDescItem.Length > 0)

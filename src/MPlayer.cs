@@ -379,7 +379,7 @@ public class MPlayer : MData {
 	}
 
 	void OnAppearanceChanged() {
-		ScriptContext.RunScriptDesc (APPEARANCE_CHANGED_SCRIPT);
+		ScriptContext.RunScriptDesc (APPEARANCE_CHANGED_SCRIPT, null, null);
 	}
 	
 	/// <summary>
@@ -725,7 +725,7 @@ public class MPlayer : MData {
 	/// <returns><c>true</c>, if String get flag adjustments was fed, <c>false</c> if no adjustment> found.</returns>
 	/// <param name="strKey">String in, the key that we want to apply the adjustments to.</param>
 	bool FTryGetFlagAdjustments (speedstr strKey, out int dNOut) {
-		using (Lc.AutoPop lcPop = Lc.LcStringCombo2<string>("finding flag adjustments for ").Add<speedstr>(strKey)) {
+		using (Lc lcPop = Lc.LcStringCombo2<string>("finding flag adjustments for ").Add<speedstr>(strKey)) {
 
 			if (m_ectxFlagAdjustments == null) {
 				m_ectxFlagAdjustments = new MEvalContext("flag_adjustments", ScriptRunFlags.None);

@@ -6,6 +6,7 @@ using System;
 using Newtonsoft.Json;
 using System.Linq;
 using Random = UnityEngine.Random;
+using Action = System.Action;
 
 public class MapScroll : MonoBehaviour
 {

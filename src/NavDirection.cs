@@ -3,9 +3,10 @@ using UnityEngine;
 // Navigation direction
 public enum NavDirection {
     /// <summary>
-    /// Until and Count bracket the four real directions for loops.
+    /// Until and Count bracket the values for loops; None is 0, so a default value means no direction.
     /// </summary>
     Until = -1,
+    None,
     Up,
     Left,
     Down,

@@ -783,13 +783,13 @@ public partial class NpcStore : MonoBehaviour {
 			// The meat is deducted before the item moves. If the deduction fails, nothing else
 			// changes.
 			if (!MPlayer.instance.FTrySubtractMeat(nsi.meat)) {
-				GameStateMachine.Push(new ConfirmState("Not enough Meat", "You don't have enough Meat to buy that.", "Dang"));
+				GameStateMachine.Push(new ConfirmState("Not enough Meat", "You don't have enough Meat to buy that.", "Dang", null, null));
 				return;
 			}
 			UISound.STORE_BUY_ITEM.Play();
-			Store.current.RemoveItem(nsi.item.invid);
+			Store.current.RemoveItem(nsi.item.invid, 1);
 			// Both sides get clones, so the player and the store never share one item instance.
-			MPlayer.instance.AddItem(nsi.item.Clone());
+			MPlayer.instance.AddItem(nsi.item.Clone(), 1, TFN.Nil);
 		} else {
 			Transform xfm = nsi.transform;
 			iNsi = xfm.GetSiblingIndex();

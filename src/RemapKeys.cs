@@ -45,7 +45,7 @@ public class RemapKeys : MonoBehaviour
     void Start () {
         m_strWaitForBindingFormat = MBucket.Lookup("ui_generic.KEYMAP_WAITFORKEY");
         m_ctrlgrp = ControlLegend.activeGroup;
-        m_selman = new SelectionManager();
+        m_selman = new SelectionManager(null);
         m_selman.onSelect = OnSelect;
         m_selman.onAction = OnAction;
         m_selman.tabBetweenGroups = true;

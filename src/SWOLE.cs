@@ -4,7 +4,6 @@ using UnityEngine;
 using Steamworks;
 using Debug=UnityEngine.Debug;
 using speedystring = System.String;
-using ExtensionMethods=SpeedEx.ExtensionMethods;
 
 /*
   SOCIALLY 
@@ -562,7 +561,7 @@ public class SWOLE : MonoBehaviour {
 
         if (fDelay)
         {
-          state = new DelayState(state);
+          state = new DelayState(state, 0f, true);
         }
 
         GameStateMachine.Push(state);

@@ -11,6 +11,8 @@ public enum ScriptRunFlags
 	MissingStatesOk = 0x8,
 	IsNotImportant = 0x10,
 	RetainRoot = 0x20,
+	RedirectPositionActions = 0x40,
+	RedirectMoveCommands = 0x80,
 	/// <summary>
 	/// 0x23 is RefreshWaa | IncrementRunCount | RetainRoot (1 + 2 + 0x20).
 	/// </summary>

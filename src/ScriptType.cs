@@ -10,5 +10,6 @@ public enum ScriptType
 	SilentMovie,
 	EndCredits,
 	TopTitlePopup,
-	Description
+	Description,
+	Combat_Normal, Combat_Popover, Inspect, Inspect_Immersive
 }

@@ -5,11 +5,6 @@ using UnityEngine.UI;
 using UnityEngine.Events;
 using TMPro;
 
-public enum NavDirection		// navdiruniverse
-{
-	None, Up, Left, Down, Right
-}
-
 /// <summary>
 /// Drives keyboard and gamepad focus over the Selectables under a root, optionally split into
 /// groups that remember their last selection.

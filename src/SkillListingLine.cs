@@ -181,10 +181,10 @@ public class SkillListingLine : MonoBehaviour
 			using (var disp = Lc.LcStringCombo2("initialize character sheet skill card for ").Add(m_skill.id)) {
 				DescriptionProxy.RunScript(textParent,
 					-1,
-					DescriptionProxy.TypeString(DescriptionProxy.Type.skill) + " ui_descskill",
+					"ui_descskill",
 					"charsheetcard",
-					new KeyValuePair<string, DescriptionProxy.Var>("skill", 
-						new DescriptionProxy.Var(m_skill)));
+					"skill",
+					m_skill);
 			}
 			}
 		else

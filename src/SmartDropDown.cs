@@ -80,9 +80,9 @@ public class SmartDropDown : MonoBehaviour
             // While focused, the hide deadline keeps moving forward, so the list closes half a
             // second of real time after focus is lost; that delay lets a click on an item land
             // before the list hides.
-            m_tNotFocused = Clock.T(Clock.Realtime) + SMART_COMBO_HIDE_DELAY;
+            m_tNotFocused = Clock.Realtime.T() + SMART_COMBO_HIDE_DELAY;
         }
-        else if (m_tNotFocused < Clock.T(Clock.Realtime))
+        else if (m_tNotFocused < Clock.Realtime.T())
         {
             // This runs every frame while unfocused and past the deadline; hiding and EnableKeys
             // do nothing once already done.

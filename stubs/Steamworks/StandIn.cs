@@ -1,0 +1,87 @@
+// Stand-in for what Steam itself would do outside the game: the calls a host or test makes to give a
+// DLC, open or close the overlay, read what the game asked of the overlay, and start afresh.
+using System;
+using System.Collections.Generic;
+
+namespace Steamworks
+{
+	public static class StandIn
+	{
+		internal class Dlc
+		{
+			public AppId_t appid;
+			public string strName;
+			public bool fOwned;
+		}
+
+		internal static List<Dlc> s_aryDlc = new List<Dlc>();
+		internal static Dictionary<string, bool> s_mpStrFAchieved = new Dictionary<string, bool>();
+		internal static Dictionary<string, int> s_mpStrNStat = new Dictionary<string, int>();
+		internal static List<object> s_aryCallback = new List<object>();
+		static List<Action> s_aryQueued = new List<Action>();
+
+		// The local user's fixed id.
+		public static readonly CSteamID steamid = new CSteamID(76561197960265729UL);
+
+		// What the game asked the overlay to show, e.g. "store 480", oldest first.
+		public static readonly List<string> overlayCalls = new List<string>();
+
+		// Lists a DLC on the store, not owned.
+		public static void AddDlc(AppId_t appid, string strName)
+		{
+			if (DlcFind(appid) == null)
+				s_aryDlc.Add(new Dlc { appid = appid, strName = strName });
+		}
+
+		// The user gets and installs a DLC: it is owned from now on and DlcInstalled_t is queued.
+		public static void GiveDlc(AppId_t appid, string strName = "")
+		{
+			AddDlc(appid, strName);
+			DlcFind(appid).fOwned = true;
+			Queue(new DlcInstalled_t { m_nAppID = appid });
+		}
+
+		// The user opens or closes the overlay; GameOverlayActivated_t is queued.
+		public static void SetOverlay(bool fActive)
+		{
+			Queue(new GameOverlayActivated_t { m_bActive = (byte)(fActive ? 1 : 0) });
+		}
+
+		// Forgets DLC, achievements, stats, overlay calls, handlers and queued events.
+		public static void Reset()
+		{
+			s_aryDlc.Clear();
+			s_mpStrFAchieved.Clear();
+			s_mpStrNStat.Clear();
+			s_aryCallback.Clear();
+			s_aryQueued.Clear();
+			overlayCalls.Clear();
+		}
+
+		internal static Dlc DlcFind(AppId_t appid)
+		{
+			return s_aryDlc.Find(dlc => dlc.appid.m_AppId == appid.m_AppId);
+		}
+
+		// Queues an event for the handlers registered for its type when RunCallbacks runs.
+		internal static void Queue<T>(T param)
+		{
+			s_aryQueued.Add(() =>
+			{
+				foreach (object obj in s_aryCallback.ToArray())
+				{
+					if (obj is Callback<T> callback && s_aryCallback.Contains(obj))
+						callback.Dispatch(param);
+				}
+			});
+		}
+
+		internal static void RunQueued()
+		{
+			var aryRun = s_aryQueued.ToArray();
+			s_aryQueued.Clear();
+			foreach (Action run in aryRun)
+				run();
+		}
+	}
+}

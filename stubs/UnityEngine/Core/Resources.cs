@@ -1,0 +1,367 @@
+// Stand-in for UnityEngine's Resources: text assets are files under StandIn.resourcesPath; a
+// prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component")
+// or else a blank placeholder holding the requested component; missing art is a blank object.
+// Prefabs are kept out of the scene until instantiated. Each path loads once.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace UnityEngine
+{
+	public static class Resources
+	{
+		static Dictionary<string, GameObject> s_mpPrefab = new Dictionary<string, GameObject>();
+		static Dictionary<(string, Type), Object> s_mpAsset = new Dictionary<(string, Type), Object>();
+		static Dictionary<string, Type> s_mpType = new Dictionary<string, Type>();
+
+		public static T Load<T>(string path) where T : Object
+		{
+			return (T)Load(path, typeof(T));
+		}
+
+		public static Object Load(string path)
+		{
+			return Load(path, typeof(Object));
+		}
+
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			Type type = systemTypeInstance;
+			if (type == typeof(GameObject))
+				return Prefab(path, null);
+			if (typeof(Component).IsAssignableFrom(type))
+				return Prefab(path, type);
+			if (type == typeof(Object))
+				return File.Exists(FullPath(path) + ".prefab") ? Prefab(path, null) : LoadText(path);
+
+			Object obj;
+			if (s_mpAsset.TryGetValue((path, type), out obj) && obj)
+				return obj;
+			if (type == typeof(TextAsset))
+				obj = LoadText(path);
+			else if (!type.IsAbstract)
+			{
+				obj = (Object)(type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : RuntimeHelpers.GetUninitializedObject(type));
+				obj.name = LastPart(path);
+			}
+			if (obj != null)
+				s_mpAsset[(path, type)] = obj;
+			return obj;
+		}
+
+		public static AsyncOperation UnloadUnusedAssets()
+		{
+			return new AsyncOperation();
+		}
+
+		internal static void Reset()
+		{
+			s_mpPrefab.Clear();
+			s_mpAsset.Clear();
+		}
+
+		static string FullPath(string path)
+		{
+			return Path.Combine(StandIn.resourcesPath, path);
+		}
+
+		static string LastPart(string path)
+		{
+			return path.Substring(path.LastIndexOf('/') + 1);
+		}
+
+		static TextAsset LoadText(string path)
+		{
+			foreach (string strExt in new[] { ".json", ".txt", ".bytes" })
+			{
+				string strFile = FullPath(path) + strExt;
+				if (File.Exists(strFile))
+				{
+					TextAsset txt = new TextAsset(File.ReadAllBytes(strFile));
+					txt.name = LastPart(path);
+					return txt;
+				}
+			}
+			return null;
+		}
+
+		// --- prefabs
+
+		// The prefab at path (read from its file, or a blank one), and in it the component asked for.
+		static Object Prefab(string path, Type typeComp)
+		{
+			GameObject.s_cAssetBuild++;
+			try
+			{
+				GameObject gobj;
+				if (!s_mpPrefab.TryGetValue(path, out gobj) || !gobj)
+				{
+					gobj = new GameObject(LastPart(path));
+					string strFile = FullPath(path) + ".prefab";
+					if (File.Exists(strFile))
+						ReadPrefab(gobj, strFile);
+					s_mpPrefab[path] = gobj;
+				}
+				if (typeComp == null)
+					return gobj;
+				Component comp = gobj.GetComponentInChildren(typeComp, true);
+				if (comp == null && !typeComp.IsAbstract)
+				{
+					comp = gobj.AddComponent(typeComp);
+					FillPlaceholders(comp, 1);
+				}
+				return comp;
+			}
+			finally
+			{
+				GameObject.s_cAssetBuild--;
+			}
+		}
+
+		static void ReadPrefab(GameObject gobjRoot, string strFile)
+		{
+			foreach (string strLine in File.ReadAllLines(strFile))
+			{
+				string str = strLine.Trim();
+				int ichColon = str.IndexOf(':');
+				if (str.Length == 0 || str.StartsWith("#") || ichColon < 0)
+					continue;
+				Transform trans = gobjRoot.transform;
+				foreach (string strName in str.Substring(0, ichColon).Trim().Split('/'))
+				{
+					Transform transChild = trans.Find(strName);
+					if (transChild == null)
+					{
+						transChild = new GameObject(strName).transform;
+						transChild.SetParent(trans, false);
+					}
+					trans = transChild;
+				}
+				foreach (string strType in str.Substring(ichColon + 1).Split(','))
+				{
+					if (strType.Trim().Length == 0)
+						continue;
+					Type type = FindType(strType.Trim());
+					if (type == null)
+					{
+						Debug.LogWarning("Prefab " + strFile + ": no component type " + strType.Trim());
+						continue;
+					}
+					Component comp = trans.gameObject.GetComponent(type) ?? trans.gameObject.AddComponent(type);
+					if (comp != null)
+						FillPlaceholders(comp, 1);
+				}
+			}
+		}
+
+		static Type FindType(string strName)
+		{
+			Type typeFound;
+			if (s_mpType.TryGetValue(strName, out typeFound))
+				return typeFound;
+			foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				Type[] rgtype;
+				try
+				{
+					rgtype = asm.GetTypes();
+				}
+				catch (ReflectionTypeLoadException e)
+				{
+					rgtype = e.Types;
+				}
+				foreach (Type type in rgtype)
+				{
+					if (type != null && (type.FullName == strName || type.Name == strName) && typeof(Component).IsAssignableFrom(type))
+					{
+						typeFound = type;
+						break;
+					}
+				}
+				if (typeFound != null)
+					break;
+			}
+			s_mpType[strName] = typeFound;
+			return typeFound;
+		}
+
+		// Gives the component's empty serialized fields what the engine would: blank objects (as
+		// children of its object) for engine references, empty arrays, lists and strings. The
+		// blank components get the same, one level further.
+		static void FillPlaceholders(Component comp, int nLevel)
+		{
+			for (Type type = comp.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
+			{
+				foreach (FieldInfo fi in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (!Cloner.FSerializedField(fi) || fi.GetValue(comp) != null)
+						continue;
+					object obj = Placeholder(fi, comp, nLevel);
+					if (obj != null)
+						fi.SetValue(comp, obj);
+				}
+			}
+		}
+
+		static object Placeholder(FieldInfo fi, Component comp, int nLevel)
+		{
+			Type type = fi.FieldType;
+			if (type == typeof(string))
+				return "";
+			if (type.IsArray)
+				return Array.CreateInstance(type.GetElementType(), 0);
+			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+				return Activator.CreateInstance(type);
+			if (Cloner.FPlainSerializable(type))
+				return type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : null;
+			bool fGameObject = type == typeof(GameObject);
+			if (!fGameObject && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+				return null;
+			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
+			gobj.transform.SetParent(comp.transform, false);
+			if (fGameObject)
+				return gobj;
+			if (typeof(Transform).IsAssignableFrom(type))
+				return gobj.transform;
+			Component compNew = gobj.AddComponent(type);
+			if (compNew != null && nLevel < 2)
+				FillPlaceholders(compNew, nLevel + 1);
+			return compNew;
+		}
+	}
+
+	public class TextAsset : Object
+	{
+		byte[] m_rgb;
+
+		public TextAsset() : this("")
+		{
+		}
+
+		public TextAsset(string text)
+		{
+			m_rgb = System.Text.Encoding.UTF8.GetBytes(text);
+		}
+
+		internal TextAsset(byte[] rgb)
+		{
+			m_rgb = rgb;
+		}
+
+		public string text
+		{
+			get
+			{
+				string str = System.Text.Encoding.UTF8.GetString(m_rgb);
+				return str.Length > 0 && str[0] == '\uFEFF' ? str.Substring(1) : str;
+			}
+		}
+
+		public byte[] bytes { get { return m_rgb; } }
+
+		public override string ToString()
+		{
+			return text;
+		}
+	}
+
+	// Every operation here is finished when it is made; a handler added to completed afterwards
+	// runs at once, as the engine does.
+	public class AsyncOperation : YieldInstruction
+	{
+		public bool isDone { get { return true; } }
+		public float progress { get { return 1; } }
+		public int priority { get; set; }
+		public bool allowSceneActivation { get; set; } = true;
+
+		public event Action<AsyncOperation> completed
+		{
+			add { value(this); }
+			remove { }
+		}
+	}
+
+	public class AssetBundleRequest : AsyncOperation
+	{
+		Object m_asset;
+
+		internal AssetBundleRequest(Object asset)
+		{
+			m_asset = asset;
+		}
+
+		public Object asset { get { return m_asset; } }
+		public Object[] allAssets { get { return m_asset == null ? new Object[0] : new[] { m_asset }; } }
+	}
+
+	public class AssetBundleCreateRequest : AsyncOperation
+	{
+		public AssetBundle assetBundle { get { return null; } }
+	}
+
+	// No bundle exists on disk here: loading one gives null.
+	public class AssetBundle : Object
+	{
+		public static AssetBundle LoadFromFile(string path)
+		{
+			return null;
+		}
+
+		public static AssetBundleCreateRequest LoadFromFileAsync(string path)
+		{
+			return new AssetBundleCreateRequest();
+		}
+
+		public static AssetBundle LoadFromMemory(byte[] binary)
+		{
+			return null;
+		}
+
+		public static void UnloadAllAssetBundles(bool unloadAllObjects)
+		{
+		}
+
+		public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles()
+		{
+			return new AssetBundle[0];
+		}
+
+		public bool Contains(string name)
+		{
+			return false;
+		}
+
+		public string[] GetAllAssetNames()
+		{
+			return new string[0];
+		}
+
+		public T LoadAsset<T>(string name) where T : Object
+		{
+			return null;
+		}
+
+		public Object LoadAsset(string name, Type type)
+		{
+			return null;
+		}
+
+		public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
+		{
+			return new AssetBundleRequest(null);
+		}
+
+		public AssetBundleRequest LoadAssetAsync(string name, Type type)
+		{
+			return new AssetBundleRequest(null);
+		}
+
+		public void Unload(bool unloadAllLoadedObjects)
+		{
+			m_fDestroyed = true;
+		}
+	}
+}

@@ -1,0 +1,36 @@
+// Stand-in for UnityEngine's Time: every frame lasts exactly StandIn.frameTime, in game time and
+// real time alike, so runs are fast and repeatable.
+namespace UnityEngine
+{
+	public static class Time
+	{
+		static float s_dtReal;
+
+		public static float time { get; private set; }
+		public static float unscaledTime { get; private set; }
+		public static float realtimeSinceStartup { get; private set; }
+		public static int frameCount { get; private set; }
+		public static float timeScale { get; set; } = 1;
+		public static float deltaTime { get { return s_dtReal * timeScale; } }
+		public static float unscaledDeltaTime { get { return s_dtReal; } }
+
+		internal static void Advance()
+		{
+			s_dtReal = StandIn.frameTime;
+			frameCount++;
+			time += deltaTime;
+			unscaledTime += s_dtReal;
+			realtimeSinceStartup += s_dtReal;
+		}
+
+		internal static void Reset()
+		{
+			s_dtReal = 0;
+			time = 0;
+			unscaledTime = 0;
+			realtimeSinceStartup = 0;
+			frameCount = 0;
+			timeScale = 1;
+		}
+	}
+}

@@ -1,0 +1,42 @@
+// Test- and host-facing calls of the event system stand-in: a click as the engine's input module
+// would deliver it when the pointer presses and releases over an object.
+namespace UnityEngine.EventSystems
+{
+	public static class StandIn
+	{
+		// Enter (to go and each of its parents), then down, up and click through ExecuteHierarchy,
+		// as the input module sends them; the press also moves the selection as a real press does.
+		// The pointer stays over go afterwards: no exit is sent.
+		public static void Click(GameObject go)
+		{
+			EventSystem es = EventSystem.current;
+			var ped = new PointerEventData(es);
+			ped.button = PointerEventData.InputButton.Left;
+			ped.eligibleForClick = true;
+			ped.clickCount = 1;
+			ped.pointerCurrentRaycast = new RaycastResult { gameObject = go };
+
+			for (Transform t = go.transform; t != null; t = t.parent)
+				ExecuteEvents.Execute(t.gameObject, ped, ExecuteEvents.pointerEnterHandler);
+			ped.pointerEnter = go;
+
+			ped.pointerPressRaycast = ped.pointerCurrentRaycast;
+			GameObject goSelect = ExecuteEvents.GetEventHandler<ISelectHandler>(go);
+			if (goSelect != es.currentSelectedGameObject)
+				es.SetSelectedGameObject(null, ped);
+			GameObject goPress = ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.pointerDownHandler);
+			if (goPress == null)
+				goPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+			ped.pointerPress = goPress;
+			ped.rawPointerPress = go;
+
+			ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerUpHandler);
+			GameObject goClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
+			if (ped.pointerPress != null && ped.pointerPress == goClick && ped.eligibleForClick)
+				ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerClickHandler);
+			ped.eligibleForClick = false;
+			ped.pointerPress = null;
+			ped.rawPointerPress = null;
+		}
+	}
+}

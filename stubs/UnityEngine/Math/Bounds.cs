@@ -1,0 +1,72 @@
+// Stand-in for UnityEngine's Bounds: an axis-aligned 3-D box (center and extents) with the engine's formulas.
+using System;
+
+namespace UnityEngine
+{
+	[Serializable]
+	public struct Bounds : IEquatable<Bounds>
+	{
+		Vector3 m_Center;
+		Vector3 m_Extents;
+
+		public Bounds(Vector3 center, Vector3 size)
+		{
+			m_Center = center;
+			m_Extents = size * 0.5f;
+		}
+
+		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
+		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
+		public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
+		public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+
+		public void SetMinMax(Vector3 min, Vector3 max)
+		{
+			m_Extents = (max - min) * 0.5f;
+			m_Center = min + m_Extents;
+		}
+
+		public void Encapsulate(Vector3 point)
+		{
+			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+		}
+
+		public void Encapsulate(Bounds bounds)
+		{
+			Encapsulate(bounds.min);
+			Encapsulate(bounds.max);
+		}
+
+		public bool Contains(Vector3 point)
+		{
+			Vector3 vecMin = min, vecMax = max;
+			return point.x >= vecMin.x && point.x <= vecMax.x && point.y >= vecMin.y && point.y <= vecMax.y
+				&& point.z >= vecMin.z && point.z <= vecMax.z;
+		}
+
+		public bool Intersects(Bounds bounds)
+		{
+			Vector3 vecMin = min, vecMax = max, vecMinOther = bounds.min, vecMaxOther = bounds.max;
+			return vecMin.x <= vecMaxOther.x && vecMax.x >= vecMinOther.x && vecMin.y <= vecMaxOther.y
+				&& vecMax.y >= vecMinOther.y && vecMin.z <= vecMaxOther.z && vecMax.z >= vecMinOther.z;
+		}
+
+		public Vector3 ClosestPoint(Vector3 point)
+		{
+			return Vector3.Min(Vector3.Max(point, min), max);
+		}
+
+		public static bool operator ==(Bounds a, Bounds b) { return a.m_Center == b.m_Center && a.m_Extents == b.m_Extents; }
+		public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
+
+		public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
+		public override bool Equals(object other) { return other is Bounds && Equals((Bounds)other); }
+		public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
+
+		public override string ToString()
+		{
+			return string.Format("Center: {0}, Extents: {1}", m_Center, m_Extents);
+		}
+	}
+}

@@ -1,0 +1,296 @@
+// Stand-in for UnityEngine.UI's layout: layout elements, groups and fitters keep their settings,
+// and the protected helpers the subclasses use work, but nothing triggers a layout pass: the
+// rebuilder does nothing, as no canvas is ever rebuilt.
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+	public interface ILayoutElement
+	{
+		void CalculateLayoutInputHorizontal();
+		void CalculateLayoutInputVertical();
+		float minWidth { get; }
+		float preferredWidth { get; }
+		float flexibleWidth { get; }
+		float minHeight { get; }
+		float preferredHeight { get; }
+		float flexibleHeight { get; }
+		int layoutPriority { get; }
+	}
+
+	public interface ILayoutController
+	{
+		void SetLayoutHorizontal();
+		void SetLayoutVertical();
+	}
+
+	public interface ILayoutGroup : ILayoutController {}
+
+	public interface ILayoutSelfController : ILayoutController {}
+
+	public interface ILayoutIgnorer
+	{
+		bool ignoreLayout { get; }
+	}
+
+	public static class LayoutRebuilder
+	{
+		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) {}
+		public static void MarkLayoutForRebuild(RectTransform rect) {}
+	}
+
+	public static class CanvasUpdateRegistry
+	{
+		public static bool IsRebuildingLayout()
+		{
+			return false;
+		}
+	}
+
+	// what the layout elements on a rect ask for: the highest priority answer that is set
+	public static class LayoutUtility
+	{
+		static float GetLayoutProperty(RectTransform rect, System.Func<ILayoutElement, float> property, float defaultValue)
+		{
+			if (rect == null)
+				return 0f;
+			float value = defaultValue;
+			int maxPriority = int.MinValue;
+			foreach (Component comp in rect.GetComponents<Component>())
+			{
+				var layoutComp = comp as ILayoutElement;
+				if (layoutComp == null)
+					continue;
+				var beh = comp as Behaviour;
+				if (beh != null && !beh.isActiveAndEnabled)
+					continue;
+				int priority = layoutComp.layoutPriority;
+				if (priority < maxPriority)
+					continue;
+				float prop = property(layoutComp);
+				if (prop < 0f)
+					continue;
+				if (priority > maxPriority)
+				{
+					value = prop;
+					maxPriority = priority;
+				}
+				else if (prop > value)
+				{
+					value = prop;
+				}
+			}
+			return value;
+		}
+
+		public static float GetMinSize(RectTransform rect, int axis)
+		{
+			return axis == 0 ? GetLayoutProperty(rect, e => e.minWidth, 0f) : GetLayoutProperty(rect, e => e.minHeight, 0f);
+		}
+
+		public static float GetPreferredSize(RectTransform rect, int axis)
+		{
+			if (axis == 0)
+				return Mathf.Max(GetLayoutProperty(rect, e => e.minWidth, 0f), GetLayoutProperty(rect, e => e.preferredWidth, 0f));
+			return Mathf.Max(GetLayoutProperty(rect, e => e.minHeight, 0f), GetLayoutProperty(rect, e => e.preferredHeight, 0f));
+		}
+
+		public static float GetFlexibleSize(RectTransform rect, int axis)
+		{
+			return axis == 0 ? GetLayoutProperty(rect, e => e.flexibleWidth, 0f) : GetLayoutProperty(rect, e => e.flexibleHeight, 0f);
+		}
+	}
+
+	[RequireComponent(typeof(RectTransform))]
+	public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
+	{
+		[SerializeField] bool m_IgnoreLayout;
+		[SerializeField] float m_MinWidth = -1f;
+		[SerializeField] float m_MinHeight = -1f;
+		[SerializeField] float m_PreferredWidth = -1f;
+		[SerializeField] float m_PreferredHeight = -1f;
+		[SerializeField] float m_FlexibleWidth = -1f;
+		[SerializeField] float m_FlexibleHeight = -1f;
+		[SerializeField] int m_LayoutPriority = 1;
+
+		public virtual bool ignoreLayout { get { return m_IgnoreLayout; } set { m_IgnoreLayout = value; } }
+		public virtual float minWidth { get { return m_MinWidth; } set { m_MinWidth = value; } }
+		public virtual float minHeight { get { return m_MinHeight; } set { m_MinHeight = value; } }
+		public virtual float preferredWidth { get { return m_PreferredWidth; } set { m_PreferredWidth = value; } }
+		public virtual float preferredHeight { get { return m_PreferredHeight; } set { m_PreferredHeight = value; } }
+		public virtual float flexibleWidth { get { return m_FlexibleWidth; } set { m_FlexibleWidth = value; } }
+		public virtual float flexibleHeight { get { return m_FlexibleHeight; } set { m_FlexibleHeight = value; } }
+		public virtual int layoutPriority { get { return m_LayoutPriority; } set { m_LayoutPriority = value; } }
+
+		public virtual void CalculateLayoutInputHorizontal() {}
+		public virtual void CalculateLayoutInputVertical() {}
+	}
+
+	[RequireComponent(typeof(RectTransform))]
+	public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutGroup
+	{
+		[SerializeField] protected RectOffset m_Padding = new RectOffset();
+		[SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
+
+		readonly List<RectTransform> m_RectChildren = new List<RectTransform>();
+		Vector2 m_TotalMinSize = Vector2.zero;
+		Vector2 m_TotalPreferredSize = Vector2.zero;
+		Vector2 m_TotalFlexibleSize = Vector2.zero;
+
+		public RectOffset padding { get { return m_Padding; } set { SetProperty(ref m_Padding, value); } }
+		public TextAnchor childAlignment { get { return m_ChildAlignment; } set { SetProperty(ref m_ChildAlignment, value); } }
+
+		protected RectTransform rectTransform { get { return transform as RectTransform; } }
+		protected List<RectTransform> rectChildren { get { return m_RectChildren; } }
+
+		// the active children that take part in layout
+		public virtual void CalculateLayoutInputHorizontal()
+		{
+			m_RectChildren.Clear();
+			foreach (Transform child in rectTransform)
+			{
+				var rect = child as RectTransform;
+				if (rect == null || !rect.gameObject.activeInHierarchy)
+					continue;
+				bool fIgnore = false;
+				foreach (Component comp in rect.GetComponents<Component>())
+				{
+					var ignorer = comp as ILayoutIgnorer;
+					var beh = comp as Behaviour;
+					if (ignorer != null && (beh == null || beh.isActiveAndEnabled) && ignorer.ignoreLayout)
+						fIgnore = true;
+				}
+				if (!fIgnore)
+					m_RectChildren.Add(rect);
+			}
+		}
+
+		public abstract void CalculateLayoutInputVertical();
+		public abstract void SetLayoutHorizontal();
+		public abstract void SetLayoutVertical();
+
+		public virtual float minWidth { get { return m_TotalMinSize.x; } }
+		public virtual float preferredWidth { get { return m_TotalPreferredSize.x; } }
+		public virtual float flexibleWidth { get { return m_TotalFlexibleSize.x; } }
+		public virtual float minHeight { get { return m_TotalMinSize.y; } }
+		public virtual float preferredHeight { get { return m_TotalPreferredSize.y; } }
+		public virtual float flexibleHeight { get { return m_TotalFlexibleSize.y; } }
+		public virtual int layoutPriority { get { return 0; } }
+
+		protected void SetLayoutInputForAxis(float totalMin, float totalPreferred, float totalFlexible, int axis)
+		{
+			if (axis == 0)
+			{
+				m_TotalMinSize.x = totalMin;
+				m_TotalPreferredSize.x = totalPreferred;
+				m_TotalFlexibleSize.x = totalFlexible;
+			}
+			else
+			{
+				m_TotalMinSize.y = totalMin;
+				m_TotalPreferredSize.y = totalPreferred;
+				m_TotalFlexibleSize.y = totalFlexible;
+			}
+		}
+
+		// places the child from the top left of this rect: pos from the edge, size along the axis
+		protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size)
+		{
+			if (rect == null)
+				return;
+			rect.anchorMin = new Vector2(0f, 1f);
+			rect.anchorMax = new Vector2(0f, 1f);
+			Vector2 sizeDelta = rect.sizeDelta;
+			Vector2 anchoredPosition = rect.anchoredPosition;
+			if (axis == 0)
+			{
+				sizeDelta.x = size;
+				anchoredPosition.x = pos + size * rect.pivot.x;
+			}
+			else
+			{
+				sizeDelta.y = size;
+				anchoredPosition.y = -pos - size * (1f - rect.pivot.y);
+			}
+			rect.sizeDelta = sizeDelta;
+			rect.anchoredPosition = anchoredPosition;
+		}
+
+		protected void SetProperty<T>(ref T currentValue, T newValue)
+		{
+			if ((currentValue == null && newValue == null) || (currentValue != null && currentValue.Equals(newValue)))
+				return;
+			currentValue = newValue;
+			SetDirty();
+		}
+
+		protected void SetDirty()
+		{
+			LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+		}
+	}
+
+	public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+	{
+		[SerializeField] protected float m_Spacing;
+		[SerializeField] protected bool m_ChildForceExpandWidth = true;
+		[SerializeField] protected bool m_ChildForceExpandHeight = true;
+		[SerializeField] protected bool m_ChildControlWidth = true;
+		[SerializeField] protected bool m_ChildControlHeight = true;
+		[SerializeField] protected bool m_ChildScaleWidth;
+		[SerializeField] protected bool m_ChildScaleHeight;
+
+		public float spacing { get { return m_Spacing; } set { SetProperty(ref m_Spacing, value); } }
+		public bool childForceExpandWidth { get { return m_ChildForceExpandWidth; } set { SetProperty(ref m_ChildForceExpandWidth, value); } }
+		public bool childForceExpandHeight { get { return m_ChildForceExpandHeight; } set { SetProperty(ref m_ChildForceExpandHeight, value); } }
+		public bool childControlWidth { get { return m_ChildControlWidth; } set { SetProperty(ref m_ChildControlWidth, value); } }
+		public bool childControlHeight { get { return m_ChildControlHeight; } set { SetProperty(ref m_ChildControlHeight, value); } }
+		public bool childScaleWidth { get { return m_ChildScaleWidth; } set { SetProperty(ref m_ChildScaleWidth, value); } }
+		public bool childScaleHeight { get { return m_ChildScaleHeight; } set { SetProperty(ref m_ChildScaleHeight, value); } }
+
+		// no layout pass runs, so the groups place nothing
+		public override void CalculateLayoutInputVertical() {}
+		public override void SetLayoutHorizontal() {}
+		public override void SetLayoutVertical() {}
+	}
+
+	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
+
+	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
+
+	public class GridLayoutGroup : LayoutGroup
+	{
+		public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+
+		[SerializeField] protected Vector2 m_CellSize = new Vector2(100f, 100f);
+		[SerializeField] protected Vector2 m_Spacing = Vector2.zero;
+		[SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
+		[SerializeField] protected int m_ConstraintCount = 2;
+
+		public Vector2 cellSize { get { return m_CellSize; } set { SetProperty(ref m_CellSize, value); } }
+		public Vector2 spacing { get { return m_Spacing; } set { SetProperty(ref m_Spacing, value); } }
+		public Constraint constraint { get { return m_Constraint; } set { SetProperty(ref m_Constraint, value); } }
+		public int constraintCount { get { return m_ConstraintCount; } set { SetProperty(ref m_ConstraintCount, Mathf.Max(1, value)); } }
+
+		// no layout pass runs, so the grid places nothing
+		public override void CalculateLayoutInputVertical() {}
+		public override void SetLayoutHorizontal() {}
+		public override void SetLayoutVertical() {}
+	}
+
+	public class AspectRatioFitter : UIBehaviour, ILayoutSelfController
+	{
+		[SerializeField] float m_AspectRatio = 1f;
+
+		public float aspectRatio { get { return m_AspectRatio; } set { m_AspectRatio = value; } }
+
+		public virtual void SetLayoutHorizontal() {}
+		public virtual void SetLayoutVertical() {}
+	}
+
+	public class CanvasScaler : UIBehaviour
+	{
+		public float referencePixelsPerUnit { get; set; } = 100f;
+	}
+}
