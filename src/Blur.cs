@@ -6,8 +6,6 @@ public static class Blur
 {
 	static int s_cPush;
 
-	public static bool isBlurred { get { return s_cPush > 0; } }
-
 	public static void Push()
 	{
 		s_cPush++;
