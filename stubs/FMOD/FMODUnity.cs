@@ -20,6 +20,7 @@ namespace FMODUnity
 		{
 			if (!s_aryStrBank.Contains(strBank))
 				s_aryStrBank.Add(strBank);
+			Debug.Log("[fmod] bank loaded: " + strBank);
 		}
 
 		public static void UnloadBank(string strBank)

@@ -23,7 +23,15 @@ namespace UnityEngine
 
 	public static class Application
 	{
-		public static string persistentDataPath { get { return StandIn.persistentDataPath; } }
+		// the engine makes the folder if it is not there yet
+		public static string persistentDataPath
+		{
+			get
+			{
+				Directory.CreateDirectory(StandIn.persistentDataPath);
+				return StandIn.persistentDataPath;
+			}
+		}
 		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
 		public static string dataPath { get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); } }
 

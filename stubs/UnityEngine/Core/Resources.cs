@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine's Resources: text assets are files under StandIn.resourcesPath; a
-// prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component")
-// or else a blank placeholder holding the requested component; missing art is a blank object.
+// prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component",
+// "a/b" for a grandchild, an empty name for the root itself; a reference field is bound to the
+// child named after it) or else a blank placeholder holding the requested component; missing art
+// is a blank object.
 // Prefabs are kept out of the scene until instantiated. Each path loads once.
 using System;
 using System.Collections;
@@ -123,6 +125,7 @@ namespace UnityEngine
 
 		static void ReadPrefab(GameObject gobjRoot, string strFile)
 		{
+			List<Component> rgcomp = new List<Component>();
 			foreach (string strLine in File.ReadAllLines(strFile))
 			{
 				string str = strLine.Trim();
@@ -132,6 +135,8 @@ namespace UnityEngine
 				Transform trans = gobjRoot.transform;
 				foreach (string strName in str.Substring(0, ichColon).Trim().Split('/'))
 				{
+					if (strName.Length == 0)
+						continue;
 					Transform transChild = trans.Find(strName);
 					if (transChild == null)
 					{
@@ -152,9 +157,12 @@ namespace UnityEngine
 					}
 					Component comp = trans.gameObject.GetComponent(type) ?? trans.gameObject.AddComponent(type);
 					if (comp != null)
-						FillPlaceholders(comp, 1);
+						rgcomp.Add(comp);
 				}
 			}
+			// once every line is read, so that a reference can find a child listed after it
+			foreach (Component comp in rgcomp)
+				FillPlaceholders(comp, 1);
 		}
 
 		static Type FindType(string strName)
@@ -220,6 +228,15 @@ namespace UnityEngine
 			bool fGameObject = type == typeof(GameObject);
 			if (!fGameObject && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
 				return null;
+			Transform transNamed = comp.transform.Find(fi.Name);
+			if (transNamed != null)
+			{
+				if (fGameObject)
+					return transNamed.gameObject;
+				Component compNamed = transNamed.GetComponent(type);
+				if (compNamed != null)
+					return compNamed;
+			}
 			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
 			gobj.transform.SetParent(comp.transform, false);
 			if (fGameObject)

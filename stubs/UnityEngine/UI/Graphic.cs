@@ -87,9 +87,19 @@ namespace UnityEngine.UI
 			set { m_RaycastTarget = value; }
 		}
 
+		static Material s_matDefault;
+
+		// as the engine does, a graphic with no material of its own uses the shared default one
 		public virtual Material material
 		{
-			get { return m_Material; }
+			get
+			{
+				if (m_Material != null)
+					return m_Material;
+				if (s_matDefault == null)
+					s_matDefault = new Material((Shader)null) { name = "Default UI Material" };
+				return s_matDefault;
+			}
 			set
 			{
 				if (m_Material == value)

@@ -1,0 +1,95 @@
+namespace GameTests
+{
+	using System;
+	using System.IO;
+	using System.Reflection;
+	using UnityEngine;
+
+	/// <summary>
+	/// Starts the game as the host does: the scene's two objects, then frames, with
+	/// persistentDataPath in a fresh temporary folder and the given command-line arguments.
+	/// </summary>
+	public static class GameRunner
+	{
+		// frames allowed for start-up to reach the title (it takes about 25)
+		const int MAX_START_FRAMES = 600;
+
+		// One folder for the whole test run, emptied for each start: the game (SavedGame) keeps the
+		// persistentDataPath it first reads for the rest of the process, as the engine never
+		// changes it, so a test that saves or loads should use this folder too.
+		public static string dataPath { get; } = Path.Combine(Path.GetTempPath(), "game-test-" + Path.GetRandomFileName());
+
+		static GameRunner()
+		{
+			AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+			{
+				if (Directory.Exists(dataPath))
+					Directory.Delete(dataPath, true);
+			};
+		}
+
+		/// <summary>
+		/// Empties the data folder, so the next start is a first run.
+		/// </summary>
+		public static void ClearData()
+		{
+			if (Directory.Exists(dataPath))
+				Directory.Delete(dataPath, true);
+			Directory.CreateDirectory(dataPath);
+		}
+
+		public static void Start(params string[] args)
+		{
+			ClearData();
+			StartKeepingData(args);
+		}
+
+		/// <summary>
+		/// Starts with the files already in dataPath and runs frames until the title screen is on
+		/// top.
+		/// </summary>
+		public static void StartKeepingData(params string[] args)
+		{
+			SetCommandLine(args);
+			// the last run's states go as the game pops them; then the engine side is cleared
+			GameStateMachine.PopAll();
+			StandIn.Reset();
+			Steamworks.StandIn.Reset();
+			StandIn.persistentDataPath = dataPath;
+
+			// The splash comes first: Bootstraps.Awake starts up at once and looks for it by name.
+			new GameObject("splash_screen", typeof(SplashScreen));
+			new GameObject("bootstraps", typeof(Bootstraps));
+			for (int n = 0; n < MAX_START_FRAMES && !GameStateMachine.IsState(TitleStateWaa.NAME); n++)
+				StandIn.Frame();
+		}
+
+		public static void Frames(int n)
+		{
+			for (int i = 0; i < n; i++)
+				StandIn.Frame();
+		}
+
+		/// <summary>
+		/// The key goes down on the next frame and up the frame after; two frames are run.
+		/// </summary>
+		public static void Press(KeyCode key)
+		{
+			StandIn.PressKey(key);
+			Frames(2);
+		}
+
+		// The game reads Environment.GetCommandLineArgs(), which a test process cannot be given, so
+		// the runtime's copy is replaced, as a launcher passing these arguments would have it.
+		static void SetCommandLine(string[] args)
+		{
+			FieldInfo fi = typeof(Environment).GetField("s_commandLineArgs", BindingFlags.Static | BindingFlags.NonPublic);
+			if (fi == null)
+				throw new InvalidOperationException("this runtime keeps no settable command line");
+			string[] rgstr = new string[args.Length + 1];
+			rgstr[0] = typeof(GameRunner).Assembly.Location;
+			args.CopyTo(rgstr, 1);
+			fi.SetValue(null, rgstr);
+		}
+	}
+}
