@@ -15,15 +15,19 @@ public static class AssetBundleManager
 	static List<string> s_aryStrRequested = new List<string>();
 	static List<AssetBundle> s_aryBundle = new List<AssetBundle>();
 	static HashSet<string> s_setStrReported = new HashSet<string>();
+	static bool s_fReloadData;			// a DLC came after start-up: read the data again once loaded
 
 	public static void Init()
 	{
 		StartLoad(BUNDLE_CORE);
 		TryLoadDlc();
+		// start-up reads the data itself
+		s_fReloadData = false;
 	}
 
 	/// <summary>
-	/// Starts loading the bundle of each owned DLC that is not loaded yet.
+	/// Starts loading the bundle of each owned DLC that is not loaded yet; once they are loaded,
+	/// FTryCompleteInit reads the data again, the new DLC's included.
 	/// </summary>
 	public static void TryLoadDlc()
 	{
@@ -32,6 +36,7 @@ public static class AssetBundleManager
 			if (DLC.FHasDlc(dlc.name))
 				StartLoad(dlc.name);
 		}
+		s_fReloadData = true;
 	}
 
 	static void StartLoad(string strBundle)
@@ -63,6 +68,12 @@ public static class AssetBundleManager
 				s_aryBundle.Add(req.assetBundle);
 		}
 		s_aryReqPending.Clear();
+
+		if (s_fReloadData)
+		{
+			s_fReloadData = false;
+			ModelLoader.Instance.LoadLocal();
+		}
 		return true;
 	}
 

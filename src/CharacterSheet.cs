@@ -69,6 +69,45 @@ public class CharacterSheet : MonoBehaviour
 			m_aryFilter[iFilter - 1].toggle.isOn = true;
 		if (Controls.ui.GetKeyDown(Key.UI_Right) && iFilter >= 0 && iFilter < m_aryFilter.Count - 1)
 			m_aryFilter[iFilter + 1].toggle.isOn = true;
+		// Up and Down step through the lines shown; Confirm buys the selected skill.
+		if (Controls.ui.GetKeyDown(Key.UI_Up))
+			SelectLine(-1);
+		if (Controls.ui.GetKeyDown(Key.UI_Down))
+			SelectLine(1);
+		if (Controls.ui.GetKeyDown(Key.UI_Confirm))
+			BuySkill();
+	}
+
+	void SelectLine(int dLine)
+	{
+		List<SkillListingLine> rgsll = new List<SkillListingLine>();
+		foreach (SkillListing sl in m_aListing)
+		{
+			if (!sl.gameObject.activeSelf)
+				continue;
+			foreach (SkillListingLine sll in sl.GetComponentsInChildren<SkillListingLine>())
+			{
+				if (sll.skill != null || sll.effect != null)
+					rgsll.Add(sll);
+			}
+		}
+		if (rgsll.Count == 0)
+			return;
+		int iLine = rgsll.IndexOf(SkillListing.selected) + dLine;
+		rgsll[Mathf.Clamp(iLine, 0, rgsll.Count - 1)].OnClickHighlight();
+	}
+
+	// A skill the player has only available is bought with its xp cost; without the xp nothing
+	// changes.
+	void BuySkill()
+	{
+		SkillListingLine sll = SkillListing.selected;
+		if (sll == null || sll.skill == null || sll.usable)
+			return;
+		if (!MPlayer.instance.FTryRemoveXP(sll.skill.xpcost))
+			return;
+		MPlayer.instance.AddSkill(sll.skill.id, true);
+		OnStatChange();
 	}
 
 	// Shows the listings of one kind, turning the other switches off.

@@ -105,6 +105,9 @@ public class CombatManager : MonoBehaviour
     /// </summary>
     public void ForceSurrender()
     {
+        // A surrender is a loss: the fight ends as a script's endfight(lose) ends it.
+        SetState(State.Exit);
+        CombatState.EndFight("lose");
     }
 
     /// <summary>

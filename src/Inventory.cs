@@ -105,7 +105,12 @@ public class Inventory : MonoBehaviour
 		m_aryGear.Clear();
 
 		List<MItem> aryItem = new List<MItem>(player.items.Values);
-		aryItem.Sort((MItem item0, MItem item1) => MItem.NCmpAlphaSort(Madlib.Str(item0.name), Madlib.Str(item1.name)));
+		// by category, then by name
+		aryItem.Sort((MItem item0, MItem item1) =>
+		{
+			int n = string.CompareOrdinal(item0.cat, item1.cat);
+			return n != 0 ? n : MItem.NCmpAlphaSort(Madlib.Str(item0.name), Madlib.Str(item1.name));
+		});
 		foreach (MItem item in aryItem)
 		{
 			InventoryItem ii = Instantiate(itemPrefab);

@@ -186,7 +186,7 @@ public class MItem : MData
 
 	// inventory-managed data
 	public int quantity { get { return GetInt("qty", 1); } set { SetInt("qty", value); } }
-	public int invid { get { return GetInt("invid"); } set { SetInt("invid", value); } }
+	public int invid { get { return GetInt("invid", INVID_INVALID); } set { SetInt("invid", value); } }
 	public string strInvid { get { return GetString("invid", INVID_INVALID_STRING); } }
 
 	// UI-managed data	

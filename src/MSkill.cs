@@ -121,7 +121,7 @@ public class MSkill : MData
 
 	public int GetDelta( speedstr str )
 	{
-		return GetInt( str );
+		return GetInt( str, 0 );
 	}
 
 	public bool isNotOnCharacterSheet

@@ -106,7 +106,7 @@ public partial class NpcStore : MonoBehaviour {
 		m_ctrlgrp = ControlLegend.activeGroup;
 
 		// Cache instantaneously used settings that would be awkward/error-prone to fetch during PopulateLists().
-		s_storeDiscount = MPlayer.instance.GetInt("storepricereduction");
+		s_storeDiscount = MPlayer.instance.GetInt("storepricereduction", 0);
 
 		m_sortPlayerCur = (SortOrder)MPermaflags.GetInt(KEY_STORE_PLAYER_SORT_ORDER);
 		m_sortStoreCur = (SortOrder)MPermaflags.GetInt(KEY_STORE_STOCK_SORT_ORDER);

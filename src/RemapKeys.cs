@@ -143,7 +143,7 @@ public class RemapKeys : MonoBehaviour
                     m_keymapCur.name += CUSTOMIZED_SUFFIX;
 
                 // -> make a row for each valid key
-                for(int i = 0; i < (int)Key.Max; i++) {
+                for(int i = 0; i < (int)Key.MaxMappable; i++) {
                     Key key = (Key)i;
                     // also add a menutitle separator row if equipped
                     string[] segs;

@@ -623,6 +623,9 @@ public class Waa : MonoBehaviour
 		foreach (speedstr strId in new List<speedstr>(waa.elements.Keys))
 			waa.elements[strId] = MeleResolveColdStorage(waa.elements[strId]);
 
+		// In a game the player is where the waa on screen is; the map starts from it.
+		if (GameStateMachine.HasState(GameplayState.NAME))
+			MPlayer.instance.SetLocation(waa.id);
 		m_fHasPlayer = GameStateMachine.HasState(GameplayState.NAME) && !waa.GetBool("hideplayer", false, false);
 		if (m_fHasPlayer)
 			AddPlayerData();
@@ -709,7 +712,9 @@ public class Waa : MonoBehaviour
 				continue;
 
 			PathMesh.Mm mm;
-			bool fIn = ele.condition && ele.FGetTrigger(out mm) && mm.FContains(posPlayer);
+			bool fInTrigger = ele.condition && ele.FGetTrigger(out mm) && mm.FContains(posPlayer);
+			// The volume is the footprint its volume flags give it, else the trigger.
+			bool fIn = ele.condition && ele.FGetVolume(out mm) ? mm.FContains(posPlayer) : fInTrigger;
 			if (fIn != ele.isTriggered)
 			{
 				ele.isTriggered = fIn;
@@ -721,7 +726,7 @@ public class Waa : MonoBehaviour
 				}
 			}
 
-			if (fIn && !ele.scriptinfo.isNone)
+			if (fInTrigger && !ele.scriptinfo.isNone)
 			{
 				float ds = Mathf.Abs(ele.positionTransform.position.x - posPlayer.x);
 				if (ds < dsBest)

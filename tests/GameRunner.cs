@@ -79,6 +79,24 @@ namespace GameTests
 			Frames(2);
 		}
 
+		/// <summary>
+		/// Starts the game and begins a new one as the user does: the title's new-game element is
+		/// clicked, the confirm key takes the focused (first) class, and frames run until gameplay
+		/// is on top in the start area aaa_start, loaded and faded in, so keys work.
+		/// </summary>
+		public static void NewGame()
+		{
+			// a game left running saves as its state goes, so it goes before the folder is emptied
+			GameStateMachine.PopAll();
+			Start();
+			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot();
+			Frames(2);
+			Press(KeyCode.Return);
+			for (int n = 0; n < MAX_START_FRAMES && !(GameStateMachine.IsState(GameplayState.NAME) && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading); n++)
+				StandIn.Frame();
+			Frames(1);
+		}
+
 		// The game reads Environment.GetCommandLineArgs(), which a test process cannot be given, so
 		// the runtime's copy is replaced, as a launcher passing these arguments would have it.
 		static void SetCommandLine(string[] args)

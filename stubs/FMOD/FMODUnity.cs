@@ -1,7 +1,9 @@
 // Stand-in for FMOD's Unity integration: banks "load" by name (there is no audio, so a bank whose file
-// is absent loads all the same, with no events listed), and instances, descriptions and buses are
-// made for any path asked for.
+// is absent loads all the same, with no events listed; a bank file <StreamingAssets>/<name>.bank
+// here is plain text, one event path a line), and instances, descriptions and buses are made for
+// any path asked for.
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 using FMOD.Studio;
 
@@ -10,6 +12,7 @@ namespace FMODUnity
 	public static class RuntimeManager
 	{
 		static List<string> s_aryStrBank = new List<string>();
+		static Dictionary<string, string[]> s_mpBankEvents = new Dictionary<string, string[]>();
 
 		public static FMOD.Studio.System StudioSystem
 		{
@@ -20,6 +23,8 @@ namespace FMODUnity
 		{
 			if (!s_aryStrBank.Contains(strBank))
 				s_aryStrBank.Add(strBank);
+			string strFile = Path.Combine(Application.streamingAssetsPath, strBank + ".bank");
+			s_mpBankEvents[strBank] = File.Exists(strFile) ? File.ReadAllLines(strFile) : new string[0];
 			Debug.Log("[fmod] bank loaded: " + strBank);
 		}
 
@@ -53,6 +58,12 @@ namespace FMODUnity
 		internal static List<string> banks
 		{
 			get { return s_aryStrBank; }
+		}
+
+		internal static string[] EventsOfBank(string strBank)
+		{
+			s_mpBankEvents.TryGetValue(strBank, out var rgstr);
+			return rgstr ?? new string[0];
 		}
 	}
 

@@ -114,13 +114,16 @@ namespace FMOD.Studio
 
 		public RESULT getEventCount(out int count)
 		{
-			count = 0;
+			count = RuntimeManager.EventsOfBank(m_strName).Length;
 			return RESULT.OK;
 		}
 
 		public RESULT getEventList(out EventDescription[] array)
 		{
-			array = new EventDescription[0];
+			string[] rgstr = RuntimeManager.EventsOfBank(m_strName);
+			array = new EventDescription[rgstr.Length];
+			for (int i = 0; i < rgstr.Length; i++)
+				array[i] = EventDescription.Find(rgstr[i]);
 			return RESULT.OK;
 		}
 	}

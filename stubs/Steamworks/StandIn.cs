@@ -14,11 +14,22 @@ namespace Steamworks
 			public bool fOwned;
 		}
 
-		internal static List<Dlc> s_aryDlc = new List<Dlc>();
+		internal static List<Dlc> s_aryDlc = DlcListed();
 		internal static Dictionary<string, bool> s_mpStrFAchieved = new Dictionary<string, bool>();
 		internal static Dictionary<string, int> s_mpStrNStat = new Dictionary<string, int>();
 		internal static List<object> s_aryCallback = new List<object>();
 		static List<Action> s_aryQueued = new List<Action>();
+
+		// The app's DLC as Steam lists them to every user, owned or not (the Steam ids the game's
+		// DlcIds names); none is owned.
+		static List<Dlc> DlcListed()
+		{
+			return new List<Dlc>
+			{
+				new Dlc { appid = new AppId_t(3247770), strName = "triangle" },
+				new Dlc { appid = new AppId_t(2214110), strName = "freedrink" },
+			};
+		}
 
 		// The local user's fixed id.
 		public static readonly CSteamID steamid = new CSteamID(76561197960265729UL);
@@ -47,10 +58,11 @@ namespace Steamworks
 			Queue(new GameOverlayActivated_t { m_bActive = (byte)(fActive ? 1 : 0) });
 		}
 
-		// Forgets DLC, achievements, stats, overlay calls, handlers and queued events.
+		// Back to the app's listed DLC, none owned; forgets achievements, stats, overlay calls,
+		// handlers and queued events.
 		public static void Reset()
 		{
-			s_aryDlc.Clear();
+			s_aryDlc = DlcListed();
 			s_mpStrFAchieved.Clear();
 			s_mpStrNStat.Clear();
 			s_aryCallback.Clear();

@@ -175,6 +175,12 @@ namespace UnityEngine
 					fi.SetValue(compClone, CloneValue(fi.GetValue(compOrig), mpClone));
 				}
 			}
+			// each animator gets its own copies of its controller's behaviours, as in the engine
+			if (compClone is Animator ator)
+			{
+				for (int i = 0; i < ator.m_rgsmb.Count; i++)
+					ator.m_rgsmb[i] = (StateMachineBehaviour)Clone(ator.m_rgsmb[i], null, false);
+			}
 		}
 
 		static object CloneValue(object obj, Dictionary<object, object> mpClone)

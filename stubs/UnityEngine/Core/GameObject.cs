@@ -213,15 +213,17 @@ namespace UnityEngine
 			return GetComponentInChildren<T>(false);
 		}
 
+		// The object itself is always searched, as the engine's docs say; its children only when
+		// active or includeInactive.
 		public T GetComponentInChildren<T>(bool includeInactive)
 		{
-			if (!includeInactive && !activeInHierarchy)
-				return default(T);
 			T t = GetComponent<T>();
 			if (t != null)
 				return t;
 			foreach (Transform transChild in m_transform.m_rgtransChild)
 			{
+				if (!includeInactive && !transChild.gameObject.activeInHierarchy)
+					continue;
 				t = transChild.gameObject.GetComponentInChildren<T>(includeInactive);
 				if (t != null)
 					return t;

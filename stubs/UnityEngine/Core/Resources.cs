@@ -1,8 +1,10 @@
 // Stand-in for UnityEngine's Resources: text assets are files under StandIn.resourcesPath; a
 // prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component",
 // "a/b" for a grandchild, an empty name for the root itself; a reference field is bound to the
-// child named after it) or else a blank placeholder holding the requested component; missing art
-// is a blank object.
+// child named after it; "child.event -> Component.Method" or "...Method(arg)" makes a persistent call
+// of that event to the prefab's component; "child.field = value" sets a plain field) or else a
+// blank placeholder holding the requested component; missing art is a blank object. An object holding a UI component has a RectTransform, as under a canvas.
+// A StateMachineBehaviour type listed on an object is a behaviour of its Animator's controller.
 // Prefabs are kept out of the scene until instantiated. Each path loads once.
 using System;
 using System.Collections;
@@ -126,10 +128,16 @@ namespace UnityEngine
 		static void ReadPrefab(GameObject gobjRoot, string strFile)
 		{
 			List<Component> rgcomp = new List<Component>();
+			List<string> rgstrCall = new List<string>();
 			foreach (string strLine in File.ReadAllLines(strFile))
 			{
 				string str = strLine.Trim();
 				int ichColon = str.IndexOf(':');
+				if (!str.StartsWith("#") && (str.Contains("->") || (str.Contains("=") && ichColon < 0)))
+				{
+					rgstrCall.Add(str);
+					continue;
+				}
 				if (str.Length == 0 || str.StartsWith("#") || ichColon < 0)
 					continue;
 				Transform trans = gobjRoot.transform;
@@ -155,6 +163,14 @@ namespace UnityEngine
 						Debug.LogWarning("Prefab " + strFile + ": no component type " + strType.Trim());
 						continue;
 					}
+					if (typeof(StateMachineBehaviour).IsAssignableFrom(type))
+					{
+						Animator ator = trans.gameObject.GetComponent<Animator>() ?? trans.gameObject.AddComponent<Animator>();
+						ator.m_rgsmb.Add((StateMachineBehaviour)Activator.CreateInstance(type, true));
+						continue;
+					}
+					if (typeof(EventSystems.UIBehaviour).IsAssignableFrom(type) && !(trans is RectTransform))
+						trans = trans.gameObject.AddComponent<RectTransform>();
 					Component comp = trans.gameObject.GetComponent(type) ?? trans.gameObject.AddComponent(type);
 					if (comp != null)
 						rgcomp.Add(comp);
@@ -163,6 +179,77 @@ namespace UnityEngine
 			// once every line is read, so that a reference can find a child listed after it
 			foreach (Component comp in rgcomp)
 				FillPlaceholders(comp, 1);
+			foreach (string str in rgstrCall)
+			{
+				if (!FAddPersistentCall(gobjRoot, str))
+					Debug.LogWarning("Prefab " + strFile + ": cannot make the call " + str);
+			}
+		}
+
+		// "child.event -> Component.Method": the event is a field or property of one of the child's
+		// components; the target is the prefab's first component of that type.
+		static bool FAddPersistentCall(GameObject gobjRoot, string str)
+		{
+			if (!str.Contains("->"))
+				return FSetField(gobjRoot, str);
+			int ichArrow = str.IndexOf("->");
+			string strFrom = str.Substring(0, ichArrow).Trim();
+			string strTo = str.Substring(ichArrow + 2).Trim();
+			// "Method(arg)" gives the call a fixed argument
+			string strArg = null;
+			int ichParen = strTo.IndexOf('(');
+			if (ichParen >= 0)
+			{
+				strArg = strTo.Substring(ichParen + 1).TrimEnd(')').Trim();
+				strTo = strTo.Substring(0, ichParen).Trim();
+			}
+			int ichFrom = strFrom.LastIndexOf('.');
+			int ichTo = strTo.LastIndexOf('.');
+			if (ichFrom < 0 || ichTo < 0)
+				return false;
+			Transform trans = ichFrom == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strFrom.Substring(0, ichFrom));
+			Type typeTarget = FindType(strTo.Substring(0, ichTo));
+			Component compTarget = typeTarget == null ? null : gobjRoot.GetComponentInChildren(typeTarget, true);
+			if (trans == null || compTarget == null)
+				return false;
+			string strEvent = strFrom.Substring(ichFrom + 1);
+			foreach (Component comp in trans.GetComponents<Component>())
+			{
+				Type type = comp.GetType();
+				PropertyInfo pi = type.GetProperty(strEvent);
+				FieldInfo fi = type.GetField(strEvent);
+				object ev = pi != null ? pi.GetValue(comp) : fi != null ? fi.GetValue(comp) : null;
+				if (ev is Events.UnityEventBase evBase)
+				{
+					evBase.AddPersistentCall(compTarget, strTo.Substring(ichTo + 1), strArg);
+					return true;
+				}
+			}
+			return false;
+		}
+
+		// "child.field = value": a plain (string, number, bool, enum) field of one of the child's components.
+		static bool FSetField(GameObject gobjRoot, string str)
+		{
+			int ichEq = str.IndexOf('=');
+			string strFrom = str.Substring(0, ichEq).Trim();
+			int ichDot = strFrom.LastIndexOf('.');
+			if (ichDot < 0)
+				return false;
+			Transform trans = ichDot == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strFrom.Substring(0, ichDot));
+			if (trans == null)
+				return false;
+			foreach (Component comp in trans.GetComponents<Component>())
+			{
+				FieldInfo fi = comp.GetType().GetField(strFrom.Substring(ichDot + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				if (fi != null)
+				{
+					string strValue = str.Substring(ichEq + 1).Trim();
+					fi.SetValue(comp, fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, strValue) : Convert.ChangeType(strValue, fi.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+					return true;
+				}
+			}
+			return false;
 		}
 
 		static Type FindType(string strName)
@@ -183,7 +270,7 @@ namespace UnityEngine
 				}
 				foreach (Type type in rgtype)
 				{
-					if (type != null && (type.FullName == strName || type.Name == strName) && typeof(Component).IsAssignableFrom(type))
+					if (type != null && (type.FullName == strName || type.Name == strName) && (typeof(Component).IsAssignableFrom(type) || typeof(StateMachineBehaviour).IsAssignableFrom(type)))
 					{
 						typeFound = type;
 						break;
@@ -237,7 +324,7 @@ namespace UnityEngine
 				if (compNamed != null)
 					return compNamed;
 			}
-			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
+			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
 			gobj.transform.SetParent(comp.transform, false);
 			if (fGameObject)
 				return gobj;

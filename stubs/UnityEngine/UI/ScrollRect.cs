@@ -37,7 +37,9 @@ namespace UnityEngine.UI
 			get { return m_NormalizedPosition; }
 			set
 			{
-				var pos = new Vector2(Mathf.Clamp01(value.x), Mathf.Clamp01(value.y));
+				// as in Unity, a NaN (content that fits, divided by no scrollable length) moves nothing
+				var pos = new Vector2(float.IsNaN(value.x) ? m_NormalizedPosition.x : Mathf.Clamp01(value.x),
+					float.IsNaN(value.y) ? m_NormalizedPosition.y : Mathf.Clamp01(value.y));
 				if (pos == m_NormalizedPosition)
 					return;
 				m_NormalizedPosition = pos;

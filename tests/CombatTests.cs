@@ -1,0 +1,154 @@
+namespace GameTests
+{
+	using System;
+	using System.Linq;
+	using UnityEngine;
+	using Xunit;
+
+	public class CombatTests
+	{
+		const int MAX_FRAMES = 600;
+
+		static bool FUntil(Func<bool> f)
+		{
+			for (int n = 0; n < MAX_FRAMES && !f(); n++)
+				StandIn.Frame();
+			return f();
+		}
+
+		// The action panel takes input only while the player chooses.
+		static bool FPlayerChooses()
+		{
+			return CombatManager.instance != null && CombatManager.instance.playerActionGroup.interactable;
+		}
+
+		// The start area's rat nest runs its script (startfight), and frames run until the player
+		// chooses an action in the arena.
+		static CombatManager EnterFight()
+		{
+			Assert.Equal("aaa_start", Waa.instance.waaid);
+			Waa.RunElementScript(Waa.instance.ElementForId("ratnest"));
+			Assert.True(FUntil(FPlayerChooses));
+			// the target is chosen on the manager's next update
+			GameRunner.Frames(1);
+			return CombatManager.instance;
+		}
+
+		static bool FBackInWorld()
+		{
+			return GameStateMachine.StrStack() == GameplayState.NAME && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad;
+		}
+
+		// The grid's button for the action (last turn's buttons are detached when they go).
+		static CombatActionButton Button(string strAction)
+		{
+			return UnityEngine.Object.FindObjectsOfType<CombatActionButton>().First(cab => cab.action_id == strAction && cab.transform.parent != null);
+		}
+
+		static MWaa.MElement Actor(string strId)
+		{
+			return Waa.instance.waa.ElementForId(strId);
+		}
+
+		[Fact]
+		public void WinningTheFightRunsTheWinNodeAndTheWorldComesBack()
+		{
+			GameRunner.NewGame();
+			int cLog = CombatLog.lines.Count;
+			CombatManager cm = EnterFight();
+
+			// the arena holds the fighters made from the actors data, each with its hp bar
+			Assert.Equal("gameplay,combat", GameStateMachine.StrStack());
+			Assert.Equal("arena", Waa.instance.waaid);
+			Assert.Equal(6, Actor("hero").GetInt("hp"));
+			Assert.Equal(5, Actor("rat").GetInt("hp"));
+			Assert.NotNull(Waa.instance.ElementForId("rat").GetComponentInChildren<HPBar>());
+			// the rat's initscript wrote to the log; the first skill is chosen, the rat targeted
+			Assert.Equal("A rat comes at you.", CombatLog.lines[cLog]);
+			Assert.Equal("hit", CombatActionButton.selected.action_id);
+			Assert.True(Actor("rat").GetBool(CombatManager.KEY_IS_TARGET_ACTOR));
+			Assert.True(cm.doItButton.interactable);
+
+			// turn 1 by key: the hit lands, the rat bites back, and input comes round again
+			GameRunner.Press(KeyCode.Return);
+			Assert.True(FUntil(FPlayerChooses));
+			Assert.Equal(2, Actor("rat").GetInt("hp"));
+			Assert.Equal(4, Actor("hero").GetInt("hp"));
+			Assert.Equal(new[] { "You hit the rat.", "The rat bites you." }, CombatLog.lines.Skip(cLog + 1));
+			Assert.Contains(UnityEngine.Object.FindObjectsOfType<PopText>(), pt => pt.text == "3");
+			GameRunner.Frames(1);
+			Assert.Equal(0.4f, Waa.instance.ElementForId("rat").GetComponentInChildren<HPBar>().fillTransform.localScale.x, 3);
+
+			// turn 2 by click: the hit button, then DO IT; the rat falls and the fight ends
+			UnityEngine.EventSystems.StandIn.Click(Button("hit").gameObject);
+			UnityEngine.EventSystems.StandIn.Click(cm.doItButton.gameObject);
+			Assert.True(FUntil(FBackInWorld));
+			Assert.Null(CombatManager.instance);
+			Assert.Equal(1, MPlayer.instance.GetInt("rat_fight"));
+			Assert.Equal("You hit the rat.", CombatLog.lines.Last());
+		}
+
+		[Fact]
+		public void LosingTheFightRunsTheLoseNode()
+		{
+			GameRunner.NewGame();
+			// a rat strong enough to take all the player's hp in one bite
+			ModelManager.GetActor("rat").SetInt("muscle", 6);
+			EnterFight();
+
+			GameRunner.Press(KeyCode.Return);
+			Assert.True(FUntil(FBackInWorld));
+			Assert.Equal(2, MPlayer.instance.GetInt("rat_fight"));
+			Assert.Equal("The rat bites you.", CombatLog.lines.Last());
+		}
+
+		[Fact]
+		public void SurrenderInTheOptionsEndsTheFightAsALoss()
+		{
+			GameRunner.NewGame();
+			EnterFight();
+			int cLog = CombatLog.lines.Count;
+
+			GameRunner.Press(KeyCode.Escape);
+			Assert.Equal("gameplay,combat,options", GameStateMachine.StrStack());
+			Options options = UnityEngine.Object.FindObjectOfType<Options>();
+			Assert.True(options.surrenderButton.activeInHierarchy);
+			UnityEngine.EventSystems.StandIn.Click(options.surrenderButton);
+
+			Assert.True(FUntil(FBackInWorld));
+			Assert.Null(CombatManager.instance);
+			Assert.Equal(2, MPlayer.instance.GetInt("rat_fight"));
+			// nobody acted after the surrender
+			Assert.Equal(cLog, CombatLog.lines.Count);
+		}
+
+		[Fact]
+		public void AnActionWhoseApCostCannotBePaidCannotBeTaken()
+		{
+			GameRunner.NewGame();
+			CombatManager cm = EnterFight();
+
+			// smash costs 2 ap and the player has 1: ui_descaction disallows it
+			UnityEngine.EventSystems.StandIn.Click(Button("smash").gameObject);
+			Assert.Equal("smash", CombatActionButton.selected.action_id);
+			Assert.False(CombatActionButton.selected.isAllowed);
+			Assert.False(cm.doItButton.interactable);
+
+			// neither the confirm key nor a click on DO IT takes it
+			int cLog = CombatLog.lines.Count;
+			GameRunner.Press(KeyCode.Return);
+			UnityEngine.EventSystems.StandIn.Click(cm.doItButton.gameObject);
+			GameRunner.Frames(30);
+			Assert.True(FPlayerChooses());
+			Assert.Equal(5, Actor("rat").GetInt("hp"));
+			Assert.Equal(cLog, CombatLog.lines.Count);
+
+			// the hit, which the player can pay for, is taken
+			UnityEngine.EventSystems.StandIn.Click(Button("hit").gameObject);
+			Assert.True(cm.doItButton.interactable);
+			GameRunner.Press(KeyCode.Return);
+			Assert.True(FUntil(FPlayerChooses));
+			Assert.Equal(2, Actor("rat").GetInt("hp"));
+		}
+	}
+}

@@ -1,0 +1,145 @@
+namespace GameTests
+{
+	using System;
+	using UnityEngine;
+	using UnityEngine.UI;
+	using Xunit;
+
+	/// <summary>
+	/// Dialog and prompts, reached from the yard's teller (x 700) and asker (x 800).
+	/// </summary>
+	public class DialogTests
+	{
+		static Dialog Handler<T>() where T : Dialog
+		{
+			foreach (Dialog dlg in SWOLE.instance.GetComponentsInChildren<T>(true))
+				if (dlg.GetType() == typeof(T))
+					return dlg;
+			return null;
+		}
+
+		static string StrSaid(Dialog dlg)
+		{
+			string str = "";
+			foreach (OptionSay say in dlg.GetComponentsInChildren<OptionSay>())
+				str += say.label.text;
+			return str;
+		}
+
+		// Stands at x, presses the action key, then the option key.
+		static void Ask(int x, KeyCode keyOption)
+		{
+			WorldTests.Continue("yard, " + x + ", 10");
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			if (keyOption != KeyCode.None)
+			{
+				GameRunner.Press(keyOption);
+				GameRunner.Frames(5);
+			}
+		}
+
+		[Fact]
+		public void SayShowsFilledTextAndAKeyChoosesTheOption()
+		{
+			Ask(700, KeyCode.None);
+			Dialog dlg = Handler<Dialog>();
+			Assert.True(dlg.isTriggered);
+			// @property@ from the player, $state$ from the script, %bucket% a line of the bucket
+			Assert.Equal("Hi Pat, I am calm. nice day", StrSaid(dlg));
+			Assert.True(ClockState.IsPaused(Clock.World));
+
+			GameRunner.Press(KeyCode.Alpha2);
+			GameRunner.Frames(5);
+			Assert.Equal("right", MPlayer.instance.GetString("talk_choice"));
+			Assert.False(dlg.isTriggered);
+			Assert.False(GameStateMachine.HasState(DialogState.NAME));
+			Assert.False(ClockState.IsPaused(Clock.World));
+		}
+
+		[Fact]
+		public void ClickingAnOptionChoosesIt()
+		{
+			Ask(700, KeyCode.None);
+			OptionButton option = null;
+			foreach (OptionButton ob in Handler<Dialog>().GetComponentsInChildren<OptionButton>())
+				if (ob.hotkeyIndex == 0 && ob.gameObject.activeInHierarchy && ob.name != "optionPrefab")
+					option = option ?? ob;
+			UnityEngine.EventSystems.StandIn.Click(option.gameObject);
+			GameRunner.Frames(5);
+			Assert.Equal("left", MPlayer.instance.GetString("talk_choice"));
+		}
+
+		[Theory]
+		[InlineData("toptitle", typeof(TopTitlePopup), true)]
+		[InlineData("silentmovie", typeof(SilentMovieDialog), true)]
+		[InlineData("endcredits", typeof(EndCreditsDialog), true)]
+		public void NodeNameSelectsTheHandler(string strNode, Type typeHandler, bool fPauses)
+		{
+			WorldTests.Continue("yard, 200, 10");
+			ScriptContext.RunScript(new MEvalContext("test", ScriptRunFlags.Default), "exp_talk", strNode);
+			GameRunner.Frames(2);
+			IScriptHandler handler = ScriptContext.ShandlerCur();
+			Assert.Equal(typeHandler, handler.GetType());
+			Assert.NotEqual("", StrSaid((Dialog)handler));
+			Assert.Equal(fPauses, ClockState.IsPaused(Clock.World));
+		}
+
+		[Fact]
+		public void YesNoPromptPutsTheAnswerInPromptvalue()
+		{
+			Ask(800, KeyCode.Alpha4);
+			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Frames(5);
+			Assert.Equal("1", MPlayer.instance.GetString("sure"));
+			Assert.False(GameStateMachine.HasState(DialogState.NAME));
+		}
+
+		[Fact]
+		public void OkayPromptPutsOneInPromptvalue()
+		{
+			Ask(800, KeyCode.Alpha5);
+			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Frames(5);
+			Assert.Equal("1", MPlayer.instance.GetString("sure"));
+		}
+
+		[Theory]
+		[InlineData("Sam", "Sam")]
+		[InlineData("", "Pat")]
+		public void TextPromptTakesTheTypedNameOrTheDefault(string strTyped, string strExpected)
+		{
+			Ask(800, KeyCode.Alpha1);
+			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
+			DialogPrompt prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
+			prompt.input.text = strTyped;
+			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			GameRunner.Frames(5);
+			Assert.Equal(strExpected, MPlayer.instance.GetString("nickname"));
+		}
+
+		[Fact]
+		public void IconListPromptTakesTheHighlightedEntry()
+		{
+			Ask(800, KeyCode.Alpha2);
+			Assert.True(GameStateMachine.IsState(PromptIconListState.NAME));
+			GameRunner.Press(KeyCode.RightArrow);
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Frames(5);
+			Assert.Equal("blue", MPlayer.instance.GetString("colour"));
+		}
+
+		[Fact]
+		public void DialsPromptTakesTheDialedValues()
+		{
+			Ask(800, KeyCode.Alpha3);
+			Assert.True(GameStateMachine.IsState(DialInputState.NAME));
+			GameRunner.Press(KeyCode.DownArrow);
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Frames(5);
+			Assert.Equal("BA", MPlayer.instance.GetString("code"));
+		}
+	}
+}

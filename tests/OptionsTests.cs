@@ -1,0 +1,174 @@
+namespace GameTests
+{
+	using System;
+	using System.Reflection;
+	using UnityEngine;
+	using UnityEngine.UI;
+	using Xunit;
+	using Click = UnityEngine.EventSystems.StandIn;
+
+	public class OptionsTests
+	{
+		// Escape at the title runs ui_button_options, which opens the options window.
+		static Options OpenOptions()
+		{
+			GameRunner.Press(KeyCode.Escape);
+			Assert.Equal(TitleStateWaa.NAME + "," + OptionsState.NAME, GameStateMachine.StrStack());
+			return UnityEngine.Object.FindObjectOfType<Options>();
+		}
+
+		static float BusVolume(string strPath)
+		{
+			float u;
+			FMODUnity.RuntimeManager.GetBus(strPath).getVolume(out u);
+			return u;
+		}
+
+		// Quitting saves the permaflags; a new process starts with nobody quitting, while this one
+		// keeps SWOLE's flag once set.
+		static void QuitAndRestart(Options options)
+		{
+			try
+			{
+				Click.Click(options.quitButton.gameObject);
+				Assert.True(StandIn.quitRequested);
+			}
+			finally
+			{
+				typeof(SWOLE).GetField("s_fQuitting", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+			}
+			GameRunner.StartKeepingData();
+		}
+
+		[Fact]
+		public void OptionsSetLevelsAndSpeedsThatSurviveARestart()
+		{
+			GameRunner.Start();
+			Options options = OpenOptions();
+			options.masterLevelSlider.value = 40;
+			options.musicLevelSlider.value = 70;
+			options.dialogSpeedSlider.value = 2;
+			Click.Click(options.closeButton.gameObject);
+			GameRunner.Frames(10);
+			Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
+			Assert.Equal(40, MPermaflags.masterLevel);
+			Assert.Equal(2f, MPermaflags.dialogSpeed);
+			// the levels reach the sound buses
+			Assert.Equal(0.4f, BusVolume("bus:/"), 3);
+			Assert.Equal(0.7f, BusVolume("bus:/music"), 3);
+
+			QuitAndRestart(OpenOptions());
+			Assert.Equal(40, MPermaflags.masterLevel);
+			Assert.Equal(70, MPermaflags.musicLevel);
+			Assert.Equal(2f, MPermaflags.dialogSpeed);
+			options = OpenOptions();
+			Assert.Equal(40, options.masterLevelSlider.value);
+			Assert.Equal("Fast", options.dialogSpeedText.text);
+		}
+	
+		[Fact]
+		public void VideoOptionsChangeResolutionVsyncAndNightMode()
+		{
+			GameRunner.Start();
+			Click.Click(OpenOptions().videoButton.gameObject);
+			Assert.True(GameStateMachine.IsState(VideoOptionsState.NAME));
+			VideoOptions video = UnityEngine.Object.FindObjectOfType<VideoOptions>();
+			Resolution res = Screen.resolutions[0];
+			video.resolutionDropdown.value = video.resolutionDropdown.options.FindIndex(od => od.text.Contains(res.width + ""));
+			Click.Click(video.transform.Find("testButton").gameObject);
+			Assert.True(video.isTesting);
+			Click.Click(video.transform.Find("confirmButton").gameObject);
+			Assert.Equal(res.width, Screen.width);
+			video.linuxFpsLockToggle.isOn = true;
+			Assert.Equal(2, PlayerPrefs.GetInt("vsync_count", 1));
+			video.nightmodeToggle.isOn = true;
+			video.nightmodeSlider.value = 0.25f;
+			Assert.True(MPermaflags.nightmodeEnabled);
+			Assert.Equal(0.25f, MPermaflags.nightmodeLevel);
+			Click.Click(video.closeButton.gameObject);
+			GameRunner.Frames(2);
+			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
+		}
+
+		[Fact]
+		public void KeyboardOptionsChooseAKeyMapThatTheKeysFollow()
+		{
+			GameRunner.Start();
+			Options options = OpenOptions();
+			Click.Click(options.keyboardButton.gameObject);
+			Assert.True(GameStateMachine.IsState(KeyboardOptionsState.NAME));
+			KeyboardOptions keyopts = UnityEngine.Object.FindObjectOfType<KeyboardOptions>();
+			keyopts.keymapDropdown.value = keyopts.keymapDropdown.options.FindIndex(od => od.text == "arrows");
+			Assert.Equal("arrows", MPermaflags.keymapping);
+			Click.Click(keyopts.closeButton.gameObject);
+			GameRunner.Frames(2);
+			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
+			GameRunner.Press(KeyCode.Backspace);
+			Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
+
+			StandIn.SetKey(KeyCode.UpArrow, true);
+			GameRunner.Frames(2);
+			Assert.True(Controls.player.GetKey(Key.Movement_Up));
+			StandIn.SetKey(KeyCode.UpArrow, false);
+			StandIn.SetKey(KeyCode.W, true);
+			GameRunner.Frames(2);
+			Assert.False(Controls.player.GetKey(Key.Movement_Up));
+			StandIn.SetKey(KeyCode.W, false);
+		}
+
+		// Options, then keyboard options, then remap keys; the row of the given key.
+		static KeyInfo OpenRemapKeys(Key key)
+		{
+			Click.Click(OpenOptions().keyboardButton.gameObject);
+			Click.Click(UnityEngine.Object.FindObjectOfType<KeyboardOptions>().transform.Find("remapButton").gameObject);
+			GameRunner.Frames(2);
+			Assert.True(GameStateMachine.IsState(RemapKeysState.NAME));
+			return Array.Find(UnityEngine.Object.FindObjectsOfType<KeyInfo>(), ki => ki.key == key && ki.onMapKey != null);
+		}
+
+		[Fact]
+		public void RemappedKeyDrivesItsActionAfterARestart()
+		{
+			GameRunner.Start();
+			KeyInfo ki = OpenRemapKeys(Key.Interact);
+			Click.Click(ki.keycodeButton1.gameObject);
+			Assert.False(ki.kc1.isSet);
+			Click.Click(ki.addMappingButton.gameObject);
+			RemapKeys remap = UnityEngine.Object.FindObjectOfType<RemapKeys>();
+			Assert.True(remap.isWaitingForBinding);
+			GameRunner.Press(KeyCode.G);
+			Assert.Equal(KeyCode.G, ki.kc1.key);
+			Click.Click(remap.confirmButton.gameObject);
+			GameRunner.Frames(2);
+			Assert.True(GameStateMachine.IsState(KeyboardOptionsState.NAME));
+			Assert.Equal("default - Custom", MPermaflags.keymapping);
+
+			GameRunner.StartKeepingData();
+			Assert.Equal("default - Custom", MPermaflags.keymapping);
+			StandIn.SetKey(KeyCode.G, true);
+			GameRunner.Frames(2);
+			Assert.True(Controls.player.GetKey(Key.Interact));
+			StandIn.SetKey(KeyCode.G, false);
+			StandIn.SetKey(KeyCode.E, true);
+			GameRunner.Frames(2);
+			Assert.False(Controls.player.GetKey(Key.Interact));
+			StandIn.SetKey(KeyCode.E, false);
+		}
+
+		[Fact]
+		public void RemapToAKeyInUseIsFlaggedAndAsksBeforeSaving()
+		{
+			GameRunner.Start();
+			KeyInfo ki = OpenRemapKeys(Key.Interact);
+			Click.Click(ki.addMappingButton.gameObject);
+			GameRunner.Press(KeyCode.J);
+			// J already opens the journal: both rows are marked
+			Assert.Equal(Color.red, ki.keycodeText2.color);
+			KeyInfo kiJournal = Array.Find(UnityEngine.Object.FindObjectsOfType<KeyInfo>(), k => k.key == Key.Menus_Journal && k.onMapKey != null);
+			Assert.Equal(Color.red, kiJournal.keycodeText1.color);
+			Click.Click(UnityEngine.Object.FindObjectOfType<RemapKeys>().confirmButton.gameObject);
+			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
+			Assert.Equal("default", MPermaflags.keymapping);
+		}
+	}
+}

@@ -1,0 +1,150 @@
+namespace GameTests
+{
+	using System.IO;
+	using FMOD.Studio;
+	using UnityEngine;
+	using UnityEngine.UI;
+	using Xunit;
+
+	public class ToolsTests
+	{
+		[Fact]
+		public void SoundTestListsTheBankEventsAndPlaysAndStopsTheChosenOne()
+		{
+			// a bank file names the events it holds; banks load at start-up
+			string strBank = Path.Combine(Application.streamingAssetsPath, "UI.bank");
+			Directory.CreateDirectory(Application.streamingAssetsPath);
+			File.WriteAllLines(strBank, new[] { "event:/ui/click", "event:/ui/menu/open", "event:/music/title" });
+			try
+			{
+				GameRunner.Start();
+				GameStateMachine.Push(new SoundTestState());
+				GameRunner.Frames(2);
+				SoundTester tester = Object.FindObjectOfType<SoundTester>();
+				Assert.Equal(TitleStateWaa.NAME + "," + SoundTestState.NAME, GameStateMachine.StrStack());
+				Assert.Equal("[none]", tester.playingTitle.text);
+
+				// open the first folder (music), step down to its event and play it
+				GameRunner.Press(KeyCode.RightArrow);
+				GameRunner.Press(KeyCode.DownArrow);
+				GameRunner.Press(KeyCode.Return);
+				EventInstance evt = tester.m_evtPlaying;
+				evt.getDescription(out EventDescription desc);
+				desc.getPath(out string strPath);
+				Assert.Equal("event:/music/title", strPath);
+				Assert.Equal("title", tester.playingTitle.text);
+				evt.getPlaybackState(out PLAYBACK_STATE state);
+				Assert.Equal(PLAYBACK_STATE.PLAYING, state);
+
+				// Escape closes the test and stops the sound
+				GameRunner.Press(KeyCode.Escape);
+				Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
+				Assert.False(evt.isValid());
+			}
+			finally
+			{
+				File.Delete(strBank);
+			}
+		}
+
+		[Fact]
+		public void AnimStudioPlacesTheChosenElementAndPlaysTheChosenAnimation()
+		{
+			GameRunner.Start();
+			GameStateMachine.Push(new AnimStudioState());
+			GameRunner.Frames(2);
+			AnimStudio studio = Object.FindObjectOfType<AnimStudio>();
+
+			// pick the waa and its element, place it, then pick an animation of its state machine
+			ClickRow(studio.waaSmartdd, "studio");
+			ClickRow(studio.elementSmartdd, "box");
+			UnityEngine.EventSystems.StandIn.Click(studio.loadElementButton.gameObject);
+			GameRunner.Frames(2);
+			Element ele = Waa.instance.ElementForId(AnimStudio.ANIM_STUDIO_ELEMENT_ID);
+			Assert.True(ele != null);
+			Assert.Equal("box", ele.element.GetString("prefab"));
+			AnimStateMachine asm = ele.GetComponentInChildren<Animator>().GetBehaviour<AnimStateMachine>();
+			Assert.Equal("idle", asm.stateName);
+
+			ClickRow(studio.animationSmartdd, "wave");
+			GameRunner.Frames(2);
+			Assert.Equal("wave", asm.stateName);
+		}
+
+		// the user clicks the list row showing str
+		static void ClickRow(SmartDropDown dd, string str)
+		{
+			foreach (Transform trans in dd.itemParent)
+			{
+				if (trans.GetComponentInChildren<Text>(true).text == str)
+				{
+					UnityEngine.EventSystems.StandIn.Click(trans.gameObject);
+					GameRunner.Frames(1);
+					return;
+				}
+			}
+			Assert.Fail("no row " + str);
+		}
+
+		[Fact]
+		public void TestScriptParserPrintsTheScriptInTheStoredScriptsForm()
+		{
+			GameRunner.Start();
+			// the test scene: a multi-line input field, an output text in its panel, a button bound to ParseScript
+			GameObject gobj = new GameObject("parser", typeof(TestScriptParser));
+			TestScriptParser tsp = gobj.GetComponent<TestScriptParser>();
+			tsp.input = new GameObject("input", typeof(InputField)).GetComponent<InputField>();
+			tsp.input.lineType = InputField.LineType.MultiLineNewline;
+			tsp.output = new GameObject("output", typeof(Text)).GetComponent<Text>();
+			tsp.output.transform.SetParent(new GameObject("panel").transform, false);
+			Button btn = new GameObject("parse", typeof(Button)).GetComponent<Button>();
+			btn.onClick.AddListener(tsp.ParseScript);
+
+			tsp.input.text = "start:\nsay Hello\nif(hasflag(met)) {\naddflag(visits, 1)\n}\ngreet(name):\nreturn(1)";
+			UnityEngine.EventSystems.StandIn.Click(btn.gameObject);
+
+			Transform transPanel = tsp.output.transform.parent;
+			Assert.Equal(2, transPanel.childCount);
+			Text textShown = transPanel.GetChild(1).GetComponent<Text>();
+			Assert.True(textShown.gameObject.activeSelf);
+			Assert.False(tsp.output.gameObject.activeSelf);
+			// the printed text is the labels' command lists as the data's "scripts" table holds them
+			var jsoShown = Newtonsoft.Json.Linq.JObject.Parse("{" + textShown.text + "}");
+			var jsoStored = Newtonsoft.Json.Linq.JObject.Parse(@"{
+				""start"": [ [""say"", ""Hello""], [""if"", ""hasflag(met)""], [""addflag"", ""visits"", ""1""], [""fi""] ],
+				""greet(name)"": [ [""return"", ""1""] ] }");
+			Assert.True(Newtonsoft.Json.Linq.JToken.DeepEquals(jsoStored, jsoShown), textShown.text);
+		}
+
+		[Fact]
+		public void CallFunctionBindsTheArgumentsAndGivesBackTheReturnValue()
+		{
+			GameRunner.Start();
+			Assert.True(ModelManager.FTryParseAndLoadScript("test_calc", "greet(name, place):\nreturn(Hi $name$ of $place$)"));
+			// the arguments are bound to the label's parameters; return hands back its text
+			Result res = ScriptContext.CallFunction("test_calc", "greet", new[] { "Pat", "Town" }, out string strReturn);
+			Assert.Equal("Hi Pat of Town", strReturn);
+			// a label the script lacks fails
+			res = ScriptContext.CallFunction("test_calc", "nosuch", new string[0], out strReturn);
+			Assert.Equal(Result.FailInternal, res);
+		}
+
+		[Fact]
+		public void SpeedrunnerOverlayShowsItsTextOnlyWhileTheOptionIsOn()
+		{
+			GameRunner.NewGame();
+			SpeedrunnerOverlay overlay = Object.FindObjectOfType<SpeedrunnerOverlay>();
+			Assert.True(overlay != null);
+			GameRunner.Frames(2);
+			// lib_options.get(speedrunner) says 0: the badge stays hidden and gets no text
+			Assert.Equal("", overlay.text.text);
+
+			// once get says 1, the badge shows ui_speedrunner's text
+			Assert.True(ModelManager.FTryParseAndLoadScript("lib_options", "get(flag):\nreturn(1)\nset(flag, value):\nreturn(0)"));
+			// the options menu's toggle runs set with a counted run, which makes the badge look again
+			ScriptContext.RunScript("options", ScriptRunFlags.IncrementRunCount, "lib_options", "set", "flag", "speedrunner", "value", "1");
+			GameRunner.Frames(2);
+			Assert.Equal("Speedrun Pat", overlay.text.text);
+		}
+	}
+}

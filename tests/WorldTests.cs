@@ -1,0 +1,126 @@
+namespace GameTests
+{
+	using System;
+	using UnityEngine;
+	using Xunit;
+
+	/// <summary>
+	/// Exploring an area: the yard (reached by the start area's door) holds a sign, a hidden ghost, a
+	/// lamp made with an oncreate script, a pad volume and a wall.
+	/// </summary>
+	public class WorldTests
+	{
+		// A saved game at loc, continued as the title's C key does.
+		internal static void Continue(string strLoc)
+		{
+			GameRunner.Start();
+			MPlayer.instance.Clear();
+			MPlayer.instance.SetString("firstname", "Pat");
+			SavedGame.Save(strLoc);
+			GameStateMachine.Push(new DelayState(new LoadLastSavedState(), 0f, true));
+			GameRunner.Frames(120);
+		}
+
+		internal static void Hold(KeyCode key, int cFrames)
+		{
+			StandIn.SetKey(key, true);
+			GameRunner.Frames(cFrames);
+			StandIn.SetKey(key, false);
+			GameRunner.Frames(1);
+		}
+
+		static Vector3 posPlayer { get { return PlayerController.instance.transform.position; } }
+
+		[Fact]
+		public void ActionKeyRunsTheNearestScriptThenItsUsedScript()
+		{
+			Continue("yard, 200, 10");
+			Assert.Equal("yard", Waa.instance.waaid);
+			Assert.NotNull(PlayerController.instance);
+			// the lamp's oncreate ran as the area was made
+			Assert.Equal(1, MPlayer.instance.GetInt("lamp_made"));
+			Assert.Null(Waa.playerActionPrompt);
+
+			// walking right up to the sign offers its action
+			Hold(KeyCode.D, 23);
+			Assert.InRange(posPlayer.x, 290f, 310f);
+			Assert.Equal("Read", Waa.playerActionPrompt);
+
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			Assert.True(GameStateMachine.IsState(DialogState.NAME));
+			GameRunner.Press(KeyCode.Alpha1);
+			GameRunner.Frames(5);
+			Assert.Equal(1, MPlayer.instance.GetInt("sign_read"));
+			Assert.True(Waa.instance.ElementForId("sign").used);
+
+			// once used, the action runs the used script
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			GameRunner.Press(KeyCode.Alpha1);
+			GameRunner.Frames(5);
+			Assert.Equal(1, MPlayer.instance.GetInt("sign_again"));
+			Assert.Equal(1, MPlayer.instance.GetInt("sign_read"));
+		}
+
+		[Fact]
+		public void ElementHiddenByItsConditionTakesNoAction()
+		{
+			Continue("yard, 450, 10");
+			Element ghost = Waa.instance.ElementForId("ghost");
+			Assert.False(ghost.condition);
+			Assert.Null(Waa.playerActionPrompt);
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			Assert.Equal(int.MinValue, MPlayer.instance.GetInt("ghost_talked"));
+
+			// the flag its condition names brings it back after the next script
+			MPlayer.instance.SetBool("ghost_seen", true);
+			Waa.instance.UpdateElementsAfterScript();
+			GameRunner.Frames(2);
+			Assert.True(ghost.condition);
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			Assert.Equal(1, MPlayer.instance.GetInt("ghost_talked"));
+		}
+
+		[Fact]
+		public void EnteringAndLeavingAVolumeRunsItsScripts()
+		{
+			Continue("yard, 540, 10");
+			Hold(KeyCode.D, 14);
+			Assert.Equal(1, MPlayer.instance.GetInt("pad_in"));
+			Assert.True(MPlayer.instance.GetBool("on_pad"));
+			Assert.Equal(int.MinValue, MPlayer.instance.GetInt("pad_out"));
+			Hold(KeyCode.D, 20);
+			Assert.Equal(1, MPlayer.instance.GetInt("pad_out"));
+			Assert.False(MPlayer.instance.GetBool("on_pad"));
+		}
+
+		[Fact]
+		public void WalkingStaysInTheAreaAndStopsAtWhatBlocks()
+		{
+			Continue("yard, 800, 10");
+			Hold(KeyCode.D, 60);
+			// the wall at 900 (20 wide) less half the player's width
+			Assert.InRange(posPlayer.x, 870f, 880f);
+			Continue("yard, 100, 10");
+			Hold(KeyCode.A, 60);
+			Assert.InRange(posPlayer.x, 0f, 15f);
+		}
+
+		[Fact]
+		public void DoorTeleportsToItsAreaAndShowsItsName()
+		{
+			Continue("aaa_start, 400, 10");
+			Hold(KeyCode.D, 12);
+			Assert.Equal("Enter", Waa.playerActionPrompt);
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(90);
+			Assert.Equal("yard", Waa.instance.waaid);
+			Assert.InRange(posPlayer.x, 99f, 101f);
+			TitleCard tc = SWOLE.instance.GetComponentInChildren<TitleCard>(true);
+			Assert.Equal("Yard", tc.text.text);
+		}
+	}
+}
