@@ -68,6 +68,13 @@ public static class ClockState
 		s_nFrame = Time.frameCount;
 
 		float tReal = Time.realtimeSinceStartup;
+		// Real time goes back only when the engine side restarts in the same process (between
+		// tests); the clocks then start again from 0, as in a new process.
+		if (tReal < s_tRealLast)
+		{
+			System.Array.Clear(s_aT, 0, CLOCK_COUNT);
+			s_tRealLast = 0f;
+		}
 		double dT = tReal - s_tRealLast;
 		s_tRealLast = tReal;
 		for (int i = 0; i < CLOCK_COUNT; i++)

@@ -1057,6 +1057,12 @@ public class Controls : MonoBehaviour
 			SetDownWithRepeat(item2.Key, fDown);
 		}
 		UpdateKeyRepeat();
+		// A faked key (FakeKeyDown) is down for this one frame.
+		if (m_keyFake != Key.None)
+		{
+			m_aFKeyDown[(int)m_keyFake] = true;
+			m_keyFake = Key.None;
+		}
 	}
 
 	private bool GetKeyPlatform(Key key)

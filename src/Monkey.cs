@@ -204,7 +204,7 @@ public class Monkey : MonoBehaviour {
 							// Only nodes the player has a map_ flag for are candidates.
 							if(MPlayer.instance.GetBool("map_" + node.id)) {
 								++nOdds;
-								if(UnityEngine.Random.Range(0, nOdds)==0) waaId = node.id;
+								if(UnityEngine.Random.Range(0, nOdds)==0) waaId = node.waaid;
 							}
 						}
 					}

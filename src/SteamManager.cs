@@ -8,8 +8,8 @@ using Steamworks;
 /// </summary>
 public class SteamManager : MonoBehaviour
 {
-	// The game's store id is not in the code we have; 480 is Steam's public test app.
-	public static readonly AppId_t APPID = new AppId_t(480);
+	// the game's own app id, as its store address in BuyDlcState names it
+	public static readonly AppId_t APPID = new AppId_t(1939160);
 
 	static SteamManager s_instance;
 

@@ -69,6 +69,7 @@ public class Waa : MonoBehaviour
 	string m_strActionPrompt;
 	Element m_eleWalkTarget;
 	Vector3 m_posShot;
+	Vector3 m_posWalkGoal;
 	double m_tWalkGiveUp;
 
 	public Dictionary<speedstr, Element> elements { get { return m_mpIdEle; } }
@@ -327,9 +328,11 @@ public class Waa : MonoBehaviour
 		m_eleWalkTarget = ele;
 		m_posShot = pos;
 		m_tWalkGiveUp = ClockState.T(Clock.World) + WALK_TO_TIMEOUT;
+		// The approach spot is beside the trigger, so standing there counts as arriving.
+		m_posWalkGoal = ele.PosApproach(pc.transform.position, pc.playerSize * 0.5f, pos);
 		BodyBuilder bb = pc.bodybuilder;
 		if (bb != null)
-			bb.PathTo(ele.PosApproach(pc.transform.position, pc.playerSize * 0.5f, pos), 0f, null, ScriptQueue.EventID.None, true, false);
+			bb.PathTo(m_posWalkGoal, 0f, null, ScriptQueue.EventID.None, true, false);
 	}
 
 	public void RunPlayerAction()
@@ -581,7 +584,10 @@ public class Waa : MonoBehaviour
 		s_fGoingToTeleport = false;
 
 		bool fFadeUI = s_fFadeUINext || (waareq.flags & WaaRequestFlags.FadeUI) != 0;
-		m_lss = new LoadingScreenState(fFadeUI, false, s_strFadePattern, s_strFadePatternNext);
+		// A tip shows on a move to another area within a game (it pauses the world); not on the
+		// title, nor on a save's first load, which fades the UI too.
+		bool fShowTip = !fFadeUI && GameStateMachine.HasState(GameplayState.NAME) && waareq.waaid != m_waareqLoaded.waaid;
+		m_lss = new LoadingScreenState(fFadeUI, fShowTip, s_strFadePattern, s_strFadePatternNext);
 		GameStateMachine.Push(m_lss);
 	}
 
@@ -742,7 +748,7 @@ public class Waa : MonoBehaviour
 
 		if (m_eleWalkTarget != null)
 		{
-			if (FIsPlayerTriggering(m_eleWalkTarget))
+			if (FIsPlayerTriggering(m_eleWalkTarget) || (posPlayer - m_posWalkGoal.Xz()).sqrMagnitude < 1f)
 			{
 				Element ele = m_eleWalkTarget;
 				m_eleWalkTarget = null;

@@ -22,12 +22,12 @@ namespace GameTests
 			return CombatManager.instance != null && CombatManager.instance.playerActionGroup.interactable;
 		}
 
-		// The start area's rat nest runs its script (startfight), and frames run until the player
-		// chooses an action in the arena.
+		// The start area's rat nest is clicked (the player walks over and its script, startfight,
+		// runs), and frames run until the player chooses an action in the arena.
 		static CombatManager EnterFight()
 		{
 			Assert.Equal("aaa_start", Waa.instance.waaid);
-			Waa.RunElementScript(Waa.instance.ElementForId("ratnest"));
+			GameRunner.ClickElement("ratnest");
 			Assert.True(FUntil(FPlayerChooses));
 			// the target is chosen on the manager's next update
 			GameRunner.Frames(1);

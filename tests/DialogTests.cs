@@ -6,7 +6,7 @@ namespace GameTests
 	using Xunit;
 
 	/// <summary>
-	/// Dialog and prompts, reached from the yard's teller (x 700) and asker (x 800).
+	/// Dialog and prompts, reached by clicking the yard's teller (x 700) and asker (x 800).
 	/// </summary>
 	public class DialogTests
 	{
@@ -26,11 +26,14 @@ namespace GameTests
 			return str;
 		}
 
-		// Stands at x, presses the action key, then the option key.
-		static void Ask(int x, KeyCode keyOption)
+		// Clicks the element from the yard's door (the player walks over and its script runs), then
+		// presses the option key.
+		static void Ask(string strId, KeyCode keyOption)
 		{
-			WorldTests.Continue("yard, " + x + ", 10");
-			GameRunner.Press(KeyCode.Space);
+			WorldTests.EnterYard();
+			GameRunner.ClickElement(strId);
+			for (int n = 0; n < 300 && !GameStateMachine.IsState(DialogState.NAME); n++)
+				StandIn.Frame();
 			GameRunner.Frames(5);
 			if (keyOption != KeyCode.None)
 			{
@@ -42,7 +45,7 @@ namespace GameTests
 		[Fact]
 		public void SayShowsFilledTextAndAKeyChoosesTheOption()
 		{
-			Ask(700, KeyCode.None);
+			Ask("teller", KeyCode.None);
 			Dialog dlg = Handler<Dialog>();
 			Assert.True(dlg.isTriggered);
 			// @property@ from the player, $state$ from the script, %bucket% a line of the bucket
@@ -60,7 +63,7 @@ namespace GameTests
 		[Fact]
 		public void ClickingAnOptionChoosesIt()
 		{
-			Ask(700, KeyCode.None);
+			Ask("teller", KeyCode.None);
 			OptionButton option = null;
 			foreach (OptionButton ob in Handler<Dialog>().GetComponentsInChildren<OptionButton>())
 				if (ob.hotkeyIndex == 0 && ob.gameObject.activeInHierarchy && ob.name != "optionPrefab")
@@ -76,7 +79,7 @@ namespace GameTests
 		[InlineData("endcredits", typeof(EndCreditsDialog), true)]
 		public void NodeNameSelectsTheHandler(string strNode, Type typeHandler, bool fPauses)
 		{
-			WorldTests.Continue("yard, 200, 10");
+			WorldTests.EnterYard();
 			ScriptContext.RunScript(new MEvalContext("test", ScriptRunFlags.Default), "exp_talk", strNode);
 			GameRunner.Frames(2);
 			IScriptHandler handler = ScriptContext.ShandlerCur();
@@ -88,7 +91,7 @@ namespace GameTests
 		[Fact]
 		public void YesNoPromptPutsTheAnswerInPromptvalue()
 		{
-			Ask(800, KeyCode.Alpha4);
+			Ask("asker", KeyCode.Alpha4);
 			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
 			GameRunner.Press(KeyCode.Return);
 			GameRunner.Frames(5);
@@ -99,7 +102,7 @@ namespace GameTests
 		[Fact]
 		public void OkayPromptPutsOneInPromptvalue()
 		{
-			Ask(800, KeyCode.Alpha5);
+			Ask("asker", KeyCode.Alpha5);
 			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
 			GameRunner.Press(KeyCode.Return);
 			GameRunner.Frames(5);
@@ -111,7 +114,7 @@ namespace GameTests
 		[InlineData("", "Pat")]
 		public void TextPromptTakesTheTypedNameOrTheDefault(string strTyped, string strExpected)
 		{
-			Ask(800, KeyCode.Alpha1);
+			Ask("asker", KeyCode.Alpha1);
 			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
 			DialogPrompt prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
 			prompt.input.text = strTyped;
@@ -123,7 +126,7 @@ namespace GameTests
 		[Fact]
 		public void IconListPromptTakesTheHighlightedEntry()
 		{
-			Ask(800, KeyCode.Alpha2);
+			Ask("asker", KeyCode.Alpha2);
 			Assert.True(GameStateMachine.IsState(PromptIconListState.NAME));
 			GameRunner.Press(KeyCode.RightArrow);
 			GameRunner.Press(KeyCode.Return);
@@ -134,7 +137,7 @@ namespace GameTests
 		[Fact]
 		public void DialsPromptTakesTheDialedValues()
 		{
-			Ask(800, KeyCode.Alpha3);
+			Ask("asker", KeyCode.Alpha3);
 			Assert.True(GameStateMachine.IsState(DialInputState.NAME));
 			GameRunner.Press(KeyCode.DownArrow);
 			GameRunner.Press(KeyCode.Return);

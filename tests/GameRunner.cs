@@ -40,6 +40,8 @@ namespace GameTests
 
 		public static void Start(params string[] args)
 		{
+			// the last run's states go first, or a gameplay state left running saves into the new folder
+			GameStateMachine.PopAll();
 			ClearData();
 			StartKeepingData(args);
 		}
@@ -53,6 +55,8 @@ namespace GameTests
 			SetCommandLine(args);
 			// the last run's states go as the game pops them; then the engine side is cleared
 			GameStateMachine.PopAll();
+			// the platform's own shutdown, as the last run's process end would have done
+			Platform.OnShutdown();
 			StandIn.Reset();
 			Steamworks.StandIn.Reset();
 			StandIn.persistentDataPath = dataPath;
@@ -77,6 +81,25 @@ namespace GameTests
 		{
 			StandIn.PressKey(key);
 			Frames(2);
+		}
+
+		/// <summary>
+		/// Clicks the area's element as the user does: a frame for the pointer to come over the
+		/// world where the element shows, then it goes down, is held a tenth of a second, and comes
+		/// up.
+		/// </summary>
+		public static void ClickElement(string strId)
+		{
+			// The shootables' last world tick is a static the game sets once a process; the engine's
+			// restart between tests takes time back to 0 but leaves it, so it goes back to its start.
+			typeof(Shootable).GetField("s_tLastUpdate", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -1.0);
+			Frames(1);
+			Element ele = Waa.instance.ElementForId(strId);
+			Vector3 posScreen = Waa.instance.worldCamera.WorldToScreenPoint(ele.shootable.bounds.center);
+			GameObject gobjWorld = UnityEngine.Object.FindObjectOfType<WorldInteraction>().gameObject;
+			UnityEngine.EventSystems.StandIn.Press(gobjWorld, posScreen);
+			Frames(6);
+			UnityEngine.EventSystems.StandIn.Release();
 		}
 
 		/// <summary>

@@ -25,10 +25,10 @@ namespace GameTests
 			return Object.FindObjectOfType<T>();
 		}
 
-		// The shopkeeper's script, as the player's action on it runs it.
+		// The shopkeeper, clicked; the player stands beside it, so its script runs at once.
 		static NpcStore OpenStore()
 		{
-			Waa.RunElementScript(Waa.instance.ElementForId("shop"));
+			GameRunner.ClickElement("shop");
 			GameRunner.Frames(10);
 			Assert.Equal("gameplay,store", GameStateMachine.StrStack());
 			return Screen<NpcStore>();

@@ -1,5 +1,6 @@
 namespace GameTests
 {
+	using System.Collections.Generic;
 	using System.IO;
 	using FMOD.Studio;
 	using UnityEngine;
@@ -145,6 +146,78 @@ namespace GameTests
 			ScriptContext.RunScript("options", ScriptRunFlags.IncrementRunCount, "lib_options", "set", "flag", "speedrunner", "value", "1");
 			GameRunner.Frames(2);
 			Assert.Equal("Speedrun Pat", overlay.text.text);
+		}
+
+		[Fact]
+		public void LoadingScreenShowsATipOnAMoveToAnotherAreaUntilTheTipEnds()
+		{
+			GameRunner.NewGame();
+			// the map's bus stop key takes the player to the town
+			GameRunner.Press(KeyCode.M);
+			GameRunner.Frames(30);
+			GameRunner.Press(KeyCode.B);
+			LoadingScreenTips lst = Object.FindObjectOfType<LoadingScreenTips>();
+			for (int n = 0; n < 600 && !(Waa.instance.waaid == "town" && !Waa.instance.isLoadingOrGoingToLoad); n++)
+				StandIn.Frame();
+			GameRunner.Frames(30);
+
+			// the town has loaded, but the loading screen stays up, the world paused, while the tip shows
+			Assert.Contains(LoadingScreenState.NAME, GameStateMachine.StrStack());
+			Assert.True(LoadingScreenTips.isActive);
+			Assert.True(lst.text.gameObject.activeSelf);
+			Assert.Contains(lst.text.text, new[] { "Rest to heal.", "The map shows where you have been." });
+			Assert.True(ClockState.IsPaused(Clock.World));
+
+			for (int n = 0; n < 600 && GameStateMachine.HasState(LoadingScreenState.NAME); n++)
+				StandIn.Frame();
+			Assert.Equal(GameplayState.NAME, GameStateMachine.StrStack());
+			Assert.False(lst.text.gameObject.activeSelf);
+			Assert.False(ClockState.IsPaused(Clock.World));
+		}
+
+		[Fact]
+		public void MonkeyDrivesTheGameWithoutThrowing()
+		{
+			GameRunner.NewGame();
+			Random.InitState(1);
+			// set up as in the inspector: teleports within the player's map, interactions, dialog
+			// picks, menu keys, fights and the map, then switched on by its wantsActive flag
+			Monkey monkey = new GameObject("monkey", typeof(Monkey)).GetComponent<Monkey>();
+			monkey.teleports = new Monkey.Teleports { type = Monkey.Teleports.Type.CurrentMap, waitTime = 0.5f, odds = 1 };
+			monkey.interacts = new Monkey.Interacts { waitTime = 0.5f, odds = 2 };
+			monkey.dialog = new Monkey.Dialogs { waitTime = 0.2f, odds = 1 };
+			Key[] rgkey = { Key.Menus_Map, Key.Menus_Inventory, Key.Menus_Options, Key.Menus_CharacterSheet, Key.UI_Confirm, Key.Menus_CloseMenu };
+			monkey.keys = new Monkey.Keys { keys = global::System.Array.ConvertAll(rgkey, key => new Monkey.Keys.Entry { key = key, odds = 1 }), waitTime = 0.3f, odds = 2 };
+			monkey.combat = new Monkey.Combat { allow = true, waitTime = 0.3f };
+			monkey.map = new Monkey.Map { allow = true, iconOdds = 2, wanderOdds = 1, busOdds = 1, waitTime = 0.5f };
+			monkey.exitMenuChance = 2;
+			monkey.wantsActive = true;
+
+			var rgstrStack = new HashSet<string>();
+			var rgstrWaa = new HashSet<string>();
+			var log = new StringWriter();
+			TextWriter twOut = global::System.Console.Out;
+			global::System.Console.SetOut(log);
+			try
+			{
+				for (int n = 0; n < 900; n++)
+				{
+					StandIn.Frame();
+					rgstrStack.Add(GameStateMachine.StrStack());
+					rgstrWaa.Add(Waa.instance.waaid);
+				}
+			}
+			finally
+			{
+				global::System.Console.SetOut(twOut);
+			}
+
+			// its fake keys opened menus, it moved between areas, and no message threw
+			string[] rgstrMenu = { InventoryState.NAME, CharacterSheetState.NAME, OptionsState.NAME, MapState.NAME };
+			Assert.Contains(rgstrStack, str => global::System.Array.Exists(rgstrMenu, strMenu => str == GameplayState.NAME + "," + strMenu));
+			Assert.True(rgstrWaa.Count > 1, string.Join(" | ", rgstrWaa));
+			Assert.DoesNotContain("Exception: ", log.ToString());
+			Assert.True(monkey.wantsActive);
 		}
 	}
 }

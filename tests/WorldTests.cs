@@ -21,6 +21,18 @@ namespace GameTests
 			GameRunner.Frames(120);
 		}
 
+		// A new game, then along the start area to its door and through it into the yard (x 100),
+		// frames running until the yard is on screen and play goes on.
+		internal static void EnterYard()
+		{
+			GameRunner.NewGame();
+			Hold(KeyCode.D, 58);
+			GameRunner.Press(KeyCode.Space);
+			for (int n = 0; n < 900 && !(GameStateMachine.IsState(GameplayState.NAME) && Waa.instance.waaid == "yard" && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading); n++)
+				StandIn.Frame();
+			GameRunner.Frames(1);
+		}
+
 		internal static void Hold(KeyCode key, int cFrames)
 		{
 			StandIn.SetKey(key, true);
@@ -34,15 +46,14 @@ namespace GameTests
 		[Fact]
 		public void ActionKeyRunsTheNearestScriptThenItsUsedScript()
 		{
-			Continue("yard, 200, 10");
-			Assert.Equal("yard", Waa.instance.waaid);
+			EnterYard();
 			Assert.NotNull(PlayerController.instance);
 			// the lamp's oncreate ran as the area was made
 			Assert.Equal(1, MPlayer.instance.GetInt("lamp_made"));
 			Assert.Null(Waa.playerActionPrompt);
 
 			// walking right up to the sign offers its action
-			Hold(KeyCode.D, 23);
+			Hold(KeyCode.D, 47);
 			Assert.InRange(posPlayer.x, 290f, 310f);
 			Assert.Equal("Read", Waa.playerActionPrompt);
 
@@ -112,15 +123,43 @@ namespace GameTests
 		[Fact]
 		public void DoorTeleportsToItsAreaAndShowsItsName()
 		{
-			Continue("aaa_start, 400, 10");
-			Hold(KeyCode.D, 12);
+			GameRunner.NewGame();
+			Hold(KeyCode.D, 58);
 			Assert.Equal("Enter", Waa.playerActionPrompt);
 			GameRunner.Press(KeyCode.Space);
-			GameRunner.Frames(90);
+			for (int n = 0; n < 900 && Waa.instance.waaid != "yard"; n++)
+				StandIn.Frame();
 			Assert.Equal("yard", Waa.instance.waaid);
 			Assert.InRange(posPlayer.x, 99f, 101f);
 			TitleCard tc = SWOLE.instance.GetComponentInChildren<TitleCard>(true);
 			Assert.Equal("Yard", tc.text.text);
+		}
+
+		[Fact]
+		public void ClickingAnElementWalksThePlayerThereThenRunsItsScript()
+		{
+			EnterYard();
+			GameRunner.ClickElement("sign");
+			Assert.False(GameStateMachine.HasState(DialogState.NAME));
+			GameRunner.Frames(60);
+			// just short of the sign's reach (from 280), by half the player's width, its text shows
+			Assert.InRange(posPlayer.x, 268f, 270f);
+			Assert.True(GameStateMachine.IsState(DialogState.NAME));
+			GameRunner.Press(KeyCode.Alpha1);
+			GameRunner.Frames(5);
+			Assert.Equal(1, MPlayer.instance.GetInt("sign_read"));
+		}
+
+		[Fact]
+		public void ShootingAnElementHandsTheHitPointToItsScript()
+		{
+			EnterYard();
+			Vector3 posMiddle = Waa.instance.ElementForId("bell").shootable.bounds.center;
+			GameRunner.ClickElement("bell");
+			GameRunner.Frames(30);
+			// the bell (x 150, 40 high) was hit in its middle, where the pointer went down
+			Assert.Equal(150, MPlayer.instance.GetInt("rung_x"));
+			Assert.Equal((int)posMiddle.y, MPlayer.instance.GetInt("rung_y"));
 		}
 	}
 }

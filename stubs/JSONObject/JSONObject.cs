@@ -139,6 +139,9 @@ public class JSONObject
 						break;
 					jso.AddField(key, JsoRead(reader));
 				}
+				// text that ends before the object closes is not JSON
+				if (reader.TokenType != JsonToken.EndObject)
+					throw new JsonReaderException("unexpected end in an object");
 				return jso;
 			}
 			case JsonToken.StartArray:
@@ -146,6 +149,8 @@ public class JSONObject
 				JSONObject jso = Create(Type.ARRAY);
 				while (FReadSkippingComments(reader) && reader.TokenType != JsonToken.EndArray)
 					jso.Add(JsoRead(reader));
+				if (reader.TokenType != JsonToken.EndArray)
+					throw new JsonReaderException("unexpected end in a list");
 				return jso;
 			}
 			case JsonToken.String:

@@ -34,7 +34,7 @@ namespace Steamworks
 		// The local user's fixed id.
 		public static readonly CSteamID steamid = new CSteamID(76561197960265729UL);
 
-		// What the game asked the overlay to show, e.g. "store 480", oldest first.
+		// What the game asked the overlay to show, e.g. "store <app id>", oldest first.
 		public static readonly List<string> overlayCalls = new List<string>();
 
 		// Lists a DLC on the store, not owned.

@@ -313,7 +313,8 @@ namespace UnityEngine
 			if (Cloner.FPlainSerializable(type))
 				return type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : null;
 			bool fGameObject = type == typeof(GameObject);
-			if (!fGameObject && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract))
+			// blank objects go two levels deep; past that a component still gets its plain fields
+			if (nLevel > 2 || (!fGameObject && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)))
 				return null;
 			Transform transNamed = comp.transform.Find(fi.Name);
 			if (transNamed != null)
@@ -331,7 +332,7 @@ namespace UnityEngine
 			if (typeof(Transform).IsAssignableFrom(type))
 				return gobj.transform;
 			Component compNew = gobj.AddComponent(type);
-			if (compNew != null && nLevel < 2)
+			if (compNew != null)
 				FillPlaceholders(compNew, nLevel + 1);
 			return compNew;
 		}

@@ -9,9 +9,20 @@ namespace UnityEngine.EventSystems
 		// The pointer stays over go afterwards: no exit is sent.
 		public static void Click(GameObject go)
 		{
+			Press(go, Vector2.zero);
+			Release();
+		}
+
+		static PointerEventData s_ped;
+
+		// The pointer goes down over go at a screen position and stays down until Release, as a
+		// press held across frames: enter and down now, up and click at Release.
+		public static void Press(GameObject go, Vector2 position)
+		{
 			EventSystem es = EventSystem.current;
 			var ped = new PointerEventData(es);
 			ped.button = PointerEventData.InputButton.Left;
+			ped.position = position;
 			ped.eligibleForClick = true;
 			ped.clickCount = 1;
 			ped.pointerCurrentRaycast = new RaycastResult { gameObject = go };
@@ -29,7 +40,14 @@ namespace UnityEngine.EventSystems
 				goPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
 			ped.pointerPress = goPress;
 			ped.rawPointerPress = go;
+			s_ped = ped;
+		}
 
+		public static void Release()
+		{
+			PointerEventData ped = s_ped;
+			s_ped = null;
+			GameObject go = ped.pointerCurrentRaycast.gameObject;
 			ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerUpHandler);
 			GameObject goClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
 			if (ped.pointerPress != null && ped.pointerPress == goClick && ped.eligibleForClick)
