@@ -201,11 +201,6 @@ namespace Rewired
 			SetVibration(leftMotorLevel, rightMotorLevel);
 		}
 
-		public float GetVibration(int motorIndex)
-		{
-			return m_aUVibration[motorIndex];
-		}
-
 		// Action N is button N; an action past the buttons has none.
 		internal bool FButton(int actionId)
 		{
