@@ -79,13 +79,17 @@ namespace GameTests
 			GameRunner.Frames(1);
 			Assert.Equal(0.4f, Waa.instance.ElementForId("rat").GetComponentInChildren<HPBar>().fillTransform.localScale.x, 3);
 
-			// turn 2 by click: the hit button, then DO IT; the rat falls and the fight ends
-			UnityEngine.EventSystems.StandIn.Click(Button("hit").gameObject);
+			// turn 2 by click: one of the two rocks from the item grid, then DO IT; its script
+			// throws it (2 damage) and uses it up; the rat falls and the fight ends
+			UnityEngine.EventSystems.StandIn.Click(Button("rock").gameObject);
+			Assert.Equal("Rock", cm.actionDescriptionText.text);
+			Assert.True(cm.doItButton.interactable);
 			UnityEngine.EventSystems.StandIn.Click(cm.doItButton.gameObject);
 			Assert.True(FUntil(FBackInWorld));
 			Assert.Null(CombatManager.instance);
 			Assert.Equal(1, MPlayer.instance.GetInt("rat_fight"));
-			Assert.Equal("You hit the rat.", CombatLog.lines.Last());
+			Assert.Equal("You throw a rock.", CombatLog.lines.Last());
+			Assert.Equal(1, MPlayer.instance.CItem("rock"));
 		}
 
 		[Fact]

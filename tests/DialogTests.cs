@@ -6,7 +6,7 @@ namespace GameTests
 	using Xunit;
 
 	/// <summary>
-	/// Dialog and prompts, reached by clicking the yard's teller (x 700) and asker (x 800).
+	/// Dialog and prompts, reached by clicking the yard's teller (x 700), popper (x 750) and asker (x 800).
 	/// </summary>
 	public class DialogTests
 	{
@@ -86,6 +86,17 @@ namespace GameTests
 			Assert.Equal(typeHandler, handler.GetType());
 			Assert.NotEqual("", StrSaid((Dialog)handler));
 			Assert.Equal(fPauses, ClockState.IsPaused(Clock.World));
+		}
+
+		// The popper's node is "popup"; clicking it primes the popup at the element, which leaves the world running.
+		[Fact]
+		public void ClickedElementsPopupNodeShowsThePopup()
+		{
+			Ask("popper", KeyCode.None);
+			IScriptHandler handler = ScriptContext.ShandlerCur();
+			Assert.Equal(typeof(Popup), handler.GetType());
+			Assert.Equal("A popup.", StrSaid((Dialog)handler));
+			Assert.False(ClockState.IsPaused(Clock.World));
 		}
 
 		[Fact]

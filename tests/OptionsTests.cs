@@ -64,6 +64,9 @@ namespace GameTests
 			options = OpenOptions();
 			Assert.Equal(40, options.masterLevelSlider.value);
 			Assert.Equal("Fast", options.dialogSpeedText.text);
+			// Credits show ui_credits over the window
+			Click.Click(options.transform.Find("creditsButton").gameObject);
+			Assert.True(GameStateMachine.IsState(DialogState.NAME));
 		}
 	
 		[Fact]
@@ -169,6 +172,22 @@ namespace GameTests
 			Click.Click(UnityEngine.Object.FindObjectOfType<RemapKeys>().confirmButton.gameObject);
 			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
 			Assert.Equal("default", MPermaflags.keymapping);
+		}
+
+		[Fact]
+		public void DataDefinedOptionIsSetThroughLibOptionsAndSurvivesARestart()
+		{
+			// in a game the window lists ui_options' entries; lib_options keeps them in the permaflags
+			GameRunner.NewGame();
+			GameRunner.Press(KeyCode.O);
+			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
+			OptionsMenuOption omo = Array.Find(UnityEngine.Object.FindObjectsOfType<OptionsMenuOption>(), o => o.optinfo.flag == "hints");
+			Assert.False(omo.GetComponent<Toggle>().isOn);
+			omo.GetComponent<Toggle>().isOn = true;
+			Assert.True(OptionsMenuOption.FIsOptionOn("hints"));
+
+			GameRunner.StartKeepingData();
+			Assert.True(OptionsMenuOption.FIsOptionOn("hints"));
 		}
 	}
 }

@@ -6,7 +6,7 @@ namespace GameTests
 
 	/// <summary>
 	/// The inventory, the character sheet and the store, reached from a new game with the kit that
-	/// the new character gets (bread, a cap, the skill lifting available, 10 xp, 10 meat).
+	/// the new character gets (bread, a cap, rocks, the skill lifting available, 10 xp, 10 meat).
 	/// </summary>
 	public class ScreensTests
 	{
@@ -52,11 +52,11 @@ namespace GameTests
 			Assert.Equal("gameplay,inventory", GameStateMachine.StrStack());
 			Inventory inv = Screen<Inventory>();
 
-			// by category: the cap (gear) after the bread (food); the first is shown
+			// by category: the cap (gear) after the bread (food), then the rock (weapon); the first is shown
 			List<string> rgstr = new List<string>();
 			foreach (InventoryItem ii in inv.itemParent.GetComponentsInChildren<InventoryItem>())
 				rgstr.Add(ii.content.text);
-			Assert.Equal(new[] { "Bread", "Cap" }, rgstr);
+			Assert.Equal(new[] { "Bread", "Cap", "Rock" }, rgstr);
 			Assert.Equal("A small loaf.", inv.descriptionText.text);
 			Assert.Equal("Muscle 1, Meat 10", inv.statsText.text);
 

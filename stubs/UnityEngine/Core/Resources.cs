@@ -115,7 +115,7 @@ namespace UnityEngine
 				if (comp == null && !typeComp.IsAbstract)
 				{
 					comp = gobj.AddComponent(typeComp);
-					FillPlaceholders(comp, 1);
+					FillPlaceholders(comp, comp, 1);
 				}
 				return comp;
 			}
@@ -178,7 +178,7 @@ namespace UnityEngine
 			}
 			// once every line is read, so that a reference can find a child listed after it
 			foreach (Component comp in rgcomp)
-				FillPlaceholders(comp, 1);
+				FillPlaceholders(comp, comp, 1);
 			foreach (string str in rgstrCall)
 			{
 				if (!FAddPersistentCall(gobjRoot, str))
@@ -283,20 +283,20 @@ namespace UnityEngine
 			return typeFound;
 		}
 
-		// Gives the component's empty serialized fields what the engine would: blank objects (as
-		// children of its object) for engine references, empty arrays, lists and strings. The
-		// blank components get the same, one level further.
-		static void FillPlaceholders(Component comp, int nLevel)
+		// Gives the empty serialized fields of the component (or of an entry it holds) what the engine
+		// would: blank objects (as children of its object) for engine references, empty arrays, lists
+		// and strings. The blank components get the same, one level further.
+		static void FillPlaceholders(object objTarget, Component comp, int nLevel)
 		{
-			for (Type type = comp.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
+			for (Type type = objTarget.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
 			{
 				foreach (FieldInfo fi in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (!Cloner.FSerializedField(fi) || fi.GetValue(comp) != null)
+					if (!Cloner.FSerializedField(fi) || fi.GetValue(objTarget) != null)
 						continue;
 					object obj = Placeholder(fi, comp, nLevel);
 					if (obj != null)
-						fi.SetValue(comp, obj);
+						fi.SetValue(objTarget, obj);
 				}
 			}
 		}
@@ -307,14 +307,28 @@ namespace UnityEngine
 			if (type == typeof(string))
 				return "";
 			if (type.IsArray)
-				return Array.CreateInstance(type.GetElementType(), 0);
+			{
+				// entries of a [Serializable] type holding engine references: one blank entry, as a
+				// real prefab has its entries filled in
+				Type typeEntry = type.GetElementType();
+				bool fEntry = typeEntry.IsDefined(typeof(SerializableAttribute), false) && (typeEntry.IsValueType || typeEntry.GetConstructor(Type.EmptyTypes) != null)
+					&& Array.Exists(typeEntry.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic), fiEntry => Cloner.FSerializedField(fiEntry) && typeof(Object).IsAssignableFrom(fiEntry.FieldType));
+				Array rg = Array.CreateInstance(typeEntry, fEntry ? 1 : 0);
+				if (fEntry)
+				{
+					object objEntry = Activator.CreateInstance(typeEntry);
+					FillPlaceholders(objEntry, comp, nLevel);
+					rg.SetValue(objEntry, 0);
+				}
+				return rg;
+			}
 			if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
 				return Activator.CreateInstance(type);
 			if (Cloner.FPlainSerializable(type))
 				return type.GetConstructor(Type.EmptyTypes) != null ? Activator.CreateInstance(type) : null;
 			bool fGameObject = type == typeof(GameObject);
 			// blank objects go two levels deep; past that a component still gets its plain fields
-			if (nLevel > 2 || (!fGameObject && (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract)))
+			if (nLevel > 2 || (!fGameObject && !typeof(Component).IsAssignableFrom(type)))
 				return null;
 			Transform transNamed = comp.transform.Find(fi.Name);
 			if (transNamed != null)
@@ -325,6 +339,9 @@ namespace UnityEngine
 				if (compNamed != null)
 					return compNamed;
 			}
+			// a blank one of an abstract type cannot be made
+			if (type.IsAbstract)
+				return null;
 			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
 			gobj.transform.SetParent(comp.transform, false);
 			if (fGameObject)
@@ -333,7 +350,7 @@ namespace UnityEngine
 				return gobj.transform;
 			Component compNew = gobj.AddComponent(type);
 			if (compNew != null)
-				FillPlaceholders(compNew, nLevel + 1);
+				FillPlaceholders(compNew, compNew, nLevel + 1);
 			return compNew;
 		}
 	}
