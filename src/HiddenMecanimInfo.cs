@@ -1,9 +1,7 @@
-using System.Collections.Generic;
-
 /// <summary>
 /// Facts about the animator controllers that the engine does not give at run time (state names,
 /// clip lengths, root motion), baked when the assets are built. No controllers ship with this
-/// build, so the table is empty and every lookup comes back invalid.
+/// build, so every lookup comes back invalid.
 /// </summary>
 public static class HiddenMecanimInfo
 {
@@ -17,7 +15,6 @@ public static class HiddenMecanimInfo
 
 	public struct Controller
 	{
-		public string name;
 		public State[] states;
 
 		public bool isValid { get { return states != null; } }
@@ -36,14 +33,9 @@ public static class HiddenMecanimInfo
 		}
 	}
 
-	static Dictionary<string, Controller> s_mpStrCtrl = new Dictionary<string, Controller>();
-
-	// An unknown name gives an invalid Controller.
+	// Every name is unknown, so the Controller is invalid.
 	public static Controller CtrlFind(string strName)
 	{
-		Controller ctrl;
-		if (strName == null || !s_mpStrCtrl.TryGetValue(strName, out ctrl))
-			return default(Controller);
-		return ctrl;
+		return default(Controller);
 	}
 }

@@ -283,20 +283,16 @@ public class Waa : MonoBehaviour
 			return;
 
 		Popup.PrimePopup(ele, eleParent);
+		if (!fShot)
+		{
+			RunElementHook(eleScript, sci, "element", ScriptRunFlags.Default);
+			return;
+		}
 		MWaa.MElement mele = eleScript.element;
-		var ectx = new MEvalContext("element " + mele.id, ScriptRunFlags.Default);
-		if (fShot)
-		{
-			ScriptContext.RunScript(ectx, sci.script, sci.label,
-				"element", mele, "me", mele, ScriptContext.KEY_SCRIPT_CONTEXT_DATA, mele,
-				ScriptContext.KEY_SCRIPT_CONTEXT_SHOOT_X, ((int)posShot.x).ToString(),
-				ScriptContext.KEY_SCRIPT_CONTEXT_SHOOT_Y, ((int)posShot.y).ToString());
-		}
-		else
-		{
-			ScriptContext.RunScript(ectx, sci.script, sci.label,
-				"element", mele, "me", mele, ScriptContext.KEY_SCRIPT_CONTEXT_DATA, mele);
-		}
+		ScriptContext.RunScript("element " + mele.id, ScriptRunFlags.Default, sci.script, sci.label,
+			"element", mele, "me", mele, ScriptContext.KEY_SCRIPT_CONTEXT_DATA, mele,
+			ScriptContext.KEY_SCRIPT_CONTEXT_SHOOT_X, ((int)posShot.x).ToString(),
+			ScriptContext.KEY_SCRIPT_CONTEXT_SHOOT_Y, ((int)posShot.y).ToString());
 	}
 
 	static void RunElementHook(Element ele, ScriptCallInfo sci, string strPurpose, ScriptRunFlags srf)
@@ -304,8 +300,7 @@ public class Waa : MonoBehaviour
 		if (sci.isNone)
 			return;
 		MWaa.MElement mele = ele.element;
-		var ectx = new MEvalContext(strPurpose + " " + mele.id, srf);
-		ScriptContext.RunScript(ectx, sci.script, sci.label,
+		ScriptContext.RunScript(strPurpose + " " + mele.id, srf, sci.script, sci.label,
 			"element", mele, "me", mele, ScriptContext.KEY_SCRIPT_CONTEXT_DATA, mele);
 	}
 

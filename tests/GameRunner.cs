@@ -109,8 +109,6 @@ namespace GameTests
 		/// </summary>
 		public static void NewGame()
 		{
-			// a game left running saves as its state goes, so it goes before the folder is emptied
-			GameStateMachine.PopAll();
 			Start();
 			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot();
 			Frames(2);

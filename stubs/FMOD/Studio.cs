@@ -22,10 +22,7 @@ namespace FMOD.Studio
 	[Flags]
 	public enum EVENT_CALLBACK_TYPE : uint
 	{
-		STARTED = 0x1,
-		STOPPED = 0x2,
-		TIMELINE_BEAT = 0x4,
-		ALL = 0xFFFFFFFF
+		TIMELINE_BEAT = 0x4
 	}
 
 	public delegate RESULT EVENT_CALLBACK(EVENT_CALLBACK_TYPE type, IntPtr _event, IntPtr parameters);
@@ -195,8 +192,6 @@ namespace FMOD.Studio
 			public PLAYBACK_STATE state = PLAYBACK_STATE.STOPPED;
 			public bool fReleased;
 			public ATTRIBUTES_3D attr3d;
-			public EVENT_CALLBACK callback;
-			public EVENT_CALLBACK_TYPE callbackmask;
 		}
 
 		static Dictionary<IntPtr, Inst> s_mpHandleInst = new Dictionary<IntPtr, Inst>();
@@ -234,7 +229,6 @@ namespace FMOD.Studio
 			if (inst == null)
 				return RESULT.ERR_INVALID_HANDLE;
 			inst.state = PLAYBACK_STATE.PLAYING;
-			Notify(inst, EVENT_CALLBACK_TYPE.STARTED);
 			return RESULT.OK;
 		}
 
@@ -245,11 +239,7 @@ namespace FMOD.Studio
 			Inst inst = this.inst;
 			if (inst == null)
 				return RESULT.ERR_INVALID_HANDLE;
-			if (inst.state != PLAYBACK_STATE.STOPPED)
-			{
-				inst.state = PLAYBACK_STATE.STOPPED;
-				Notify(inst, EVENT_CALLBACK_TYPE.STOPPED);
-			}
+			inst.state = PLAYBACK_STATE.STOPPED;
 			if (inst.fReleased)
 				s_mpHandleInst.Remove(handle);
 			return RESULT.OK;
@@ -325,13 +315,10 @@ namespace FMOD.Studio
 			return Set(inst => inst.mpParamValue[id] = value);
 		}
 
-		public RESULT setCallback(EVENT_CALLBACK callback, EVENT_CALLBACK_TYPE callbackmask = EVENT_CALLBACK_TYPE.ALL)
+		// The game asks only for timeline beats, and nothing plays, so no callback is ever made.
+		public RESULT setCallback(EVENT_CALLBACK callback, EVENT_CALLBACK_TYPE callbackmask)
 		{
-			return Set(inst =>
-			{
-				inst.callback = callback;
-				inst.callbackmask = callbackmask;
-			});
+			return isValid() ? RESULT.OK : RESULT.ERR_INVALID_HANDLE;
 		}
 
 		RESULT Set(Action<Inst> set)
@@ -341,13 +328,6 @@ namespace FMOD.Studio
 				return RESULT.ERR_INVALID_HANDLE;
 			set(inst);
 			return RESULT.OK;
-		}
-
-		// Calls the instance's callback when its mask asks for this type, with no parameters.
-		void Notify(Inst inst, EVENT_CALLBACK_TYPE type)
-		{
-			if (inst.callback != null && (inst.callbackmask & type) != 0)
-				inst.callback(type, handle, IntPtr.Zero);
 		}
 	}
 

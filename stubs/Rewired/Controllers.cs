@@ -1,6 +1,6 @@
 // Stand-in for Rewired's controllers. Each reads the keys pressed through the engine stand-in
-// (UnityEngine.Input): the keyboard its keys, the mouse its buttons and pointer, the joystick
-// KeyCode.JoystickButton0..19. Nothing is read from real devices.
+// (UnityEngine.Input): the keyboard its keys, the mouse its buttons and pointer. No joystick is
+// ever plugged in. Nothing is read from real devices.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,7 +29,7 @@ namespace Rewired
 
 		public abstract ControllerType type { get; }
 
-		public virtual bool isConnected
+		public bool isConnected
 		{
 			get { return true; }
 		}
@@ -152,17 +152,9 @@ namespace Rewired
 		}
 	}
 
+	// The game names it, but none is ever plugged in, so it has no buttons and nothing vibrates.
 	public sealed class Joystick : Controller
 	{
-		const int BUTTON_COUNT = 20;
-
-		static KeyCode[] s_aKc;
-
-		// Motor levels last set, low-frequency (left) motor first.
-		readonly float[] m_aUVibration = new float[2];
-
-		internal bool m_fConnected;
-
 		public override string name
 		{
 			get { return "Gamepad"; }
@@ -171,11 +163,6 @@ namespace Rewired
 		public override ControllerType type
 		{
 			get { return ControllerType.Joystick; }
-		}
-
-		public override bool isConnected
-		{
-			get { return m_fConnected; }
 		}
 
 		// No known hardware, so the game's glyphs fall back to their first set.
@@ -191,34 +178,15 @@ namespace Rewired
 
 		public void SetVibration(float leftMotorLevel, float rightMotorLevel)
 		{
-			m_aUVibration[0] = leftMotorLevel;
-			m_aUVibration[1] = rightMotorLevel;
 		}
 
-		// The durations are not timed: the levels stay until set again.
 		public void SetVibration(float leftMotorLevel, float rightMotorLevel, float leftMotorDuration, float rightMotorDuration)
 		{
-			SetVibration(leftMotorLevel, rightMotorLevel);
-		}
-
-		// Action N is button N; an action past the buttons has none.
-		internal bool FButton(int actionId)
-		{
-			return actionId >= 0 && actionId < BUTTON_COUNT && Input.GetKey(KeyCode.JoystickButton0 + actionId);
 		}
 
 		internal override IEnumerable<KeyCode> keycodes
 		{
-			get
-			{
-				if (s_aKc == null)
-				{
-					s_aKc = new KeyCode[BUTTON_COUNT];
-					for (int i = 0; i < BUTTON_COUNT; i++)
-						s_aKc[i] = KeyCode.JoystickButton0 + i;
-				}
-				return s_aKc;
-			}
+			get { return new KeyCode[0]; }
 		}
 	}
 }

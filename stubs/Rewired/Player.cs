@@ -1,6 +1,6 @@
-// Stand-in for Rewired's Player. Its actions are the gamepad's: action N follows joystick button N
-// (KeyCode.JoystickButtonN, N < 20) while a joystick is plugged in through Rewired.StandIn. The game
-// reads the keyboard itself, through its own key maps (KeyMapping) and Keyboard.GetKey.
+// Stand-in for Rewired's Player. Its actions are the gamepad's, and no gamepad is ever plugged in,
+// so no action is held. The game reads the keyboard itself, through its own key maps (KeyMapping)
+// and Keyboard.GetKey.
 using System.Collections.Generic;
 
 namespace Rewired
@@ -23,20 +23,18 @@ namespace Rewired
 
 			public int joystickCount
 			{
-				get { return ReInput.s_joystick.isConnected ? 1 : 0; }
+				get { return 0; }
 			}
 
 			public IList<Joystick> Joysticks
 			{
-				get { return ReInput.s_joystick.isConnected ? new Joystick[] { ReInput.s_joystick } : new Joystick[0]; }
+				get { return new Joystick[0]; }
 			}
 
-			// The controller with a button held, the joystick first; else the last one found.
+			// The controller with a button held; else the last one found.
 			public Controller GetLastActiveController()
 			{
-				if (ReInput.s_joystick.isConnected && ReInput.s_joystick.FAnyButton(false))
-					m_controllerLast = ReInput.s_joystick;
-				else if (ReInput.s_keyboard.FAnyButton(false))
+				if (ReInput.s_keyboard.FAnyButton(false))
 					m_controllerLast = ReInput.s_keyboard;
 				else if (ReInput.s_mouse.FAnyButton(false))
 					m_controllerLast = ReInput.s_mouse;
@@ -53,7 +51,7 @@ namespace Rewired
 
 		public bool GetButton(int actionId)
 		{
-			return ReInput.s_joystick.isConnected && ReInput.s_joystick.FButton(actionId);
+			return false;
 		}
 	}
 }

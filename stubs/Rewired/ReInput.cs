@@ -1,5 +1,4 @@
-// Stand-in for Rewired's ReInput: always ready, with one player and the one keyboard, mouse and
-// (when a test plugs it in) joystick.
+// Stand-in for Rewired's ReInput: always ready, with one player and the one keyboard and mouse.
 namespace Rewired
 {
 	public static class ReInput
@@ -23,7 +22,6 @@ namespace Rewired
 
 		internal static readonly Keyboard s_keyboard = new Keyboard();
 		internal static readonly Mouse s_mouse = new Mouse();
-		internal static readonly Joystick s_joystick = new Joystick();
 		static readonly Player s_player = new Player();
 		static readonly PlayerHelper s_players = new PlayerHelper();
 		static readonly ControllerHelper s_controllers = new ControllerHelper();

@@ -16,7 +16,6 @@ namespace Steamworks
 
 		internal static List<Dlc> s_aryDlc = DlcListed();
 		internal static Dictionary<string, bool> s_mpStrFAchieved = new Dictionary<string, bool>();
-		internal static Dictionary<string, int> s_mpStrNStat = new Dictionary<string, int>();
 		internal static List<object> s_aryCallback = new List<object>();
 		static List<Action> s_aryQueued = new List<Action>();
 
@@ -31,25 +30,15 @@ namespace Steamworks
 			};
 		}
 
-		// The local user's fixed id.
-		public static readonly CSteamID steamid = new CSteamID(76561197960265729UL);
-
 		// What the game asked the overlay to show, e.g. "store <app id>", oldest first.
 		public static readonly List<string> overlayCalls = new List<string>();
 
-		// Lists a DLC on the store, not owned.
-		public static void AddDlc(AppId_t appid, string strName)
+		// The user gets and installs one of the listed DLC: it is owned from now on and
+		// DlcInstalled_t is queued.
+		public static void GiveDlc(AppId_t appid)
 		{
-			if (DlcFind(appid) == null)
-				s_aryDlc.Add(new Dlc { appid = appid, strName = strName });
-		}
-
-		// The user gets and installs a DLC: it is owned from now on and DlcInstalled_t is queued.
-		public static void GiveDlc(AppId_t appid, string strName = "")
-		{
-			AddDlc(appid, strName);
 			DlcFind(appid).fOwned = true;
-			Queue(new DlcInstalled_t { m_nAppID = appid });
+			Queue(new DlcInstalled_t());
 		}
 
 		// The user opens or closes the overlay; GameOverlayActivated_t is queued.
@@ -58,13 +47,12 @@ namespace Steamworks
 			Queue(new GameOverlayActivated_t { m_bActive = (byte)(fActive ? 1 : 0) });
 		}
 
-		// Back to the app's listed DLC, none owned; forgets achievements, stats, overlay calls,
-		// handlers and queued events.
+		// Back to the app's listed DLC, none owned; forgets achievements, overlay calls, handlers
+		// and queued events.
 		public static void Reset()
 		{
 			s_aryDlc = DlcListed();
 			s_mpStrFAchieved.Clear();
-			s_mpStrNStat.Clear();
 			s_aryCallback.Clear();
 			s_aryQueued.Clear();
 			overlayCalls.Clear();

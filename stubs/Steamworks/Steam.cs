@@ -78,13 +78,7 @@ namespace Steamworks
 			return true;
 		}
 
-		public static bool ClearAchievement(string pchName)
-		{
-			StandIn.s_mpStrFAchieved[pchName] = false;
-			return true;
-		}
-
-		// The achievements known so far: those set or cleared.
+		// The achievements known so far: those set.
 		public static uint GetNumAchievements()
 		{
 			return (uint)StandIn.s_mpStrFAchieved.Count;
@@ -94,18 +88,6 @@ namespace Steamworks
 		{
 			var aryStr = new List<string>(StandIn.s_mpStrFAchieved.Keys);
 			return iAchievement < aryStr.Count ? aryStr[(int)iAchievement] : "";
-		}
-
-		public static bool GetStat(string pchName, out int pData)
-		{
-			StandIn.s_mpStrNStat.TryGetValue(pchName, out pData);
-			return true;
-		}
-
-		public static bool SetStat(string pchName, int nData)
-		{
-			StandIn.s_mpStrNStat[pchName] = nData;
-			return true;
 		}
 	}
 
@@ -133,9 +115,10 @@ namespace Steamworks
 
 	public static class SteamUser
 	{
+		// The local user's fixed id.
 		public static CSteamID GetSteamID()
 		{
-			return StandIn.steamid;
+			return new CSteamID(76561197960265729UL);
 		}
 	}
 }

@@ -10,16 +10,6 @@ namespace Steamworks
 			m_AppId = value;
 		}
 
-		public static explicit operator AppId_t(uint value)
-		{
-			return new AppId_t(value);
-		}
-
-		public static explicit operator uint(AppId_t that)
-		{
-			return that.m_AppId;
-		}
-
 		public override string ToString()
 		{
 			return m_AppId.ToString();
@@ -43,8 +33,7 @@ namespace Steamworks
 
 	public enum EResult
 	{
-		k_EResultOK = 1,
-		k_EResultFail = 2
+		k_EResultOK = 1
 	}
 
 	public enum EOverlayToStoreFlag
@@ -70,6 +59,5 @@ namespace Steamworks
 
 	public struct DlcInstalled_t
 	{
-		public AppId_t m_nAppID;
 	}
 }

@@ -5,22 +5,6 @@ using System.IO;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform
-	{
-		OSXEditor = 0,
-		OSXPlayer = 1,
-		WindowsPlayer = 2,
-		WindowsEditor = 7,
-		IPhonePlayer = 8,
-		Android = 11,
-		LinuxPlayer = 13,
-		LinuxEditor = 16,
-		WebGLPlayer = 17,
-		PS4 = 25,
-		XboxOne = 27,
-		Switch = 32,
-	}
-
 	public static class Application
 	{
 		// the engine makes the folder if it is not there yet
@@ -33,19 +17,9 @@ namespace UnityEngine
 			}
 		}
 		public static string streamingAssetsPath { get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); } }
-		public static string dataPath { get { return AppContext.BaseDirectory.TrimEnd('/', '\\'); } }
 
 		public static bool isPlaying { get { return true; } }
 		public static bool isFocused { get { return true; } }
-		public static RuntimePlatform platform
-		{
-			get
-			{
-				if (OperatingSystem.IsWindows())
-					return RuntimePlatform.WindowsPlayer;
-				return OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
-			}
-		}
 
 		public static int targetFrameRate { get; set; } = -1;
 		public static bool runInBackground { get; set; }
@@ -57,11 +31,6 @@ namespace UnityEngine
 			StandIn.quitRequested = true;
 			Lifecycle.SendAll("OnApplicationQuit");
 			PlayerPrefs.Save();
-		}
-
-		public static void Quit(int exitCode)
-		{
-			Quit();
 		}
 
 		public static void OpenURL(string url)

@@ -22,7 +22,7 @@ namespace UnityEngine
 			return obj is Component comp ? comp.gameObject : null;
 		}
 
-		internal static Object Clone(Object original, Transform transParent, bool fWorldPositionStays)
+		internal static Object Clone(Object original)
 		{
 			GameObject gobjOrig = GameObjectOf(original);
 			if (gobjOrig == null)
@@ -57,12 +57,6 @@ namespace UnityEngine
 				transClone.rotation = gobjOrig.transform.rotation;
 			}
 			EnterScene(gobjClone);
-			if (transParent != null)
-			{
-				transClone.SetParent(transParent, fWorldPositionStays);
-				if (!fWorldPositionStays)
-					transClone.CopyFrom(gobjOrig.transform);
-			}
 			if (gobjClone.isLive)
 				Lifecycle.Activate(gobjClone);
 			return (Object)mpClone[original];
@@ -126,19 +120,9 @@ namespace UnityEngine
 		{
 			if (fi.IsStatic || fi.IsInitOnly || fi.IsDefined(typeof(NonSerializedAttribute), false))
 				return false;
-			if (!fi.IsPublic && !FHasAttribute(fi, "SerializeField"))
+			if (!fi.IsPublic && !fi.IsDefined(typeof(SerializeField), false))
 				return false;
 			return FSerializableType(fi.FieldType);
-		}
-
-		static bool FHasAttribute(FieldInfo fi, string strName)
-		{
-			foreach (object attr in fi.GetCustomAttributes(false))
-			{
-				if (attr.GetType().Name == strName || attr.GetType().Name == strName + "Attribute")
-					return true;
-			}
-			return false;
 		}
 
 		static bool FSerializableType(Type type)
@@ -179,7 +163,7 @@ namespace UnityEngine
 			if (compClone is Animator ator)
 			{
 				for (int i = 0; i < ator.m_rgsmb.Count; i++)
-					ator.m_rgsmb[i] = (StateMachineBehaviour)Clone(ator.m_rgsmb[i], null, false);
+					ator.m_rgsmb[i] = (StateMachineBehaviour)Clone(ator.m_rgsmb[i]);
 			}
 		}
 

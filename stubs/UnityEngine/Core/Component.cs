@@ -27,30 +27,19 @@ namespace UnityEngine
 
 		public Transform transform { get { return m_gobj != null ? m_gobj.transform : null; } }
 
-		public string tag
-		{
-			get { return m_gobj.tag; }
-			set { m_gobj.tag = value; }
-		}
-
 		public bool CompareTag(string tag) { return m_gobj.CompareTag(tag); }
 
 		public T GetComponent<T>() { return m_gobj.GetComponent<T>(); }
 		public Component GetComponent(Type type) { return m_gobj.GetComponent(type); }
 		public T[] GetComponents<T>() { return m_gobj.GetComponents<T>(); }
-		public void GetComponents<T>(List<T> results) { m_gobj.GetComponents(results); }
 
 		public T GetComponentInChildren<T>() { return m_gobj.GetComponentInChildren<T>(false); }
 		public T GetComponentInChildren<T>(bool includeInactive) { return m_gobj.GetComponentInChildren<T>(includeInactive); }
-		public Component GetComponentInChildren(Type type, bool includeInactive = false) { return m_gobj.GetComponentInChildren(type, includeInactive); }
 		public T[] GetComponentsInChildren<T>() { return m_gobj.GetComponentsInChildren<T>(false); }
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_gobj.GetComponentsInChildren<T>(includeInactive); }
-		public void GetComponentsInChildren<T>(List<T> results) { m_gobj.GetComponentsInChildren(false, results); }
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { m_gobj.GetComponentsInChildren(includeInactive, results); }
 
 		public T GetComponentInParent<T>() { return m_gobj.GetComponentInParent<T>(false); }
-		public T GetComponentInParent<T>(bool includeInactive) { return m_gobj.GetComponentInParent<T>(includeInactive); }
-		public T[] GetComponentsInParent<T>(bool includeInactive = false) { return m_gobj.GetComponentsInParent<T>(includeInactive); }
 	}
 
 	public class Behaviour : Component

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Debug: each message is one line on standard output; nothing is drawn.
+// Stand-in for UnityEngine's Debug: each message is one line on standard output.
 using System;
 
 namespace UnityEngine
@@ -11,11 +11,8 @@ namespace UnityEngine
 		}
 
 		public static void Log(object message) { Write("", message); }
-		public static void Log(object message, Object context) { Write("", message); }
 		public static void LogWarning(object message) { Write("Warning: ", message); }
-		public static void LogWarning(object message, Object context) { Write("Warning: ", message); }
 		public static void LogError(object message) { Write("Error: ", message); }
-		public static void LogError(object message, Object context) { Write("Error: ", message); }
 		// one line on standard output; the stack trace goes to standard error
 		public static void LogException(Exception exception)
 		{
@@ -23,21 +20,10 @@ namespace UnityEngine
 			Console.Error.WriteLine(exception);
 		}
 
-		public static void LogException(Exception exception, Object context) { LogException(exception); }
-		public static void LogFormat(string format, params object[] args) { Write("", string.Format(format, args)); }
-		public static void LogWarningFormat(string format, params object[] args) { Write("Warning: ", string.Format(format, args)); }
-		public static void LogErrorFormat(string format, params object[] args) { Write("Error: ", string.Format(format, args)); }
-
 		public static void Assert(bool condition)
 		{
 			if (!condition)
 				Write("Error: ", "Assertion failed");
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-				Write("Error: ", "Assertion failed: " + message);
 		}
 
 		public static void Assert(bool condition, string message)
@@ -45,9 +31,5 @@ namespace UnityEngine
 			if (!condition)
 				Write("Error: ", "Assertion failed: " + message);
 		}
-
-		public static void DrawLine(Vector3 start, Vector3 end) { }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
 	}
 }

@@ -2,7 +2,6 @@
 // active flags, tag and layer. Objects made while a prefab asset is built stay out of the scene.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -20,10 +19,6 @@ namespace UnityEngine
 		internal bool m_fActiveSelf = true;
 		internal bool m_fInScene;
 		string m_strTag = "Untagged";
-
-		public GameObject() : this("New Game Object")
-		{
-		}
 
 		public GameObject(string name) : this(name, new Type[0])
 		{
@@ -135,17 +130,10 @@ namespace UnityEngine
 					ReplaceTransform();
 				return m_transform;
 			}
-			foreach (object attr in type.GetCustomAttributes(true))
+			foreach (RequireComponent attr in type.GetCustomAttributes(typeof(RequireComponent), true))
 			{
-				if (attr.GetType().Name != "RequireComponent")
-					continue;
-				foreach (string strField in new[] { "m_Type0", "m_Type1", "m_Type2" })
-				{
-					FieldInfo fi = attr.GetType().GetField(strField);
-					Type typeReq = fi == null ? null : fi.GetValue(attr) as Type;
-					if (typeReq != null && GetComponent(typeReq) == null && !typeReq.IsAbstract)
-						AddComponent(typeReq);
-				}
+				if (GetComponent(attr.m_Type0) == null && !attr.m_Type0.IsAbstract)
+					AddComponent(attr.m_Type0);
 			}
 			Component comp = NewComponent(type);
 			m_rgcomp.Add(comp);
@@ -259,11 +247,6 @@ namespace UnityEngine
 			return rg.ToArray();
 		}
 
-		public void GetComponentsInChildren<T>(List<T> results)
-		{
-			GetComponentsInChildren(false, results);
-		}
-
 		public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
 		{
 			results.Clear();
@@ -299,17 +282,6 @@ namespace UnityEngine
 					return t;
 			}
 			return default(T);
-		}
-
-		public T[] GetComponentsInParent<T>(bool includeInactive = false)
-		{
-			List<T> rg = new List<T>();
-			for (Transform trans = m_transform; trans != null; trans = trans.m_transParent)
-			{
-				if (includeInactive || trans.gameObject.activeInHierarchy)
-					rg.AddRange(trans.gameObject.GetComponents<T>());
-			}
-			return rg.ToArray();
 		}
 
 		// --- find

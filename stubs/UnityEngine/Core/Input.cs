@@ -68,22 +68,6 @@ namespace UnityEngine
 
 		public static bool GetKey(KeyCode key) { return s_setDown.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_setDown.Contains(key) && !s_setDownPrev.Contains(key); }
-		public static bool GetKeyUp(KeyCode key) { return !s_setDown.Contains(key) && s_setDownPrev.Contains(key); }
-
-		public static bool anyKey { get { return s_setDown.Count > 0; } }
-
-		public static bool anyKeyDown
-		{
-			get
-			{
-				foreach (KeyCode key in s_setDown)
-				{
-					if (!s_setDownPrev.Contains(key))
-						return true;
-				}
-				return false;
-			}
-		}
 
 		public static Vector3 mousePosition { get { return new Vector3(Screen.width / 2, Screen.height / 2, 0); } }
 	}

@@ -1,5 +1,5 @@
 // Stand-in for the engine's player loop: sends the MonoBehaviour messages (found by name by
-// reflection, in any base class, any access), steps coroutines and Invoke calls, and destroys
+// reflection, in any base class, any access), steps coroutines, and destroys
 // objects at the end of the frame. StandIn.Frame runs one frame of it.
 using System;
 using System.Collections;
@@ -14,49 +14,31 @@ namespace UnityEngine
 		static List<MonoBehaviour> s_rgmb = new List<MonoBehaviour>();
 		static List<Coroutine> s_rgco = new List<Coroutine>();
 		static List<Object> s_rgobjDestroy = new List<Object>();
-		static List<InvokeCall> s_rginvoke = new List<InvokeCall>();
 		static Dictionary<(Type, string), MethodInfo> s_mpMethod = new Dictionary<(Type, string), MethodInfo>();
-
-		class InvokeCall
-		{
-			public MonoBehaviour mb;
-			public string strMethod;
-			public float tAt;
-		}
 
 		// --- messages
 
-		internal static MethodInfo FindMethod(Type type, string strName, Type typeArg = null)
+		static MethodInfo FindMethod(Type type, string strName)
 		{
 			MethodInfo mi;
-			if (s_mpMethod.TryGetValue((type, strName + typeArg), out mi))
+			if (s_mpMethod.TryGetValue((type, strName), out mi))
 				return mi;
-			Type[] rgtypeArg = typeArg == null ? Type.EmptyTypes : new[] { typeArg };
 			for (Type t = type; t != null && mi == null; t = t.BaseType)
-				mi = t.GetMethod(strName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, rgtypeArg, null);
-			s_mpMethod[(type, strName + typeArg)] = mi;
+				mi = t.GetMethod(strName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+			s_mpMethod[(type, strName)] = mi;
 			return mi;
 		}
 
-		internal static void Send(object target, string strName)
+		static void Send(MonoBehaviour mb, string strName)
 		{
-			Call(target, FindMethod(target.GetType(), strName), null);
-		}
-
-		internal static void Send(object target, string strName, bool fArg)
-		{
-			Call(target, FindMethod(target.GetType(), strName, typeof(bool)), new object[] { fArg });
-		}
-
-		static void Call(object target, MethodInfo mi, object[] rgarg)
-		{
+			MethodInfo mi = FindMethod(mb.GetType(), strName);
 			if (mi == null)
 				return;
 			try
 			{
-				object result = mi.Invoke(target, rgarg);
+				object result = mi.Invoke(mb, null);
 				// a message written as a coroutine (IEnumerator Start) runs as one
-				if (result is IEnumerator ien && target is MonoBehaviour mb)
+				if (result is IEnumerator ien)
 					mb.StartCoroutine(ien);
 			}
 			catch (TargetInvocationException e)
@@ -121,7 +103,7 @@ namespace UnityEngine
 				if (comp is MonoBehaviour mb)
 				{
 					Disable(mb);
-					StopCoroutines(mb, null);
+					StopCoroutines(mb);
 				}
 			}
 			foreach (Transform transChild in gobj.transform.m_rgtransChild.ToArray())
@@ -137,15 +119,6 @@ namespace UnityEngine
 			{
 				if (!mb.m_fDestroyed)
 					Send(mb, strName);
-			}
-		}
-
-		internal static void SendAll(string strName, bool fArg)
-		{
-			foreach (MonoBehaviour mb in s_rgmb.ToArray())
-			{
-				if (!mb.m_fDestroyed)
-					Send(mb, strName, fArg);
 			}
 		}
 
@@ -183,7 +156,6 @@ namespace UnityEngine
 				if (FRunning(mb) && mb.m_fStarted)
 					Send(mb, "Update");
 			}
-			RunInvokes();
 			StepCoroutines();
 			foreach (MonoBehaviour mb in s_rgmb.ToArray())
 			{
@@ -191,29 +163,6 @@ namespace UnityEngine
 					Send(mb, "LateUpdate");
 			}
 			FlushDestroy();
-		}
-
-		// --- invoke
-
-		internal static void AddInvoke(MonoBehaviour mb, string strMethod, float dt)
-		{
-			s_rginvoke.Add(new InvokeCall { mb = mb, strMethod = strMethod, tAt = Time.time + dt });
-		}
-
-		static void RunInvokes()
-		{
-			foreach (InvokeCall ic in s_rginvoke.ToArray())
-			{
-				if (ic.mb.m_fDestroyed)
-				{
-					s_rginvoke.Remove(ic);
-					continue;
-				}
-				if (Time.time < ic.tAt || !ic.mb.m_gobj.isLive)
-					continue;
-				s_rginvoke.Remove(ic);
-				Send(ic.mb, ic.strMethod);
-			}
 		}
 
 		// --- coroutines
@@ -228,11 +177,11 @@ namespace UnityEngine
 			return co;
 		}
 
-		internal static void StopCoroutines(MonoBehaviour mb, IEnumerator ien)
+		internal static void StopCoroutines(MonoBehaviour mb)
 		{
 			foreach (Coroutine co in s_rgco)
 			{
-				if (co.m_mb == mb && (ien == null || co.m_rgien[0] == ien))
+				if (co.m_mb == mb)
 					co.m_fDone = true;
 			}
 		}
@@ -343,7 +292,7 @@ namespace UnityEngine
 					Disable(mb);
 					if (mb.m_fAwoken)
 						Send(mb, "OnDestroy");
-					StopCoroutines(mb, null);
+					StopCoroutines(mb);
 					s_rgmb.Remove(mb);
 				}
 				comp.m_fDestroyed = true;
@@ -364,7 +313,7 @@ namespace UnityEngine
 				{
 					if (mb.m_fAwoken && !mb.m_fDestroyed)
 						Send(mb, "OnDestroy");
-					StopCoroutines(mb, null);
+					StopCoroutines(mb);
 					s_rgmb.Remove(mb);
 				}
 				comp.m_fDestroyed = true;
@@ -388,7 +337,6 @@ namespace UnityEngine
 			s_rgmb.Clear();
 			s_rgco.Clear();
 			s_rgobjDestroy.Clear();
-			s_rginvoke.Clear();
 		}
 	}
 }

@@ -50,17 +50,6 @@ namespace UnityEngine
 	{
 		static List<string> s_rgstrLayer = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "" };
 
-		int m_nMask;
-
-		public int value
-		{
-			get { return m_nMask; }
-			set { m_nMask = value; }
-		}
-
-		public static implicit operator int(LayerMask mask) { return mask.m_nMask; }
-		public static implicit operator LayerMask(int intVal) { LayerMask mask = new LayerMask(); mask.m_nMask = intVal; return mask; }
-
 		public static int NameToLayer(string layerName)
 		{
 			if (string.IsNullOrEmpty(layerName))

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's MonoBehaviour, coroutines and ScriptableObject: the messages (Awake,
 // Start, Update, ...) are found by name and sent by Lifecycle; coroutines step once a frame.
-using System;
 using System.Collections;
 
 namespace UnityEngine
@@ -26,27 +25,6 @@ namespace UnityEngine
 			}
 			return Lifecycle.StartCoroutine(this, routine);
 		}
-
-		public void StopCoroutine(Coroutine routine)
-		{
-			if (routine != null)
-				routine.m_fDone = true;
-		}
-
-		public void StopCoroutine(IEnumerator routine)
-		{
-			Lifecycle.StopCoroutines(this, routine);
-		}
-
-		public void StopAllCoroutines()
-		{
-			Lifecycle.StopCoroutines(this, null);
-		}
-
-		public void Invoke(string methodName, float time)
-		{
-			Lifecycle.AddInvoke(this, methodName, time);
-		}
 	}
 
 	public class YieldInstruction
@@ -69,17 +47,5 @@ namespace UnityEngine
 
 	public class ScriptableObject : Object
 	{
-		public static T CreateInstance<T>() where T : ScriptableObject
-		{
-			return (T)CreateInstance(typeof(T));
-		}
-
-		public static ScriptableObject CreateInstance(Type type)
-		{
-			ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);
-			Lifecycle.Send(so, "Awake");
-			Lifecycle.Send(so, "OnEnable");
-			return so;
-		}
 	}
 }

@@ -8,14 +8,7 @@ namespace UnityEngine
 	public enum HideFlags
 	{
 		None = 0,
-		HideInHierarchy = 1,
-		HideInInspector = 2,
-		DontSaveInEditor = 4,
-		NotEditable = 8,
-		DontSaveInBuild = 16,
-		DontUnloadUnusedAsset = 32,
 		DontSave = 52,
-		HideAndDontSave = 61,
 	}
 
 	public class Object
@@ -78,45 +71,11 @@ namespace UnityEngine
 
 		// --- instantiate
 
-		public static Object Instantiate(Object original)
-		{
-			return Clone(original, null, false);
-		}
-
 		public static T Instantiate<T>(T original) where T : Object
-		{
-			return (T)Clone(original, null, false);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent) where T : Object
-		{
-			return (T)Clone(original, parent, false);
-		}
-
-		public static T Instantiate<T>(T original, Transform parent, bool fWorldPositionStays) where T : Object
-		{
-			return (T)Clone(original, parent, fWorldPositionStays);
-		}
-
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-		{
-			return Instantiate(original, position, rotation, null);
-		}
-
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-		{
-			T clone = (T)Clone(original, parent, true);
-			GameObject gobj = Cloner.GameObjectOf(clone);
-			if (gobj != null)
-				gobj.transform.SetPositionAndRotation(position, rotation);
-			return clone;
-		}
-
-		static Object Clone(Object original, Transform parent, bool fWorldPositionStays)
 		{
 			if (IsNull(original))
 				throw new ArgumentException("The Object you want to instantiate is null.");
-			return Cloner.Clone(original, parent, fWorldPositionStays);
+			return (T)Cloner.Clone(original);
 		}
 
 		// --- destroy
@@ -125,23 +84,6 @@ namespace UnityEngine
 		{
 			if (!IsNull(obj))
 				Lifecycle.QueueDestroy(obj);
-		}
-
-		public static void Destroy(Object obj, float t)
-		{
-			// nothing waits here: the object goes at the end of this frame
-			Destroy(obj);
-		}
-
-		public static void DestroyImmediate(Object obj)
-		{
-			if (!IsNull(obj))
-				Lifecycle.DestroyNow(obj);
-		}
-
-		public static void DontDestroyOnLoad(Object obj)
-		{
-			// there is one scene and it is never unloaded
 		}
 
 		// --- find
@@ -164,11 +106,6 @@ namespace UnityEngine
 			foreach (Object obj in FindAll(type))
 				return obj;
 			return null;
-		}
-
-		public static Object[] FindObjectsOfType(Type type)
-		{
-			return new List<Object>(FindAll(type)).ToArray();
 		}
 
 		// Active scene objects and their enabled components, as the engine finds them.

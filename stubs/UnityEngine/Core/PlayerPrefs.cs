@@ -41,26 +41,7 @@ namespace UnityEngine
 			return Prefs.TryGetValue(key, out tok) && tok.Type == JTokenType.Integer ? (int)tok : defaultValue;
 		}
 
-		public static float GetFloat(string key, float defaultValue = 0)
-		{
-			JToken tok;
-			return Prefs.TryGetValue(key, out tok) && (tok.Type == JTokenType.Float || tok.Type == JTokenType.Integer) ? (float)tok : defaultValue;
-		}
-
-		public static string GetString(string key, string defaultValue = "")
-		{
-			JToken tok;
-			return Prefs.TryGetValue(key, out tok) && tok.Type == JTokenType.String ? (string)tok : defaultValue;
-		}
-
 		public static void SetInt(string key, int value) { Prefs[key] = value; }
-		public static void SetFloat(string key, float value) { Prefs[key] = value; }
-		public static void SetString(string key, string value) { Prefs[key] = value; }
-
-		public static bool HasKey(string key)
-		{
-			return Prefs.ContainsKey(key);
-		}
 
 		public static void Save()
 		{

@@ -11,14 +11,6 @@ namespace UnityEngine
 			Vertical = 1,
 		}
 
-		public enum Edge
-		{
-			Left = 0,
-			Right = 1,
-			Top = 2,
-			Bottom = 3,
-		}
-
 		Vector2 m_vecAnchorMin = new Vector2(0.5f, 0.5f);
 		Vector2 m_vecAnchorMax = new Vector2(0.5f, 0.5f);
 		Vector2 m_vecAnchored = Vector2.zero;
@@ -177,31 +169,7 @@ namespace UnityEngine
 	[System.Flags]
 	public enum DrivenTransformProperties
 	{
-		None = 0,
-		AnchoredPositionX = 2,
-		AnchoredPositionY = 4,
-		AnchoredPositionZ = 8,
-		Rotation = 16,
-		ScaleX = 32,
-		ScaleY = 64,
-		ScaleZ = 128,
-		AnchorMinX = 256,
-		AnchorMinY = 512,
-		AnchorMaxX = 1024,
-		AnchorMaxY = 2048,
-		SizeDeltaX = 4096,
-		SizeDeltaY = 8192,
-		PivotX = 16384,
-		PivotY = 32768,
-		AnchoredPosition = 6,
-		AnchoredPosition3D = 14,
 		Scale = 224,
-		AnchorMin = 768,
-		AnchorMax = 3072,
-		Anchors = 3840,
-		SizeDelta = 12288,
-		Pivot = 49152,
-		All = -1,
 	}
 
 	// The engine uses it to lock edited values in its editor; here it only remembers nothing.

@@ -26,20 +26,12 @@ namespace UnityEngine
 			return (T)Load(path, typeof(T));
 		}
 
-		public static Object Load(string path)
+		static Object Load(string path, Type type)
 		{
-			return Load(path, typeof(Object));
-		}
-
-		public static Object Load(string path, Type systemTypeInstance)
-		{
-			Type type = systemTypeInstance;
 			if (type == typeof(GameObject))
 				return Prefab(path, null);
 			if (typeof(Component).IsAssignableFrom(type))
 				return Prefab(path, type);
-			if (type == typeof(Object))
-				return File.Exists(FullPath(path) + ".prefab") ? Prefab(path, null) : LoadText(path);
 
 			Object obj;
 			if (s_mpAsset.TryGetValue((path, type), out obj) && obj)
@@ -114,7 +106,7 @@ namespace UnityEngine
 				Component comp = gobj.GetComponentInChildren(typeComp, true);
 				if (comp == null && !typeComp.IsAbstract)
 				{
-					comp = gobj.AddComponent(typeComp);
+					comp = AddToPrefab(gobj, typeComp);
 					FillPlaceholders(comp, comp, 1);
 				}
 				return comp;
@@ -128,17 +120,19 @@ namespace UnityEngine
 		static void ReadPrefab(GameObject gobjRoot, string strFile)
 		{
 			List<Component> rgcomp = new List<Component>();
-			List<string> rgstrCall = new List<string>();
+			List<string> rgstrMember = new List<string>();
 			foreach (string strLine in File.ReadAllLines(strFile))
 			{
 				string str = strLine.Trim();
+				if (str.Length == 0 || str.StartsWith("#"))
+					continue;
 				int ichColon = str.IndexOf(':');
-				if (!str.StartsWith("#") && (str.Contains("->") || (str.Contains("=") && ichColon < 0)))
+				if (str.Contains("->") || (str.Contains("=") && ichColon < 0))
 				{
-					rgstrCall.Add(str);
+					rgstrMember.Add(str);
 					continue;
 				}
-				if (str.Length == 0 || str.StartsWith("#") || ichColon < 0)
+				if (ichColon < 0)
 					continue;
 				Transform trans = gobjRoot.transform;
 				foreach (string strName in str.Substring(0, ichColon).Trim().Split('/'))
@@ -169,9 +163,7 @@ namespace UnityEngine
 						ator.m_rgsmb.Add((StateMachineBehaviour)Activator.CreateInstance(type, true));
 						continue;
 					}
-					if (typeof(EventSystems.UIBehaviour).IsAssignableFrom(type) && !(trans is RectTransform))
-						trans = trans.gameObject.AddComponent<RectTransform>();
-					Component comp = trans.gameObject.GetComponent(type) ?? trans.gameObject.AddComponent(type);
+					Component comp = AddToPrefab(trans.gameObject, type);
 					if (comp != null)
 						rgcomp.Add(comp);
 				}
@@ -179,19 +171,36 @@ namespace UnityEngine
 			// once every line is read, so that a reference can find a child listed after it
 			foreach (Component comp in rgcomp)
 				FillPlaceholders(comp, comp, 1);
-			foreach (string str in rgstrCall)
+			foreach (string str in rgstrMember)
 			{
-				if (!FAddPersistentCall(gobjRoot, str))
-					Debug.LogWarning("Prefab " + strFile + ": cannot make the call " + str);
+				if (!(str.Contains("->") ? FAddPersistentCall(gobjRoot, str) : FSetField(gobjRoot, str)))
+					Debug.LogWarning("Prefab " + strFile + ": cannot read the line " + str);
 			}
+		}
+
+		// The object has the component (added if missing); an object holding a UI component, or
+		// asked for as a RectTransform, has a RectTransform, as under a canvas.
+		static Component AddToPrefab(GameObject gobj, Type type)
+		{
+			if (typeof(RectTransform).IsAssignableFrom(type) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type))
+				gobj.AddComponent<RectTransform>();
+			return gobj.GetComponent(type) ?? gobj.AddComponent(type);
+		}
+
+		// "child.member", where an empty child is the root: the child and the member's name.
+		static Transform MemberOwner(GameObject gobjRoot, string strFrom, out string strMember)
+		{
+			int ichDot = strFrom.LastIndexOf('.');
+			strMember = strFrom.Substring(ichDot + 1);
+			if (ichDot < 0)
+				return null;
+			return ichDot == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strFrom.Substring(0, ichDot));
 		}
 
 		// "child.event -> Component.Method": the event is a field or property of one of the child's
 		// components; the target is the prefab's first component of that type.
 		static bool FAddPersistentCall(GameObject gobjRoot, string str)
 		{
-			if (!str.Contains("->"))
-				return FSetField(gobjRoot, str);
 			int ichArrow = str.IndexOf("->");
 			string strFrom = str.Substring(0, ichArrow).Trim();
 			string strTo = str.Substring(ichArrow + 2).Trim();
@@ -203,16 +212,13 @@ namespace UnityEngine
 				strArg = strTo.Substring(ichParen + 1).TrimEnd(')').Trim();
 				strTo = strTo.Substring(0, ichParen).Trim();
 			}
-			int ichFrom = strFrom.LastIndexOf('.');
+			string strEvent;
+			Transform trans = MemberOwner(gobjRoot, strFrom, out strEvent);
 			int ichTo = strTo.LastIndexOf('.');
-			if (ichFrom < 0 || ichTo < 0)
-				return false;
-			Transform trans = ichFrom == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strFrom.Substring(0, ichFrom));
-			Type typeTarget = FindType(strTo.Substring(0, ichTo));
+			Type typeTarget = ichTo < 0 ? null : FindType(strTo.Substring(0, ichTo));
 			Component compTarget = typeTarget == null ? null : gobjRoot.GetComponentInChildren(typeTarget, true);
 			if (trans == null || compTarget == null)
 				return false;
-			string strEvent = strFrom.Substring(ichFrom + 1);
 			foreach (Component comp in trans.GetComponents<Component>())
 			{
 				Type type = comp.GetType();
@@ -232,16 +238,13 @@ namespace UnityEngine
 		static bool FSetField(GameObject gobjRoot, string str)
 		{
 			int ichEq = str.IndexOf('=');
-			string strFrom = str.Substring(0, ichEq).Trim();
-			int ichDot = strFrom.LastIndexOf('.');
-			if (ichDot < 0)
-				return false;
-			Transform trans = ichDot == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strFrom.Substring(0, ichDot));
+			string strField;
+			Transform trans = MemberOwner(gobjRoot, str.Substring(0, ichEq).Trim(), out strField);
 			if (trans == null)
 				return false;
 			foreach (Component comp in trans.GetComponents<Component>())
 			{
-				FieldInfo fi = comp.GetType().GetField(strFrom.Substring(ichDot + 1), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+				FieldInfo fi = comp.GetType().GetField(strField, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 				if (fi != null)
 				{
 					string strValue = str.Substring(ichEq + 1).Trim();
@@ -342,13 +345,11 @@ namespace UnityEngine
 			// a blank one of an abstract type cannot be made
 			if (type.IsAbstract)
 				return null;
-			GameObject gobj = typeof(RectTransform).IsAssignableFrom(type) || typeof(EventSystems.UIBehaviour).IsAssignableFrom(type) ? new GameObject(fi.Name, typeof(RectTransform)) : new GameObject(fi.Name);
+			GameObject gobj = new GameObject(fi.Name);
 			gobj.transform.SetParent(comp.transform, false);
 			if (fGameObject)
 				return gobj;
-			if (typeof(Transform).IsAssignableFrom(type))
-				return gobj.transform;
-			Component compNew = gobj.AddComponent(type);
+			Component compNew = AddToPrefab(gobj, type);
 			if (compNew != null)
 				FillPlaceholders(compNew, compNew, nLevel + 1);
 			return compNew;
@@ -358,15 +359,6 @@ namespace UnityEngine
 	public class TextAsset : Object
 	{
 		byte[] m_rgb;
-
-		public TextAsset() : this("")
-		{
-		}
-
-		public TextAsset(string text)
-		{
-			m_rgb = System.Text.Encoding.UTF8.GetBytes(text);
-		}
 
 		internal TextAsset(byte[] rgb)
 		{
@@ -395,9 +387,6 @@ namespace UnityEngine
 	public class AsyncOperation : YieldInstruction
 	{
 		public bool isDone { get { return true; } }
-		public float progress { get { return 1; } }
-		public int priority { get; set; }
-		public bool allowSceneActivation { get; set; } = true;
 
 		public event Action<AsyncOperation> completed
 		{
@@ -408,15 +397,7 @@ namespace UnityEngine
 
 	public class AssetBundleRequest : AsyncOperation
 	{
-		Object m_asset;
-
-		internal AssetBundleRequest(Object asset)
-		{
-			m_asset = asset;
-		}
-
-		public Object asset { get { return m_asset; } }
-		public Object[] allAssets { get { return m_asset == null ? new Object[0] : new[] { m_asset }; } }
+		public Object asset { get { return null; } }
 	}
 
 	public class AssetBundleCreateRequest : AsyncOperation
@@ -427,33 +408,9 @@ namespace UnityEngine
 	// No bundle exists on disk here: loading one gives null.
 	public class AssetBundle : Object
 	{
-		public static AssetBundle LoadFromFile(string path)
-		{
-			return null;
-		}
-
 		public static AssetBundleCreateRequest LoadFromFileAsync(string path)
 		{
 			return new AssetBundleCreateRequest();
-		}
-
-		public static AssetBundle LoadFromMemory(byte[] binary)
-		{
-			return null;
-		}
-
-		public static void UnloadAllAssetBundles(bool unloadAllObjects)
-		{
-		}
-
-		public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles()
-		{
-			return new AssetBundle[0];
-		}
-
-		public bool Contains(string name)
-		{
-			return false;
 		}
 
 		public string[] GetAllAssetNames()
@@ -466,24 +423,9 @@ namespace UnityEngine
 			return null;
 		}
 
-		public Object LoadAsset(string name, Type type)
-		{
-			return null;
-		}
-
 		public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object
 		{
-			return new AssetBundleRequest(null);
-		}
-
-		public AssetBundleRequest LoadAssetAsync(string name, Type type)
-		{
-			return new AssetBundleRequest(null);
-		}
-
-		public void Unload(bool unloadAllLoadedObjects)
-		{
-			m_fDestroyed = true;
+			return new AssetBundleRequest();
 		}
 	}
 }

@@ -30,7 +30,6 @@ namespace UnityEngine
 
 		public static int width { get { return s_res.width; } }
 		public static int height { get { return s_res.height; } }
-		public static float dpi { get { return 96; } }
 		public static Resolution currentResolution { get { return s_res; } }
 
 		public static Resolution[] resolutions
@@ -97,16 +96,8 @@ namespace UnityEngine
 		}
 	}
 
-	public enum CursorLockMode
-	{
-		None = 0,
-		Locked = 1,
-		Confined = 2,
-	}
-
 	public static class Cursor
 	{
 		public static bool visible { get; set; } = true;
-		public static CursorLockMode lockState { get; set; }
 	}
 }

@@ -34,7 +34,7 @@ namespace UnityEngine
 		// set by Application.Quit
 		public static bool quitRequested { get; set; }
 
-		// Advances time by frameTime and runs one frame: Start, Update, Invoke calls, coroutines,
+		// Advances time by frameTime and runs one frame: Start, Update, coroutines,
 		// LateUpdate, then the objects destroyed during the frame go.
 		public static void Frame()
 		{

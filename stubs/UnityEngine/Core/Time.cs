@@ -7,11 +7,9 @@ namespace UnityEngine
 		static float s_dtReal;
 
 		public static float time { get; private set; }
-		public static float unscaledTime { get; private set; }
 		public static float realtimeSinceStartup { get; private set; }
 		public static int frameCount { get; private set; }
-		public static float timeScale { get; set; } = 1;
-		public static float deltaTime { get { return s_dtReal * timeScale; } }
+		public static float deltaTime { get { return s_dtReal; } }
 		public static float unscaledDeltaTime { get { return s_dtReal; } }
 
 		internal static void Advance()
@@ -19,7 +17,6 @@ namespace UnityEngine
 			s_dtReal = StandIn.frameTime;
 			frameCount++;
 			time += deltaTime;
-			unscaledTime += s_dtReal;
 			realtimeSinceStartup += s_dtReal;
 		}
 
@@ -27,10 +24,8 @@ namespace UnityEngine
 		{
 			s_dtReal = 0;
 			time = 0;
-			unscaledTime = 0;
 			realtimeSinceStartup = 0;
 			frameCount = 0;
-			timeScale = 1;
 		}
 	}
 }

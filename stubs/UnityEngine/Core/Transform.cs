@@ -5,12 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum Space
-	{
-		World = 0,
-		Self = 1,
-	}
-
 	public class Transform : Component, IEnumerable
 	{
 		internal Transform m_transParent;
@@ -119,11 +113,6 @@ namespace UnityEngine
 			return m_transParent == null ? vec : m_transParent.TransformPoint(vec);
 		}
 
-		public Vector3 TransformPoint(float x, float y, float z)
-		{
-			return TransformPoint(new Vector3(x, y, z));
-		}
-
 		public Vector3 InverseTransformPoint(Vector3 position)
 		{
 			Vector3 vec = m_transParent == null ? position : m_transParent.InverseTransformPoint(position);
@@ -147,11 +136,6 @@ namespace UnityEngine
 			return rotation * direction;
 		}
 
-		public Vector3 InverseTransformDirection(Vector3 direction)
-		{
-			return Quaternion.Inverse(rotation) * direction;
-		}
-
 		Vector3 Unscale(Vector3 vec)
 		{
 			return new Vector3(Div(vec.x, m_vecLocalScale.x), Div(vec.y, m_vecLocalScale.y), Div(vec.z, m_vecLocalScale.z));
@@ -162,19 +146,10 @@ namespace UnityEngine
 			return fBy == 0 ? 0 : f / fBy;
 		}
 
+		// along the transform's own axes
 		public void Translate(Vector3 translation)
 		{
-			Translate(translation, Space.Self);
-		}
-
-		public void Translate(Vector3 translation, Space relativeTo)
-		{
-			position += relativeTo == Space.Self ? TransformDirection(translation) : translation;
-		}
-
-		public void LookAt(Vector3 worldPosition)
-		{
-			LookAt(worldPosition, Vector3.up);
+			position += TransformDirection(translation);
 		}
 
 		public void LookAt(Vector3 worldPosition, Vector3 worldUp)
@@ -190,11 +165,6 @@ namespace UnityEngine
 		{
 			get { return m_transParent; }
 			set { SetParent(value, true); }
-		}
-
-		public Transform root
-		{
-			get { return m_transParent == null ? this : m_transParent.root; }
 		}
 
 		public int childCount { get { return m_rgtransChild.Count; } }

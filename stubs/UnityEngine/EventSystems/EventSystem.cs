@@ -11,7 +11,6 @@ namespace UnityEngine.EventSystems
 
 		GameObject m_CurrentSelected;
 		bool m_SelectionGuard;
-		BaseEventData m_DummyData;
 
 		// the enabled one, without making one
 		internal static EventSystem existing
@@ -38,16 +37,6 @@ namespace UnityEngine.EventSystems
 		public GameObject currentSelectedGameObject { get { return m_CurrentSelected; } }
 		public bool alreadySelecting { get { return m_SelectionGuard; } }
 
-		BaseEventData baseEventDataCache
-		{
-			get
-			{
-				if (m_DummyData == null)
-					m_DummyData = new BaseEventData(this);
-				return m_DummyData;
-			}
-		}
-
 		public void SetSelectedGameObject(GameObject selected, BaseEventData pointer)
 		{
 			if (m_SelectionGuard)
@@ -71,22 +60,7 @@ namespace UnityEngine.EventSystems
 
 		public void SetSelectedGameObject(GameObject selected)
 		{
-			SetSelectedGameObject(selected, baseEventDataCache);
-		}
-
-		public bool IsPointerOverGameObject()
-		{
-			return false;
-		}
-
-		public bool IsPointerOverGameObject(int pointerId)
-		{
-			return false;
-		}
-
-		public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-		{
-			raycastResults.Clear();
+			SetSelectedGameObject(selected, new BaseEventData());
 		}
 
 		protected override void OnEnable()

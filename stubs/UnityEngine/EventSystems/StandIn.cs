@@ -14,24 +14,20 @@ namespace UnityEngine.EventSystems
 		}
 
 		static PointerEventData s_ped;
+		static GameObject s_goPointer;
 
 		// The pointer goes down over go at a screen position and stays down until Release, as a
 		// press held across frames: enter and down now, up and click at Release.
 		public static void Press(GameObject go, Vector2 position)
 		{
 			EventSystem es = EventSystem.current;
-			var ped = new PointerEventData(es);
+			var ped = new PointerEventData();
 			ped.button = PointerEventData.InputButton.Left;
 			ped.position = position;
-			ped.eligibleForClick = true;
-			ped.clickCount = 1;
-			ped.pointerCurrentRaycast = new RaycastResult { gameObject = go };
 
 			for (Transform t = go.transform; t != null; t = t.parent)
 				ExecuteEvents.Execute(t.gameObject, ped, ExecuteEvents.pointerEnterHandler);
-			ped.pointerEnter = go;
 
-			ped.pointerPressRaycast = ped.pointerCurrentRaycast;
 			GameObject goSelect = ExecuteEvents.GetEventHandler<ISelectHandler>(go);
 			if (goSelect != es.currentSelectedGameObject)
 				es.SetSelectedGameObject(null, ped);
@@ -39,22 +35,19 @@ namespace UnityEngine.EventSystems
 			if (goPress == null)
 				goPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
 			ped.pointerPress = goPress;
-			ped.rawPointerPress = go;
 			s_ped = ped;
+			s_goPointer = go;
 		}
 
 		public static void Release()
 		{
 			PointerEventData ped = s_ped;
 			s_ped = null;
-			GameObject go = ped.pointerCurrentRaycast.gameObject;
 			ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerUpHandler);
-			GameObject goClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
-			if (ped.pointerPress != null && ped.pointerPress == goClick && ped.eligibleForClick)
+			GameObject goClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(s_goPointer);
+			if (ped.pointerPress != null && ped.pointerPress == goClick)
 				ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerClickHandler);
-			ped.eligibleForClick = false;
 			ped.pointerPress = null;
-			ped.rawPointerPress = null;
 		}
 	}
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's Animator and its state types: parameters and the played state are
-// kept; there is no controller, so no clip plays and no state machine runs.
+// Stand-in for UnityEngine's Animator and its state types: the played state is kept; there is no
+// controller, so parameters go unread, no clip plays and no state machine runs.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -26,8 +26,6 @@ namespace UnityEngine
 
 	public class Animator : Behaviour
 	{
-		readonly Dictionary<string, bool> m_mpStrBool = new Dictionary<string, bool>();
-		readonly HashSet<string> m_setStrTrigger = new HashSet<string>();
 		internal readonly List<StateMachineBehaviour> m_rgsmb = new List<StateMachineBehaviour>();
 		AnimatorStateInfo m_asiCur;
 
@@ -48,15 +46,8 @@ namespace UnityEngine
 			return (int)n;
 		}
 
-		public void SetBool(string name, bool value) { m_mpStrBool[name] = value; }
-
-		public bool GetBool(string name)
-		{
-			bool f;
-			return m_mpStrBool.TryGetValue(name, out f) && f;
-		}
-
-		public void SetTrigger(string name) { m_setStrTrigger.Add(name); }
+		public void SetBool(string name, bool value) { }
+		public void SetTrigger(string name) { }
 
 		public void Play(string stateName, int layer)
 		{
@@ -108,8 +99,6 @@ namespace UnityEngine
 
 		public void Rebind()
 		{
-			m_mpStrBool.Clear();
-			m_setStrTrigger.Clear();
 			m_asiCur = new AnimatorStateInfo();
 		}
 	}

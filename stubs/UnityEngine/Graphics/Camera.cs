@@ -7,17 +7,13 @@ namespace UnityEngine
 	public enum CameraClearFlags
 	{
 		Skybox = 1,
-		Color = 2,
 		SolidColor = 2,
-		Depth = 3,
-		Nothing = 4,
 	}
 
 	public class Camera : Behaviour
 	{
 		static readonly List<Camera> s_rgcam = new List<Camera>();
 
-		float m_aspect = -1f;
 		bool m_fCustomProjection;
 		Matrix4x4 m_matProjection;
 
@@ -46,7 +42,6 @@ namespace UnityEngine
 		public float fieldOfView { get; set; } = 60f;
 		public float nearClipPlane { get; set; } = 0.3f;
 		public float farClipPlane { get; set; } = 1000f;
-		public float depth { get; set; }
 		public int cullingMask { get; set; } = -1;
 		public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
 		public Color backgroundColor { get; set; } = new Color(0.192f, 0.302f, 0.475f, 0f);
@@ -65,20 +60,14 @@ namespace UnityEngine
 			}
 		}
 
-		public int pixelWidth { get { return (int)pixelRect.width; } }
-		public int pixelHeight { get { return (int)pixelRect.height; } }
-
-		// Follows the pixel size unless set.
+		// Follows the pixel size.
 		public float aspect
 		{
 			get
 			{
-				if (m_aspect > 0f)
-					return m_aspect;
 				Rect rc = pixelRect;
 				return rc.height > 0f ? rc.width / rc.height : 1f;
 			}
-			set { m_aspect = value; }
 		}
 
 		public Matrix4x4 projectionMatrix
@@ -136,21 +125,6 @@ namespace UnityEngine
 		{
 			Rect rc = pixelRect;
 			return new Vector3((position.x - rc.x) / rc.width, (position.y - rc.y) / rc.height, position.z);
-		}
-
-		// z is the distance in front of the camera.
-		public Vector3 ViewportToWorldPoint(Vector3 position)
-		{
-			Vector3 posNear, posFar;
-			ViewLine(position, out posNear, out posFar);
-			float t = (-position.z - posNear.z) / (posFar.z - posNear.z);
-			Vector3 posView = posNear + (posFar - posNear) * t;
-			return cameraToWorldMatrix.MultiplyPoint3x4(posView);
-		}
-
-		public Vector3 ScreenToWorldPoint(Vector3 position)
-		{
-			return ViewportToWorldPoint(ScreenToViewportPoint(position));
 		}
 
 		// The ray from the near plane through the point, in world space.

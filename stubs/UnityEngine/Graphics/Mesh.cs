@@ -8,10 +8,6 @@ namespace UnityEngine
 	public enum MeshTopology
 	{
 		Triangles = 0,
-		Quads = 2,
-		Lines = 3,
-		LineStrip = 4,
-		Points = 5,
 	}
 
 	[Serializable]
@@ -36,17 +32,12 @@ namespace UnityEngine
 
 	public sealed class Mesh : Object
 	{
-		struct SubMesh
-		{
-			public int[] m_rgi;
-			public MeshTopology m_topo;
-		}
-
 		Vector3[] m_rgPos = new Vector3[0];
 		Vector2[] m_rgUv = new Vector2[0];
 		BoneWeight[] m_rgBw = new BoneWeight[0];
 		Matrix4x4[] m_rgMatBind = new Matrix4x4[0];
-		readonly List<SubMesh> m_rgSub = new List<SubMesh>();
+		// Each submesh's indices; only triangle lists are made.
+		readonly List<int[]> m_rgSub = new List<int[]>();
 
 		public Mesh()
 		{
@@ -81,26 +72,6 @@ namespace UnityEngine
 			set { m_rgMatBind = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
 		}
 
-		// All triangle indices of every submesh.
-		public int[] triangles
-		{
-			get
-			{
-				List<int> rgi = new List<int>();
-				foreach (SubMesh sub in m_rgSub)
-				{
-					if (sub.m_topo == MeshTopology.Triangles)
-						rgi.AddRange(sub.m_rgi);
-				}
-				return rgi.ToArray();
-			}
-			set
-			{
-				m_rgSub.Clear();
-				SetIndices(value, MeshTopology.Triangles, 0);
-			}
-		}
-
 		public void Clear()
 		{
 			m_rgPos = new Vector3[0];
@@ -113,18 +84,18 @@ namespace UnityEngine
 		public void SetIndices(int[] indices, MeshTopology topology, int submesh)
 		{
 			while (m_rgSub.Count <= submesh)
-				m_rgSub.Add(new SubMesh { m_rgi = new int[0], m_topo = MeshTopology.Triangles });
-			m_rgSub[submesh] = new SubMesh { m_rgi = (int[])indices.Clone(), m_topo = topology };
+				m_rgSub.Add(new int[0]);
+			m_rgSub[submesh] = (int[])indices.Clone();
 		}
 
 		public int[] GetIndices(int submesh)
 		{
-			return submesh < m_rgSub.Count ? (int[])m_rgSub[submesh].m_rgi.Clone() : new int[0];
+			return submesh < m_rgSub.Count ? (int[])m_rgSub[submesh].Clone() : new int[0];
 		}
 
 		public MeshTopology GetTopology(int submesh)
 		{
-			return submesh < m_rgSub.Count ? m_rgSub[submesh].m_topo : MeshTopology.Triangles;
+			return MeshTopology.Triangles;
 		}
 
 		public void GetVertices(List<Vector3> vertices)
@@ -143,8 +114,8 @@ namespace UnityEngine
 		public void GetTriangles(List<int> triangles, int submesh)
 		{
 			triangles.Clear();
-			if (submesh < m_rgSub.Count && m_rgSub[submesh].m_topo == MeshTopology.Triangles)
-				triangles.AddRange(m_rgSub[submesh].m_rgi);
+			if (submesh < m_rgSub.Count)
+				triangles.AddRange(m_rgSub[submesh]);
 		}
 
 		public void RecalculateBounds()
@@ -193,7 +164,7 @@ namespace UnityEngine
 				if (mergeSubMeshes)
 					rgiMerged.AddRange(rgi);
 				else
-					SetIndices(rgi, ci.mesh.GetTopology(ci.subMeshIndex), m_rgSub.Count);
+					SetIndices(rgi, MeshTopology.Triangles, m_rgSub.Count);
 			}
 			m_rgPos = rgPos.ToArray();
 			m_rgUv = rgUv.ToArray();

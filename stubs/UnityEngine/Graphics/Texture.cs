@@ -6,47 +6,25 @@ namespace UnityEngine
 	{
 		Repeat = 0,
 		Clamp = 1,
-		Mirror = 2,
-		MirrorOnce = 3,
 	}
 
 	public enum RenderTextureFormat
 	{
 		ARGB32 = 0,
-		Depth = 1,
-		ARGBHalf = 2,
-		Shadowmap = 3,
 		RGB565 = 4,
 		ARGB4444 = 5,
 		ARGB1555 = 6,
 		Default = 7,
-		ARGB2101010 = 8,
-		DefaultHDR = 9,
-		ARGB64 = 10,
-		ARGBFloat = 11,
 		RGFloat = 12,
-		RGHalf = 13,
-		RFloat = 14,
-		RHalf = 15,
 		R8 = 16,
-		ARGBInt = 17,
-		RGInt = 18,
-		RInt = 19,
 		BGRA32 = 20,
-		RGB111110Float = 22,
 		RG32 = 23,
-		RGBAUShort = 24,
-		RG16 = 25,
-		BGRA10101010_XR = 26,
-		BGR101010_XR = 27,
 		R16 = 28,
 	}
 
 	public enum RenderTextureReadWrite
 	{
-		Default = 0,
 		Linear = 1,
-		sRGB = 2,
 	}
 
 	public class Texture : Object
@@ -54,8 +32,8 @@ namespace UnityEngine
 		internal int m_dx;
 		internal int m_dy;
 
-		public virtual int width { get { return m_dx; } set { m_dx = value; } }
-		public virtual int height { get { return m_dy; } set { m_dy = value; } }
+		public int width { get { return m_dx; } }
+		public int height { get { return m_dy; } }
 		public TextureWrapMode wrapMode { get; set; }
 	}
 
@@ -119,30 +97,13 @@ namespace UnityEngine
 
 		public RenderTexture(RenderTextureDescriptor desc)
 		{
-			descriptor = desc;
-		}
-
-		public RenderTextureDescriptor descriptor
-		{
-			get
-			{
-				return new RenderTextureDescriptor(m_dx, m_dy, format, depth)
-				{
-					msaaSamples = antiAliasing,
-					useMipMap = useMipMap,
-					autoGenerateMips = autoGenerateMips,
-				};
-			}
-			set
-			{
-				m_dx = value.width;
-				m_dy = value.height;
-				format = value.colorFormat;
-				depth = value.depthBufferBits;
-				antiAliasing = value.msaaSamples;
-				useMipMap = value.useMipMap;
-				autoGenerateMips = value.autoGenerateMips;
-			}
+			m_dx = desc.width;
+			m_dy = desc.height;
+			format = desc.colorFormat;
+			depth = desc.depthBufferBits;
+			antiAliasing = desc.msaaSamples;
+			useMipMap = desc.useMipMap;
+			autoGenerateMips = desc.autoGenerateMips;
 		}
 
 		public RenderTextureFormat format { get; set; }

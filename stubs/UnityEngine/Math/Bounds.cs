@@ -16,7 +16,6 @@ namespace UnityEngine
 		}
 
 		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-		public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
 		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
 		public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
 		public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
@@ -38,27 +37,10 @@ namespace UnityEngine
 			Encapsulate(bounds.max);
 		}
 
-		public bool Contains(Vector3 point)
-		{
-			Vector3 vecMin = min, vecMax = max;
-			return point.x >= vecMin.x && point.x <= vecMax.x && point.y >= vecMin.y && point.y <= vecMax.y
-				&& point.z >= vecMin.z && point.z <= vecMax.z;
-		}
-
-		public bool Intersects(Bounds bounds)
-		{
-			Vector3 vecMin = min, vecMax = max, vecMinOther = bounds.min, vecMaxOther = bounds.max;
-			return vecMin.x <= vecMaxOther.x && vecMax.x >= vecMinOther.x && vecMin.y <= vecMaxOther.y
-				&& vecMax.y >= vecMinOther.y && vecMin.z <= vecMaxOther.z && vecMax.z >= vecMinOther.z;
-		}
-
 		public Vector3 ClosestPoint(Vector3 point)
 		{
 			return Vector3.Min(Vector3.Max(point, min), max);
 		}
-
-		public static bool operator ==(Bounds a, Bounds b) { return a.m_Center == b.m_Center && a.m_Extents == b.m_Extents; }
-		public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
 
 		public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
 		public override bool Equals(object other) { return other is Bounds && Equals((Bounds)other); }

@@ -72,32 +72,9 @@ namespace UnityEngine
 
 		public static float Lerp(float a, float b, float t) { return a + (b - a) * Clamp01(t); }
 
-		public static float InverseLerp(float a, float b, float f)
-		{
-			if (a != b)
-				return Clamp01((f - a) / (b - a));
-			return 0f;
-		}
-
-		public static float MoveTowards(float fCur, float fTarget, float fMaxDelta)
-		{
-			if (Math.Abs(fTarget - fCur) <= fMaxDelta)
-				return fTarget;
-			return fCur + Sign(fTarget - fCur) * fMaxDelta;
-		}
-
 		public static float Repeat(float t, float fLength)
 		{
 			return Clamp(t - Floor(t / fLength) * fLength, 0f, fLength);
-		}
-
-		// Shortest difference between two angles in degrees.
-		public static float DeltaAngle(float fCur, float fTarget)
-		{
-			float f = Repeat(fTarget - fCur, 360f);
-			if (f > 180f)
-				f -= 360f;
-			return f;
 		}
 
 		public static float LerpAngle(float a, float b, float t)

@@ -12,14 +12,6 @@ namespace UnityEngine
 		public float m02, m12, m22, m32;
 		public float m03, m13, m23, m33;
 
-		public Matrix4x4(Vector4 col0, Vector4 col1, Vector4 col2, Vector4 col3)
-		{
-			m00 = col0.x; m10 = col0.y; m20 = col0.z; m30 = col0.w;
-			m01 = col1.x; m11 = col1.y; m21 = col1.z; m31 = col1.w;
-			m02 = col2.x; m12 = col2.y; m22 = col2.z; m32 = col2.w;
-			m03 = col3.x; m13 = col3.y; m23 = col3.z; m33 = col3.w;
-		}
-
 		public float this[int nRow, int nCol]
 		{
 			get { return this[nRow + nCol * 4]; }
@@ -91,14 +83,6 @@ namespace UnityEngine
 
 		public Vector4 GetColumn(int i) { return new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]); }
 
-		public void SetColumn(int i, Vector4 v)
-		{
-			this[0, i] = v.x;
-			this[1, i] = v.y;
-			this[2, i] = v.z;
-			this[3, i] = v.w;
-		}
-
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
 		{
 			Matrix4x4 m = new Matrix4x4();
@@ -135,23 +119,6 @@ namespace UnityEngine
 				m00 * v.x + m01 * v.y + m02 * v.z + m03,
 				m10 * v.x + m11 * v.y + m12 * v.z + m13,
 				m20 * v.x + m21 * v.y + m22 * v.z + m23);
-		}
-
-		public Vector3 MultiplyVector(Vector3 v)
-		{
-			return new Vector3(
-				m00 * v.x + m01 * v.y + m02 * v.z,
-				m10 * v.x + m11 * v.y + m12 * v.z,
-				m20 * v.x + m21 * v.y + m22 * v.z);
-		}
-
-		public static Matrix4x4 Translate(Vector3 v)
-		{
-			Matrix4x4 m = identity;
-			m.m03 = v.x;
-			m.m13 = v.y;
-			m.m23 = v.z;
-			return m;
 		}
 
 		public static Matrix4x4 Scale(Vector3 v)
@@ -248,9 +215,6 @@ namespace UnityEngine
 			m.m33 = (a.m20 * s3 - a.m21 * s1 + a.m22 * s0) * f;
 			return m;
 		}
-
-		public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { return a.Equals(b); }
-		public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !a.Equals(b); }
 
 		public bool Equals(Matrix4x4 other)
 		{

@@ -26,25 +26,19 @@ namespace UnityEngine
 		{
 			get
 			{
-				// Rotation matrix terms needed to undo R = Ry * Rx * Rz.
-				float m02 = 2f * (x * z + y * w);
-				float m12 = 2f * (y * z - x * w);
-				float m22 = 1f - 2f * (x * x + y * y);
-				float m10 = 2f * (x * y + z * w);
-				float m11 = 1f - 2f * (x * x + z * z);
-				float fSinX = Mathf.Clamp(-m12, -1f, 1f);
+				// Undo R = Ry * Rx * Rz from the rotation matrix.
+				Matrix4x4 m = Matrix4x4.Rotate(this);
+				float fSinX = Mathf.Clamp(-m.m12, -1f, 1f);
 				float fX = (float)Math.Asin(fSinX);
 				float fY, fZ;
 				if (Math.Abs(fSinX) < 0.99999f)
 				{
-					fY = (float)Math.Atan2(m02, m22);
-					fZ = (float)Math.Atan2(m10, m11);
+					fY = (float)Math.Atan2(m.m02, m.m22);
+					fZ = (float)Math.Atan2(m.m10, m.m11);
 				}
 				else
 				{
-					float m00 = 1f - 2f * (y * y + z * z);
-					float m20 = 2f * (x * z - y * w);
-					fY = (float)Math.Atan2(-m20, m00);
+					fY = (float)Math.Atan2(-m.m20, m.m00);
 					fZ = 0f;
 				}
 				return new Vector3(Angle360(fX * Mathf.Rad2Deg), Angle360(fY * Mathf.Rad2Deg), Angle360(fZ * Mathf.Rad2Deg));
@@ -83,11 +77,6 @@ namespace UnityEngine
 			float fHalf = fAngle * Mathf.Deg2Rad * 0.5f;
 			float s = (float)Math.Sin(fHalf);
 			return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(fHalf));
-		}
-
-		public static Quaternion LookRotation(Vector3 forward)
-		{
-			return LookRotation(forward, Vector3.up);
 		}
 
 		public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -154,32 +143,6 @@ namespace UnityEngine
 			return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 		}
 
-		public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-		{
-			t = Mathf.Clamp01(t);
-			if (Dot(a, b) < 0f)
-				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-			return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
-		}
-
-		public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-		{
-			t = Mathf.Clamp01(t);
-			float fCos = Dot(a, b);
-			if (fCos < 0f)
-			{
-				b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-				fCos = -fCos;
-			}
-			if (fCos > 0.9995f)
-				return Lerp(a, b, t);
-			float fTheta = (float)Math.Acos(fCos);
-			float fSin = (float)Math.Sin(fTheta);
-			float fA = (float)Math.Sin((1f - t) * fTheta) / fSin;
-			float fB = (float)Math.Sin(t * fTheta) / fSin;
-			return new Quaternion(a.x * fA + b.x * fB, a.y * fA + b.y * fB, a.z * fA + b.z * fB, a.w * fA + b.w * fB);
-		}
-
 		public static Quaternion operator *(Quaternion a, Quaternion b)
 		{
 			return new Quaternion(
@@ -196,10 +159,6 @@ namespace UnityEngine
 			Vector3 t = Vector3.Cross(u, v) * 2f;
 			return v + t * q.w + Vector3.Cross(u, t);
 		}
-
-		// Like the engine: equal when the rotations are nearly the same.
-		public static bool operator ==(Quaternion a, Quaternion b) { return Dot(a, b) > 0.999999f; }
-		public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
 
 		public bool Equals(Quaternion other) { return x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w); }
 		public override bool Equals(object other) { return other is Quaternion && Equals((Quaternion)other); }

@@ -1,11 +1,11 @@
-// Stand-in for UnityEngine.UI's Button: a click or submit on an active, interactable button
-// invokes onClick.
+// Stand-in for UnityEngine.UI's Button: a click on an active, interactable button invokes
+// onClick.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+	public class Button : Selectable, IPointerClickHandler
 	{
 		[System.Serializable]
 		public class ButtonClickedEvent : UnityEvent {}
@@ -30,15 +30,6 @@ namespace UnityEngine.UI
 			if (eventData.button != PointerEventData.InputButton.Left)
 				return;
 			Press();
-		}
-
-		public virtual void OnSubmit(BaseEventData eventData)
-		{
-			Press();
-			if (!IsActive() || !IsInteractable())
-				return;
-			DoStateTransition(SelectionState.Pressed, false);
-			DoStateTransition(currentSelectionState, false);
 		}
 	}
 }

@@ -7,7 +7,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
+	public class Dropdown : Selectable, IPointerClickHandler
 	{
 		[System.Serializable]
 		public class OptionData
@@ -42,7 +42,6 @@ namespace UnityEngine.UI
 		GameObject m_Blocker;
 		readonly List<Toggle> m_aryItem = new List<Toggle>();
 
-		public RectTransform template { get { return m_Template; } set { m_Template = value; } }
 		public Text captionText { get { return m_CaptionText; } set { m_CaptionText = value; RefreshShownValue(); } }
 		public Text itemText { get { return m_ItemText; } set { m_ItemText = value; } }
 		public List<OptionData> options { get { return m_Options.options; } set { m_Options.options = value; RefreshShownValue(); } }
@@ -95,11 +94,6 @@ namespace UnityEngine.UI
 			Show();
 		}
 
-		public virtual void OnCancel(BaseEventData eventData)
-		{
-			Hide();
-		}
-
 		// the list is made under this object; it needs a canvas above to open over
 		public void Show()
 		{
@@ -110,7 +104,7 @@ namespace UnityEngine.UI
 				return;
 			Canvas rootCanvas = canvasParent.rootCanvas;
 
-			m_Dropdown = CreateDropdownList(m_Template != null ? m_Template.gameObject : null);
+			m_Dropdown = m_Template != null ? Instantiate(m_Template.gameObject) : new GameObject("Dropdown List", typeof(RectTransform));
 			m_Dropdown.name = "Dropdown List";
 			m_Dropdown.transform.SetParent(transform, false);
 			m_Dropdown.SetActive(true);
@@ -180,11 +174,11 @@ namespace UnityEngine.UI
 		void DestroyList()
 		{
 			if (m_Dropdown != null)
-				DestroyDropdownList(m_Dropdown);
+				Destroy(m_Dropdown);
 			m_Dropdown = null;
 			m_aryItem.Clear();
 			if (m_Blocker != null)
-				DestroyBlocker(m_Blocker);
+				Destroy(m_Blocker);
 			m_Blocker = null;
 		}
 
@@ -213,23 +207,6 @@ namespace UnityEngine.UI
 			blocker.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0f);
 			blocker.AddComponent<Button>().onClick.AddListener(Hide);
 			return blocker;
-		}
-
-		protected virtual void DestroyBlocker(GameObject blocker)
-		{
-			Destroy(blocker);
-		}
-
-		protected virtual GameObject CreateDropdownList(GameObject template)
-		{
-			if (template != null)
-				return Instantiate(template);
-			return new GameObject("Dropdown List", typeof(RectTransform));
-		}
-
-		protected virtual void DestroyDropdownList(GameObject dropdownList)
-		{
-			Destroy(dropdownList);
 		}
 	}
 }

@@ -35,24 +35,10 @@ namespace UnityEngine
 		Overflow = 1
 	}
 
-	public enum VerticalWrapMode
-	{
-		Truncate = 0,
-		Overflow = 1
-	}
-
 	public class Font : Object
 	{
-		public Font() {}
-
-		public Font(string name)
-		{
-			this.name = name;
-		}
-
 		public Material material { get; set; }
 		public bool dynamic { get; set; } = true;
 		public int fontSize { get; set; } = 16;
-		public int lineHeight { get { return fontSize; } }
 	}
 }

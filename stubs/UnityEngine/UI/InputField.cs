@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class InputField : Selectable, IPointerClickHandler, ISubmitHandler
+	public class InputField : Selectable, IPointerClickHandler
 	{
 		public enum LineType
 		{
@@ -36,7 +36,6 @@ namespace UnityEngine.UI
 		bool m_ShouldActivateNextUpdate;
 
 		public Text textComponent { get { return m_TextComponent; } set { m_TextComponent = value; UpdateLabel(); } }
-		public Graphic placeholder { get { return m_Placeholder; } set { m_Placeholder = value; } }
 		public LineType lineType { get { return m_LineType; } set { m_LineType = value; } }
 		public bool isFocused { get { return m_AllowInput; } }
 		public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
@@ -157,14 +156,6 @@ namespace UnityEngine.UI
 			if (eventData.button != PointerEventData.InputButton.Left)
 				return;
 			ActivateInputField();
-		}
-
-		public virtual void OnSubmit(BaseEventData eventData)
-		{
-			if (!IsActive() || !IsInteractable())
-				return;
-			if (!isFocused)
-				m_ShouldActivateNextUpdate = true;
 		}
 	}
 }

@@ -25,14 +25,7 @@ namespace UnityEngine.UI
 		void SetLayoutVertical();
 	}
 
-	public interface ILayoutGroup : ILayoutController {}
-
 	public interface ILayoutSelfController : ILayoutController {}
-
-	public interface ILayoutIgnorer
-	{
-		bool ignoreLayout { get; }
-	}
 
 	public static class LayoutRebuilder
 	{
@@ -103,9 +96,8 @@ namespace UnityEngine.UI
 	}
 
 	[RequireComponent(typeof(RectTransform))]
-	public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
+	public class LayoutElement : UIBehaviour, ILayoutElement
 	{
-		[SerializeField] bool m_IgnoreLayout;
 		[SerializeField] float m_MinWidth = -1f;
 		[SerializeField] float m_MinHeight = -1f;
 		[SerializeField] float m_PreferredWidth = -1f;
@@ -114,7 +106,6 @@ namespace UnityEngine.UI
 		[SerializeField] float m_FlexibleHeight = -1f;
 		[SerializeField] int m_LayoutPriority = 1;
 
-		public virtual bool ignoreLayout { get { return m_IgnoreLayout; } set { m_IgnoreLayout = value; } }
 		public virtual float minWidth { get { return m_MinWidth; } set { m_MinWidth = value; } }
 		public virtual float minHeight { get { return m_MinHeight; } set { m_MinHeight = value; } }
 		public virtual float preferredWidth { get { return m_PreferredWidth; } set { m_PreferredWidth = value; } }
@@ -128,7 +119,7 @@ namespace UnityEngine.UI
 	}
 
 	[RequireComponent(typeof(RectTransform))]
-	public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutGroup
+	public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutController
 	{
 		[SerializeField] protected RectOffset m_Padding = new RectOffset();
 		[SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
@@ -144,24 +135,14 @@ namespace UnityEngine.UI
 		protected RectTransform rectTransform { get { return transform as RectTransform; } }
 		protected List<RectTransform> rectChildren { get { return m_RectChildren; } }
 
-		// the active children that take part in layout
+		// the active children that take part in layout (nothing here ignores layout)
 		public virtual void CalculateLayoutInputHorizontal()
 		{
 			m_RectChildren.Clear();
 			foreach (Transform child in rectTransform)
 			{
 				var rect = child as RectTransform;
-				if (rect == null || !rect.gameObject.activeInHierarchy)
-					continue;
-				bool fIgnore = false;
-				foreach (Component comp in rect.GetComponents<Component>())
-				{
-					var ignorer = comp as ILayoutIgnorer;
-					var beh = comp as Behaviour;
-					if (ignorer != null && (beh == null || beh.isActiveAndEnabled) && ignorer.ignoreLayout)
-						fIgnore = true;
-				}
-				if (!fIgnore)
+				if (rect != null && rect.gameObject.activeInHierarchy)
 					m_RectChildren.Add(rect);
 			}
 		}

@@ -1,11 +1,11 @@
 // Stand-in for UnityEngine.UI's ScrollRect: the scroll position is kept as a normalized pair
-// (0,1 is the top left); setting it or scrolling raises onValueChanged. Content is not moved.
+// (0,1 is the top left); setting it raises onValueChanged. Content is not moved.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class ScrollRect : UIBehaviour, IScrollHandler
+	public class ScrollRect : UIBehaviour
 	{
 		[System.Serializable]
 		public class ScrollRectEvent : UnityEvent<Vector2> {}
@@ -24,13 +24,7 @@ namespace UnityEngine.UI
 		public bool horizontal { get { return m_Horizontal; } set { m_Horizontal = value; } }
 		public bool vertical { get { return m_Vertical; } set { m_Vertical = value; } }
 		public float scrollSensitivity { get { return m_ScrollSensitivity; } set { m_ScrollSensitivity = value; } }
-		public Vector2 velocity { get; set; }
 		public ScrollRectEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-
-		protected RectTransform viewRect
-		{
-			get { return m_Viewport != null ? m_Viewport : (RectTransform)transform; }
-		}
 
 		public Vector2 normalizedPosition
 		{
@@ -51,27 +45,6 @@ namespace UnityEngine.UI
 		{
 			get { return m_NormalizedPosition.y; }
 			set { normalizedPosition = new Vector2(m_NormalizedPosition.x, value); }
-		}
-
-		// moves by scrollDelta * scrollSensitivity units over the part of the content that
-		// overflows the view
-		public virtual void OnScroll(PointerEventData data)
-		{
-			if (!IsActive() || m_Content == null)
-				return;
-			Vector2 delta = data.scrollDelta;
-			delta.y *= -1f;
-			if (m_Vertical && !m_Horizontal && Mathf.Abs(delta.x) > Mathf.Abs(delta.y))
-				delta.y = delta.x;
-			if (m_Horizontal && !m_Vertical && Mathf.Abs(delta.y) > Mathf.Abs(delta.x))
-				delta.x = delta.y;
-			Vector2 overflow = m_Content.rect.size - viewRect.rect.size;
-			Vector2 pos = m_NormalizedPosition;
-			if (m_Horizontal && overflow.x > 0f)
-				pos.x -= delta.x * m_ScrollSensitivity / overflow.x;
-			if (m_Vertical && overflow.y > 0f)
-				pos.y -= delta.y * m_ScrollSensitivity / overflow.y;
-			normalizedPosition = pos;
 		}
 	}
 }

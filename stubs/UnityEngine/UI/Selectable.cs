@@ -39,8 +39,6 @@ namespace UnityEngine.UI
 		public Color pressedColor { get; set; }
 		public Color selectedColor { get; set; }
 		public Color disabledColor { get; set; }
-		public float colorMultiplier { get; set; }
-		public float fadeDuration { get; set; }
 
 		public static ColorBlock defaultColorBlock
 		{
@@ -52,15 +50,13 @@ namespace UnityEngine.UI
 					highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
 					pressedColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 1f),
 					selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-					disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f),
-					colorMultiplier = 1f,
-					fadeDuration = 0.1f
+					disabledColor = new Color(0.7843137f, 0.7843137f, 0.7843137f, 0.5019608f)
 				};
 			}
 		}
 	}
 
-	public class Selectable : UIBehaviour, IMoveHandler, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+	public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, ISelectHandler, IDeselectHandler
 	{
 		public enum Transition
 		{
@@ -266,31 +262,6 @@ namespace UnityEngine.UI
 		public virtual Selectable FindSelectableOnUp() { return FindExplicitOrNearest(m_Navigation.selectOnUp, new Vector3(0f, 1f, 0f), Navigation.Mode.Vertical); }
 		public virtual Selectable FindSelectableOnDown() { return FindExplicitOrNearest(m_Navigation.selectOnDown, new Vector3(0f, -1f, 0f), Navigation.Mode.Vertical); }
 
-		void Navigate(AxisEventData eventData, Selectable sel)
-		{
-			if (sel != null && sel.IsActive())
-				eventData.selectedObject = sel.gameObject;
-		}
-
-		public virtual void OnMove(AxisEventData eventData)
-		{
-			switch (eventData.moveDir)
-			{
-				case MoveDirection.Right:
-					Navigate(eventData, FindSelectableOnRight());
-					break;
-				case MoveDirection.Up:
-					Navigate(eventData, FindSelectableOnUp());
-					break;
-				case MoveDirection.Left:
-					Navigate(eventData, FindSelectableOnLeft());
-					break;
-				case MoveDirection.Down:
-					Navigate(eventData, FindSelectableOnDown());
-					break;
-			}
-		}
-
 		public virtual void OnPointerDown(PointerEventData eventData)
 		{
 			if (eventData.button != PointerEventData.InputButton.Left)
@@ -312,12 +283,6 @@ namespace UnityEngine.UI
 		public virtual void OnPointerEnter(PointerEventData eventData)
 		{
 			isPointerInside = true;
-			EvaluateAndTransitionToSelectionState();
-		}
-
-		public virtual void OnPointerExit(PointerEventData eventData)
-		{
-			isPointerInside = false;
 			EvaluateAndTransitionToSelectionState();
 		}
 

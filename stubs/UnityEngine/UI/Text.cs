@@ -32,7 +32,6 @@ namespace UnityEngine.UI
 				{
 					m_Text = value;
 					SetVerticesDirty();
-					SetLayoutDirty();
 				}
 			}
 		}
@@ -58,7 +57,6 @@ namespace UnityEngine.UI
 					return;
 				m_FontSize = value;
 				SetVerticesDirty();
-				SetLayoutDirty();
 			}
 		}
 
@@ -71,7 +69,6 @@ namespace UnityEngine.UI
 					return;
 				m_FontStyle = value;
 				SetVerticesDirty();
-				SetLayoutDirty();
 			}
 		}
 
@@ -84,7 +81,6 @@ namespace UnityEngine.UI
 					return;
 				m_Alignment = value;
 				SetVerticesDirty();
-				SetLayoutDirty();
 			}
 		}
 
@@ -114,16 +110,9 @@ namespace UnityEngine.UI
 			settings.font = font;
 			settings.fontSize = m_FontSize;
 			settings.fontStyle = m_FontStyle;
-			settings.color = color;
 			settings.lineSpacing = 1f;
-			settings.richText = true;
-			settings.textAnchor = m_Alignment;
 			settings.scaleFactor = pixelsPerUnit;
-			settings.pivot = rectTransform != null ? rectTransform.pivot : new Vector2(0.5f, 0.5f);
 			settings.horizontalOverflow = HorizontalWrapMode.Wrap;
-			settings.verticalOverflow = VerticalWrapMode.Truncate;
-			settings.updateBounds = false;
-			settings.generateOutOfBounds = true;
 			return settings;
 		}
 

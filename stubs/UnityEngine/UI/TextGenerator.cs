@@ -7,42 +7,22 @@ namespace UnityEngine
 	public struct TextGenerationSettings
 	{
 		public Font font;
-		public Color color;
 		public int fontSize;
 		public float lineSpacing;
-		public bool richText;
 		public float scaleFactor;
 		public FontStyle fontStyle;
-		public TextAnchor textAnchor;
-		public bool alignByGeometry;
-		public bool resizeTextForBestFit;
-		public int resizeTextMinSize;
-		public int resizeTextMaxSize;
-		public bool updateBounds;
-		public VerticalWrapMode verticalOverflow;
 		public HorizontalWrapMode horizontalOverflow;
 		public Vector2 generationExtents;
-		public Vector2 pivot;
-		public bool generateOutOfBounds;
 	}
 
 	public struct UIVertex
 	{
 		public Vector3 position;
-		public Vector3 normal;
-		public Color32 color;
-		public Vector2 uv0;
-		public Vector2 uv1;
-
-		public static UIVertex simpleVert = new UIVertex { normal = new Vector3(0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
 	}
 
 	public struct UILineInfo
 	{
 		public int startCharIdx;
-		public int height;
-		public float topY;
-		public float leading;
 	}
 
 	public sealed class TextGenerator
@@ -136,7 +116,7 @@ namespace UnityEngine
 			List<int> aryStart = LineStarts(str, settings, out advance);
 			float height = FontSize(settings) * Scale(settings) * (settings.lineSpacing > 0f ? settings.lineSpacing : 1f);
 			for (int iLine = 0; iLine < aryStart.Count; iLine++)
-				m_aryLine.Add(new UILineInfo { startCharIdx = aryStart[iLine], height = (int)height, topY = -iLine * height });
+				m_aryLine.Add(new UILineInfo { startCharIdx = aryStart[iLine] });
 
 			// one quad per character, from the top left; whitespace gets an empty quad
 			int iLineCur = 0;
@@ -157,9 +137,7 @@ namespace UnityEngine
 
 		void AddVert(float x, float y)
 		{
-			UIVertex vert = UIVertex.simpleVert;
-			vert.position = new Vector3(x, y, 0f);
-			m_aryVert.Add(vert);
+			m_aryVert.Add(new UIVertex { position = new Vector3(x, y, 0f) });
 		}
 
 		public bool PopulateWithErrors(string str, TextGenerationSettings settings, GameObject context)

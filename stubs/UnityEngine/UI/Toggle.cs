@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-	public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+	public class Toggle : Selectable, IPointerClickHandler
 	{
 		[System.Serializable]
 		public class ToggleEvent : UnityEvent<bool> {}
@@ -15,15 +15,6 @@ namespace UnityEngine.UI
 
 		[SerializeField] ToggleGroup m_Group;
 		[SerializeField] bool m_IsOn;
-
-		public ToggleGroup group
-		{
-			get { return m_Group; }
-			set
-			{
-				SetToggleGroup(value, true);
-			}
-		}
 
 		public bool isOn
 		{
@@ -39,21 +30,20 @@ namespace UnityEngine.UI
 		protected override void OnEnable()
 		{
 			base.OnEnable();
-			SetToggleGroup(m_Group, false);
+			SetToggleGroup(m_Group);
 		}
 
 		protected override void OnDisable()
 		{
-			SetToggleGroup(null, false);
+			SetToggleGroup(null);
 			base.OnDisable();
 		}
 
-		void SetToggleGroup(ToggleGroup newGroup, bool setMemberValue)
+		// joins newGroup (or none) without changing m_Group
+		void SetToggleGroup(ToggleGroup newGroup)
 		{
 			if (m_Group != null)
 				m_Group.UnregisterToggle(this);
-			if (setMemberValue)
-				m_Group = newGroup;
 			if (newGroup != null && IsActive())
 				newGroup.RegisterToggle(this);
 			if (newGroup != null && isOn && IsActive())
@@ -89,11 +79,6 @@ namespace UnityEngine.UI
 		{
 			if (eventData.button != PointerEventData.InputButton.Left)
 				return;
-			InternalToggle();
-		}
-
-		public virtual void OnSubmit(BaseEventData eventData)
-		{
 			InternalToggle();
 		}
 	}
