@@ -1,7 +1,8 @@
 // The start: does what the engine does when the game's first scene opens, and no more. It makes
 // the scene's two objects, then runs frames sixty times a second until the game quits (or Ctrl+C
-// closes it), or for --frames N frames as fast as it can. Each line typed on standard input names
-// a key (a KeyCode name) that is pressed on the next frame. --data DIR sets persistentDataPath.
+// closes it), or for --frames N frames as fast as it can. Each line typed on standard input is the
+// user's input (UserInput: a key, a held key, a click, typed text), taken on the next frame.
+// --data DIR sets persistentDataPath.
 // Every argument also reaches the game as its command line (Environment.GetCommandLineArgs).
 using System;
 using System.Collections.Concurrent;
@@ -11,7 +12,7 @@ using UnityEngine;
 
 static class Program
 {
-	static ConcurrentQueue<KeyCode> s_queueKey = new ConcurrentQueue<KeyCode>();
+	static ConcurrentQueue<string> s_queueLine = new ConcurrentQueue<string>();
 	static volatile bool s_fClose;
 
 	static void Main(string[] args)
@@ -35,18 +36,18 @@ static class Program
 			e.Cancel = true;
 			s_fClose = true;
 		};
-		Thread threadKeys = new Thread(ReadKeys);
-		threadKeys.IsBackground = true;
-		threadKeys.Start();
+		Thread threadInput = new Thread(ReadLines);
+		threadInput.IsBackground = true;
+		threadInput.Start();
 
 		Stopwatch stopwatch = Stopwatch.StartNew();
 		string strStack = null;
 		for (int nFrame = 0; nFrame != cFrame && !StandIn.quitRequested && !s_fClose; nFrame++)
 		{
-			KeyCode key;
-			while (s_queueKey.TryDequeue(out key))
-				StandIn.PressKey(key);
-			StandIn.Frame();
+			string strLine;
+			while (s_queueLine.TryDequeue(out strLine))
+				UserInput.Line(strLine);
+			UserInput.Frame();
 			// nothing is drawn, so the state stack is shown when it changes
 			if (GameStateMachine.StrStack() != strStack)
 			{
@@ -64,16 +65,10 @@ static class Program
 		Application.Quit();
 	}
 
-	static void ReadKeys()
+	static void ReadLines()
 	{
 		string str;
 		while ((str = Console.ReadLine()) != null)
-		{
-			KeyCode key;
-			if (Enum.TryParse(str.Trim(), true, out key) && Enum.IsDefined(typeof(KeyCode), key))
-				s_queueKey.Enqueue(key);
-			else if (str.Trim().Length > 0)
-				Debug.LogWarning("No key named " + str.Trim());
-		}
+			s_queueLine.Enqueue(str);
 	}
 }

@@ -27,7 +27,7 @@ namespace GameTests
 		static CombatManager EnterFight()
 		{
 			Assert.Equal("aaa_start", Waa.instance.waaid);
-			GameRunner.ClickElement("ratnest");
+			GameRunner.Click("ratnest");
 			Assert.True(FUntil(FPlayerChooses));
 			// the target is chosen on the manager's next update
 			GameRunner.Frames(1);

@@ -31,7 +31,7 @@ namespace GameTests
 		static void Ask(string strId, KeyCode keyOption)
 		{
 			WorldTests.EnterYard();
-			GameRunner.ClickElement(strId);
+			GameRunner.Click(strId);
 			for (int n = 0; n < 300 && !GameStateMachine.IsState(DialogState.NAME); n++)
 				StandIn.Frame();
 			GameRunner.Frames(5);

@@ -65,13 +65,13 @@ namespace GameTests
 			new GameObject("splash_screen", typeof(SplashScreen));
 			new GameObject("bootstraps", typeof(Bootstraps));
 			for (int n = 0; n < MAX_START_FRAMES && !GameStateMachine.IsState(TitleStateWaa.NAME); n++)
-				StandIn.Frame();
+				UserInput.Frame();
 		}
 
 		public static void Frames(int n)
 		{
 			for (int i = 0; i < n; i++)
-				StandIn.Frame();
+				UserInput.Frame();
 		}
 
 		/// <summary>
@@ -84,22 +84,28 @@ namespace GameTests
 		}
 
 		/// <summary>
-		/// Clicks the area's element as the user does: a frame for the pointer to come over the
-		/// world where the element shows, then it goes down, is held a tenth of a second, and comes
-		/// up.
+		/// The user's click, as the host takes it (UserInput): on the UI object of that name, or on
+		/// the area element of that id where it shows, at a point given as fractions of its
+		/// rectangle; then frames run until a click on the world has been let go.
 		/// </summary>
-		public static void ClickElement(string strId)
+		public static void Click(string strName, float fx = 0.5f, float fy = 0.5f)
 		{
-			// The shootables' last world tick is a static the game sets once a process; the engine's
-			// restart between tests takes time back to 0 but leaves it, so it goes back to its start.
+			// The shootables' last world tick is a static the game sets once a process; a test's
+			// new game takes the world's time back, so it goes back to its start, and a frame lets
+			// them see the pointer up before the press.
 			typeof(Shootable).GetField("s_tLastUpdate", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, -1.0);
 			Frames(1);
-			Element ele = Waa.instance.ElementForId(strId);
-			Vector3 posScreen = Waa.instance.worldCamera.WorldToScreenPoint(ele.shootable.bounds.center);
-			GameObject gobjWorld = UnityEngine.Object.FindObjectOfType<WorldInteraction>().gameObject;
-			UnityEngine.EventSystems.StandIn.Press(gobjWorld, posScreen);
-			Frames(6);
-			UnityEngine.EventSystems.StandIn.Release();
+			UserInput.Line(FormattableString.Invariant($"click {strName} {fx} {fy}"));
+			Frames(7);
+		}
+
+		/// <summary>
+		/// Types the text into the focused input field, as the host takes it; a frame runs.
+		/// </summary>
+		public static void Type(string str)
+		{
+			UserInput.Line("type " + str);
+			Frames(1);
 		}
 
 		/// <summary>
@@ -110,11 +116,10 @@ namespace GameTests
 		public static void NewGame()
 		{
 			Start();
-			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot();
-			Frames(2);
+			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot(); Frames(2);
 			Press(KeyCode.Return);
 			for (int n = 0; n < MAX_START_FRAMES && !(GameStateMachine.IsState(GameplayState.NAME) && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading); n++)
-				StandIn.Frame();
+				UserInput.Frame();
 			Frames(1);
 		}
 

@@ -45,9 +45,10 @@ namespace GameTests
 		{
 			GameRunner.Start();
 			Options options = OpenOptions();
-			options.masterLevelSlider.value = 40;
-			options.musicLevelSlider.value = 70;
-			options.dialogSpeedSlider.value = 2;
+			// a press on a slider sets the value where it lands
+			GameRunner.Click("masterLevelSlider", 0.4f, 0.5f);
+			GameRunner.Click("musicLevelSlider", 0.7f, 0.5f);
+			GameRunner.Click("dialogSpeedSlider", 1f, 0.5f);
 			Click.Click(options.closeButton.gameObject);
 			GameRunner.Frames(10);
 			Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());

@@ -28,7 +28,7 @@ namespace GameTests
 		// The shopkeeper, clicked; the player stands beside it, so its script runs at once.
 		static NpcStore OpenStore()
 		{
-			GameRunner.ClickElement("shop");
+			GameRunner.Click("shop");
 			GameRunner.Frames(10);
 			Assert.Equal("gameplay,store", GameStateMachine.StrStack());
 			return Screen<NpcStore>();

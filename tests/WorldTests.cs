@@ -139,7 +139,7 @@ namespace GameTests
 		public void ClickingAnElementWalksThePlayerThereThenRunsItsScript()
 		{
 			EnterYard();
-			GameRunner.ClickElement("sign");
+			GameRunner.Click("sign");
 			Assert.False(GameStateMachine.HasState(DialogState.NAME));
 			GameRunner.Frames(60);
 			// just short of the sign's reach (from 280), by half the player's width, its text shows
@@ -155,7 +155,7 @@ namespace GameTests
 		{
 			EnterYard();
 			Vector3 posMiddle = Waa.instance.ElementForId("bell").shootable.bounds.center;
-			GameRunner.ClickElement("bell");
+			GameRunner.Click("bell");
 			GameRunner.Frames(30);
 			// the bell (x 150, 40 high) was hit in its middle, where the pointer went down
 			Assert.Equal(150, MPlayer.instance.GetInt("rung_x"));

@@ -19,5 +19,6 @@ namespace UnityEngine.EventSystems
 		public bool dragging { get; set; }
 		public InputButton button { get; set; }
 		public GameObject pointerPress { get; set; }
+		public Camera pressEventCamera { get; set; }
 	}
 }

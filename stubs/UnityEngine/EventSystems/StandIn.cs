@@ -1,5 +1,8 @@
 // Test- and host-facing calls of the event system stand-in: a click as the engine's input module
-// would deliver it when the pointer presses and releases over an object.
+// would deliver it when the pointer presses and releases over an object, and typed characters,
+// which go to the selected input field as the engine's keyboard events do.
+using UnityEngine.UI;
+
 namespace UnityEngine.EventSystems
 {
 	public static class StandIn
@@ -9,7 +12,13 @@ namespace UnityEngine.EventSystems
 		// The pointer stays over go afterwards: no exit is sent.
 		public static void Click(GameObject go)
 		{
-			Press(go, Vector2.zero);
+			Click(go, Vector2.zero, null);
+		}
+
+		// the same, at a screen position seen through cam (null for an overlay canvas)
+		public static void Click(GameObject go, Vector2 position, Camera cam)
+		{
+			Press(go, position, cam);
 			Release();
 		}
 
@@ -18,12 +27,13 @@ namespace UnityEngine.EventSystems
 
 		// The pointer goes down over go at a screen position and stays down until Release, as a
 		// press held across frames: enter and down now, up and click at Release.
-		public static void Press(GameObject go, Vector2 position)
+		public static void Press(GameObject go, Vector2 position, Camera cam)
 		{
 			EventSystem es = EventSystem.current;
 			var ped = new PointerEventData();
 			ped.button = PointerEventData.InputButton.Left;
 			ped.position = position;
+			ped.pressEventCamera = cam;
 
 			for (Transform t = go.transform; t != null; t = t.parent)
 				ExecuteEvents.Execute(t.gameObject, ped, ExecuteEvents.pointerEnterHandler);
@@ -48,6 +58,18 @@ namespace UnityEngine.EventSystems
 			if (ped.pointerPress != null && ped.pointerPress == goClick)
 				ExecuteEvents.Execute(ped.pointerPress, ped, ExecuteEvents.pointerClickHandler);
 			ped.pointerPress = null;
+		}
+
+		// The characters go to the input field that has the focus; false when none has.
+		public static bool Type(string str)
+		{
+			EventSystem es = EventSystem.existing;
+			InputField inf = es != null && es.currentSelectedGameObject != null ? es.currentSelectedGameObject.GetComponent<InputField>() : null;
+			if (inf == null || !inf.isFocused)
+				return false;
+			foreach (char ch in str)
+				inf.Append(ch);
+			return true;
 		}
 	}
 }

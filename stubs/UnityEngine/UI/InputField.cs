@@ -99,6 +99,23 @@ namespace UnityEngine.UI
 				m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
 		}
 
+		// A typed character, at the end: none past the character limit, and each through the
+		// validator, which may change or drop it.
+		internal void Append(char ch)
+		{
+			if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
+				return;
+			if (m_LineType == LineType.SingleLine && (ch == '\n' || ch == '\t'))
+				return;
+			if (m_OnValidateInput != null)
+				ch = m_OnValidateInput(m_Text, m_Text.Length, ch);
+			if (ch == 0)
+				return;
+			m_Text += ch;
+			m_OnValueChanged.Invoke(m_Text);
+			UpdateLabel();
+		}
+
 		// focus comes on the next frame, as in the engine
 		public void ActivateInputField()
 		{

@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine.UI's Slider: a clamped value whose changes raise onValueChanged; the
-// fill and handle are not moved.
+// Stand-in for UnityEngine.UI's Slider: a clamped value whose changes raise onValueChanged; a
+// press on it sets the value at the pointer along its rectangle. The fill and handle are not moved.
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
@@ -76,6 +77,23 @@ namespace UnityEngine.UI
 		{
 			get { return m_OnValueChanged; }
 			set { m_OnValueChanged = value; }
+		}
+
+		// the value where the pointer is, along the slider's direction
+		public override void OnPointerDown(PointerEventData eventData)
+		{
+			if (!IsActive() || !IsInteractable() || eventData.button != PointerEventData.InputButton.Left)
+				return;
+			base.OnPointerDown(eventData);
+			RectTransform rt = (RectTransform)transform;
+			int nAxis = m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
+			Vector2 posLocal;
+			if (rt.rect.size[nAxis] <= 0 || !RectTransformUtility.ScreenPointToLocalPointInRectangle(rt, eventData.position, eventData.pressEventCamera, out posLocal))
+				return;
+			float f = Mathf.Clamp01((posLocal - rt.rect.position)[nAxis] / rt.rect.size[nAxis]);
+			if (m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom)
+				f = 1f - f;
+			Set(Mathf.Lerp(minValue, maxValue, f));
 		}
 
 		float ClampValue(float input)
