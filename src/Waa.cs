@@ -252,8 +252,10 @@ public class Waa : MonoBehaviour
 		PlayerController pc = PlayerController.instance;
 		if (pc == null || ele == null)
 			return false;
+		// The player's box touching the trigger counts, as the approach spot beside it expects.
 		PathMesh.Mm mm;
-		return ele.FGetTrigger(out mm) && mm.FContains(pc.transform.position.Xz());
+		Vector2 pos = pc.transform.position.Xz();
+		return ele.FGetTrigger(out mm) && mm.FTouches(new PathMesh.Mm { min = pos - pc.playerSize * 0.5f, max = pos + pc.playerSize * 0.5f });
 	}
 
 	public static void RunElementScript(Element ele)
@@ -713,7 +715,7 @@ public class Waa : MonoBehaviour
 				continue;
 
 			PathMesh.Mm mm;
-			bool fInTrigger = ele.condition && ele.FGetTrigger(out mm) && mm.FContains(posPlayer);
+			bool fInTrigger = ele.condition && FIsPlayerTriggering(ele);
 			// The volume is the footprint its volume flags give it, else the trigger.
 			bool fIn = ele.condition && ele.FGetVolume(out mm) ? mm.FContains(posPlayer) : fInTrigger;
 			if (fIn != ele.isTriggered)

@@ -6,7 +6,7 @@ namespace GameTests
 	using Xunit;
 
 	/// <summary>
-	/// Dialog and prompts, reached by clicking the yard's teller (x 700), popper (x 750) and asker (x 800).
+	/// Dialog and prompts, reached by clicking the yard's teller (x 700), popper (x 750) and asker (x 850).
 	/// </summary>
 	public class DialogTests
 	{
@@ -132,6 +132,29 @@ namespace GameTests
 			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
 			GameRunner.Frames(5);
 			Assert.Equal(strExpected, MPlayer.instance.GetString("nickname"));
+		}
+
+		// Once answered, the asker is asked again (Space at the element) and the name prompt opens again.
+		[Fact]
+		public void TextPromptOpensAgainAfterAnAnswer()
+		{
+			Ask("asker", KeyCode.Alpha1);
+			DialogPrompt prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
+			prompt.input.text = "Sam";
+			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			GameRunner.Frames(5);
+
+			GameRunner.Press(KeyCode.Space);
+			GameRunner.Frames(5);
+			Assert.True(GameStateMachine.IsState(DialogState.NAME));
+			GameRunner.Press(KeyCode.Alpha1);
+			GameRunner.Frames(5);
+			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
+			prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
+			prompt.input.text = "Kim";
+			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			GameRunner.Frames(5);
+			Assert.Equal("Kim", MPlayer.instance.GetString("nickname"));
 		}
 
 		[Fact]
