@@ -68,7 +68,7 @@ public class CombatState : GameState
     /// </summary>
     public override bool FTryGetWaareq(ref WaaRequest waareq) {
         waareq.waaid = m_waaid;
-        waareq.flags = WaaRequestFlags.FadeUI | WaaRequestFlags.SuppressTitleCard;
+        waareq.flags = WaaRequestFlags.FadeUI | WaaRequestFlags.HideURT;
         waareq.uid = m_uid;
         return true;
     }

@@ -37,4 +37,9 @@ public enum WaaRequestFlags
     Save = 0x0010,
 
     NoHdr = 0x0020,
+
+    /// <summary>
+    /// Asks for the URT to be hidden. Nothing in the game shows a URT, so a load does nothing with it.
+    /// </summary>
+    HideURT = 0x0040,
 }
