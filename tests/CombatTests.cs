@@ -3,6 +3,7 @@ namespace GameTests
 	using System;
 	using System.Linq;
 	using UnityEngine;
+	using UnityEngine.UI;
 	using Xunit;
 
 	public class CombatTests
@@ -90,6 +91,22 @@ namespace GameTests
 			Assert.Equal(1, MPlayer.instance.GetInt("rat_fight"));
 			Assert.Equal("You throw a rock.", CombatLog.lines.Last());
 			Assert.Equal(1, MPlayer.instance.CItem("rock"));
+		}
+
+		// The secondary action key (Delete) opens the log panel with the fight's lines, and closes it.
+		[Fact]
+		public void DeleteKeyOpensTheCombatLog()
+		{
+			GameRunner.NewGame();
+			EnterFight();
+			Text text = UnityEngine.Object.FindObjectOfType<CombatLog>().logText;
+			Assert.False(text.gameObject.activeInHierarchy);
+
+			GameRunner.Press(KeyCode.Delete);
+			Assert.True(text.gameObject.activeInHierarchy);
+			Assert.Equal("A rat comes at you.", text.text);
+			GameRunner.Press(KeyCode.Delete);
+			Assert.False(text.gameObject.activeInHierarchy);
 		}
 
 		[Fact]
