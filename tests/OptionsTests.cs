@@ -101,7 +101,9 @@ namespace GameTests
 			Click.Click(options.keyboardButton.gameObject);
 			Assert.True(GameStateMachine.IsState(KeyboardOptionsState.NAME));
 			KeyboardOptions keyopts = UnityEngine.Object.FindObjectOfType<KeyboardOptions>();
-			keyopts.keymapDropdown.value = keyopts.keymapDropdown.options.FindIndex(od => od.text == "arrows");
+			// the list opens over the menus and the entry is clicked where the user sees it
+			Click.Click(keyopts.keymapDropdown.gameObject);
+			Click.Click(Array.Find(keyopts.keymapDropdown.dropdown.GetComponentsInChildren<Text>(), text => text.text == "arrows").gameObject);
 			Assert.Equal("arrows", MPermaflags.keymapping);
 			Click.Click(keyopts.closeButton.gameObject);
 			GameRunner.Frames(2);
@@ -172,6 +174,10 @@ namespace GameTests
 			Click.Click(UnityEngine.Object.FindObjectOfType<RemapKeys>().confirmButton.gameObject);
 			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
 			Assert.Equal("default", MPermaflags.keymapping);
+			// the confirm key answers yes: saved, and back at the keyboard options
+			GameRunner.Press(KeyCode.Return);
+			Assert.True(GameStateMachine.IsState(KeyboardOptionsState.NAME));
+			Assert.Equal("default - Custom", MPermaflags.keymapping);
 		}
 
 		[Fact]
@@ -185,6 +191,8 @@ namespace GameTests
 			Assert.False(omo.GetComponent<Toggle>().isOn);
 			omo.GetComponent<Toggle>().isOn = true;
 			Assert.True(OptionsMenuOption.FIsOptionOn("hints"));
+			GameRunner.Press(KeyCode.Escape);
+			Assert.Equal(GameplayState.NAME, GameStateMachine.StrStack());
 
 			GameRunner.StartKeepingData();
 			Assert.True(OptionsMenuOption.FIsOptionOn("hints"));

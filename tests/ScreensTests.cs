@@ -156,6 +156,23 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void NoOnSellingTheWornCapLeavesTheStoreOpen()
+		{
+			MPlayer player = NewGame();
+			GameRunner.Press(KeyCode.I);
+			GameRunner.Press(KeyCode.DownArrow);
+			UnityEngine.EventSystems.StandIn.Click(Screen<Inventory>().equipButton.gameObject);
+			GameRunner.Press(KeyCode.I);
+			NpcStore store = OpenStore();
+			Row(store.playerItemParent, "cap").Select();
+			GameRunner.Press(KeyCode.Return);
+			Assert.Equal("Really sell this?", Screen<ConfirmDialog>().titleText.text);
+			GameRunner.Press(KeyCode.Backspace);
+			Assert.Equal("gameplay,store", GameStateMachine.StrStack());
+			Assert.Equal(1, player.CItem("cap"));
+		}
+
+		[Fact]
 		public void PurchaseThePlayerCannotAffordIsRefused()
 		{
 			MPlayer player = NewGame();

@@ -10,8 +10,12 @@ namespace UnityEngine
 {
 	internal static class Lifecycle
 	{
-		// behaviours that got Awake and are not destroyed, in that order
+		// behaviours that got Awake and are not destroyed: by execution order, then in the order they woke
 		static List<MonoBehaviour> s_rgmb = new List<MonoBehaviour>();
+		// The project's Script Execution Order settings (kept with the project, not in its scripts):
+		// Controls reads the input first each frame, so a press that one script uses is used for all
+		// the others in that frame. A script not listed runs at 0.
+		static Dictionary<string, int> s_mpStrNOrder = new Dictionary<string, int> { { "Controls", -100 } };
 		static List<Coroutine> s_rgco = new List<Coroutine>();
 		static List<Object> s_rgobjDestroy = new List<Object>();
 		static Dictionary<(Type, string), MethodInfo> s_mpMethod = new Dictionary<(Type, string), MethodInfo>();
@@ -47,6 +51,12 @@ namespace UnityEngine
 			}
 		}
 
+		static int NOrder(MonoBehaviour mb)
+		{
+			int n;
+			return s_mpStrNOrder.TryGetValue(mb.GetType().FullName, out n) ? n : 0;
+		}
+
 		static bool FRunning(MonoBehaviour mb)
 		{
 			return !mb.m_fDestroyed && mb.m_fEnableSent;
@@ -61,7 +71,8 @@ namespace UnityEngine
 			if (!mb.m_fAwoken)
 			{
 				mb.m_fAwoken = true;
-				s_rgmb.Add(mb);
+				int nOrder = NOrder(mb);
+				s_rgmb.Insert(s_rgmb.FindLastIndex(mbPrev => NOrder(mbPrev) <= nOrder) + 1, mb);
 				Send(mb, "Awake");
 			}
 			if (mb.m_fEnabled && !mb.m_fEnableSent && !mb.m_fDestroyed && mb.m_gobj.isLive)
