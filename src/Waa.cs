@@ -252,8 +252,10 @@ public class Waa : MonoBehaviour
 		PlayerController pc = PlayerController.instance;
 		if (pc == null || ele == null)
 			return false;
+		// The player's footprint, not its middle: a walk to an element ends with it a unit inside the trigger.
 		PathMesh.Mm mm;
-		return ele.FGetTrigger(out mm) && mm.FContains(pc.transform.position.Xz());
+		Vector2 pos = pc.transform.position.Xz();
+		return ele.FGetTrigger(out mm) && mm.FTouches(new PathMesh.Mm { min = pos - pc.playerSize * 0.5f, max = pos + pc.playerSize * 0.5f });
 	}
 
 	public static void RunElementScript(Element ele)

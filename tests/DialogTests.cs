@@ -97,6 +97,12 @@ namespace GameTests
 			Assert.Equal(typeof(Popup), handler.GetType());
 			Assert.Equal("A popup.", StrSaid((Dialog)handler));
 			Assert.False(ClockState.IsPaused(Clock.World));
+			// it stays while the player stands where the walk ended, and its option is taken
+			GameRunner.Frames(180);
+			Assert.Same(handler, ScriptContext.ShandlerCur());
+			GameRunner.Press(KeyCode.Alpha1);
+			GameRunner.Frames(5);
+			Assert.Equal(1, MPlayer.instance.GetInt("talk_done"));
 		}
 
 		[Fact]

@@ -110,7 +110,7 @@ namespace GameTests
 		public static void NewGame()
 		{
 			Start();
-			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot();
+			ClickElement("new_game");
 			Frames(2);
 			Press(KeyCode.Return);
 			for (int n = 0; n < MAX_START_FRAMES && !(GameStateMachine.IsState(GameplayState.NAME) && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading); n++)

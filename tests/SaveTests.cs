@@ -31,11 +31,6 @@ namespace GameTests
 			return GameStateMachine.StrStack() == TitleStateWaa.NAME && !Waa.instance.isLoadingOrGoingToLoad;
 		}
 
-		static void ClickElement(string strId)
-		{
-			Waa.instance.ElementForId(strId).shootable.FakeOnShoot();
-		}
-
 		static string SaveFile(string strSaveid)
 		{
 			return Path.Combine(GameRunner.dataPath, strSaveid + ".json");
@@ -50,7 +45,7 @@ namespace GameTests
 		// A second character: from the title, new game again with the first class.
 		static string NewGameFromTitle()
 		{
-			ClickElement("new_game");
+			GameRunner.ClickElement("new_game");
 			GameRunner.Frames(2);
 			GameRunner.Press(KeyCode.Return);
 			FramesUntil(() => FPlaying("aaa_start"));
@@ -80,7 +75,7 @@ namespace GameTests
 		public void NewGameChoosesTheClickedClassAndPlaysInTheStartArea()
 		{
 			GameRunner.Start();
-			ClickElement("new_game");
+			GameRunner.ClickElement("new_game");
 			GameRunner.Frames(2);
 			Assert.True(GameStateMachine.IsState(ChooseClassState.NAME));
 			ChooseClass cc = UnityEngine.Object.FindObjectOfType<ChooseClass>();
@@ -284,10 +279,7 @@ namespace GameTests
 			try
 			{
 				GameRunner.Start();
-				ClickElement("quit");
-				Assert.False(StandIn.quitRequested);
-				// quitgame waits for the next frame
-				GameRunner.Frames(1);
+				GameRunner.ClickElement("quit");
 				Assert.True(StandIn.quitRequested);
 				Assert.True(File.Exists(Path.Combine(GameRunner.dataPath, "permaflags.json")));
 			}

@@ -135,6 +135,18 @@ namespace GameTests
 			Assert.Equal("Yard", tc.text.text);
 		}
 
+		// The title's new-game element (in NewGame) and then the start area's door are clicked where they show.
+		[Fact]
+		public void ClickingTheDoorWalksThePlayerThroughIt()
+		{
+			GameRunner.NewGame();
+			GameRunner.ClickElement("yard_door");
+			for (int n = 0; n < 900 && Waa.instance.waaid != "yard"; n++)
+				StandIn.Frame();
+			Assert.Equal("yard", Waa.instance.waaid);
+			Assert.InRange(posPlayer.x, 99f, 101f);
+		}
+
 		[Fact]
 		public void ClickingAnElementWalksThePlayerThereThenRunsItsScript()
 		{
