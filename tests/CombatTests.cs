@@ -24,10 +24,10 @@ namespace GameTests
 
 		// The start area's rat nest is clicked (the player walks over and its script, startfight,
 		// runs), and frames run until the player chooses an action in the arena.
-		static CombatManager EnterFight()
+		static CombatManager EnterFight(string strNest = "ratnest")
 		{
 			Assert.Equal("aaa_start", Waa.instance.waaid);
-			GameRunner.ClickElement("ratnest");
+			GameRunner.ClickElement(strNest);
 			Assert.True(FUntil(FPlayerChooses));
 			// the target is chosen on the manager's next update
 			GameRunner.Frames(1);
@@ -96,9 +96,8 @@ namespace GameTests
 		public void LosingTheFightRunsTheLoseNode()
 		{
 			GameRunner.NewGame();
-			// a rat strong enough to take all the player's hp in one bite
-			ModelManager.GetActor("rat").SetInt("muscle", 6);
-			EnterFight();
+			// the big nest's rat takes all the player's hp in one bite
+			EnterFight("bignest");
 
 			GameRunner.Press(KeyCode.Return);
 			Assert.True(FUntil(FBackInWorld));

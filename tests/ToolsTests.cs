@@ -12,40 +12,30 @@ namespace GameTests
 		[Fact]
 		public void SoundTestListsTheBankEventsAndPlaysAndStopsTheChosenOne()
 		{
-			// a bank file names the events it holds; banks load at start-up
-			string strBank = Path.Combine(Application.streamingAssetsPath, "UI.bank");
-			Directory.CreateDirectory(Application.streamingAssetsPath);
-			File.WriteAllLines(strBank, new[] { "event:/ui/click", "event:/ui/menu/open", "event:/music/title" });
-			try
-			{
-				GameRunner.Start();
-				GameStateMachine.Push(new SoundTestState());
-				GameRunner.Frames(2);
-				SoundTester tester = Object.FindObjectOfType<SoundTester>();
-				Assert.Equal(TitleStateWaa.NAME + "," + SoundTestState.NAME, GameStateMachine.StrStack());
-				Assert.Equal("[none]", tester.playingTitle.text);
+			// the shipped bank files name the events they hold (music and UI); banks load at start-up
+			GameRunner.Start();
+			GameStateMachine.Push(new SoundTestState());
+			GameRunner.Frames(2);
+			SoundTester tester = Object.FindObjectOfType<SoundTester>();
+			Assert.Equal(TitleStateWaa.NAME + "," + SoundTestState.NAME, GameStateMachine.StrStack());
+			Assert.Equal("[none]", tester.playingTitle.text);
 
-				// open the first folder (music), step down to its event and play it
-				GameRunner.Press(KeyCode.RightArrow);
-				GameRunner.Press(KeyCode.DownArrow);
-				GameRunner.Press(KeyCode.Return);
-				EventInstance evt = tester.m_evtPlaying;
-				evt.getDescription(out EventDescription desc);
-				desc.getPath(out string strPath);
-				Assert.Equal("event:/music/title", strPath);
-				Assert.Equal("title", tester.playingTitle.text);
-				evt.getPlaybackState(out PLAYBACK_STATE state);
-				Assert.Equal(PLAYBACK_STATE.PLAYING, state);
+			// open the first folder (music), step down to its event and play it
+			GameRunner.Press(KeyCode.RightArrow);
+			GameRunner.Press(KeyCode.DownArrow);
+			GameRunner.Press(KeyCode.Return);
+			EventInstance evt = tester.m_evtPlaying;
+			evt.getDescription(out EventDescription desc);
+			desc.getPath(out string strPath);
+			Assert.Equal("event:/music/title", strPath);
+			Assert.Equal("title", tester.playingTitle.text);
+			evt.getPlaybackState(out PLAYBACK_STATE state);
+			Assert.Equal(PLAYBACK_STATE.PLAYING, state);
 
-				// Escape closes the test and stops the sound
-				GameRunner.Press(KeyCode.Escape);
-				Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
-				Assert.False(evt.isValid());
-			}
-			finally
-			{
-				File.Delete(strBank);
-			}
+			// Escape closes the test and stops the sound
+			GameRunner.Press(KeyCode.Escape);
+			Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
+			Assert.False(evt.isValid());
 		}
 
 		[Fact]
@@ -145,7 +135,7 @@ namespace GameTests
 			// the options menu's toggle runs set with a counted run, which makes the badge look again
 			ScriptContext.RunScript("options", ScriptRunFlags.IncrementRunCount, "lib_options", "set", "flag", "speedrunner", "value", "1");
 			GameRunner.Frames(2);
-			Assert.Equal("Speedrun Pat", overlay.text.text);
+			Assert.Equal("Pat " + MPlayer.instance.timePlayed, overlay.text.text);
 		}
 
 		[Fact]
