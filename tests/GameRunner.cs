@@ -116,7 +116,7 @@ namespace GameTests
 		public static void NewGame()
 		{
 			Start();
-			Waa.instance.ElementForId("new_game").shootable.FakeOnShoot(); Frames(2);
+			Click("new_game");
 			Press(KeyCode.Return);
 			for (int n = 0; n < MAX_START_FRAMES && !(GameStateMachine.IsState(GameplayState.NAME) && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad && !FadeState.isFading); n++)
 				UserInput.Frame();
