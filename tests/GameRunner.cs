@@ -100,6 +100,15 @@ namespace GameTests
 		}
 
 		/// <summary>
+		/// Holds the key down for that long, as the host takes it; frames run until it is up.
+		/// </summary>
+		public static void Hold(KeyCode key, float sec)
+		{
+			UserInput.Line(FormattableString.Invariant($"hold {key} {sec}"));
+			Frames(Mathf.RoundToInt(sec / StandIn.frameTime) + 1);
+		}
+
+		/// <summary>
 		/// Types the text into the focused input field, as the host takes it; a frame runs.
 		/// </summary>
 		public static void Type(string str)

@@ -196,10 +196,7 @@ namespace GameTests
 			MPlayer.instance.AddItem("stick", 2, TFN.Nil);
 			MPlayer.instance.SetInt("digs", 7);
 			// a walk to the right
-			StandIn.SetKey(KeyCode.D, true);
-			GameRunner.Frames(20);
-			StandIn.SetKey(KeyCode.D, false);
-			GameRunner.Frames(1);
+			GameRunner.Hold(KeyCode.D, 0.33f);
 			Vector3 posWalked = PlayerController.instance.transform.position;
 			Assert.True(posWalked.x > 200);
 
