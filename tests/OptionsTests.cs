@@ -70,6 +70,19 @@ namespace GameTests
 		}
 	
 		[Fact]
+		public void CombatAudioToggleSwitchesOffAndOnByClicks()
+		{
+			GameRunner.Start();
+			Options options = OpenOptions();
+			Assert.True(options.combatAudioToggle.isOn);
+			Click.Click(options.combatAudioToggle.gameObject);
+			Assert.False(options.combatAudioToggle.isOn);
+			Assert.True(MPermaflags.combatAudioDisabled);
+			Click.Click(options.combatAudioToggle.gameObject);
+			Assert.False(MPermaflags.combatAudioDisabled);
+		}
+
+		[Fact]
 		public void VideoOptionsChangeResolutionVsyncAndNightMode()
 		{
 			GameRunner.Start();

@@ -2,8 +2,9 @@
 // prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component",
 // "a/b" for a grandchild, an empty name for the root itself; a reference field is bound to the
 // child named after it; "child.event -> Component.Method" or "...Method(arg)" makes a persistent call
-// of that event to the prefab's component; "child.field = value" sets a plain field) or else a
-// blank placeholder holding the requested component; missing art is a blank object. An object holding a UI component has a RectTransform, as under a canvas.
+// of that event to the prefab's component; "child.field = value" sets a plain field, an array's
+// count of entries, or a reference to the object at that path; a reference left empty is null) or
+// else a blank placeholder holding the requested component; missing art is a blank object. An object holding a UI component has a RectTransform, as under a canvas.
 // A StateMachineBehaviour type listed on an object is a behaviour of its Animator's controller.
 // Prefabs are kept out of the scene until instantiated. Each path loads once.
 using System;
@@ -104,7 +105,7 @@ namespace UnityEngine
 				if (typeComp == null)
 					return gobj;
 				Component comp = gobj.GetComponentInChildren(typeComp, true);
-				if (comp == null && !typeComp.IsAbstract)
+				if (comp == null && !typeComp.IsAbstract && !File.Exists(FullPath(path) + ".prefab"))
 				{
 					comp = AddToPrefab(gobj, typeComp);
 					FillPlaceholders(comp, comp, 1);
@@ -170,7 +171,7 @@ namespace UnityEngine
 			}
 			// once every line is read, so that a reference can find a child listed after it
 			foreach (Component comp in rgcomp)
-				FillPlaceholders(comp, comp, 1);
+				FillPlaceholders(comp, comp, 0);
 			foreach (string str in rgstrMember)
 			{
 				if (!(str.Contains("->") ? FAddPersistentCall(gobjRoot, str) : FSetField(gobjRoot, str)))
@@ -234,7 +235,9 @@ namespace UnityEngine
 			return false;
 		}
 
-		// "child.field = value": a plain (string, number, bool, enum) field of one of the child's components.
+		// "child.field = value": a plain (string, number, bool, enum) field of one of the child's
+		// components, the count of an array's entries, or for a reference the path of an object
+		// under the root.
 		static bool FSetField(GameObject gobjRoot, string str)
 		{
 			int ichEq = str.IndexOf('=');
@@ -248,7 +251,28 @@ namespace UnityEngine
 				if (fi != null)
 				{
 					string strValue = str.Substring(ichEq + 1).Trim();
-					fi.SetValue(comp, fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, strValue) : Convert.ChangeType(strValue, fi.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+					if (fi.FieldType.IsArray)
+					{
+						// an array of entries: as many as the value says, each filled as the component is
+						Array rg = Array.CreateInstance(fi.FieldType.GetElementType(), int.Parse(strValue));
+						for (int i = 0; i < rg.Length; i++)
+						{
+							object objEntry = Activator.CreateInstance(fi.FieldType.GetElementType());
+							FillPlaceholders(objEntry, comp, 0);
+							rg.SetValue(objEntry, i);
+						}
+						fi.SetValue(comp, rg);
+					}
+					else if (typeof(Object).IsAssignableFrom(fi.FieldType))
+					{
+						// a reference: the object at that path under the root, or its component
+						Transform transTo = strValue.Length == 0 ? gobjRoot.transform : gobjRoot.transform.Find(strValue);
+						if (transTo == null)
+							return false;
+						fi.SetValue(comp, fi.FieldType == typeof(GameObject) ? (object)transTo.gameObject : transTo.GetComponent(fi.FieldType));
+					}
+					else
+						fi.SetValue(comp, fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, strValue) : Convert.ChangeType(strValue, fi.FieldType, System.Globalization.CultureInfo.InvariantCulture));
 					return true;
 				}
 			}
@@ -287,8 +311,9 @@ namespace UnityEngine
 		}
 
 		// Gives the empty serialized fields of the component (or of an entry it holds) what the engine
-		// would: blank objects (as children of its object) for engine references, empty arrays, lists
-		// and strings. The blank components get the same, one level further.
+		// would: empty arrays, lists and strings, a reference the child named after it; at level 0 (a
+		// shipped prefab) any other reference stays null, while a blank prefab gets blank objects (as
+		// children of its object), and the blank components get the same, one level further.
 		static void FillPlaceholders(object objTarget, Component comp, int nLevel)
 		{
 			for (Type type = objTarget.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Behaviour) && type != typeof(Component); type = type.BaseType)
@@ -309,6 +334,8 @@ namespace UnityEngine
 			Type type = fi.FieldType;
 			if (type == typeof(string))
 				return "";
+			if (type.IsArray && nLevel == 0)
+				return Array.CreateInstance(type.GetElementType(), 0);
 			if (type.IsArray)
 			{
 				// entries of a [Serializable] type holding engine references: one blank entry, as a
@@ -342,8 +369,8 @@ namespace UnityEngine
 				if (compNamed != null)
 					return compNamed;
 			}
-			// a blank one of an abstract type cannot be made
-			if (type.IsAbstract)
+			// a shipped prefab leaves it null; a blank one of an abstract type cannot be made
+			if (type.IsAbstract || nLevel == 0)
 				return null;
 			GameObject gobj = new GameObject(fi.Name);
 			gobj.transform.SetParent(comp.transform, false);
