@@ -93,6 +93,18 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void ArrowKeysMoveBetweenTheActions()
+		{
+			GameRunner.NewGame();
+			EnterFight();
+			Assert.Equal("hit", CombatActionButton.selected.action_id);
+			GameRunner.Press(KeyCode.RightArrow);
+			Assert.Equal("smash", CombatActionButton.selected.action_id);
+			GameRunner.Press(KeyCode.LeftArrow);
+			Assert.Equal("hit", CombatActionButton.selected.action_id);
+		}
+
+		[Fact]
 		public void LosingTheFightRunsTheLoseNode()
 		{
 			GameRunner.NewGame();

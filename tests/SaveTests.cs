@@ -150,6 +150,23 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void DeletingASaveIsConfirmedByClickingYes()
+		{
+			// the load menu opens with two saves
+			GameRunner.NewGame();
+			File.Copy(SaveFile(SavedGame.StrLastSaved()), SaveFile("save_copy"));
+			GameRunner.StartKeepingData();
+			GameRunner.Press(KeyCode.L);
+			LoadMenu menu = UnityEngine.Object.FindObjectOfType<LoadMenu>();
+			LoadMenuItem item = menu.contentParent.GetChild(0).GetComponent<LoadMenuItem>();
+			UnityEngine.EventSystems.StandIn.Click(item.deleteButton.gameObject);
+			Assert.True(GameStateMachine.IsState(ConfirmState.NAME));
+			UnityEngine.EventSystems.StandIn.Click(UnityEngine.Object.FindObjectOfType<ConfirmDialog>().yesButton);
+			Assert.False(File.Exists(SaveFile(item.saveFile)));
+			Assert.Equal(1, menu.contentParent.childCount);
+		}
+
+		[Fact]
 		public void DamagedSaveIsRefusedAndTheOthersStillList()
 		{
 			GameRunner.NewGame();

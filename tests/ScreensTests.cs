@@ -156,6 +156,17 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void ClickingTheTransactButtonBuysTheClickedItem()
+		{
+			MPlayer player = NewGame();
+			NpcStore store = OpenStore();
+			UnityEngine.EventSystems.StandIn.Click(Row(store.storeItemParent, "bread").gameObject);
+			UnityEngine.EventSystems.StandIn.Click(store.transactButton.gameObject);
+			Assert.Equal(5, player.meat);
+			Assert.Equal(3, player.CItem("bread"));
+		}
+
+		[Fact]
 		public void PurchaseThePlayerCannotAffordIsRefused()
 		{
 			MPlayer player = NewGame();

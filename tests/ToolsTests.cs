@@ -72,9 +72,12 @@ namespace GameTests
 			Assert.Equal("wave", asm.stateName);
 		}
 
-		// the user clicks the list row showing str
+		// the user clicks the list's field, types str there to search, and clicks the row showing it
 		static void ClickRow(SmartDropDown dd, string str)
 		{
+			UnityEngine.EventSystems.StandIn.Click(dd.inputField.gameObject);
+			GameRunner.Frames(1);
+			dd.inputField.text = str;
 			foreach (Transform trans in dd.itemParent)
 			{
 				if (trans.GetComponentInChildren<Text>(true).text == str)

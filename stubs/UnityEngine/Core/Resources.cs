@@ -2,8 +2,9 @@
 // prefab is a shipped text file (<path>.prefab, one child a line: "name: Component, Component",
 // "a/b" for a grandchild, an empty name for the root itself; a reference field is bound to the
 // child named after it; "child.event -> Component.Method" or "...Method(arg)" makes a persistent call
-// of that event to the prefab's component; "child.field = value" sets a plain field, an array's
-// count of entries, or a reference to the object at that path; a reference left empty is null) or
+// of that event to the nearest such component above the child, else the prefab's first;
+// "child.field = value" sets a plain field, an array's count of entries, a reference to the object
+// at that path, or a vector property ("x y"); a reference left empty is null) or
 // else a blank placeholder holding the requested component; missing art is a blank object. An object holding a UI component has a RectTransform, as under a canvas.
 // A StateMachineBehaviour type listed on an object is a behaviour of its Animator's controller.
 // Prefabs are kept out of the scene until instantiated. Each path loads once.
@@ -199,7 +200,8 @@ namespace UnityEngine
 		}
 
 		// "child.event -> Component.Method": the event is a field or property of one of the child's
-		// components; the target is the prefab's first component of that type.
+		// components; the target is the nearest component of that type above it (or on it), else
+		// the prefab's first.
 		static bool FAddPersistentCall(GameObject gobjRoot, string str)
 		{
 			int ichArrow = str.IndexOf("->");
@@ -217,8 +219,14 @@ namespace UnityEngine
 			Transform trans = MemberOwner(gobjRoot, strFrom, out strEvent);
 			int ichTo = strTo.LastIndexOf('.');
 			Type typeTarget = ichTo < 0 ? null : FindType(strTo.Substring(0, ichTo));
-			Component compTarget = typeTarget == null ? null : gobjRoot.GetComponentInChildren(typeTarget, true);
-			if (trans == null || compTarget == null)
+			if (trans == null || typeTarget == null)
+				return false;
+			Component compTarget = null;
+			for (Transform transUp = trans; transUp != null && compTarget == null; transUp = transUp.parent)
+				compTarget = transUp.GetComponent(typeTarget);
+			if (compTarget == null)
+				compTarget = gobjRoot.GetComponentInChildren(typeTarget, true);
+			if (compTarget == null)
 				return false;
 			foreach (Component comp in trans.GetComponents<Component>())
 			{
@@ -236,8 +244,8 @@ namespace UnityEngine
 		}
 
 		// "child.field = value": a plain (string, number, bool, enum) field of one of the child's
-		// components, the count of an array's entries, or for a reference the path of an object
-		// under the root.
+		// components, the count of an array's entries, for a reference the path of an object under
+		// the root, or a vector property ("x y").
 		static bool FSetField(GameObject gobjRoot, string str)
 		{
 			int ichEq = str.IndexOf('=');
@@ -273,6 +281,14 @@ namespace UnityEngine
 					}
 					else
 						fi.SetValue(comp, fi.FieldType.IsEnum ? Enum.Parse(fi.FieldType, strValue) : Convert.ChangeType(strValue, fi.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+					return true;
+				}
+				// a vector property, such as a RectTransform's sizeDelta, pivot or anchoredPosition: "x y"
+				PropertyInfo pi = comp.GetType().GetProperty(strField);
+				if (pi != null && pi.PropertyType == typeof(Vector2))
+				{
+					string[] rgstr = str.Substring(ichEq + 1).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+					pi.SetValue(comp, new Vector2(float.Parse(rgstr[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(rgstr[1], System.Globalization.CultureInfo.InvariantCulture)));
 					return true;
 				}
 			}

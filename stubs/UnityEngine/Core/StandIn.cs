@@ -35,12 +35,14 @@ namespace UnityEngine
 		public static bool quitRequested { get; set; }
 
 		// Advances time by frameTime and runs one frame: Start, Update, coroutines,
-		// LateUpdate, then the objects destroyed during the frame go.
+		// LateUpdate, then the objects destroyed during the frame go; then the layouts marked for
+		// rebuild are laid out.
 		public static void Frame()
 		{
 			Input.BeginFrame();
 			Time.Advance();
 			Lifecycle.RunFrame();
+			UI.LayoutRebuilder.RebuildMarked();
 		}
 
 		// The key goes down on the next frame and up the frame after.

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.UI's layout: layout elements, groups and fitters keep their settings,
-// and the protected helpers the subclasses use work, but nothing triggers a layout pass: the
-// rebuilder does nothing, as no canvas is ever rebuilt.
+// and the protected helpers the subclasses use work. A group whose children change is laid out at
+// the end of the frame, as the engine does before it draws the canvases; the grid places its cells,
+// the horizontal and vertical groups place nothing.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -29,8 +30,41 @@ namespace UnityEngine.UI
 
 	public static class LayoutRebuilder
 	{
-		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) {}
-		public static void MarkLayoutForRebuild(RectTransform rect) {}
+		static List<RectTransform> s_rgrtDirty = new List<RectTransform>();
+
+		// the inputs from the leaves up, then the groups from the root down, an axis at a time
+		public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+		{
+			if (layoutRoot == null)
+				return;
+			LayoutGroup[] rglg = layoutRoot.GetComponentsInChildren<LayoutGroup>();
+			for (int i = rglg.Length - 1; i >= 0; i--)
+				rglg[i].CalculateLayoutInputHorizontal();
+			foreach (LayoutGroup lg in rglg)
+				lg.SetLayoutHorizontal();
+			for (int i = rglg.Length - 1; i >= 0; i--)
+				rglg[i].CalculateLayoutInputVertical();
+			foreach (LayoutGroup lg in rglg)
+				lg.SetLayoutVertical();
+		}
+
+		public static void MarkLayoutForRebuild(RectTransform rect)
+		{
+			if (rect != null && !s_rgrtDirty.Contains(rect))
+				s_rgrtDirty.Add(rect);
+		}
+
+		// at the end of the frame: the marked layouts that are still live
+		internal static void RebuildMarked()
+		{
+			RectTransform[] rgrt = s_rgrtDirty.ToArray();
+			s_rgrtDirty.Clear();
+			foreach (RectTransform rt in rgrt)
+			{
+				if (rt != null && rt.gameObject.activeInHierarchy)
+					ForceRebuildLayoutImmediate(rt);
+			}
+		}
 	}
 
 	public static class CanvasUpdateRegistry
@@ -210,6 +244,17 @@ namespace UnityEngine.UI
 		{
 			LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
 		}
+
+		protected override void OnEnable()
+		{
+			base.OnEnable();
+			SetDirty();
+		}
+
+		protected virtual void OnTransformChildrenChanged()
+		{
+			SetDirty();
+		}
 	}
 
 	public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -254,10 +299,36 @@ namespace UnityEngine.UI
 		public Constraint constraint { get { return m_Constraint; } set { SetProperty(ref m_Constraint, value); } }
 		public int constraintCount { get { return m_ConstraintCount; } set { SetProperty(ref m_ConstraintCount, Mathf.Max(1, value)); } }
 
-		// no layout pass runs, so the grid places nothing
 		public override void CalculateLayoutInputVertical() {}
-		public override void SetLayoutHorizontal() {}
-		public override void SetLayoutVertical() {}
+		public override void SetLayoutHorizontal() { SetCellsAlongAxis(0); }
+		public override void SetLayoutVertical() { SetCellsAlongAxis(1); }
+
+		// the cells from the upper left corner, a row at a time, as the engine's default grid
+		void SetCellsAlongAxis(int axis)
+		{
+			int cCell = rectChildren.Count;
+			if (cCell == 0)
+				return;
+			Vector2 size = rectTransform.rect.size;
+			int cX;
+			if (m_Constraint == Constraint.FixedColumnCount)
+				cX = m_ConstraintCount;
+			else if (m_Constraint == Constraint.FixedRowCount)
+				cX = Mathf.CeilToInt(cCell / (float)m_ConstraintCount - 0.001f);
+			else
+				cX = Mathf.FloorToInt((size.x - padding.horizontal + m_Spacing.x + 0.001f) / (m_CellSize.x + m_Spacing.x));
+			cX = Mathf.Clamp(cX, 1, cCell);
+			int cY = Mathf.CeilToInt(cCell / (float)cX);
+			int cAxis = axis == 0 ? cX : cY;
+			float required = cAxis * m_CellSize[axis] + (cAxis - 1) * m_Spacing[axis];
+			float alignment = (axis == 0 ? (int)childAlignment % 3 : (int)childAlignment / 3) * 0.5f;
+			float start = axis == 0 ? padding.left + (size.x - padding.horizontal - required) * alignment : padding.top + (size.y - padding.vertical - required) * alignment;
+			for (int i = 0; i < cCell; i++)
+			{
+				int iCell = axis == 0 ? i % cX : i / cX;
+				SetChildAlongAxis(rectChildren[i], axis, start + (m_CellSize[axis] + m_Spacing[axis]) * iCell, m_CellSize[axis]);
+			}
+		}
 	}
 
 	public class AspectRatioFitter : UIBehaviour, ILayoutSelfController
