@@ -133,9 +133,9 @@ namespace GameTests
 		{
 			Ask("asker", KeyCode.Alpha1);
 			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
-			DialogPrompt prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
-			prompt.input.text = strTyped;
-			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			if (strTyped.Length > 0)
+				GameRunner.Type(strTyped);
+			GameRunner.Click("confirmButton");
 			GameRunner.Frames(5);
 			Assert.Equal(strExpected, MPlayer.instance.GetString("nickname"));
 		}
@@ -145,9 +145,8 @@ namespace GameTests
 		public void TextPromptOpensAgainAfterAnAnswer()
 		{
 			Ask("asker", KeyCode.Alpha1);
-			DialogPrompt prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
-			prompt.input.text = "Sam";
-			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			GameRunner.Type("Sam");
+			GameRunner.Click("confirmButton");
 			GameRunner.Frames(5);
 
 			GameRunner.Press(KeyCode.Space);
@@ -156,9 +155,8 @@ namespace GameTests
 			GameRunner.Press(KeyCode.Alpha1);
 			GameRunner.Frames(5);
 			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
-			prompt = UnityEngine.Object.FindObjectOfType<DialogPrompt>();
-			prompt.input.text = "Kim";
-			UnityEngine.EventSystems.StandIn.Click(prompt.confirmButton.gameObject);
+			GameRunner.Type("Kim");
+			GameRunner.Click("confirmButton");
 			GameRunner.Frames(5);
 			Assert.Equal("Kim", MPlayer.instance.GetString("nickname"));
 		}

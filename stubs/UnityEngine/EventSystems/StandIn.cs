@@ -63,8 +63,8 @@ namespace UnityEngine.EventSystems
 		// The characters go to the input field that has the focus; false when none has.
 		public static bool Type(string str)
 		{
-			EventSystem es = EventSystem.existing;
-			InputField inf = es != null && es.currentSelectedGameObject != null ? es.currentSelectedGameObject.GetComponent<InputField>() : null;
+			GameObject goSelected = EventSystem.current.currentSelectedGameObject;
+			InputField inf = goSelected != null ? goSelected.GetComponent<InputField>() : null;
 			if (inf == null || !inf.isFocused)
 				return false;
 			foreach (char ch in str)
