@@ -90,19 +90,20 @@ namespace GameTests
 			Click.Click(OpenOptions().videoButton.gameObject);
 			Assert.True(GameStateMachine.IsState(VideoOptionsState.NAME));
 			VideoOptions video = UnityEngine.Object.FindObjectOfType<VideoOptions>();
+			video.linuxFpsLockToggle.isOn = true;
+			Assert.Equal(2, PlayerPrefs.GetInt("vsync_count", 1));
+			GameRunner.Click("nightmodeToggle");
+			GameRunner.Click("nightmodeSlider", 0.25f, 0.5f);
+			Assert.True(MPermaflags.nightmodeEnabled);
+			Assert.Equal(0.25f, MPermaflags.nightmodeLevel);
+			// the list opens and the entry showing the resolution is clicked; a confirmed test closes the window
 			Resolution res = Screen.resolutions[0];
-			video.resolutionDropdown.value = video.resolutionDropdown.options.FindIndex(od => od.text.Contains(res.width + ""));
+			GameRunner.Click("resolutionDropdown");
+			GameRunner.Click(video.resolutionDropdown.options.Find(od => od.text.Contains(res.width + "")).text);
 			Click.Click(video.transform.Find("testButton").gameObject);
 			Assert.True(video.isTesting);
 			Click.Click(video.transform.Find("confirmButton").gameObject);
 			Assert.Equal(res.width, Screen.width);
-			video.linuxFpsLockToggle.isOn = true;
-			Assert.Equal(2, PlayerPrefs.GetInt("vsync_count", 1));
-			video.nightmodeToggle.isOn = true;
-			video.nightmodeSlider.value = 0.25f;
-			Assert.True(MPermaflags.nightmodeEnabled);
-			Assert.Equal(0.25f, MPermaflags.nightmodeLevel);
-			Click.Click(video.closeButton.gameObject);
 			GameRunner.Frames(2);
 			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
 		}
@@ -203,7 +204,7 @@ namespace GameTests
 			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
 			OptionsMenuOption omo = Array.Find(UnityEngine.Object.FindObjectsOfType<OptionsMenuOption>(), o => o.optinfo.flag == "hints");
 			Assert.False(omo.GetComponent<Toggle>().isOn);
-			omo.GetComponent<Toggle>().isOn = true;
+			UnityEngine.EventSystems.StandIn.Click(omo.gameObject);
 			Assert.True(OptionsMenuOption.FIsOptionOn("hints"));
 			GameRunner.Press(KeyCode.Escape);
 			Assert.Equal(GameplayState.NAME, GameStateMachine.StrStack());

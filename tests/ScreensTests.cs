@@ -133,20 +133,20 @@ namespace GameTests
 			Assert.Equal(20, Row(store.storeItemParent, "cap").meat);
 			Assert.Equal(4, Row(store.playerItemParent, "cap").meat);
 
-			nsiBread.Select();
+			UnityEngine.EventSystems.StandIn.Click(nsiBread.gameObject);
 			GameRunner.Press(KeyCode.Return);
 			Assert.Equal(5, player.meat);
 			Assert.Equal(3, player.CItem("bread"));
 			Assert.Equal(4, Store.current.items[nsiBread.item.invid].quantity);
 
 			GameRunner.Frames(2);
-			Row(store.playerItemParent, "cap").Select();
+			UnityEngine.EventSystems.StandIn.Click(Row(store.playerItemParent, "cap").gameObject);
 			GameRunner.Press(KeyCode.Return);
 			Assert.Equal(9, player.meat);
 			Assert.Equal(0, player.CItem("cap"));
 
 			// sorting the stock by price is kept for the next visit
-			store.storeSortGroup.transform.Find("Meat").GetComponent<UnityEngine.UI.Toggle>().isOn = true;
+			UnityEngine.EventSystems.StandIn.Click(store.storeSortGroup.transform.Find("Meat").gameObject);
 			Assert.Equal((int)NpcStore.SortOrder.Meat, MPermaflags.GetInt("__store_stock_sort_order__"));
 			GameRunner.Press(KeyCode.Backspace);
 			Assert.Equal("gameplay", GameStateMachine.StrStack());
@@ -164,7 +164,7 @@ namespace GameTests
 			UnityEngine.EventSystems.StandIn.Click(Screen<Inventory>().equipButton.gameObject);
 			GameRunner.Press(KeyCode.I);
 			NpcStore store = OpenStore();
-			Row(store.playerItemParent, "cap").Select();
+			UnityEngine.EventSystems.StandIn.Click(Row(store.playerItemParent, "cap").gameObject);
 			GameRunner.Press(KeyCode.Return);
 			Assert.Equal("Really sell this?", Screen<ConfirmDialog>().titleText.text);
 			GameRunner.Press(KeyCode.Backspace);
@@ -188,7 +188,7 @@ namespace GameTests
 		{
 			MPlayer player = NewGame();
 			NpcStore store = OpenStore();
-			Row(store.storeItemParent, "cap").Select();
+			UnityEngine.EventSystems.StandIn.Click(Row(store.storeItemParent, "cap").gameObject);
 			GameRunner.Press(KeyCode.Return);
 			Assert.Equal("gameplay,store,confirm", GameStateMachine.StrStack());
 			ConfirmDialog dlg = Screen<ConfirmDialog>();

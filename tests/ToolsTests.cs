@@ -67,7 +67,7 @@ namespace GameTests
 		{
 			UnityEngine.EventSystems.StandIn.Click(dd.inputField.gameObject);
 			GameRunner.Frames(1);
-			dd.inputField.text = str;
+			GameRunner.Type(str);
 			foreach (Transform trans in dd.itemParent)
 			{
 				if (trans.GetComponentInChildren<Text>(true).text == str)
