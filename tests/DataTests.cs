@@ -14,6 +14,8 @@ namespace GameTests
 
 		public DataTests()
 		{
+			// a game left running by the last test goes first, as GameRunner.Start does
+			GameStateMachine.PopAll();
 			StandIn.Reset();
 			m_strDataPath = Path.Combine(Path.GetTempPath(), "DataTests-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(m_strDataPath);
