@@ -4,7 +4,9 @@
 // child named after it; "child.event -> Component.Method" or "...Method(arg)" makes a persistent call
 // of that event to the nearest such component above the child, else the prefab's first;
 // "child.field = value" sets a plain field, an array's count of entries, a reference to the object
-// at that path, or a vector property ("x y"); a reference left empty is null) or
+// at that path, or a vector property ("x y"); a reference left empty is null; "~name: ..." makes
+// that child a prefab of its own, taken out of the root once every line is read, so that it stays
+// out of the scene and of the root's copies while references to it stay) or
 // else a blank placeholder holding the requested component; missing art is a blank object. An object holding a UI component has a RectTransform, as under a canvas.
 // A StateMachineBehaviour type listed on an object is a behaviour of its Animator's controller.
 // Prefabs are kept out of the scene until instantiated. Each path loads once.
@@ -123,6 +125,7 @@ namespace UnityEngine
 		{
 			List<Component> rgcomp = new List<Component>();
 			List<string> rgstrMember = new List<string>();
+			List<GameObject> rggobjOwn = new List<GameObject>();
 			foreach (string strLine in File.ReadAllLines(strFile))
 			{
 				string str = strLine.Trim();
@@ -137,7 +140,8 @@ namespace UnityEngine
 				if (ichColon < 0)
 					continue;
 				Transform trans = gobjRoot.transform;
-				foreach (string strName in str.Substring(0, ichColon).Trim().Split('/'))
+				string strPath = str.Substring(0, ichColon).Trim();
+				foreach (string strName in strPath.TrimStart('~').Split('/'))
 				{
 					if (strName.Length == 0)
 						continue;
@@ -149,6 +153,8 @@ namespace UnityEngine
 					}
 					trans = transChild;
 				}
+				if (strPath.StartsWith('~'))
+					rggobjOwn.Add(trans.gameObject);
 				foreach (string strType in str.Substring(ichColon + 1).Split(','))
 				{
 					if (strType.Trim().Length == 0)
@@ -178,6 +184,9 @@ namespace UnityEngine
 				if (!(str.Contains("->") ? FAddPersistentCall(gobjRoot, str) : FSetField(gobjRoot, str)))
 					Debug.LogWarning("Prefab " + strFile + ": cannot read the line " + str);
 			}
+			// a template the code copies, as a prefab of its own: kept out of the scene, not in the root's copies
+			foreach (GameObject gobj in rggobjOwn)
+				gobj.transform.SetParent(null, false);
 		}
 
 		// The object has the component (added if missing); an object holding a UI component, or
