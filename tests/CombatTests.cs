@@ -160,6 +160,10 @@ namespace GameTests
 			GameRunner.NewGame();
 			CombatManager cm = EnterFight();
 
+			// the player sees their AP: 1
+			Assert.True(cm.totalApText.gameObject.activeInHierarchy);
+			Assert.Equal("You\u00A0have 1\u00A0Action\u00A0Point.", cm.totalApText.text);
+
 			// smash costs 2 ap and the player has 1: ui_descaction disallows it
 			UnityEngine.EventSystems.StandIn.Click(Button("smash").gameObject);
 			Assert.Equal("smash", CombatActionButton.selected.action_id);

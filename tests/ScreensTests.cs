@@ -132,12 +132,16 @@ namespace GameTests
 			Assert.Equal(5, nsiBread.meat);
 			Assert.Equal(20, Row(store.storeItemParent, "cap").meat);
 			Assert.Equal(4, Row(store.playerItemParent, "cap").meat);
+			// the player's meat shows
+			Assert.True(store.yourMeatText.gameObject.activeInHierarchy);
+			Assert.Equal("10", store.yourMeatText.text);
 
 			UnityEngine.EventSystems.StandIn.Click(nsiBread.gameObject);
 			GameRunner.Press(KeyCode.Return);
 			Assert.Equal(5, player.meat);
 			Assert.Equal(3, player.CItem("bread"));
 			Assert.Equal(4, Store.current.items[nsiBread.item.invid].quantity);
+			Assert.Equal("5", store.yourMeatText.text);
 
 			GameRunner.Frames(2);
 			UnityEngine.EventSystems.StandIn.Click(Row(store.playerItemParent, "cap").gameObject);
