@@ -140,7 +140,8 @@ namespace GameTests
 			Assert.Equal(strExpected, MPlayer.instance.GetString("nickname"));
 		}
 
-		// Once answered, the asker is asked again (Space at the element) and the name prompt opens again.
+		// Once answered, the asker is asked again (Space at the element) and the name prompt opens
+		// again; this time Return ends the edit, which moves to Confirm, and Return again confirms.
 		[Fact]
 		public void TextPromptOpensAgainAfterAnAnswer()
 		{
@@ -156,7 +157,8 @@ namespace GameTests
 			GameRunner.Frames(5);
 			Assert.True(GameStateMachine.IsState(TextInputState.NAME));
 			GameRunner.Type("Kim");
-			GameRunner.Click("confirmButton");
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Press(KeyCode.Return);
 			GameRunner.Frames(5);
 			Assert.Equal("Kim", MPlayer.instance.GetString("nickname"));
 		}

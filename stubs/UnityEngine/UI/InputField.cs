@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.UI's InputField: the text (limited and validated as the engine does
-// when it is set) and focus; the text component shows the text. No keyboard typing reaches it:
-// code and tests set text.
+// when it is set) and focus; the text component shows the text. While it has the focus it takes
+// typed characters (EventSystems.StandIn.Type) and the editing keys of Input: Return ends a
+// single-line edit and breaks the line in a multi-line one, Backspace deletes. Focus selects the
+// whole text, so typing or Backspace replaces it; the caret is always at the end.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -34,6 +36,7 @@ namespace UnityEngine.UI
 		OnValidateInput m_OnValidateInput;
 		bool m_AllowInput;
 		bool m_ShouldActivateNextUpdate;
+		bool m_fSelectedAll;
 
 		public Text textComponent { get { return m_TextComponent; } set { m_TextComponent = value; UpdateLabel(); } }
 		public LineType lineType { get { return m_LineType; } set { m_LineType = value; } }
@@ -99,17 +102,20 @@ namespace UnityEngine.UI
 				m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
 		}
 
-		// A typed character, at the end: none past the character limit, and each through the
-		// validator, which may change or drop it.
+		// A typed character, at the end or in place of the selected text: each through the
+		// validator, which may change or drop it, and none past the character limit.
 		internal void Append(char ch)
 		{
-			if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
-				return;
 			if (m_LineType == LineType.SingleLine && (ch == '\n' || ch == '\t'))
 				return;
 			if (m_OnValidateInput != null)
-				ch = m_OnValidateInput(m_Text, m_Text.Length, ch);
+				ch = m_OnValidateInput(m_Text, m_fSelectedAll ? 0 : m_Text.Length, ch);
 			if (ch == 0)
+				return;
+			if (m_fSelectedAll)
+				m_Text = "";
+			m_fSelectedAll = false;
+			if (m_CharacterLimit > 0 && m_Text.Length >= m_CharacterLimit)
 				return;
 			m_Text += ch;
 			m_OnValueChanged.Invoke(m_Text);
@@ -126,15 +132,37 @@ namespace UnityEngine.UI
 
 		protected virtual void LateUpdate()
 		{
-			if (!m_ShouldActivateNextUpdate)
+			if (m_ShouldActivateNextUpdate && !m_AllowInput)
+			{
+				m_ShouldActivateNextUpdate = false;
+				if (!IsActive() || !IsInteractable())
+					return;
+				EventSystem es = EventSystem.current;
+				if (es.currentSelectedGameObject != gameObject)
+					es.SetSelectedGameObject(gameObject);
+				m_AllowInput = true;
+				m_fSelectedAll = m_Text.Length > 0;
 				return;
+			}
 			m_ShouldActivateNextUpdate = false;
-			if (!IsActive() || !IsInteractable() || m_AllowInput)
+			if (!m_AllowInput)
 				return;
-			EventSystem es = EventSystem.current;
-			if (es.currentSelectedGameObject != gameObject)
-				es.SetSelectedGameObject(gameObject);
-			m_AllowInput = true;
+
+			// the editing keys, from the frame after the focus came
+			if (Input.GetKeyDown(KeyCode.Backspace) && m_Text.Length > 0)
+			{
+				m_Text = m_fSelectedAll ? "" : m_Text.Substring(0, m_Text.Length - 1);
+				m_fSelectedAll = false;
+				m_OnValueChanged.Invoke(m_Text);
+				UpdateLabel();
+			}
+			if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))
+			{
+				if (m_LineType == LineType.MultiLineNewline)
+					Append('\n');
+				else
+					DeactivateInputField();
+			}
 		}
 
 		// losing focus ends the edit: onEndEdit gets the text
@@ -143,6 +171,7 @@ namespace UnityEngine.UI
 			if (!m_AllowInput)
 				return;
 			m_AllowInput = false;
+			m_fSelectedAll = false;
 			if (m_Placeholder != null)
 				m_Placeholder.enabled = string.IsNullOrEmpty(m_Text);
 			if (m_TextComponent != null && IsInteractable())
