@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Screen, Resolution, QualitySettings, SystemInfo and Cursor: fixed
-// plain values (a 1920x1080 screen) that keep what the game sets; no window exists.
+// plain values (a 2560x1440 display, its largest listed mode, and a 1920x1080 screen) that keep
+// what the game sets; no window exists.
 namespace UnityEngine
 {
 	public struct Resolution
@@ -18,6 +19,7 @@ namespace UnityEngine
 	{
 		static Resolution s_res = Make(1920, 1080);
 		static bool s_fFullScreen = true;
+		static readonly Resolution s_resDisplay = Make(2560, 1440);
 
 		static Resolution Make(int dx, int dy)
 		{
@@ -30,11 +32,12 @@ namespace UnityEngine
 
 		public static int width { get { return s_res.width; } }
 		public static int height { get { return s_res.height; } }
-		public static Resolution currentResolution { get { return s_res; } }
+		// the display's, whatever the window's size
+		public static Resolution currentResolution { get { return s_resDisplay; } }
 
 		public static Resolution[] resolutions
 		{
-			get { return new[] { Make(1280, 720), Make(1600, 900), Make(1920, 1080), Make(2560, 1440) }; }
+			get { return new[] { Make(1280, 720), Make(1600, 900), Make(1920, 1080), s_resDisplay }; }
 		}
 
 		public static bool fullScreen
