@@ -58,7 +58,7 @@ namespace GameTests
 				rgstr.Add(ii.content.text);
 			Assert.Equal(new[] { "Bread", "Cap", "Rock" }, rgstr);
 			Assert.Equal("A small loaf.", inv.descriptionText.text);
-			Assert.Equal("Muscle 1, Meat 10", inv.statsText.text);
+			Assert.Equal("Muscle 1, Meat 10, HP 0", inv.statsText.text);
 
 			// using the bread runs its script: it heals and one is eaten
 			GameRunner.Press(KeyCode.Return);
@@ -72,7 +72,7 @@ namespace GameTests
 			UnityEngine.EventSystems.StandIn.Click(inv.equipButton.gameObject);
 			Assert.Equal(cap.invid, player.gear["hat"]);
 			Assert.Equal(3, player.GetInt("muscle"));
-			Assert.Equal("Muscle 3, Meat 10", inv.statsText.text);
+			Assert.Equal("Muscle 3, Meat 10, HP 5", inv.statsText.text);
 			UnityEngine.EventSystems.StandIn.Click(inv.equipButton.gameObject);
 			Assert.Equal(0, player.gear["hat"]);
 			Assert.Equal(1, player.GetInt("muscle"));
@@ -88,7 +88,7 @@ namespace GameTests
 			GameRunner.Press(KeyCode.C);
 			Assert.Equal("gameplay,character_sheet", GameStateMachine.StrStack());
 			CharacterSheet cs = Screen<CharacterSheet>();
-			Assert.Equal("Muscle 1, XP 10", cs.statsText.text);
+			Assert.Equal("Muscle 1, XP 10, HP 0", cs.statsText.text);
 			Assert.False(player.FCanUseSkill("lifting"));
 
 			GameRunner.Press(KeyCode.DownArrow);
