@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.UI's layout: layout elements, groups and fitters keep their settings,
 // and the protected helpers the subclasses use work. A group whose children change is laid out at
 // the end of the frame, as the engine does before it draws the canvases; the grid places its cells,
-// the horizontal and vertical groups place nothing.
+// the horizontal and vertical groups their children (padding, spacing, alignment, child size
+// control and force expand; child scale is not counted).
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -275,15 +276,127 @@ namespace UnityEngine.UI
 		public bool childScaleWidth { get { return m_ChildScaleWidth; } set { SetProperty(ref m_ChildScaleWidth, value); } }
 		public bool childScaleHeight { get { return m_ChildScaleHeight; } set { SetProperty(ref m_ChildScaleHeight, value); } }
 
-		// no layout pass runs, so the groups place nothing
-		public override void CalculateLayoutInputVertical() {}
-		public override void SetLayoutHorizontal() {}
-		public override void SetLayoutVertical() {}
+		// A child's sizes on the axis: its own size when the group does not control it, else what
+		// its layout elements ask for; force expand makes it at least 1 flexible.
+		void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
+		{
+			if (!(axis == 0 ? m_ChildControlWidth : m_ChildControlHeight))
+			{
+				min = preferred = child.sizeDelta[axis];
+				flexible = 0f;
+			}
+			else
+			{
+				min = LayoutUtility.GetMinSize(child, axis);
+				preferred = LayoutUtility.GetPreferredSize(child, axis);
+				flexible = LayoutUtility.GetFlexibleSize(child, axis);
+			}
+			if (axis == 0 ? m_ChildForceExpandWidth : m_ChildForceExpandHeight)
+				flexible = Mathf.Max(flexible, 1f);
+		}
+
+		// The group's sizes: along its direction the children's sizes and the spacing between them
+		// add up, across it the largest child counts; the padding is added.
+		protected void CalcAlongAxis(int axis, bool fVertical)
+		{
+			float pad = axis == 0 ? padding.horizontal : padding.vertical;
+			bool fAcross = fVertical != (axis == 1);
+			float totalMin = pad, totalPreferred = pad, totalFlexible = 0f;
+			foreach (RectTransform child in rectChildren)
+			{
+				float min, preferred, flexible;
+				GetChildSizes(child, axis, out min, out preferred, out flexible);
+				if (fAcross)
+				{
+					totalMin = Mathf.Max(totalMin, min + pad);
+					totalPreferred = Mathf.Max(totalPreferred, preferred + pad);
+					totalFlexible = Mathf.Max(totalFlexible, flexible);
+				}
+				else
+				{
+					totalMin += min + m_Spacing;
+					totalPreferred += preferred + m_Spacing;
+					totalFlexible += flexible;
+				}
+			}
+			if (!fAcross && rectChildren.Count > 0)
+			{
+				totalMin -= m_Spacing;
+				totalPreferred -= m_Spacing;
+			}
+			SetLayoutInputForAxis(totalMin, Mathf.Max(totalMin, totalPreferred), totalFlexible, axis);
+		}
+
+		// Along its direction the children follow each other from the padding, each between its
+		// minimum and preferred size as the group is between its own, and the room past the
+		// preferred size goes to them by their flexible sizes (or, with none, the row is aligned
+		// in it); across it each child fills the inner size, up to its preferred size unless it is
+		// flexible. A child whose size is not controlled keeps it and is aligned in its space.
+		protected void SetChildrenAlongAxis(int axis, bool fVertical)
+		{
+			float size = rectTransform.rect.size[axis];
+			float padStart = axis == 0 ? padding.left : padding.top;
+			float inner = size - (axis == 0 ? padding.horizontal : padding.vertical);
+			float alignment = (axis == 0 ? (int)childAlignment % 3 : (int)childAlignment / 3) * 0.5f;
+			bool fControl = axis == 0 ? m_ChildControlWidth : m_ChildControlHeight;
+			float totalMin = axis == 0 ? minWidth : minHeight;
+			float totalPreferred = axis == 0 ? preferredWidth : preferredHeight;
+			float totalFlexible = axis == 0 ? flexibleWidth : flexibleHeight;
+			bool fAcross = fVertical != (axis == 1);
+			float pos = padStart;
+			float flexibleScale = 0f;
+			if (!fAcross && size > totalPreferred)
+			{
+				if (totalFlexible == 0f)
+					pos += (size - totalPreferred) * alignment;
+				else
+					flexibleScale = (size - totalPreferred) / totalFlexible;
+			}
+			float lerp = totalMin != totalPreferred ? Mathf.Clamp01((size - totalMin) / (totalPreferred - totalMin)) : 0f;
+			foreach (RectTransform child in rectChildren)
+			{
+				float min, preferred, flexible;
+				GetChildSizes(child, axis, out min, out preferred, out flexible);
+				float space;
+				if (fAcross)
+				{
+					space = Mathf.Clamp(inner, min, flexible > 0f ? size : preferred);
+					pos = padStart + (inner - space) * alignment;
+				}
+				else
+					space = Mathf.Lerp(min, preferred, lerp) + flexible * flexibleScale;
+				float sizeChild = fControl ? space : child.sizeDelta[axis];
+				SetChildAlongAxis(child, axis, pos + (space - sizeChild) * alignment, sizeChild);
+				pos += space + m_Spacing;
+			}
+		}
 	}
 
-	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
+	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+	{
+		public override void CalculateLayoutInputHorizontal()
+		{
+			base.CalculateLayoutInputHorizontal();
+			CalcAlongAxis(0, false);
+		}
 
-	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
+		public override void CalculateLayoutInputVertical() { CalcAlongAxis(1, false); }
+		public override void SetLayoutHorizontal() { SetChildrenAlongAxis(0, false); }
+		public override void SetLayoutVertical() { SetChildrenAlongAxis(1, false); }
+	}
+
+	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+	{
+		public override void CalculateLayoutInputHorizontal()
+		{
+			base.CalculateLayoutInputHorizontal();
+			CalcAlongAxis(0, true);
+		}
+
+		public override void CalculateLayoutInputVertical() { CalcAlongAxis(1, true); }
+		public override void SetLayoutHorizontal() { SetChildrenAlongAxis(0, true); }
+		public override void SetLayoutVertical() { SetChildrenAlongAxis(1, true); }
+	}
 
 	public class GridLayoutGroup : LayoutGroup
 	{
