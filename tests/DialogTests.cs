@@ -73,6 +73,16 @@ namespace GameTests
 			Assert.Equal("left", MPlayer.instance.GetString("talk_choice"));
 		}
 
+		// The options stand in a column: Down selects the second, and the interact key takes it.
+		[Fact]
+		public void ArrowKeysAndInteractChooseTheSecondOption()
+		{
+			Ask("teller", KeyCode.DownArrow);
+			GameRunner.Press(KeyCode.E);
+			GameRunner.Frames(5);
+			Assert.Equal("right", MPlayer.instance.GetString("talk_choice"));
+		}
+
 		[Theory]
 		[InlineData("toptitle", typeof(TopTitlePopup), true)]
 		[InlineData("silentmovie", typeof(SilentMovieDialog), true)]
