@@ -144,6 +144,24 @@ namespace GameTests
 			Assert.Equal(strSecond, MPlayer.instance.GetString(SavedGame.SAVE_ID_KEY));
 		}
 
+		// The rows stand in a column: the menu opens on the last save, the first row; Down and the
+		// confirm key choose the second, which Continue then loads.
+		[Fact]
+		public void ArrowKeysAndReturnChooseTheSecondSave()
+		{
+			GameRunner.NewGame();
+			File.Copy(SaveFile(SavedGame.StrLastSaved()), SaveFile("save_copy"));
+			GameRunner.StartKeepingData();
+			GameRunner.Press(KeyCode.L);
+			GameRunner.Press(KeyCode.DownArrow);
+			GameRunner.Press(KeyCode.Return);
+			GameRunner.Frames(2);
+			Assert.Equal(TitleStateWaa.NAME, GameStateMachine.StrStack());
+			Assert.Equal("save_copy", SavedGame.StrLastSaved());
+			GameRunner.Press(KeyCode.C);
+			FramesUntil(() => FPlaying("aaa_start"));
+		}
+
 		[Fact]
 		public void DeletingASaveIsConfirmedByClickingYes()
 		{
