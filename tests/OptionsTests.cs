@@ -100,7 +100,7 @@ namespace GameTests
 			Resolution res = Screen.resolutions[0];
 			GameRunner.Click("resolutionDropdown");
 			GameRunner.Click(video.resolutionDropdown.options.Find(od => od.text.Contains(res.width + "")).text);
-			Click.Click(video.transform.Find("testButton").gameObject);
+			Click.Click(video.transform.Find("mainWindow/testButton").gameObject);
 			Assert.True(video.isTesting);
 			Click.Click(video.transform.Find("confirmButton").gameObject);
 			Assert.Equal(res.width, Screen.width);
