@@ -276,6 +276,18 @@ namespace UnityEngine.UI
 		public bool childScaleWidth { get { return m_ChildScaleWidth; } set { SetProperty(ref m_ChildScaleWidth, value); } }
 		public bool childScaleHeight { get { return m_ChildScaleHeight; } set { SetProperty(ref m_ChildScaleHeight, value); } }
 
+		bool fVertical { get { return this is VerticalLayoutGroup; } }
+
+		public override void CalculateLayoutInputHorizontal()
+		{
+			base.CalculateLayoutInputHorizontal();
+			CalcAlongAxis(0);
+		}
+
+		public override void CalculateLayoutInputVertical() { CalcAlongAxis(1); }
+		public override void SetLayoutHorizontal() { SetChildrenAlongAxis(0); }
+		public override void SetLayoutVertical() { SetChildrenAlongAxis(1); }
+
 		// A child's sizes on the axis: its own size when the group does not control it, else what
 		// its layout elements ask for; force expand makes it at least 1 flexible.
 		void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
@@ -297,7 +309,7 @@ namespace UnityEngine.UI
 
 		// The group's sizes: along its direction the children's sizes and the spacing between them
 		// add up, across it the largest child counts; the padding is added.
-		protected void CalcAlongAxis(int axis, bool fVertical)
+		void CalcAlongAxis(int axis)
 		{
 			float pad = axis == 0 ? padding.horizontal : padding.vertical;
 			bool fAcross = fVertical != (axis == 1);
@@ -332,7 +344,7 @@ namespace UnityEngine.UI
 		// preferred size goes to them by their flexible sizes (or, with none, the row is aligned
 		// in it); across it each child fills the inner size, up to its preferred size unless it is
 		// flexible. A child whose size is not controlled keeps it and is aligned in its space.
-		protected void SetChildrenAlongAxis(int axis, bool fVertical)
+		void SetChildrenAlongAxis(int axis)
 		{
 			float size = rectTransform.rect.size[axis];
 			float padStart = axis == 0 ? padding.left : padding.top;
@@ -372,31 +384,9 @@ namespace UnityEngine.UI
 		}
 	}
 
-	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-	{
-		public override void CalculateLayoutInputHorizontal()
-		{
-			base.CalculateLayoutInputHorizontal();
-			CalcAlongAxis(0, false);
-		}
+	public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
 
-		public override void CalculateLayoutInputVertical() { CalcAlongAxis(1, false); }
-		public override void SetLayoutHorizontal() { SetChildrenAlongAxis(0, false); }
-		public override void SetLayoutVertical() { SetChildrenAlongAxis(1, false); }
-	}
-
-	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
-	{
-		public override void CalculateLayoutInputHorizontal()
-		{
-			base.CalculateLayoutInputHorizontal();
-			CalcAlongAxis(0, true);
-		}
-
-		public override void CalculateLayoutInputVertical() { CalcAlongAxis(1, true); }
-		public override void SetLayoutHorizontal() { SetChildrenAlongAxis(0, true); }
-		public override void SetLayoutVertical() { SetChildrenAlongAxis(1, true); }
-	}
+	public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup {}
 
 	public class GridLayoutGroup : LayoutGroup
 	{
