@@ -40,12 +40,6 @@ namespace GameTests
 			return GameStateMachine.StrStack() == GameplayState.NAME && Waa.instance.waaid == "aaa_start" && !Waa.instance.isLoadingOrGoingToLoad;
 		}
 
-		// The grid's button for the action (last turn's buttons are detached when they go).
-		static CombatActionButton Button(string strAction)
-		{
-			return UnityEngine.Object.FindObjectsOfType<CombatActionButton>().First(cab => cab.action_id == strAction && cab.transform.parent != null);
-		}
-
 		static MWaa.MElement Actor(string strId)
 		{
 			return Waa.instance.waa.ElementForId(strId);
@@ -82,7 +76,7 @@ namespace GameTests
 
 			// turn 2 by click: one of the two rocks from the item grid, then DO IT; its script
 			// throws it (2 damage) and uses it up; the rat falls and the fight ends
-			UnityEngine.EventSystems.StandIn.Click(Button("rock").gameObject);
+			GameRunner.Click("itemActionGrid/actionButtonPrefab(Clone)");
 			Assert.Equal("Rock", cm.actionDescriptionText.text);
 			Assert.True(cm.doItButton.interactable);
 			UnityEngine.EventSystems.StandIn.Click(cm.doItButton.gameObject);
@@ -125,7 +119,8 @@ namespace GameTests
 		public void LosingTheFightRunsTheLoseNode()
 		{
 			GameRunner.NewGame();
-			// the big nest's rat takes all the player's hp in one bite
+			// the big nest's rat takes all the player's hp in one bite; it shows once the player walks right
+			WorldTests.Hold(KeyCode.D, 120);
 			EnterFight("bignest");
 
 			GameRunner.Press(KeyCode.Return);
@@ -160,8 +155,8 @@ namespace GameTests
 			GameRunner.NewGame();
 			CombatManager cm = EnterFight();
 
-			// smash costs 2 ap and the player has 1: ui_descaction disallows it
-			UnityEngine.EventSystems.StandIn.Click(Button("smash").gameObject);
+			// smash, the second action button, costs 2 ap and the player has 1: ui_descaction disallows it
+			GameRunner.Click("actionButtonPrefab(Clone)#2");
 			Assert.Equal("smash", CombatActionButton.selected.action_id);
 			Assert.False(CombatActionButton.selected.isAllowed);
 			Assert.False(cm.doItButton.interactable);
@@ -176,7 +171,7 @@ namespace GameTests
 			Assert.Equal(cLog, CombatLog.lines.Count);
 
 			// the hit, which the player can pay for, is taken
-			UnityEngine.EventSystems.StandIn.Click(Button("hit").gameObject);
+			GameRunner.Click("actionButtonPrefab(Clone)");
 			Assert.True(cm.doItButton.interactable);
 			GameRunner.Press(KeyCode.Return);
 			Assert.True(FUntil(FPlayerChooses));

@@ -26,11 +26,12 @@ namespace GameTests
 			return str;
 		}
 
-		// Clicks the element from the yard's door (the player walks over and its script runs), then
-		// presses the option key.
+		// Walks from the yard's door until the far end shows, clicks the element (the player walks
+		// over and its script runs), then presses the option key.
 		static void Ask(string strId, KeyCode keyOption)
 		{
 			WorldTests.EnterYard();
+			WorldTests.Hold(KeyCode.D, 180);
 			GameRunner.Click(strId);
 			for (int n = 0; n < 300 && !GameStateMachine.IsState(DialogState.NAME); n++)
 				StandIn.Frame();

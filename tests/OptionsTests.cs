@@ -96,6 +96,11 @@ namespace GameTests
 			GameRunner.Click("nightmodeSlider", 0.25f, 0.5f);
 			Assert.True(MPermaflags.nightmodeEnabled);
 			Assert.Equal(0.25f, MPermaflags.nightmodeLevel);
+			// the window's own Close button, not the options' one under it, closes it
+			GameRunner.Click("closeButton");
+			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
+			GameRunner.Click("videoButton");
+			video = UnityEngine.Object.FindObjectOfType<VideoOptions>();
 			// the list opens and the entry showing the resolution is clicked; a confirmed test closes the window
 			Resolution res = Screen.resolutions[0];
 			GameRunner.Click("resolutionDropdown");
@@ -120,7 +125,7 @@ namespace GameTests
 			Click.Click(keyopts.keymapDropdown.gameObject);
 			Click.Click(Array.Find(keyopts.keymapDropdown.dropdown.GetComponentsInChildren<Text>(), text => text.text == "arrows").gameObject);
 			Assert.Equal("arrows", MPermaflags.keymapping);
-			Click.Click(keyopts.closeButton.gameObject);
+			GameRunner.Click("closeButton");
 			GameRunner.Frames(2);
 			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
 			GameRunner.Press(KeyCode.Backspace);

@@ -65,8 +65,7 @@ namespace GameTests
 		// the user clicks the list's field, types str there to search, and clicks the row showing it
 		static void ClickRow(SmartDropDown dd, string str)
 		{
-			UnityEngine.EventSystems.StandIn.Click(dd.inputField.gameObject);
-			GameRunner.Frames(1);
+			GameRunner.Click(dd.name + "/inputField");
 			GameRunner.Type(str);
 			foreach (Transform trans in dd.itemParent)
 			{
