@@ -2,7 +2,8 @@ using UnityEngine;
 
 /// <summary>
 /// The player's avatar control, on a child of the player Element. The movement keys walk the body
-/// around the path mesh; Action or Interact runs the action the waa offers.
+/// around the path mesh, as does a press held on the ground; Action or Interact runs the action the
+/// waa offers.
 /// </summary>
 public class PlayerController : MonoBehaviour
 {
@@ -30,12 +31,25 @@ public class PlayerController : MonoBehaviour
 	{
 		instance = this;
 		m_ele = GetComponentInParent<Element>();
+		GroundTouchDetector gtd = FindObjectOfType<GroundTouchDetector>();
+		if (gtd != null)
+			gtd.onTouch += OnTouchGround;
 	}
 
 	void OnDestroy()
 	{
 		if (instance == this)
 			instance = null;
+		GroundTouchDetector gtd = FindObjectOfType<GroundTouchDetector>();
+		if (gtd != null)
+			gtd.onTouch -= OnTouchGround;
+	}
+
+	// a press held on the ground: the body walks there
+	void OnTouchGround(Vector3 pos)
+	{
+		if (!isAutoIdling && bodybuilder != null)
+			bodybuilder.PathTo(pos, 0f, null, ScriptQueue.EventID.None, true, false);
 	}
 
 	void Update()

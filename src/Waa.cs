@@ -537,6 +537,15 @@ public class Waa : MonoBehaviour
 		}
 		if (GetComponentInChildren<PathMesh>() == null)
 			gameObject.AddComponent<PathMesh>();
+		if (GetComponentInChildren<GroundTouchDetector>() == null)
+		{
+			// the ground, the plane y = 0, where a press held walks the player
+			var gobjGround = new GameObject("ground", typeof(GroundTouchDetector));
+			gobjGround.transform.SetParent(transform, false);
+			gobjGround.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+			float d = 100000f;
+			gobjGround.GetComponent<GroundTouchDetector>().SetPoly(new[] { new Vector2(-d, -d), new Vector2(d, -d), new Vector2(d, d), new Vector2(-d, d) });
+		}
 	}
 
 	void OnDestroy()

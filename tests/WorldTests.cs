@@ -163,6 +163,16 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void PressingTheGroundWalksThePlayerThere()
+		{
+			Continue("yard, 100, 10");
+			float x = posPlayer.x;
+			GameRunner.Click("worldInteraction", 0.8f, 0.2f);
+			GameRunner.Frames(60);
+			Assert.True(posPlayer.x > x + 100f);
+		}
+
+		[Fact]
 		public void ShootingAnElementHandsTheHitPointToItsScript()
 		{
 			EnterYard();
