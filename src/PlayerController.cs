@@ -45,11 +45,22 @@ public class PlayerController : MonoBehaviour
 			gtd.onTouch -= OnTouchGround;
 	}
 
-	// a press held on the ground: the body walks there
+	// a press held on the ground: the body walks to the nearest point of its region there, or, where
+	// no path leads to it, as far as a straight walk towards it goes
 	void OnTouchGround(Vector3 pos)
 	{
-		if (!isAutoIdling && bodybuilder != null)
-			bodybuilder.PathTo(pos, 0f, null, ScriptQueue.EventID.None, true, false);
+		if (isAutoIdling || bodybuilder == null || Pathing.instance == null)
+			return;
+		Vector3 posFrom = m_ele.transform.position;
+		Vector3 posNearest;
+		int iRegion = PathMesh.RegionForPoint(posFrom, out posNearest);
+		pos = PathMesh.PosNearest(pos, iRegion);
+		if (Pathing.instance.PathFind(posFrom, pos).isEmpty)
+		{
+			string idHit;
+			pos = PathMesh.PosLimit(posFrom, pos - posFrom, iRegion, out idHit);
+		}
+		bodybuilder.PathTo(pos, 0f, null, ScriptQueue.EventID.None, true, false);
 	}
 
 	void Update()

@@ -170,6 +170,12 @@ namespace GameTests
 			GameRunner.Click("worldInteraction", 0.8f, 0.2f);
 			GameRunner.Frames(60);
 			Assert.True(posPlayer.x > x + 100f);
+
+			// a press past the wall (x 900) leaves the player on its side
+			Continue("yard, 878, 10");
+			GameRunner.Click("worldInteraction", 0.98f, 0.2f);
+			GameRunner.Frames(60);
+			Assert.True(posPlayer.x < 900f);
 		}
 
 		[Fact]
