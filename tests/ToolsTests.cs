@@ -46,6 +46,14 @@ namespace GameTests
 			GameRunner.Frames(2);
 			AnimStudio studio = Object.FindObjectOfType<AnimStudio>();
 
+			// Down reaches a list's last row: "ar" finds yard, aaa_start and arena
+			GameRunner.Click("waaSmartdd/inputField");
+			GameRunner.Type("ar");
+			for (int i = 0; i < 3; i++)
+				GameRunner.Press(KeyCode.DownArrow);
+			GameRunner.Press(KeyCode.Return);
+			Assert.Equal("arena", studio.waaSmartdd.value);
+
 			// pick the waa and its element, place it, then pick an animation of its state machine
 			ClickRow(studio.waaSmartdd, "studio");
 			ClickRow(studio.elementSmartdd, "box");
