@@ -156,6 +156,9 @@ namespace GameTests
 		{
 			GameRunner.Start();
 			KeyInfo ki = OpenRemapKeys(Key.Interact);
+			// the row shows the action's name
+			Assert.True(ki.keyText.isActiveAndEnabled);
+			Assert.Equal("Interact", ki.keyText.text);
 			Click.Click(ki.keycodeButton1.gameObject);
 			Assert.False(ki.kc1.isSet);
 			Click.Click(ki.addMappingButton.gameObject);
