@@ -259,12 +259,17 @@ namespace GameTests
 			GameRunner.NewGame();
 			string strSaveid = SavedGame.StrLastSaved();
 			MPlayer.instance.SetInt("digs", 3);
+			// a walk to the right, so the camera leaves the title's place
+			GameRunner.Hold(KeyCode.D, 3);
 
 			ExitToTitle();
 			Assert.Null(MPlayer.instance.GetString("class"));
 			Assert.Contains("\"digs\": \"3\"", File.ReadAllText(SaveFile(strSaveid)));
 			Assert.True(GameObject.Find("top_bar(Clone)") == null);
 			Assert.NotNull(Waa.instance.ElementForId("new_game"));
+			// new_game shows again, so a click on it starts a second game
+			GameRunner.Click("new_game");
+			Assert.True(GameStateMachine.IsState(ChooseClassState.NAME));
 		}
 
 		[Fact]
