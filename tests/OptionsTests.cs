@@ -101,16 +101,26 @@ namespace GameTests
 			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
 			GameRunner.Click("videoButton");
 			video = UnityEngine.Object.FindObjectOfType<VideoOptions>();
-			// the list opens and the entry showing the resolution is clicked; a confirmed test closes the window
-			Resolution res = Screen.resolutions[0];
+			// windowed, then the lists open and the entries are clicked; a confirmed test closes the window
+			GameRunner.Click("fullscreenToggle");
 			GameRunner.Click("resolutionDropdown");
-			GameRunner.Click(video.resolutionDropdown.options.Find(od => od.text.Contains(res.width + "")).text);
+			GameRunner.Click("1600x900");
+			GameRunner.Click("qualityDropdown");
+			GameRunner.Click("Low");
 			Click.Click(video.transform.Find("mainWindow/testButton").gameObject);
 			Assert.True(video.isTesting);
 			Click.Click(video.transform.Find("confirmButton").gameObject);
-			Assert.Equal(res.width, Screen.width);
+			Assert.Equal(1600, Screen.width);
 			GameRunner.Frames(2);
 			Assert.True(GameStateMachine.IsState(OptionsState.NAME));
+
+			// the screen mode and quality come back after a restart
+			QuitAndRestart(UnityEngine.Object.FindObjectOfType<Options>());
+			Click.Click(OpenOptions().videoButton.gameObject);
+			video = UnityEngine.Object.FindObjectOfType<VideoOptions>();
+			Assert.False(video.fullscreenToggle.isOn);
+			Assert.Equal("1600x900", video.resolutionDropdown.options[video.resolutionDropdown.value].text);
+			Assert.Equal(0, video.qualityDropdown.value);
 		}
 
 		[Fact]

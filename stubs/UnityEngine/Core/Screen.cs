@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's Screen, Resolution, QualitySettings, SystemInfo and Cursor: fixed
-// plain values (a 2560x1440 display, its largest listed mode, and a 1920x1080 screen) that keep
-// what the game sets; no window exists.
+// plain values (a 2560x1440 display, its largest listed mode, and a 1920x1080 full screen at
+// quality 2 at first); the screen mode and quality level that the game sets are kept, as the engine
+// keeps them between runs, in PlayerPrefs under the engine's keys. No window exists.
 namespace UnityEngine
 {
 	public struct Resolution
@@ -17,8 +18,9 @@ namespace UnityEngine
 
 	public static class Screen
 	{
-		static Resolution s_res = Make(1920, 1080);
-		static bool s_fFullScreen = true;
+		const string PREFS_WIDTH = "Screenmanager Resolution Width";
+		const string PREFS_HEIGHT = "Screenmanager Resolution Height";
+		const string PREFS_FULLSCREEN = "Screenmanager Is Fullscreen mode";
 		static readonly Resolution s_resDisplay = Make(2560, 1440);
 
 		static Resolution Make(int dx, int dy)
@@ -30,8 +32,8 @@ namespace UnityEngine
 			return res;
 		}
 
-		public static int width { get { return s_res.width; } }
-		public static int height { get { return s_res.height; } }
+		public static int width { get { return PlayerPrefs.GetInt(PREFS_WIDTH, 1920); } }
+		public static int height { get { return PlayerPrefs.GetInt(PREFS_HEIGHT, 1080); } }
 		// the display's, whatever the window's size
 		public static Resolution currentResolution { get { return s_resDisplay; } }
 
@@ -42,8 +44,8 @@ namespace UnityEngine
 
 		public static bool fullScreen
 		{
-			get { return s_fFullScreen; }
-			set { s_fFullScreen = value; }
+			get { return PlayerPrefs.GetInt(PREFS_FULLSCREEN, 1) != 0; }
+			set { PlayerPrefs.SetInt(PREFS_FULLSCREEN, value ? 1 : 0); }
 		}
 
 		public static void SetResolution(int width, int height, bool fullscreen)
@@ -53,29 +55,22 @@ namespace UnityEngine
 
 		public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate)
 		{
-			s_res = Make(width, height);
-			if (preferredRefreshRate > 0)
-				s_res.refreshRate = preferredRefreshRate;
-			s_fFullScreen = fullscreen;
-		}
-
-		internal static void Reset()
-		{
-			s_res = Make(1920, 1080);
-			s_fFullScreen = true;
+			PlayerPrefs.SetInt(PREFS_WIDTH, width);
+			PlayerPrefs.SetInt(PREFS_HEIGHT, height);
+			fullScreen = fullscreen;
 		}
 	}
 
 	public static class QualitySettings
 	{
-		static int s_nLevel = 2;
+		const string PREFS_LEVEL = "UnityGraphicsQuality";
 
 		public static string[] names { get { return new[] { "Low", "Medium", "High" }; } }
 		public static int vSyncCount { get; set; } = 1;
 
 		public static int GetQualityLevel()
 		{
-			return s_nLevel;
+			return PlayerPrefs.GetInt(PREFS_LEVEL, 2);
 		}
 
 		public static void SetQualityLevel(int index)
@@ -85,7 +80,7 @@ namespace UnityEngine
 
 		public static void SetQualityLevel(int index, bool applyExpensiveChanges)
 		{
-			s_nLevel = index;
+			PlayerPrefs.SetInt(PREFS_LEVEL, index);
 		}
 	}
 

@@ -59,14 +59,13 @@ namespace UnityEngine
 
 		// For tests: drops every scene object without messages, the loaded resources, running
 		// coroutines and pending destroys; time back to 0, keys released, quitRequested false,
-		// PlayerPrefs read again, screen settings back to their defaults.
+		// PlayerPrefs (and the screen settings kept in them) read again.
 		public static void Reset()
 		{
 			Lifecycle.Reset();
 			Resources.Reset();
 			Time.Reset();
 			Input.Reset();
-			Screen.Reset();
 			PlayerPrefs.Forget();
 			Application.Reset();
 			quitRequested = false;
