@@ -2,7 +2,8 @@
 // when it is set) and focus; the text component shows the text. While it has the focus it takes
 // typed characters (EventSystems.StandIn.Type) and the editing keys of Input: Return ends a
 // single-line edit and breaks the line in a multi-line one, Backspace deletes. Focus selects the
-// whole text, so typing or Backspace replaces it; the caret is always at the end.
+// whole text, so typing or Backspace replaces it; the caret is always at the end, so a press in
+// the focused field, which puts the caret there, drops the selection.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -195,6 +196,15 @@ namespace UnityEngine.UI
 		{
 			DeactivateInputField();
 			base.OnDeselect(eventData);
+		}
+
+		// as the engine's, only a press in a field that already had the focus places the caret
+		public override void OnPointerDown(PointerEventData eventData)
+		{
+			bool fHadFocus = m_AllowInput;
+			base.OnPointerDown(eventData);
+			if (fHadFocus && eventData.button == PointerEventData.InputButton.Left)
+				m_fSelectedAll = false;
 		}
 
 		public virtual void OnPointerClick(PointerEventData eventData)
