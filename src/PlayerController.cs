@@ -49,7 +49,7 @@ public class PlayerController : MonoBehaviour
 	// no path leads to it, as far as a straight walk towards it goes
 	void OnTouchGround(Vector3 pos)
 	{
-		if (isAutoIdling || bodybuilder == null || Pathing.instance == null)
+		if (isAutoIdling || bodybuilder == null)
 			return;
 		Vector3 posFrom = m_ele.transform.position;
 		Vector3 posNearest;
