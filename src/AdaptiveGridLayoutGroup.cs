@@ -76,8 +76,8 @@ public class AdaptiveGridLayoutGroup : GridLayoutGroup {
 			// otherwise resolve the cell size against valid values within the min/max bounds
 			int cp1 = Mathf.Clamp(Mathf.FloorToInt((rectSize + spacing) / (minSize + spacing)), 1, rectChildren.Count);
 			int cp2 = Mathf.Clamp(Mathf.CeilToInt((rectSize + spacing) / (maxSize + spacing)), 1, rectChildren.Count);
-			float cp2_sizeQuote = (rectSize + spacing) / (cp2 + spacing);
-			cellSize = (((rectSize + spacing) / (cp1 + spacing) + cp2_sizeQuote) * 0.5f);
+			float cp2_sizeQuote = (rectSize + spacing) / cp2 - spacing;
+			cellSize = (((rectSize + spacing) / cp1 - spacing + cp2_sizeQuote) * 0.5f);
 		}
 
 		// snap to pixel boundaries, or else UI will paint misalignment on edges
