@@ -553,7 +553,7 @@ public class AnimStateMachine : StateMachineBehaviour {
 
     void CallScript(string strEntry) {
         // With no script, no context is created and nothing runs.
-        if (String.IsNullOrEmpty(m_ad.script)) {
+        if (String.IsNullOrEmpty(m_ad.script) || m_masm == null) {
             return;
         }
         if (m_ectx == null) {
