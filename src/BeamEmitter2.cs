@@ -132,8 +132,7 @@ public class BeamEmitter2 : MonoBehaviour {
     /// Notifies the beam that it should stop firing.  Any in-flight chunks will stop traveling and fade out.
     /// </summary>
     public void Untrigger() {
-        // This only clears the flag. The tail does not move, so the chunks clear once the duration
-        // has elapsed.
+        // This only clears the flag. Update then moves the tail, so the chunks clear and fade out.
         m_fTriggered = false;
     }
 
@@ -183,7 +182,7 @@ public class BeamEmitter2 : MonoBehaviour {
 
         // Check if trigger has timed out
         double tCur = ClockState.T(Clock.World);
-        if (this.duration > 0f && tCur - m_tStarted >= this.duration) {
+        if (!m_fTriggered || (this.duration > 0f && tCur - m_tStarted >= this.duration)) {
             if (m_sStartCur + radTravel < sTotal) {
                 m_sStartCur += radTravel;
             } else {
