@@ -1136,8 +1136,8 @@ public class BodyBuilder : MonoBehaviour
 		SetState( State.Idle );
 		UpdateState( 0.0f );
 
-		// FTryTriggerAnimation needs m_areqQueued still set after the state change.
-		Assert.True(!m_areqQueued.isNull);
+		// The state change should have consumed m_areqQueued.
+		Assert.True(m_areqQueued.isNull);
 
 		return true;
 	}
