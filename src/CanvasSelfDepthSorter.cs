@@ -57,6 +57,7 @@ public class CanvasSelfDepthSorter : MonoBehaviour
             // this backward pass.
             s_aryCsds[iCsd] = s_aryCsds[cCanvasTotal - 1];
             cCanvasTotal--;
+            continue;
             }
          csd.OnUpdate();
          }
