@@ -70,11 +70,12 @@ public class CombatActionButton : MonoBehaviour {
         description = m_strbDescription.ToString();
         m_strbDescription = null;
 
-        // The disabled flag is never cleared here, so once a script super-disables the action it
-        // stays disabled on every later refresh.
+        // The disabled flag applies to this refresh only and is then cleared, so a script must
+        // super-disable the action again for it to stay disabled.
         if (m_fDisabledByScript) {
             isEnabled = false;
         }
+        m_fDisabledByScript = false;
     }
 
 	/// <summary>
