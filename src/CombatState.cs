@@ -164,7 +164,9 @@ public class CombatState : GameState
             case State.WaitForWaaReload:
                 // A reload destroys the current manager; the next load event builds a new one in
                 // Started.
-                GameObject.Destroy(m_combat.gameObject);
+                if (m_combat != null) {
+                    GameObject.Destroy(m_combat.gameObject);
+                }
                 ScriptQueue.ClearAllQueues();
                 break;
 
@@ -177,9 +179,11 @@ public class CombatState : GameState
                 // Force clock back to main simulation speed.
                 Clock.World.SetRatio(1.0);
 
-                // Assumes a manager exists; popping before any area load has set m_combat reaches
-                // this with it null.
-                GameObject.Destroy(m_combat.gameObject);
+                // Popping before any area load has set m_combat, or after a reload destroyed it,
+                // skips destroying the manager.
+                if (m_combat != null) {
+                    GameObject.Destroy(m_combat.gameObject);
+                }
                 ScriptQueue.ClearAllQueues();
 
                 PopText.DestroyAll();
