@@ -34,7 +34,7 @@ public class Controls : MonoBehaviour
 		None = 0,
 		MaxBit = 24,
 		Sticks = 0xFF0000,
-		Buttons = 0x1000000
+		Buttons = 0xFFFF
 	}
 
 	public enum ControlClass
