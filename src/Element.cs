@@ -672,7 +672,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			}
 		}
 
-		m_fTrackCamera = element.GetBool( "trackcamera", false );
+		m_fTrackCamera = element != null && element.GetBool( "trackcamera", false );
 	}
 
 
