@@ -252,7 +252,8 @@ public class Fader : MonoBehaviour {
 	public void TrySetFadePattern(string strPattern, int nMillis = -1) {
 		// The pattern changes only while settled or within a tiny margin of a fade's ends, so a
 		// running fade never jumps to another sprite or timing.
-		if (m_state == State.Off || m_state == State.On || m_tState < 9.999999747378752E-05 || m_pattern.fadeTime - m_tState < 9.999999747378752E-05) {
+		double dtState = Clock.Realtime.T() - m_tState;
+		if (m_state == State.Off || m_state == State.On || dtState < 9.999999747378752E-05 || m_pattern.fadeTime - dtState < 9.999999747378752E-05) {
 			Pattern p = defaultPattern;
 			for (int i = 0; i < patterns.Length; i++) {
 				if (patterns[i].name == strPattern) {
