@@ -199,6 +199,7 @@ public class HPBar : MonoBehaviour
 			uOffsetMaybe = 1.0f;
 	
 		int iStatus = 0;
+		int iType = 0;
 		for (int i = 0; i < types.Length; i++)
 		{
 			var type = types[i];
@@ -210,10 +211,11 @@ public class HPBar : MonoBehaviour
 				for (int iIcon = 0; iIcon < count; iIcon++)
 				{
 					m_arySprStatus[iStatus].sprite = sprStatus;
-					m_arySprStatus[iStatus].transform.localPosition = PosIcon(i, iStatus, uOffsetMaybe);
+					m_arySprStatus[iStatus].transform.localPosition = PosIcon(iType, iStatus, uOffsetMaybe);
 
 					iStatus++;
 				}
+				iType++;
 			}
 		}
 
