@@ -564,21 +564,21 @@ public class MKeyMapping
 		for (int ikey = 0; ikey < keymap.keys.Length; ikey++)
 		{
 			KeyMapping.KeyInfo keymapkey = keymap.keys [ikey];
-			if (keymapkey.kc1.meta != MetaKey.Shift)
+			if (keymapkey.kc1.meta == MetaKey.Any || keymapkey.kc1.meta == MetaKey.None)
 			{
 				if (mpCatHkeycodeShifted [keymapkey.keycat].Contains (keymapkey.kc1.key))
 					keymap.keys [ikey].kc1.meta = MetaKey.None;
 				else
 					keymap.keys [ikey].kc1.meta = MetaKey.Any;
 			}
-			if (keymapkey.kc2.meta != MetaKey.Shift)
+			if (keymapkey.kc2.meta == MetaKey.Any || keymapkey.kc2.meta == MetaKey.None)
 			{
 				if (mpCatHkeycodeShifted [keymapkey.keycat].Contains (keymapkey.kc2.key))
 					keymap.keys [ikey].kc2.meta = MetaKey.None;
 				else
 					keymap.keys [ikey].kc2.meta = MetaKey.Any;
 			}
-			if (keymapkey.kc3.meta != MetaKey.Shift)
+			if (keymapkey.kc3.meta == MetaKey.Any || keymapkey.kc3.meta == MetaKey.None)
 			{
 				if (mpCatHkeycodeShifted [keymapkey.keycat].Contains (keymapkey.kc3.key))
 					keymap.keys [ikey].kc3.meta = MetaKey.None;
