@@ -35,7 +35,25 @@ public class Link : Graphic, IPointerEnterHandler, IPointerExitHandler
 	protected override void OnDisable()
 	{
 		HideTip();
+		if (s_linkForced == this)
+		{
+			s_linkForced = null;
+			m_fForcedOnDisable = true;
+		}
 		base.OnDisable();
+	}
+
+	bool m_fForcedOnDisable;
+
+	protected override void OnEnable()
+	{
+		base.OnEnable();
+		if (m_fForcedOnDisable)
+		{
+			m_fForcedOnDisable = false;
+			if (s_linkForced == null)
+				Force();
+		}
 	}
 
 	Rect m_rect;
