@@ -59,6 +59,7 @@ public class MBucket : MData {
 				clone.lines.Add(a);
 			}
 		}
+		clone.m_strLineCount = this.m_strLineCount;
 		clone.data = this.data.Clone();
 		return clone;
 	}
