@@ -1429,6 +1429,10 @@ public class MCommand
                         break;
                 }
             }
+            else
+            {
+                fSkipNextChar = false;
+            }
             ichParseEnd++;
         }
         if (cParen >= 0)
