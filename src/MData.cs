@@ -487,7 +487,7 @@ public class MData : IEnumerable<speedstr>
 
 	public void SetFloat(speedstr key, float nv)
 	{
-		SetString(key, System.Convert.ToString(nv));
+		SetString(key, System.Convert.ToString(nv, System.Globalization.CultureInfo.InvariantCulture));
 	}
 
 	public void SetFloatNoOverwrite(string key, float nv)
