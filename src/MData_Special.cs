@@ -670,7 +670,7 @@ public class MParallaxInfo
     public static string GetString(speedstr key)
     {
         Ensure();
-        return s_bucket.GetString(key, null, false);
+        return s_bucket != null ? s_bucket.GetString(key, null, false) : null;
     }
 
     /// <summary>
@@ -719,7 +719,7 @@ public class MParallaxInfo
         s_loadcount = ModelManager.loadCount;
 
         s_bucket = ModelManager.GetBucket(BUCKET_NAME);
-        // With no bucket, s_bucket stays null and GetString would fail on it.
+        // With no bucket, s_bucket stays null and GetString returns null.
         if (null == s_bucket)
         {
             return;
