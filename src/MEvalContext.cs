@@ -1650,9 +1650,8 @@ public class MEvalContext
 			var eidProjectile = cmd.isQueuified ? ScriptQueue.EidCreate("projectile", proj.id) : ScriptQueue.EventID.None;
 
 			bool dontDestroy = cmd.argCount > 2 ? cmd.FArg(2) : false;
-			// The attach flag is read from the fifth argument, the same slot used by
-			// FIREPROJECTILE.
-			bool fAttach = cmd.argCount > 4 ? cmd.FArg(4) : false;
+			// The attach flag is read from the fourth argument, following the keep-alive flag.
+			bool fAttach = cmd.argCount > 3 ? cmd.FArg(3) : false;
 
 			proj.dontDestroy = dontDestroy;
 
