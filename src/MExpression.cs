@@ -114,6 +114,15 @@ public class MExpression
 		new OperatorInfo{ op = Operator.Exponent,		str = @"^", },
 	};
 
+    private static Operator OpPrecedence( Operator op )
+    {
+        if ( op == Operator.Divide )
+            return Operator.Multiply;
+        if ( op == Operator.Subtract )
+            return Operator.Add;
+        return op;
+    }
+
     bool FTryFindOperator( speedstr str, out int iChOpFirst, out int iChOpLast, out Operator op )
     {
         iChOpFirst = -1;
@@ -256,7 +265,7 @@ public class MExpression
                     break;
             }
 
-            if ( opNew != Operator.None && ( opNew >= op ) ) {
+            if ( opNew != Operator.None && ( OpPrecedence( opNew ) >= OpPrecedence( op ) ) ) {
                 op = opNew;
                 iChOpFirst = chOp;
                 iChOpLast = iChLastForOp - 1;
