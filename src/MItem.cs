@@ -136,9 +136,9 @@ public class MItem : MData
 			return -1;
 		int ich0 = IchSkipNonDisplayed(str0);
 		int ich1 = IchSkipNonDisplayed(str1);
-		// The length comes from str0 alone. Comparing stops once str0's displayed text is used up,
-		// so a string that begins with the whole of the other one compares as equal.
-		return string.Compare(str0, ich0, str1, ich1, str0.Length - ich0, System.StringComparison.CurrentCultureIgnoreCase);
+		// The length covers the longer displayed text, so a string that begins with the whole of
+		// the other one sorts after it, whichever order they are passed in.
+		return string.Compare(str0, ich0, str1, ich1, System.Math.Max(str0.Length - ich0, str1.Length - ich1), System.StringComparison.CurrentCultureIgnoreCase);
 	}
 
 	public string cat {get { return GetString("category"); } }
