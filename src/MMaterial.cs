@@ -49,7 +49,12 @@ public class MMaterial
 			}
 
 			speedstr[] aryParms;
-			Arguments.FTrySplitArgs(strLine, icolon + 1, strLine.Length, out aryParms, ArgumentsStyle.Madlib | ArgumentsStyle.StripWhitespace);
+			if (!Arguments.FTrySplitArgs(strLine, icolon + 1, strLine.Length, out aryParms, ArgumentsStyle.Madlib | ArgumentsStyle.StripWhitespace)
+				|| aryParms.Length == 0)
+			{
+				LogError(strLine, "need at least [id: shader], got [" + strLine + "]");
+				continue;
+			}
 			MatInfo matinfo = new MatInfo{shader=aryParms[0]};
 			for (int iParm = 1; iParm < aryParms.Length; ++iParm)
 			{
