@@ -160,7 +160,7 @@ public class EnchantmentsLookup
         {
             int ich = line.IndexOf(',');
             if (ich >= 0)
-                s_mpIdDesc.Add(line.Substring(0, ich).Trim(), line.Substring(ich + 1).Trim());
+                s_mpIdDesc[line.Substring(0, ich).Trim()] = line.Substring(ich + 1).Trim();
         }
     }
 }
