@@ -781,11 +781,12 @@ public static class Madlib
                 {
                     iChStart = i;
                     chLeft = ch;
+                    fBucketIndicated = false;
                 }
             }
             else if (!fBucketIndicated)
             {
-                if (ch == DELIM_MODIFIERS || ch == DELIM_INDEXING)
+                if (iChStart >= 0 && (ch == DELIM_MODIFIERS || ch == DELIM_INDEXING))
                 {
                     fBucketIndicated = true;
                 }
