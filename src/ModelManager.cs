@@ -14,6 +14,7 @@ public static class ModelManager
 		// Drops any JSON that was read but not yet parsed, so the next ParseJson cannot load stale
 		// sources.
 		s_jsoTemp = null;
+		s_fOverwriteOk = false;
 		actors.Clear();
 		animstatemachines.Clear();
 		buckets.Clear();
@@ -47,6 +48,7 @@ public static class ModelManager
 		// untouched.
 		if (alldata == null || alldata.Count == 0) { return; }
 		if (!alldata.IsObject) { return; }
+		s_fOverwriteOk |= fOverwriteOk;
 		if (s_jsoTemp == null)
 		{
 			s_jsoTemp = alldata;
@@ -88,6 +90,7 @@ public static class ModelManager
 			// The queued JSON is cleared even on failure, so the next ReadJson starts a new set of
 			// sources.
 			s_jsoTemp = null;
+			s_fOverwriteOk = false;
 		}
 	}
 
