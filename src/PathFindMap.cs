@@ -143,7 +143,7 @@ public class PathFindMap
 	private System.Collections.Generic.List<Obstacle> m_aryObs;
 	private System.Collections.Generic.List<Node> m_aryNode = new System.Collections.Generic.List<Node>();
 	/// <summary>
-	/// Keyed by a position hash, so points that hash equal share one node.
+	/// Keyed by a position hash; a node is reused only when its position matches.
 	/// </summary>
 	private System.Collections.Generic.Dictionary<int,int> m_mpHashInode = new System.Collections.Generic.Dictionary<int,int>();
 	private System.Collections.Generic.List<Edge> m_aryEdge = new System.Collections.Generic.List<Edge>();
@@ -333,11 +333,10 @@ public class PathFindMap
 
 	private int InodeAdd(UnityEngine.Vector2 pos, int iObs = -1, int iPosObs = -1)
 	{
-		// Positions sharing the integer x and 1/10000-scaled y collapse to one node; e.g. (3.2,
-		// 1.5) and (3.9, 1.5) both hash to 15003.
-		int hash = (int)(pos.x) + (int)(pos.y * 10000f);
+		// Equal positions share one node; a hash match at a different position gets its own node.
+		int hash = pos.GetHashCode();
 		int iNode;
-		if (m_mpHashInode.TryGetValue(hash, out iNode))
+		if (m_mpHashInode.TryGetValue(hash, out iNode) && m_aryNode[iNode].pos == pos)
 			return iNode;
 
 		Node node;
@@ -353,7 +352,7 @@ public class PathFindMap
 		// add
 		iNode = m_aryNode.Count;
 		m_aryNode.Add(node);
-		m_mpHashInode.Add(hash, iNode);
+		m_mpHashInode[hash] = iNode;
 		return iNode;
 	}//InodeAdd()
 
