@@ -422,7 +422,7 @@ public class PathMesh : MonoBehaviour
                     // A segment fully inside the clip box is kept only if it runs along the box's
                     // border; otherwise it is removed.
                     if (pos0.y < mm.min.y + SEGMENT_INTERSECT_TOLERANCE ||
-                            pos0.y > mm.max.y + SEGMENT_INTERSECT_TOLERANCE)
+                            pos0.y > mm.max.y - SEGMENT_INTERSECT_TOLERANCE)
                         fLink = true;
                 }
 
