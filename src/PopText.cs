@@ -165,6 +165,7 @@ public class PopText : MonoBehaviour
 		m_posTrigger = posWorld;
 		m_iPoptextHeight = IpoptextFreeInGroup(strGroup);
 		text = str;
+		m_dYIndex = m_iPoptextHeight * foreground.preferredHeight;
 
 		m_motion = motion;
 		switch (m_motion)
