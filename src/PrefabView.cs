@@ -46,6 +46,8 @@ public class PrefabView : MonoBehaviour {
             Destroy(m_cam.gameObject);
         if(m_gobj != null)
             Destroy(m_gobj);
+        if(m_texrend != null)
+            Destroy(m_texrend);
     }
     /// <summary>
     /// The off-screen camera stops rendering while this view is disabled.
