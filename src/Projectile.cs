@@ -478,11 +478,12 @@ public class Projectile : MonoBehaviour
 
 	/// <summary>
 	/// Exit actions depend on the old state and run before the new state is stored; entry actions
-	/// run afterwards. Setting the current state again does nothing.
+	/// run afterwards. Setting the current state again does nothing, except Fired, which restarts
+	/// the flight.
 	/// </summary>
 	void SetState(State state)
 	{
-		if (state == m_state)
+		if (state == m_state && state != State.Fired)
 			return;
 		switch (m_state)
 		{
@@ -549,6 +550,7 @@ public class Projectile : MonoBehaviour
 			// 128.
 			m_dYArc = arcHeight * (m_posTo - m_posFrom).magnitude / 256f;
 
+			m_beamFirst = null;
 			CreateAddons(Addon.Fly);
 
 			// Called with 0 so m_v has a direction before the first tumble, and the projectile is
