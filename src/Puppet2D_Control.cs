@@ -30,8 +30,8 @@ public class Puppet2D_Control : MonoBehaviour
 			for (;;) {
 				Transform xfmB = controlB.XfmControlled(iB);
 				if (xfmB == null) break;
-				if (xfmA.HasChild(xfmB)) return -1;
-				if (xfmB.HasChild(xfmA)) return 1;
+				if (xfmA.HasChild(xfmB)) return 1;
+				if (xfmB.HasChild(xfmA)) return -1;
 				iB++;
 			}
 			iA++;
