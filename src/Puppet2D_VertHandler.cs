@@ -12,6 +12,8 @@ public class Puppet2D_VertHandler : MonoBehaviour {
         // This edits the shared mesh asset, so every renderer using it sees the moved vertices.
         mesh = GetComponent<MeshFilter>().sharedMesh;
         verts = mesh.vertices;
+        handles = new GameObject[verts.Length];
+        int n = 0;
         foreach(Vector3 vert in verts)
         {
             vertPos = transform.TransformPoint(vert);
@@ -20,6 +22,7 @@ public class Puppet2D_VertHandler : MonoBehaviour {
             // Handles are children, so their localPosition maps back to mesh space in Update.
             handle.transform.parent = transform;
             handle.tag = "handle";
+            handles[n++] = handle;
             print(vertPos);
         }
 
@@ -28,8 +31,6 @@ public class Puppet2D_VertHandler : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update () {
-        handles = GameObject.FindGameObjectsWithTag("handle");
-
         // Handle i must correspond to vertex i; there must be at least as many handles as
         // vertices.
         for (int i = 0; i < verts.Length; i++) {
