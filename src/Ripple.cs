@@ -159,8 +159,9 @@ public class Ripple : MonoBehaviour, DistortPostProcess.IDistortionSource
 			// The screen offset of a point radius plus width away sets the quad half-size. The z
 			// and w components give radius and width as fractions of that half-size.
 			Vector4 v4Params = UpRender.PosRenderToScreen(RectTransformUtility.WorldToScreenPoint(UpRender.worldCamera, riprec.pos + new Vector3(sRadius + sWidth, sRadius + sWidth))) - posScreen;
-			v4Params.z = sRadius / v4Params.x;
-			v4Params.w = sWidth / v4Params.x;
+			float sHalf = sRadius + sWidth;
+			v4Params.z = sHalf > 0 ? sRadius / sHalf : 0;
+			v4Params.w = sHalf > 0 ? sWidth / sHalf : 0;
 
 			rippleMaterial.SetVector("_Params", v4Params);
 			rippleMaterial.SetPass(0);
