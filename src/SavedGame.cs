@@ -337,6 +337,7 @@ public static class SavedGame
 		if (strSaveid == null)
 		{
 			strSaveid = StrGenerateSaveid();
+			MPlayer.instance.SetString(SAVE_ID_KEY, strSaveid);
 		}
 		var strPath = FileIO.StrSavePathFromSaveid(strSaveid);
 		if (!FileIO.FTryWriteFile(strPath, jso.PrintStream(/* fAddWhitespace: */ true)))
