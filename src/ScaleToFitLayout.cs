@@ -133,7 +133,7 @@ public class ScaleToFitLayout : UIBehaviour, ILayoutSelfController
         m_Tracker.Clear();
 
         // Zero screen height gives an infinite or NaN aspect, and an aspectRatio of 0 divides by
-        // zero in both branches.
+        // zero in the width branch.
         float screenAspect = (float)Screen.width / (float)Screen.height;
 
         switch (m_AspectMode)
@@ -156,7 +156,7 @@ public class ScaleToFitLayout : UIBehaviour, ILayoutSelfController
                     m_Tracker.Add(this, rectTransform,
                         DrivenTransformProperties.Scale);
                     // onlyScaleDown is not applied in this mode, so the scale can exceed 1.
-                    float scale = screenAspect / m_AspectRatio;
+                    float scale = m_AspectRatio / screenAspect;
                     rectTransform.localScale = Vector3.one * scale;
                     break;
                 }
