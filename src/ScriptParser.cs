@@ -175,6 +175,11 @@ public static class ScriptParser
             {}
         }
 #pragma warning restore CS0168 // Variable is declared but never used.
+
+        if (rh.hasError)
+        {
+            UnityEngine.Debug.LogError(rh.strError);
+        }
         
         s_lcParse.Dispose();
         // The line map is handed out only alongside a result, never for a failed parse.
@@ -244,6 +249,7 @@ public static class ScriptParser
                     rh.LogError("the script parser expected a command, or '{' or '}', but found something else" 
                         + (strDiagnoseProblemsNearHere != null ? " after '" + strDiagnoseProblemsNearHere + "'" : "") 
                     );
+                    return null;
                 }
                 break;
             }
@@ -601,13 +607,16 @@ public static class ScriptParser
                 }
             }
         }
-        // Unclosed blocks log an error, but the map is still returned. Each LogError overwrites
+        // Unclosed blocks log an error and the parse fails. Each LogError overwrites
         // strError, so only the last message is kept.
+        bool fUnclosed = stackNest.Count > 0;
         while (stackNest.Count > 0)
         {
             rh.LogError("unclosed code block for \"" + aryaryStr[stackNest.Pop().iCmd][0] 
                 + "\" in label \"" + strLabel + "\"");
         }
+        if (fUnclosed)
+            return null;
         foreach (var kvp in mpStrstateAryaryStr)
         {
             foreach (var aryStr in kvp.Value)
