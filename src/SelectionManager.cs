@@ -317,18 +317,20 @@ public class SelectionManager
 			fControlHasFocus = true;
 		} else {
 			var sliderCurrent = m_aSel[m_iSel] as Slider;
+			bool fSliderVertical = sliderCurrent != null
+				&& (sliderCurrent.direction == Slider.Direction.BottomToTop || sliderCurrent.direction == Slider.Direction.TopToBottom);
 
 			NavDirection navdir = NavDirection.None;
 			if (m_navdirRequested != NavDirection.None) {
 				navdir = m_navdirRequested;
 				m_navdirRequested = NavDirection.None;
-			} else if (input.GetKeyDown(Key.UI_Up)) {
+			} else if (!fSliderVertical && input.GetKeyDown(Key.UI_Up)) {
 				navdir = NavDirection.Up;
-			} else if (sliderCurrent == null && input.GetKeyDown(Key.UI_Left)) {
+			} else if ((sliderCurrent == null || fSliderVertical) && input.GetKeyDown(Key.UI_Left)) {
 				navdir = NavDirection.Left;
-			} else if (input.GetKeyDown(Key.UI_Down)) {
+			} else if (!fSliderVertical && input.GetKeyDown(Key.UI_Down)) {
 				navdir = NavDirection.Down;
-			} else if (sliderCurrent == null && input.GetKeyDown(Key.UI_Right)) {
+			} else if ((sliderCurrent == null || fSliderVertical) && input.GetKeyDown(Key.UI_Right)) {
 				navdir = NavDirection.Right;
 			}
 
@@ -697,9 +699,9 @@ public class SelectionManager
 
 		int iGroupBase = IgroupFromSel(selBase);
 		if (m_aGroup != null && iGroupBase >= 0) {
-			// Walks the chain of neighbour groups; a neighbour-link cycle without a usable control
-			// loops forever.
-			for (int iGroup = iGroupBase; iGroup >= 0; iGroup = IgroupNextInDirection(iGroup, navdir)) {
+			// Walks the chain of neighbour groups, following at most as many links as there are
+			// groups.
+			for (int iGroup = iGroupBase, cGroup = 0; iGroup >= 0 && cGroup < m_aGroup.Length; iGroup = IgroupNextInDirection(iGroup, navdir), ++cGroup) {
 				var group = m_aGroup[iGroup];
 				if (iGroup != iGroupBase) {
 					// On entering another group, its remembered selection is preferred over a
@@ -743,7 +745,11 @@ public class SelectionManager
 			if (FCanSelect(sel) && Array.IndexOf(m_aSel, sel) >= 0) {
 				return sel;
 			}
+			var selPrev = sel;
 			sel = SelNextInDirection(sel, navdir);
+			if (sel == selPrev) {
+				break;
+			}
 		}
 
 		return selBase;
