@@ -152,8 +152,8 @@ public class Shaderer
 								// 0.125, 0.5, 0).
 								float xpict = 1.0f/spr.texture.width;
 								float ypict = 1.0f/spr.texture.height;
-								rect.xMin *= xpict;
-								rect.yMin *= ypict;
+								rect.x *= xpict;
+								rect.y *= ypict;
 								rect.width *= xpict;
 								rect.height *= ypict;
 
