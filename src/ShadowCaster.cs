@@ -272,8 +272,9 @@ public abstract class ShadowCaster : MonoBehaviour
 
         // Output pool is shared and static. It is reset before each caster fills it.
         s_cPosOut = 0;
-        if (s_aryiPosOut != null)
-            s_aryiPosOut.Clear();
+        if (s_aryiPosOut == null)
+            s_aryiPosOut = new List<int>();
+        s_aryiPosOut.Clear();
 
         for (int iShadow = 0; iShadow < cShadow; iShadow++)
         {
@@ -329,6 +330,13 @@ public abstract class ShadowCaster : MonoBehaviour
         matShadow.SetVector("_WallPlane", VecWallPlane());
         matShadow.SetVector("_TexSize", new Vector4(soi.tex.width, soi.tex.height, 0f, 0f));
         matShadow.SetMatrix("_LocalToWorld", Matrix4x4.identity);
+
+        if (s_aPosOut == null)
+        {
+            s_aPosOut = new Vector3[0];
+            s_aStOut = new Vector2[0];
+            s_aRqOut = new Vector2[0];
+        }
 
         m_mesh.vertices = s_aPosOut;
         m_mesh.uv = s_aStOut;
