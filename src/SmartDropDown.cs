@@ -512,7 +512,7 @@ public class SmartDropDown : MonoBehaviour
     {
         if (m_btnSelected != btn)
         {
-            if (m_btnSelected != null)
+            if (m_btnSelected != null && highlightSelectedItem)
             {
                 SetButtonColor(m_btnSelected, m_colorBtnSelectedPrev);
             }
@@ -526,8 +526,8 @@ public class SmartDropDown : MonoBehaviour
         if (fHideSearchList)
         {
             HideSearch();
+            SetValue(str);
         }
-        SetValue(str);
     }
 
     void SetButtonColor(Button btn, Color col)
