@@ -90,6 +90,7 @@ public class SoundPlayer : MonoBehaviour {
 			if (!evt.isValid())
 				return false;
 			m_mpStrEvtSnapshot[strName] = evt;
+			evt.start();
 		}
 		return true;
 	}
