@@ -213,7 +213,6 @@ public class SoundSource : MonoBehaviour
 			if (!snd.evt.isValid())
 				continue;
 			snd.evt.setVolume(uVol);
-			return;
 		}
 	}
 
