@@ -75,7 +75,7 @@ public class SplashScreen : MonoBehaviour
 
         // Apply it.
         if (fadeImage != null)
-            fadeImage.color = fadeImage.color.WithAlpha(1 - m_u);
+            fadeImage.color = fadeImage.color.WithAlpha(m_u);
     }
 }
 #endif
