@@ -230,7 +230,7 @@ public class SpriteLoader
 			}
 
 			float gYpivot;
-			if (!string.IsNullOrEmpty(aStr[2].Trim()) && float.TryParse(aStr[2], out gYpivot))
+			if (!string.IsNullOrEmpty(aStr[2].Trim()) && MData.FTryParseFloat(aStr[2], out gYpivot))
 			{
 				smd.origin.y = gYpivot;
 				smd.normalizeOriginY = true;
