@@ -6,13 +6,13 @@ public class TrackSpriteCenter : MonoBehaviour
 	public SpriteRenderer spriteRenderer;
 
 /// <summary>
-/// With nothing assigned, it takes the nearest SpriteRenderer on this object or its parents.
+/// With nothing assigned, it takes the nearest SpriteRenderer on its parents.
 /// </summary>
 void Awake()
 {
 	if (spriteRenderer == null)
 	{
-		spriteRenderer = GetComponentInParent<SpriteRenderer>();
+		spriteRenderer = transform.parent != null ? transform.parent.GetComponentInParent<SpriteRenderer>() : null;
 	}
 }
 
