@@ -310,44 +310,47 @@ public speedstr ToLower() {
     return new string(rgCh);
 }
 
+// Maps a backing-string position to a slice position, keeping -1 for not found.
+private int SliceIndex(int iCh) { return iCh < 0 ? -1 : iCh - m_iCh0; }
+
 // Indexof
 public int IndexOf(char ch) {
     if (m_str == null) return -1;
 
     // The search is limited to the slice, and the position is shifted so it counts from the slice
     // start.
-    return m_str.IndexOf(ch, m_iCh0, m_cCh) - m_iCh0;
+    return SliceIndex(m_str.IndexOf(ch, m_iCh0, m_cCh));
 }
 public int IndexOf(char ch, int iCh0) {
     if (m_str == null) return -1;
 
-    return m_str.IndexOf(ch, m_iCh0 + iCh0, m_cCh - iCh0) - m_iCh0;
+    return SliceIndex(m_str.IndexOf(ch, m_iCh0 + iCh0, m_cCh - iCh0));
 }
 
 // LastIndexOf
 public int LastIndexOf(char ch) {
     if (m_str == null || m_cCh == 0) return -1;
 
-    return m_str.LastIndexOf(ch, m_iCh0 + m_cCh-1, m_cCh) - m_iCh0;
+    return SliceIndex(m_str.LastIndexOf(ch, m_iCh0 + m_cCh-1, m_cCh));
 }
 public int LastIndexOf(char ch, int iCh0) {
     if (m_str == null) return -1;
 
     // The search runs backward from slice position iCh0 through iCh0+1 characters, down to the
     // slice start.
-    return m_str.LastIndexOf(ch, m_iCh0 + iCh0, (iCh0 + 1)) - m_iCh0;
+    return SliceIndex(m_str.LastIndexOf(ch, m_iCh0 + iCh0, (iCh0 + 1)));
 }
 
 // IndexOf string
 public int IndexOf(speedstr str) {
     if (m_str == null) return -1;
 
-    return m_str.IndexOf((string)str, m_iCh0, m_cCh) - m_iCh0;
+    return SliceIndex(m_str.IndexOf((string)str, m_iCh0, m_cCh));
 }
 public int IndexOf(speedstr str, int iCh0) {
     if (m_str == null) return -1;
 
-    return m_str.IndexOf((string)str, m_iCh0 + iCh0, m_cCh - iCh0) - m_iCh0;
+    return SliceIndex(m_str.IndexOf((string)str, m_iCh0 + iCh0, m_cCh - iCh0));
 }
 
 // Reflection overrides
