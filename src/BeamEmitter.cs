@@ -360,7 +360,7 @@ public class BeamEmitter : MonoBehaviour {
         }
 
         // Check if trigger has timed out
-        if (this.duration > 0f && tCur - m_tStarted >= this.duration) {
+        if (!m_fTriggered || (this.duration > 0f && tCur - m_tStarted >= this.duration)) {
             if (m_sStartCur + radTravel < sArcLength) {
                 m_sStartCur += radTravel;
             } else {
