@@ -65,9 +65,21 @@ namespace GameTests
 			AnimStateMachine asm = ele.GetComponentInChildren<Animator>().GetBehaviour<AnimStateMachine>();
 			Assert.Equal("idle", asm.stateName);
 
-			ClickRow(studio.animationSmartdd, "wave");
-			GameRunner.Frames(2);
+			// the animation is triggered with no assertion failing
+			var log = new StringWriter();
+			TextWriter twOut = global::System.Console.Out;
+			global::System.Console.SetOut(log);
+			try
+			{
+				ClickRow(studio.animationSmartdd, "wave");
+				GameRunner.Frames(2);
+			}
+			finally
+			{
+				global::System.Console.SetOut(twOut);
+			}
 			Assert.Equal("wave", asm.stateName);
+			Assert.DoesNotContain("Assertion failed", log.ToString());
 		}
 
 		// the user clicks the list's field, types str there to search, and clicks the row showing it
