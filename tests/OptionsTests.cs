@@ -194,6 +194,37 @@ namespace GameTests
 		}
 
 		[Fact]
+		public void RemappingAKeyKeepsAControlComboOfAnother()
+		{
+			// a saved key map where Interact is E or Control+K
+			GameRunner.ClearData();
+			string strMap = "ctrl:Movement_Up=W,Movement_Left=A,Movement_Down=S,Movement_Right=D,Interact=E|Control+K,Menus_Journal=J,Menus_Options=O,Menus_CloseMenu=Backspace,UI_Confirm=Return";
+			System.IO.File.WriteAllText(System.IO.Path.Combine(GameRunner.dataPath, "permaflags.json"), "{ \"keyboard_mapping\": \"ctrl\", \"keymap_ctrl\": \"" + strMap + "\" }");
+			GameRunner.StartKeepingData();
+			Assert.Equal("ctrl", MPermaflags.keymapping);
+
+			KeyInfo ki = OpenRemapKeys(Key.Menus_Journal);
+			Click.Click(ki.addMappingButton.gameObject);
+			GameRunner.Press(KeyCode.G);
+			Assert.Equal(KeyCode.G, ki.kc2.key);
+			Click.Click(UnityEngine.Object.FindObjectOfType<RemapKeys>().confirmButton.gameObject);
+			GameRunner.Frames(2);
+			Assert.Equal("ctrl - Custom", MPermaflags.keymapping);
+
+			GameRunner.StartKeepingData();
+			Assert.Equal("ctrl - Custom", MPermaflags.keymapping);
+			// K alone does not interact; Control and K does
+			StandIn.SetKey(KeyCode.K, true);
+			GameRunner.Frames(2);
+			Assert.False(Controls.player.GetKey(Key.Interact));
+			StandIn.SetKey(KeyCode.LeftControl, true);
+			GameRunner.Frames(2);
+			Assert.True(Controls.player.GetKey(Key.Interact));
+			StandIn.SetKey(KeyCode.LeftControl, false);
+			StandIn.SetKey(KeyCode.K, false);
+		}
+
+		[Fact]
 		public void RemapToAKeyInUseIsFlaggedAndAsksBeforeSaving()
 		{
 			GameRunner.Start();
