@@ -93,5 +93,12 @@ namespace GameTests
 			Assert.Equal(3, ModelManager.GetScript("test_gain").firstState.commands.Count);
 			Assert.Null(ScriptParser.MpstrAryaryStrParseScript("frobnicate(1)"));
 		}
+
+		[Fact]
+		public void MinusThenPlusAndDivideThenTimesWorkLeftToRight()
+		{
+			Assert.Equal(6, MExpression.Evaluate("10 - 5 + 1"));
+			Assert.Equal(6, MExpression.Evaluate("12 / 4 * 2"));
+		}
 	}
 }
