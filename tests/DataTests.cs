@@ -100,5 +100,11 @@ namespace GameTests
 			Assert.Equal(6, MExpression.Evaluate("10 - 5 + 1"));
 			Assert.Equal(6, MExpression.Evaluate("12 / 4 * 2"));
 		}
+
+		[Fact]
+		public void ToLowerTakesAnArgumentWithABackslash()
+		{
+			Assert.Equal("a\\b", (string)MCommand.StrProcessArgFunctions("tolower(A\\B)"));
+		}
 	}
 }
