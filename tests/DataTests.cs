@@ -106,5 +106,12 @@ namespace GameTests
 		{
 			Assert.Equal("a\\b", (string)MCommand.StrProcessArgFunctions("tolower(A\\B)"));
 		}
+
+		[Fact]
+		public void ProseWithASlashAndTwoPercentSignsIsKept()
+		{
+			string str = "Buy one/get one: 5% off, then 10% more.";
+			Assert.Equal(str, (string)Madlib.Str(str));
+		}
 	}
 }
