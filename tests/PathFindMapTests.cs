@@ -29,5 +29,23 @@ namespace GameTests
 				}
 			}
 		}
+
+		[Fact]
+		public void RouteGoesAroundAnObstacleNarrowerThanOneUnit()
+		{
+			var obs = new PathFindMap.Obstacle { min = new Vector2(4.2f, -2), max = new Vector2(4.8f, 2) };
+			PathFindMap.SetObstacles(new List<PathFindMap.Obstacle> { obs });
+			List<Vector2> aryPos = PathFindMap.AryposFindPath(new Vector2(0, 0), new Vector2(10, 0));
+			Assert.NotNull(aryPos);
+			Assert.Equal(new Vector2(10, 0), aryPos[aryPos.Count - 1]);
+			for (int i = 1; i < aryPos.Count; i++)
+			{
+				for (int step = 1; step < 20; step++)
+				{
+					Vector2 pos = Vector2.Lerp(aryPos[i - 1], aryPos[i], step / 20f);
+					Assert.False(pos.x > 4.21f && pos.x < 4.79f && pos.y > -1.99f && pos.y < 1.99f, "route crosses the obstacle at " + pos);
+				}
+			}
+		}
 	}
 }
