@@ -92,6 +92,11 @@ namespace GameTests
 			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "incflag(meat, 1)\nfrobnicate(1)"));
 			Assert.Equal(3, ModelManager.GetScript("test_gain").firstState.commands.Count);
 			Assert.Null(ScriptParser.MpstrAryaryStrParseScript("frobnicate(1)"));
+
+			// an unclosed block or a stray character fails the parse
+			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "if(meat >= 5) {\naddproperty(firstname, Pat)"));
+			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "incflag(meat, 1)\n#"));
+			Assert.Equal(3, ModelManager.GetScript("test_gain").firstState.commands.Count);
 		}
 
 		[Fact]
