@@ -92,6 +92,31 @@ namespace GameTests
 			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "incflag(meat, 1)\nfrobnicate(1)"));
 			Assert.Equal(3, ModelManager.GetScript("test_gain").firstState.commands.Count);
 			Assert.Null(ScriptParser.MpstrAryaryStrParseScript("frobnicate(1)"));
+
+			// an unclosed block or a stray character fails the parse
+			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "if(meat >= 5) {\naddproperty(firstname, Pat)"));
+			Assert.False(ModelManager.FTryParseAndLoadScript("test_gain", "incflag(meat, 1)\n#"));
+			Assert.Equal(3, ModelManager.GetScript("test_gain").firstState.commands.Count);
+		}
+
+		[Fact]
+		public void MinusThenPlusAndDivideThenTimesWorkLeftToRight()
+		{
+			Assert.Equal(6, MExpression.Evaluate("10 - 5 + 1"));
+			Assert.Equal(6, MExpression.Evaluate("12 / 4 * 2"));
+		}
+
+		[Fact]
+		public void ToLowerTakesAnArgumentWithABackslash()
+		{
+			Assert.Equal("a\\b", (string)MCommand.StrProcessArgFunctions("tolower(A\\B)"));
+		}
+
+		[Fact]
+		public void ProseWithASlashAndTwoPercentSignsIsKept()
+		{
+			string str = "Buy one/get one: 5% off, then 10% more.";
+			Assert.Equal(str, (string)Madlib.Str(str));
 		}
 	}
 }
