@@ -282,11 +282,11 @@ public class Controls : MonoBehaviour
 
 	private double m_tKeyUpdate = -1.0;
 
-	private bool[] m_aFKey = new bool[49];
+	private bool[] m_aFKey = new bool[(int)Key.Max];
 
-	private bool[] m_aFKeyDown = new bool[49];
+	private bool[] m_aFKeyDown = new bool[(int)Key.Max];
 
-	private double[] m_aTNextRepeat = new double[49];
+	private double[] m_aTNextRepeat = new double[(int)Key.Max];
 
 	private Key m_keyFake = Key.None;
 
@@ -622,7 +622,7 @@ public class Controls : MonoBehaviour
 			{
 				return false;
 			}
-			if (instance.m_aCInhibit[0] > 0)
+			if (instance.m_aCInhibit[(int)ControlClass.Player] > 0)
 			{
 				return false;
 			}
@@ -674,7 +674,7 @@ public class Controls : MonoBehaviour
 			{
 				return false;
 			}
-			if (instance.m_aCInhibit[1] > 0)
+			if (instance.m_aCInhibit[(int)ControlClass.UI] > 0)
 			{
 				return false;
 			}
@@ -704,7 +704,7 @@ public class Controls : MonoBehaviour
 			{
 				return false;
 			}
-			if (instance.m_aCInhibit[2] > 0)
+			if (instance.m_aCInhibit[(int)ControlClass.Dialog] > 0)
 			{
 				return false;
 			}
@@ -730,7 +730,7 @@ public class Controls : MonoBehaviour
 	{
 		get
 		{
-			if (instance.m_aCInhibit[3] > 0)
+			if (instance.m_aCInhibit[(int)ControlClass.Prompt] > 0)
 			{
 				return false;
 			}
@@ -862,7 +862,7 @@ public class Controls : MonoBehaviour
 	{
 		// There is one counter per ControlClass below Max. The indices used in the allow* getters
 		// follow the enum order.
-		m_aCInhibit = new int[6];
+		m_aCInhibit = new int[(int)ControlClass.Max];
 		SWOLE.onFocus += OnFocusChanged;
 	}
 
@@ -932,9 +932,8 @@ public class Controls : MonoBehaviour
 				if (fRepeat)
 				{
 					// The first repeat comes KEY_REPEAT_DELAY after the press. With m_tKeyUpdate
-					// at 10.0 it first fires at 10.25, then 10.40, 10.55 and so on. This literal
-					// has to stay equal to KEY_REPEAT_DELAY.
-					m_aTNextRepeat[num] = m_tKeyUpdate + 0.25;
+					// at 10.0 it first fires at 10.25, then 10.40, 10.55 and so on.
+					m_aTNextRepeat[num] = m_tKeyUpdate + KEY_REPEAT_DELAY;
 				}
 			}
 		}
@@ -1013,10 +1012,10 @@ public class Controls : MonoBehaviour
 		{
 			CommonElement value = item.Value;
 			bool flag2 = (buttons & value) != 0;
-			// Only keys with an index below 40 have a keyboard binding row. Higher keys come from
+			// Only keys with an index below MaxMappable have a keyboard binding row. Higher keys come from
 			// the gamepad alone. The three bindings are ORed, so any one of them, with its
 			// required modifier state, presses the key.
-			if ((int)item.Key < 40 && KeyMapping.current.keys != null && m_keyboard != null)
+			if ((int)item.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
 			{
 				KeyMapping.KeyInfo keyInfo = KeyMapping.current.keys[(int)item.Key];
 				if (FGetKey(keyInfo.kc1))
@@ -1038,7 +1037,7 @@ public class Controls : MonoBehaviour
 		{
 			CommonElement value2 = item2.Value;
 			bool fDown = (buttons & value2) != 0;
-			if ((int)item2.Key < 40 && KeyMapping.current.keys != null && m_keyboard != null)
+			if ((int)item2.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
 			{
 				KeyMapping.KeyInfo keyInfo2 = KeyMapping.current.keys[(int)item2.Key];
 				if (FGetKey(keyInfo2.kc1))
@@ -1172,32 +1171,32 @@ public class Controls : MonoBehaviour
 		if (m_aryActmap == null)
 		{
 			m_aryActmap = new List<ActionMapping>();
-			AddAction(0, CommonElement.A);
-			AddAction(1, CommonElement.B);
-			AddAction(2, CommonElement.X);
-			AddAction(3, CommonElement.Y);
-			AddAction(4, CommonElement.StickL);
-			AddAction(5, CommonElement.StickR);
-			AddAction(6, CommonElement.L);
-			AddAction(7, CommonElement.R);
-			AddAction(8, CommonElement.ZL);
-			AddAction(9, CommonElement.ZR);
-			AddAction(10, CommonElement.Plus);
-			AddAction(11, CommonElement.Minus);
-			AddAction(12, CommonElement.Left);
+			AddAction(Rewired.Action.A, CommonElement.A);
+			AddAction(Rewired.Action.B, CommonElement.B);
+			AddAction(Rewired.Action.X, CommonElement.X);
+			AddAction(Rewired.Action.Y, CommonElement.Y);
+			AddAction(Rewired.Action.STICKL, CommonElement.StickL);
+			AddAction(Rewired.Action.STICKR, CommonElement.StickR);
+			AddAction(Rewired.Action.L, CommonElement.L);
+			AddAction(Rewired.Action.R, CommonElement.R);
+			AddAction(Rewired.Action.ZL, CommonElement.ZL);
+			AddAction(Rewired.Action.ZR, CommonElement.ZR);
+			AddAction(Rewired.Action.PLUS, CommonElement.Plus);
+			AddAction(Rewired.Action.MINUS, CommonElement.Minus);
+			AddAction(Rewired.Action.LEFT, CommonElement.Left);
 			// The action ids for the directional pad are not in enum order: 15 is Up and 13 is
 			// Down. Keep the ids paired with the elements shown here.
-			AddAction(15, CommonElement.Up);
-			AddAction(14, CommonElement.Right);
-			AddAction(13, CommonElement.Down);
-			AddAction(16, CommonElement.StickLLeft);
-			AddAction(17, CommonElement.StickLUp);
-			AddAction(18, CommonElement.StickLRight);
-			AddAction(19, CommonElement.StickLDown);
-			AddAction(23, CommonElement.StickRLeft);
-			AddAction(24, CommonElement.StickRUp);
-			AddAction(25, CommonElement.StickRRight);
-			AddAction(26, CommonElement.StickRDown);
+			AddAction(Rewired.Action.UP, CommonElement.Up);
+			AddAction(Rewired.Action.RIGHT, CommonElement.Right);
+			AddAction(Rewired.Action.DOWN, CommonElement.Down);
+			AddAction(Rewired.Action.STICKLLEFT, CommonElement.StickLLeft);
+			AddAction(Rewired.Action.STICKLUP, CommonElement.StickLUp);
+			AddAction(Rewired.Action.STICKLRIGHT, CommonElement.StickLRight);
+			AddAction(Rewired.Action.STICKLDOWN, CommonElement.StickLDown);
+			AddAction(Rewired.Action.STICKRLEFT, CommonElement.StickRLeft);
+			AddAction(Rewired.Action.STICKRUP, CommonElement.StickRUp);
+			AddAction(Rewired.Action.STICKRRIGHT, CommonElement.StickRRight);
+			AddAction(Rewired.Action.STICKRDOWN, CommonElement.StickRDown);
 		}
 		CommonElement commonElement = CommonElement.None;
 		bool flag = false;
