@@ -645,10 +645,10 @@ public class Controls : MonoBehaviour
 	/// </summary>
 	public static void PushDisablePlayerKeys(float dT)
 	{
-		double num = ClockState.T(Clock.World) + (double)dT;
-		if (num > instance.m_tUninhibitPlayer)
+		double tUninhibit = ClockState.T(Clock.World) + (double)dT;
+		if (tUninhibit > instance.m_tUninhibitPlayer)
 		{
-			instance.m_tUninhibitPlayer = num;
+			instance.m_tUninhibitPlayer = tUninhibit;
 		}
 		instance.m_fInhibitPlayerKeysOnTimer = true;
 	}
@@ -922,25 +922,25 @@ public class Controls : MonoBehaviour
 
 	private void SetDownInternal(Key key, bool fDown, bool fRepeat)
 	{
-		int num = (int)key;
+		int iKey = (int)key;
 		if (fDown)
 		{
-			if (!m_aFKey[num])
+			if (!m_aFKey[iKey])
 			{
-				m_aFKey[num] = true;
-				m_aFKeyDown[num] = true;
+				m_aFKey[iKey] = true;
+				m_aFKeyDown[iKey] = true;
 				if (fRepeat)
 				{
 					// The first repeat comes KEY_REPEAT_DELAY after the press. With m_tKeyUpdate
 					// at 10.0 it first fires at 10.25, then 10.40, 10.55 and so on.
-					m_aTNextRepeat[num] = m_tKeyUpdate + KEY_REPEAT_DELAY;
+					m_aTNextRepeat[iKey] = m_tKeyUpdate + KEY_REPEAT_DELAY;
 				}
 			}
 		}
 		else
 		{
 			m_aFKey[(int)key] = false;
-			m_aTNextRepeat[num] = double.MaxValue;
+			m_aTNextRepeat[iKey] = double.MaxValue;
 		}
 	}
 
@@ -967,9 +967,9 @@ public class Controls : MonoBehaviour
 	/// </summary>
 	public static CommonElement ComelFromKey(Key key)
 	{
-		s_mpKeyComelDown.TryGetValue(key, out var value);
-		s_mpKeyComelRepeat.TryGetValue(key, out var value2);
-		return value | value2;
+		s_mpKeyComelDown.TryGetValue(key, out var comelDown);
+		s_mpKeyComelRepeat.TryGetValue(key, out var comelRepeat);
+		return comelDown | comelRepeat;
 	}
 
 	private bool FGetKey(KeyCombo key)
@@ -992,14 +992,14 @@ public class Controls : MonoBehaviour
 		Array.Clear(m_aFKeyDown, 0, m_aFKey.Length);
 		m_setKeyDownConsumed.Clear();
 		m_setKeycodeDownConsumed.Clear();
-		bool flag = (buttons & CommonElement.Buttons) != 0;
+		bool fAnyButton = (buttons & CommonElement.Buttons) != 0;
 		// anyButtonDown becomes true only on the frame where some gamepad bit goes from none to
 		// some. Holding a button does not set it again.
 		if (m_fWasAnyButtonDown)
 		{
 			anyButtonDown = false;
 		}
-		else if (flag)
+		else if (fAnyButton)
 		{
 			anyButtonDown = true;
 		}
@@ -1007,53 +1007,53 @@ public class Controls : MonoBehaviour
 		{
 			anyButtonDown = false;
 		}
-		m_fWasAnyButtonDown = flag;
-		foreach (KeyValuePair<Key, CommonElement> item in s_mpKeyComelDown)
+		m_fWasAnyButtonDown = fAnyButton;
+		foreach (KeyValuePair<Key, CommonElement> kvp in s_mpKeyComelDown)
 		{
-			CommonElement value = item.Value;
-			bool flag2 = (buttons & value) != 0;
+			CommonElement comel = kvp.Value;
+			bool fDown = (buttons & comel) != 0;
 			// Only keys with an index below MaxMappable have a keyboard binding row. Higher keys come from
 			// the gamepad alone. The three bindings are ORed, so any one of them, with its
 			// required modifier state, presses the key.
-			if ((int)item.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
+			if ((int)kvp.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
 			{
-				KeyMapping.KeyInfo keyInfo = KeyMapping.current.keys[(int)item.Key];
+				KeyMapping.KeyInfo keyInfo = KeyMapping.current.keys[(int)kvp.Key];
 				if (FGetKey(keyInfo.kc1))
 				{
-					flag2 = true;
+					fDown = true;
 				}
 				else if (FGetKey(keyInfo.kc2))
 				{
-					flag2 = true;
+					fDown = true;
 				}
 				else if (FGetKey(keyInfo.kc3))
 				{
-					flag2 = true;
+					fDown = true;
 				}
 			}
-			SetDownNoRepeat(item.Key, flag2);
+			SetDownNoRepeat(kvp.Key, fDown);
 		}
-		foreach (KeyValuePair<Key, CommonElement> item2 in s_mpKeyComelRepeat)
+		foreach (KeyValuePair<Key, CommonElement> kvp in s_mpKeyComelRepeat)
 		{
-			CommonElement value2 = item2.Value;
-			bool fDown = (buttons & value2) != 0;
-			if ((int)item2.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
+			CommonElement comel = kvp.Value;
+			bool fDown = (buttons & comel) != 0;
+			if ((int)kvp.Key < (int)Key.MaxMappable && KeyMapping.current.keys != null && m_keyboard != null)
 			{
-				KeyMapping.KeyInfo keyInfo2 = KeyMapping.current.keys[(int)item2.Key];
-				if (FGetKey(keyInfo2.kc1))
+				KeyMapping.KeyInfo keyInfo = KeyMapping.current.keys[(int)kvp.Key];
+				if (FGetKey(keyInfo.kc1))
 				{
 					fDown = true;
 				}
-				else if (FGetKey(keyInfo2.kc2))
+				else if (FGetKey(keyInfo.kc2))
 				{
 					fDown = true;
 				}
-				else if (FGetKey(keyInfo2.kc3))
+				else if (FGetKey(keyInfo.kc3))
 				{
 					fDown = true;
 				}
 			}
-			SetDownWithRepeat(item2.Key, fDown);
+			SetDownWithRepeat(kvp.Key, fDown);
 		}
 		UpdateKeyRepeat();
 		// A faked key (FakeKeyDown) is down for this one frame.
@@ -1123,10 +1123,10 @@ public class Controls : MonoBehaviour
 
 	private bool FConsumeAnyDownPlatform()
 	{
-		bool flag = FConsumeAnyButtonDown();
-		flag = (FConsumeAnyKeyDown() || flag);
-		flag = (FConsumeAnyMouseDown() || flag);
-		return flag;
+		bool fAny = FConsumeAnyButtonDown();
+		fAny = (FConsumeAnyKeyDown() || fAny);
+		fAny = (FConsumeAnyMouseDown() || fAny);
+		return fAny;
 	}
 
 	public static bool FGetMouse(out Vector2 pos, out bool fMoved)
@@ -1199,7 +1199,7 @@ public class Controls : MonoBehaviour
 			AddAction(Rewired.Action.STICKRDOWN, CommonElement.StickRDown);
 		}
 		CommonElement commonElement = CommonElement.None;
-		bool flag = false;
+		bool fAnyKeyDown = false;
 		Rewired.Controller controller = null;
 		if (ReInput.isReady)
 		{
@@ -1216,14 +1216,14 @@ public class Controls : MonoBehaviour
 				}
 				if (m_keyboard != null)
 				{
-					bool key = m_keyboard.GetKey(KeyCode.LeftShift);
-					bool key2 = m_keyboard.GetKey(KeyCode.RightShift);
+					bool fLeftShift = m_keyboard.GetKey(KeyCode.LeftShift);
+					bool fRightShift = m_keyboard.GetKey(KeyCode.RightShift);
 					// Control outranks Shift. Ctrl with either Shift gives ControlAndShift. Both
 					// Shifts without Ctrl give BothShifts. metaKeyState was reset to None in
 					// Update before this runs.
 					if (m_keyboard.GetKey(KeyCode.LeftControl) || m_keyboard.GetKey(KeyCode.RightControl))
 					{
-						if (key || key2)
+						if (fLeftShift || fRightShift)
 						{
 							metaKeyState = MetaKey.ControlAndShift;
 						}
@@ -1232,17 +1232,17 @@ public class Controls : MonoBehaviour
 							metaKeyState = MetaKey.Control;
 						}
 					}
-					else if (key && key2)
+					else if (fLeftShift && fRightShift)
 					{
 						metaKeyState = MetaKey.BothShifts;
 					}
-					else if (key || key2)
+					else if (fLeftShift || fRightShift)
 					{
 						metaKeyState = MetaKey.Shift;
 					}
 					if (m_keyboard.GetAnyButtonDown())
 					{
-						flag = true;
+						fAnyKeyDown = true;
 					}
 				}
 				for (int i = 0; i < m_aryActmap.Count; i++)
@@ -1253,7 +1253,7 @@ public class Controls : MonoBehaviour
 						commonElement |= actionMapping.comel;
 					}
 				}
-				anyKeyDown = flag;
+				anyKeyDown = fAnyKeyDown;
 				Mouse mouse = player.controllers.Mouse;
 				anyMouseDown = mouse != null && mouse.GetAnyButtonDown();
 				// Choosing the controller. Any gamepad input picks the last active controller.
@@ -1269,7 +1269,7 @@ public class Controls : MonoBehaviour
 				{
 					controller = player.controllers.GetLastActiveController();
 				}
-				else if (flag)
+				else if (fAnyKeyDown)
 				{
 					controller = null;
 				}
@@ -1299,7 +1299,7 @@ public class Controls : MonoBehaviour
 			}
 		}
 		UpdateButtonsCommon(commonElement);
-		if (flag || commonElement != CommonElement.None)
+		if (fAnyKeyDown || commonElement != CommonElement.None)
 		{
 			m_dTLastInput = 0.0;
 		}
