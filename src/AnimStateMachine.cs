@@ -251,7 +251,7 @@ public class AnimStateMachine : StateMachineBehaviour {
     /// <summary>
     /// Uses the override if it is non-negative, else the machine's default, else 0.1 seconds.
     /// </summary>
-    public float transitionTime => m_dTTransitionOverride >= 0f ? m_dTTransitionOverride : m_masm != null ? m_masm.defaultTransitionTime : 0.1f;
+    public float transitionTime => m_dTTransitionOverride >= 0f ? m_dTTransitionOverride : m_masm != null ? m_masm.defaultTransitionTime : MAnimStateMachine.TRANSITION_TIME;
 
     public bool isInTransition {
         get {

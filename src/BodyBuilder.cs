@@ -1652,7 +1652,7 @@ public class BodyBuilder : MonoBehaviour
 		fSpecialEffectsChanged |= SetBWLevels( uBlack, uWhite );
 		m_fFloatHeightAndYCutoffAreTilted = data.GetBool("tiltedfloatheight", false);
 		// -1000000 works as "no cutoff" by placing it far below anything.
-		sv yCutoff = data.GetFloat( "ycutoff", -1000000.0f );
+		sv yCutoff = data.GetFloat( "ycutoff", Shaderer.DEFAULT_Y_CUTOFF );
 		fSpecialEffectsChanged |= SetYCutoff( yCutoff );
 
 		if( fForceShaderUpdate || fSpecialEffectsChanged )

@@ -260,8 +260,8 @@ public class Element : MonoBehaviour, IBodyBuilderController
 		posMin = m_boundsStatic.min;
 		posMax = m_boundsStatic.max;
 		// The impulse box adds 40 units before and behind the visual bounds in z.
-		posMin.z -= 40.0f;
-		posMax.z += 40.0f;
+		posMin.z -= WorldConstants.IMPULSE_BOUNDS_THICKNESS;
+		posMax.z += WorldConstants.IMPULSE_BOUNDS_THICKNESS;
 		
 		return true;
 	}
@@ -663,7 +663,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 			{
 				// Refresh runs at most once per world-clock second and stops while that clock is
 				// paused.
-				m_dTUpdateShootableBounds = 1; // once a second
+				m_dTUpdateShootableBounds = Constants.ELEMENT_UPDATE_SHOOTABLE_INTERVAL; // once a second
 
 				if( shootableKind == ShootableKind.DynamicSprites )
 					UpdateSpriteShootables();
@@ -934,7 +934,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 					xfm.SetParent( m_xfm, false );
 					xfm.eulerAngles = Vector3.right * m_degTilt;
 					yBodybuilder = dYBase;
-					float dYCutoff = element.GetFloat( "ycutoff", -1000000 );
+					float dYCutoff = element.GetFloat( "ycutoff", Shaderer.DEFAULT_Y_CUTOFF );
 					
 					SpriteRenderer[] arysr = gobj.GetComponentsInChildren<SpriteRenderer>(true);
 					foreach( var sr in arysr )
@@ -992,7 +992,7 @@ public class Element : MonoBehaviour, IBodyBuilderController
 				Transform xfm = gobj.transform;
 				xfm.SetParent( m_xfm, false );
 				xfm.eulerAngles = Vector3.right * m_degTilt;
-				float dYCutoff = element.GetFloat( "ycutoff", -1000000 );
+				float dYCutoff = element.GetFloat( "ycutoff", Shaderer.DEFAULT_Y_CUTOFF );
 
 				Shaderer.SetSpriteShader( sr, strShaderOverride );
 				m_gobjVisual = gobj;

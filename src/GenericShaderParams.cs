@@ -32,7 +32,7 @@ public struct GenericShaderParams
 		None.blackLevel = 0.0f;
 		None.whiteLevel = 1.0f;
 		// A very low cutoff, so the default leaves nothing cut off in practice.
-		None.yCutoff = -1000000.0f;
+		None.yCutoff = Shaderer.DEFAULT_Y_CUTOFF;
 	}
 	public static GenericShaderParams None;
 

@@ -283,7 +283,7 @@ public struct KeyMapping
 		{
 			// The array holds 40 entries indexed by Key. A Key value of 40 or above would be out
 			// of range.
-			keys = new KeyInfo[40];
+			keys = new KeyInfo[(int)Key.MaxMappable];
 			for (Key key = Key.Movement_Up; (int)key < keys.Length; key++)
 				keys[(int)key].key = key;
 		}
@@ -620,7 +620,7 @@ public class MKeyMapping
 	// case where there are multiple names for one keycode.
 	static KeyCode KeyCodeFromString(string str)
 	{
-		KeyCode key = (KeyCode) 0;
+		KeyCode key = KeyCode.None;
 		if (!string.IsNullOrEmpty(str))
 		{
 			// Short arrow names are accepted without case. Enum.Parse of other names is
@@ -641,7 +641,7 @@ public class MKeyMapping
 		try {
 			key = (KeyCode) System.Enum.Parse (typeof (KeyCode), str);
 		} catch (System.ArgumentException) {
-			key = (KeyCode)0;
+			key = KeyCode.None;
 			Log ("KeyCodeFromString: invalid key code [" + str + "]");
 		}
 		return key;

@@ -362,23 +362,23 @@ public class MData : IEnumerable<speedstr>
     		// trailing whitespace that must reach end of input.
     		s_mreFloat = new MRegEx(HandleParseNumber);   			// [-][[0-9][[.[0-9[[^0-9^ ]]
 			s_mreFloat.AddState();
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, -1, 0);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, MRegEx.NO_GROUP, 0);
 			s_mreFloat.AddTransition('-',  0, 1);
 			s_mreFloat.AddTransition(MRegEx.CharacterClass.Digit, 1, 1);
 			s_mreFloat.AddTransition('.',  3, 2);
 			s_mreFloat.AddState();
 			s_mreFloat.AddTransition(MRegEx.CharacterClass.Digit, 1, 1);
 			s_mreFloat.AddTransition('.',  3, 2);
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, -1, -1);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, MRegEx.NO_GROUP, MRegEx.ID_SUCCEED);
 			// Trailing whitespace sets the non-integer flag, so "5 " parses as a float but fails
 			// FTryParseInt.
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, -1, 3);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, MRegEx.NO_GROUP, 3);
 			s_mreFloat.AddState();
 			s_mreFloat.AddTransition(MRegEx.CharacterClass.Digit, 2, 2);
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, -1, -1);
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, -1, 3);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, MRegEx.NO_GROUP, MRegEx.ID_SUCCEED);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.Whitespace, MRegEx.NO_GROUP, 3);
 			s_mreFloat.AddState();
-			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, -1, -1);
+			s_mreFloat.AddTransition(MRegEx.CharacterClass.EOF, MRegEx.NO_GROUP, MRegEx.ID_SUCCEED);
 		}
 
 		s_nInt = 0;

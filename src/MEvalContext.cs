@@ -1124,8 +1124,8 @@ public class MEvalContext
 				goto default;
 			// The duration is given in milliseconds and capped at 20 seconds. For example 30000
 			// becomes 20 seconds.
-			if (nMs > 20000)
-				nMs = 20000;
+			if (nMs > Constants.MAX_DISABLEPLAYERINPUT_TIME)
+				nMs = Constants.MAX_DISABLEPLAYERINPUT_TIME;
 			Controls.PushDisablePlayerKeys(nMs * 0.001f);
 			break;
 		}
@@ -2255,7 +2255,7 @@ public class MEvalContext
 		public override IEnumerator<speedstr> GetEnumerator()
 		{
 			// Enumerates key ids 0 to 39 by their enum names.
-			for (int iKey = 0; iKey < 40; iKey++)
+			for (int iKey = 0; iKey < (int)Key.MaxMappable; iKey++)
 				yield return ((Key)iKey).ToString();
 		}
 	}

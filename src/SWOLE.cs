@@ -231,7 +231,7 @@ public class SWOLE : MonoBehaviour {
     GameStateMachine.OnUpdate();
 
     // Update the current date and time in Waa permaflags
-    DateTime datetimeNow = ExtensionMethods.Truncate(DateTime.Now, 10000000);
+    DateTime datetimeNow = ExtensionMethods.Truncate(DateTime.Now, TimeSpan.TicksPerSecond);
     if (datetimeNow != m_datetimePrev)
     {
       m_datetimePrev = datetimeNow;
