@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
-using sv = System.Single;
 
 
 [DisallowMultipleComponent]
@@ -260,14 +259,14 @@ public class BodyBuilder : MonoBehaviour
 	/// covered at once. Nil root motion means the animator has not reported a move yet, so the body
 	/// holds still instead of guessing.
 	/// </summary>
-	public float SMove( sv dT )
+	public float SMove( float dT )
 	{
 		Assert.True( dT >= 0.0f );
 		switch( m_state )
 		{
 		case State.MoveToPoint:
 			if( m_mreqCur.isTeleport )
-				return sv.MaxValue;
+				return float.MaxValue;
 			if( m_path.isEmpty )
 				return 0;
 
@@ -450,7 +449,7 @@ public class BodyBuilder : MonoBehaviour
 
 		string strAnim = null;
 		AnimStateMachine.StartAnimFlags saf = AnimStateMachine.StartAnimFlags.None;
-		sv gOffset = 0.0f;
+		float gOffset = 0.0f;
 		switch( state )
 		{
 		case State.Idle:
@@ -516,7 +515,7 @@ public class BodyBuilder : MonoBehaviour
 		}
 	}
 
-	void UpdateState( sv dT )
+	void UpdateState( float dT )
 	{
 		Assert.True( dT >= 0.0f );
 		switch( m_state )
@@ -630,11 +629,11 @@ public class BodyBuilder : MonoBehaviour
 				}
 				bool fReachedDestination = false;
 				TFN tfnFaceLeft = TFN.Nil;
-				sv ds = this.SMove( dT );
+				float ds = this.SMove( dT );
 
 				Vector3 posN = posPath;
 				Vector3 vecPath = Vector3.zero;
-				sv gPath = 0.0f;
+				float gPath = 0.0f;
 
 				// Walks along the path, spending the frame's distance ds segment by segment.
 				// m_iPosPath ends on the first waypoint that cannot be reached this frame, or past
@@ -694,9 +693,9 @@ public class BodyBuilder : MonoBehaviour
 					// 1 at the full path length, and Max(1, length) prevents a division by zero on
 					// zero-length paths.
 					Vector3 vecFromStart = (posN - m_path[0]).WithY( 0.0f );
-					sv tLerp = vecFromStart.magnitude / Mathf.Max( 1.0f, m_path.length );
+					float tLerp = vecFromStart.magnitude / Mathf.Max( 1.0f, m_path.length );
 					tLerp = tLerp*2.0f - 1.0f; // [-1.0, 1.0]
-					sv parabolaHeight = 1.0f - tLerp*tLerp; // [0, 1], maxes in the middle
+					float parabolaHeight = 1.0f - tLerp*tLerp; // [0, 1], maxes in the middle
 					// The peak scales with the trip length measured against the default speed.
 					// With arcHeight 10 and a path 512 long, 10 * (512 / 256) = 20 at the midpoint
 					// (parabola 1), falling to 0 at both ends.
@@ -786,7 +785,7 @@ public class BodyBuilder : MonoBehaviour
 			ShallowConfigureFromData( m_eleRoot.element );
 		}
 
-		sv dT = ClockState.Dt(Clock.World);
+		float dT = ClockState.Dt(Clock.World);
 		m_fMovedThisFrame = false;
 		Vector3 posLastBB = rootTransform.position;
 
@@ -945,7 +944,7 @@ public class BodyBuilder : MonoBehaviour
 		if( m_asm == null )
 			return;
 
-		sv s;
+		float s;
 		if ( !m_asm.FTryGetMoveDistance(out s) )
 			return;
 
@@ -1154,10 +1153,10 @@ public class BodyBuilder : MonoBehaviour
 
 		using( var lc = Lc.LcStringCombo2("starting a scripted animation on ").Add(displayId) )
 		{
-			sv gTransitionTime = -1.0f;
+			float gTransitionTime = -1.0f;
 			if( m_areqCur.msTransition >= 0 )
 			{
-				gTransitionTime = (sv)m_areqCur.msTransition * 0.001f; // ms to seconds
+				gTransitionTime = (float)m_areqCur.msTransition * 0.001f; // ms to seconds
 			}
 			StartAnimation( m_areqCur.strAnim, m_areqCur.saf | AnimStateMachine.StartAnimFlags.ForceStartAnimation, 0f, m_areqCur.speed, gTransitionTime );
 		}
@@ -1166,7 +1165,7 @@ public class BodyBuilder : MonoBehaviour
 			ScriptQueue.HandleStartEvent( m_areqCur.eid );
 	}
 
-	void StartAnimation( string strAnim, AnimStateMachine.StartAnimFlags saf = AnimStateMachine.StartAnimFlags.None, sv gOffset = 0.0f, sv rdT = -1.0f, sv dTTransitionTime = -1.0f )
+	void StartAnimation( string strAnim, AnimStateMachine.StartAnimFlags saf = AnimStateMachine.StartAnimFlags.None, float gOffset = 0.0f, float rdT = -1.0f, float dTTransitionTime = -1.0f )
 	{
 		if( m_asm != null )
 		{
@@ -1353,7 +1352,7 @@ public class BodyBuilder : MonoBehaviour
 
 	#region Special Effects
 
-	bool SetAlpha( sv uAlpha )
+	bool SetAlpha( float uAlpha )
 	{
 		if( uAlpha == m_gsp.alpha )
 			return false;
@@ -1361,7 +1360,7 @@ public class BodyBuilder : MonoBehaviour
 		return true;
 	}
 
-	bool SetBWLevels( sv uBlack, sv uWhite )
+	bool SetBWLevels( float uBlack, float uWhite )
 	{
 		if( m_gsp.blackLevel == uBlack && m_gsp.whiteLevel == uWhite )
 			return false;
@@ -1373,9 +1372,9 @@ public class BodyBuilder : MonoBehaviour
 	/// <summary>
 	/// yBodybuilder is added before the comparison so the cache reflects the real cutoff.
 	/// </summary>
-	bool SetYCutoff( sv y )
+	bool SetYCutoff( float y )
 	{
-		sv yActual = y;
+		float yActual = y;
 		if( m_eleRoot != null )
 			yActual += m_eleRoot.yBodybuilder;
 
@@ -1388,7 +1387,7 @@ public class BodyBuilder : MonoBehaviour
 			// With tilt on, the cutoff is stretched by 1 / cos(tilt). For example, a 60 degree
 			// tilt gives a dot of 0.5, so a cutoff of 10 becomes 20. Near-horizontal tilts skip
 			// the division.
-			sv gAdjust = Vector3.Dot( m_xfmSelf.up, Vector3.up );
+			float gAdjust = Vector3.Dot( m_xfmSelf.up, Vector3.up );
 			if( gAdjust > 0.000001f )
 				yActual /= gAdjust;
 		}
@@ -1419,7 +1418,7 @@ public class BodyBuilder : MonoBehaviour
 				continue;
 			}
 
-			sv uAlphaParts = m_gsp.alpha;
+			float uAlphaParts = m_gsp.alpha;
 			string str;
 			PartData pd;
 			if( m_mpRendStrName.TryGetValue(rend, out str) && 
@@ -1487,10 +1486,10 @@ public class BodyBuilder : MonoBehaviour
 			var gsp = m_gsp;
 
 			// We need these set in the PartData for use in SetGenericShaderParams()
-			var yCutoff = data.GetFloat( strName + "_ycutoff", sv.MaxValue );
+			var yCutoff = data.GetFloat( strName + "_ycutoff", float.MaxValue );
 			// MaxValue means no per-part cutoff. Parts without one follow the shared cutoff in
 			// SetGenericShaderParams.
-			if( yCutoff != sv.MaxValue )
+			if( yCutoff != float.MaxValue )
 			{
 				pd.hasYCutoff = true;
 				pd.yCutoff = yCutoff;
@@ -1636,7 +1635,7 @@ public class BodyBuilder : MonoBehaviour
 			var vecScaleOrig = m_xfmSelf.localScale;
 			// The data value is a percentage change, not an absolute scale. 0 gives 1.0x, 50 gives
 			// 1.5x, and -50 gives 0.5x, always relative to the cached base.
-			sv gPctScaleAdjusted = (100 + m_pctScale) * 0.01f;
+			float gPctScaleAdjusted = (100 + m_pctScale) * 0.01f;
 			// The unsigned base is scaled, then the current signs of x and y are reapplied, so
 			// mirroring survives a rescale. z is left unchanged.
 			Vector3 vecScaleNew = Vector2.Scale( m_vecScaleBase * gPctScaleAdjusted, vecScaleOrig.Sign() ).WithZ( vecScaleOrig.z );
@@ -1644,15 +1643,15 @@ public class BodyBuilder : MonoBehaviour
 		}
 		#endregion
 		#region Special Effects -> Shader
-		sv uAlpha = data.GetFloat( "alpha", 1.0f );
+		float uAlpha = data.GetFloat( "alpha", 1.0f );
 		bool fSpecialEffectsChanged = SetAlpha( uAlpha );
 
-		sv uBlack = data.GetFloat( "blacklevel", 0.0f );
-		sv uWhite = data.GetFloat( "whitelevel", 1.0f );
+		float uBlack = data.GetFloat( "blacklevel", 0.0f );
+		float uWhite = data.GetFloat( "whitelevel", 1.0f );
 		fSpecialEffectsChanged |= SetBWLevels( uBlack, uWhite );
 		m_fFloatHeightAndYCutoffAreTilted = data.GetBool("tiltedfloatheight", false);
 		// -1000000 works as "no cutoff" by placing it far below anything.
-		sv yCutoff = data.GetFloat( "ycutoff", Shaderer.DEFAULT_Y_CUTOFF );
+		float yCutoff = data.GetFloat( "ycutoff", Shaderer.DEFAULT_Y_CUTOFF );
 		fSpecialEffectsChanged |= SetYCutoff( yCutoff );
 
 		if( fForceShaderUpdate || fSpecialEffectsChanged )
@@ -1661,7 +1660,7 @@ public class BodyBuilder : MonoBehaviour
 		}
 		#endregion
 		#region Altitude
-		sv yFloat = data.GetFloat( "floatheight", 0.0f );
+		float yFloat = data.GetFloat( "floatheight", 0.0f );
 		SetYFloat( yFloat );
 		#endregion
 		#region Animation
@@ -1677,8 +1676,8 @@ public class BodyBuilder : MonoBehaviour
 
 		// MaxValue means no offset is given, so a per-instance random offset set in Awake keeps
 		// identical units out of sync.
-		var gAnimOffset = data.GetFloat( "animoffset", sv.MaxValue );
-		if( gAnimOffset == sv.MaxValue )
+		var gAnimOffset = data.GetFloat( "animoffset", float.MaxValue );
+		if( gAnimOffset == float.MaxValue )
 		{
 			gAnimOffset = m_gAnimOffsetGenerated;
 		}
@@ -1712,7 +1711,7 @@ public class BodyBuilder : MonoBehaviour
 		#endregion
 	}
 
-	private void SetYFloat( sv yFloat )
+	private void SetYFloat( float yFloat )
 	{
 		if( yFloat == m_yFloat )
 			return;
@@ -1720,8 +1719,8 @@ public class BodyBuilder : MonoBehaviour
 		// m_yFloat starts at MinValue as a "never set" marker. On the first call the whole height
 		// plus yBodybuilder is applied. After that only the change is applied, on top of any other
 		// position edits.
-		sv yDelta = yFloat;
-		if( m_yFloat != sv.MinValue)
+		float yDelta = yFloat;
+		if( m_yFloat != float.MinValue)
 		{
 			yDelta -= m_yFloat;
 		}
@@ -2124,7 +2123,7 @@ public class BodyBuilder : MonoBehaviour
 		public bool fUpdateDse;
 		public GameObject gobjProp;
 		public GameObject gobjRoot;
-		public sv degRotation;
+		public float degRotation;
 		public Transform xfmParent;
 		public string strParent;
 		public Vector3 dPosOffset;
@@ -2264,7 +2263,7 @@ public class BodyBuilder : MonoBehaviour
 			m_dse.RequestUpdate(); // mainly emitters
 	}
 
-	static void ParentPropToAnimatorProp( Transform xfmProp, Transform xfmApro, sv degProp, sv xLocal, sv yLocal, out Vector2 dPosWorld )
+	static void ParentPropToAnimatorProp( Transform xfmProp, Transform xfmApro, float degProp, float xLocal, float yLocal, out Vector2 dPosWorld )
 	{
 		// The offset (x, y) is rotated by the prop angle and the prop is placed at its negative.
 		// This puts the wrapper's pivot at (x, y) in prop space, so rotation or swinging happens
@@ -2275,7 +2274,7 @@ public class BodyBuilder : MonoBehaviour
 		xfmProp.localPosition = -dPosWorld;
 	}
 
-	GameObject GobjAnimateProp( MData data, string strKey, GameObject gobjProp, sv degProp, out Vector2 dPos )
+	GameObject GobjAnimateProp( MData data, string strKey, GameObject gobjProp, float degProp, out Vector2 dPos )
 	{
 		dPos = Vector2.zero;
 		if( gobjProp == null || data == null || string.IsNullOrEmpty(strKey) )
@@ -2322,22 +2321,22 @@ public class BodyBuilder : MonoBehaviour
 			var aryrotate = strRotate.Split(',');
 			if( aryrotate != null )
 			{
-				sv uDegreesPerSecond;
+				float uDegreesPerSecond;
 				if( aryrotate.Length < 1 )
 					uDegreesPerSecond = 30f;
-				else if( !sv.TryParse( aryrotate[0], out uDegreesPerSecond ) )
+				else if( !float.TryParse( aryrotate[0], out uDegreesPerSecond ) )
 					return gobjProp;
 
-				sv dX;
+				float dX;
 				if( aryrotate.Length < 2 )
 					dX = 0;
-				else if( !sv.TryParse( aryrotate[1], out dX ) )
+				else if( !float.TryParse( aryrotate[1], out dX ) )
 					return gobjProp;
 
-				sv dY;
+				float dY;
 				if( aryrotate.Length < 3 )
 					dY = 0;
-				else if( !sv.TryParse( aryrotate[2], out dY ) )
+				else if( !float.TryParse( aryrotate[2], out dY ) )
 					return gobjProp;
 
 				var gobjRoot = new GameObject( strVisible, typeof(PropRotating) );
@@ -2359,34 +2358,34 @@ public class BodyBuilder : MonoBehaviour
 			var aryhang = strHang.Split(',');
 			if( aryhang != null )
 			{
-				sv uDegHanging;
+				float uDegHanging;
 				if( aryhang.Length < 1 )
 					uDegHanging = 0f;
-				else if( !sv.TryParse( aryhang[0], out uDegHanging ) )
+				else if( !float.TryParse( aryhang[0], out uDegHanging ) )
 					return gobjProp;
 
-				sv uLength;
+				float uLength;
 				if( aryhang.Length < 2 )
 					uLength = 20f;
-				else if( !sv.TryParse( aryhang[1], out uLength ) )
+				else if( !float.TryParse( aryhang[1], out uLength ) )
 					return gobjProp;
 
-				sv uGravity;
+				float uGravity;
 				if( aryhang.Length < 3 )
 					uGravity = 980f;
-				else if( !sv.TryParse( aryhang[2], out uGravity ) )
+				else if( !float.TryParse( aryhang[2], out uGravity ) )
 					return gobjProp;
 
-				sv dX;
+				float dX;
 				if( aryhang.Length < 4 )
 					dX = 0;
-				else if( !sv.TryParse( aryhang[3], out dX ) )
+				else if( !float.TryParse( aryhang[3], out dX ) )
 					return gobjProp;
 
-				sv dY;
+				float dY;
 				if( aryhang.Length < 5 )
 					dY = 0;
-				else if( !sv.TryParse( aryhang[4], out dY ) )
+				else if( !float.TryParse( aryhang[4], out dY ) )
 					return gobjProp;
 
 				int uImpulseResponse;
@@ -2419,40 +2418,40 @@ public class BodyBuilder : MonoBehaviour
 			var arysine = strSine.Split(',');
 			if( arysine != null )
 			{
-				sv uDegreesPerSecond;
+				float uDegreesPerSecond;
 				if( arysine.Length < 1 )
 					uDegreesPerSecond = 30f;
-				else if( !sv.TryParse( arysine[0], out uDegreesPerSecond ) )
+				else if( !float.TryParse( arysine[0], out uDegreesPerSecond ) )
 					return gobjProp;
 
-				sv amp;
+				float amp;
 				if( arysine.Length < 2 )
 					amp = 30f;
-				else if( !sv.TryParse( arysine[1], out amp ) )
+				else if( !float.TryParse( arysine[1], out amp ) )
 					return gobjProp;
 
-				sv deg;
+				float deg;
 				if( arysine.Length < 3 )
 					deg = 0;
-				else if( !sv.TryParse( arysine[2], out deg ) )
+				else if( !float.TryParse( arysine[2], out deg ) )
 					return gobjProp;
 
-				sv dPhaseOffset;
+				float dPhaseOffset;
 				if( arysine.Length < 4 )
 					dPhaseOffset = 0.0f;
-				else if( !sv.TryParse( arysine[3], out dPhaseOffset ) )
+				else if( !float.TryParse( arysine[3], out dPhaseOffset ) )
 					return gobjProp;
 
-				sv dX;
+				float dX;
 				if( arysine.Length < 5 )
 					dX = 0;
-				else if( !sv.TryParse( arysine[4], out dX ) )
+				else if( !float.TryParse( arysine[4], out dX ) )
 					return gobjProp;
 
-				sv dY;
+				float dY;
 				if( arysine.Length < 6 )
 					dY = 0;
-				else if( !sv.TryParse( arysine[5], out dY ) )
+				else if( !float.TryParse( arysine[5], out dY ) )
 					return gobjProp;
 
 
@@ -2519,8 +2518,8 @@ public class BodyBuilder : MonoBehaviour
 				}
 
 				comp.Init( data );
-				sv uOffX = speedstr.IsNullOrEmpty(eqOffX) ? 0f : MExpression.Evaluate( eqOffX );
-				sv uOffY = speedstr.IsNullOrEmpty(eqOffY) ? 0f : MExpression.Evaluate( eqOffY );
+				float uOffX = speedstr.IsNullOrEmpty(eqOffX) ? 0f : MExpression.Evaluate( eqOffX );
+				float uOffY = speedstr.IsNullOrEmpty(eqOffY) ? 0f : MExpression.Evaluate( eqOffY );
 
 				ParentPropToAnimatorProp( gobjProp.transform, gobjRoot.transform, degProp, uOffX, uOffY, out dPos );
 
@@ -2914,12 +2913,12 @@ public class BodyBuilder : MonoBehaviour
 	}
 	#endregion
 	#region Sounds
-	public void PlaySound( string strSound, sv uVolume, sv gPitch, int param0, int param1, int param2 )
+	public void PlaySound( string strSound, float uVolume, float gPitch, int param0, int param1, int param2 )
 	{
 		PlaySoundInternal( null, strSound, uVolume, gPitch, Vector3.zero, param0, param1, param2 );
 	}
 
-	void PlaySoundInternal( string strKey, string strSound, sv uVolume, sv gPitch, Vector3 posCenter, int param0, int param1, int param2 )
+	void PlaySoundInternal( string strKey, string strSound, float uVolume, float gPitch, Vector3 posCenter, int param0, int param1, int param2 )
 	{
 		if( m_sndsrc == null )
 		{
@@ -3035,16 +3034,16 @@ public class BodyBuilder : MonoBehaviour
 		public SpriteRenderer sprend;
 		public string strSprite;
 		public Sprite sprDefault; // The one this starts with, that it can revert to when keepDefaultSprites
-		public sv gAlphaOrig;
+		public float gAlphaOrig;
 		public bool fIsLightMaterialOrig;
 		public bool hasYCutoff;
-		public sv yCutoff;
+		public float yCutoff;
 	}
 	Dictionary<string, PartData> m_mpStrNamePd = new Dictionary<string, PartData>();
 	Dictionary<Renderer, string> m_mpRendStrName = new Dictionary<Renderer, string>();
 
 
-	sv m_yFloat = sv.MinValue;
+	float m_yFloat = float.MinValue;
 	HashSet<string> m_setPropKeep = new HashSet<string>();
 
 	// Use this to avoid full scripted reevaluations.
@@ -3076,7 +3075,7 @@ public class BodyBuilder : MonoBehaviour
 		public ScriptQueue.EventID eid;
 		public AnimStateMachine.StartAnimFlags saf;
 		public bool isNotImportant;
-		public sv speed; // multiplies duration of animation in some contexts.
+		public float speed; // multiplies duration of animation in some contexts.
 		public int msTransition;
 		
 		public static AnimRequest None;
@@ -3107,18 +3106,18 @@ public class BodyBuilder : MonoBehaviour
 	{
 		public Vector3 posGoal;
 		public ScriptQueue.EventID eid;
-		public sv speed;
+		public float speed;
 		public MoveType moveType;
 		public string strAnim;
 		public bool isNotImportant;
-		public sv arcHeight;
+		public float arcHeight;
 
 		public static MoveRequest None;
 
 		static MoveRequest()
 		{
 			None.posGoal = Vector3.zero;
-			None.speed = sv.MinValue;
+			None.speed = float.MinValue;
 			None.eid = ScriptQueue.EventID.None;
 			None.moveType = MoveType.Line;
 			None.strAnim = null;
@@ -3133,7 +3132,7 @@ public class BodyBuilder : MonoBehaviour
 		/// Queued speeds are never MinValue because MoveToInternal replaces speeds of 0 or below.
 		/// So MinValue marks "no request", except for teleports, which carry no speed.
 		/// </summary>
-		public bool isNull { get { return !isTeleport && speed == sv.MinValue; } } // Speed isn't meaningful for teleports
+		public bool isNull { get { return !isTeleport && speed == float.MinValue; } } // Speed isn't meaningful for teleports
 	}
 
 
@@ -3155,9 +3154,9 @@ public class BodyBuilder : MonoBehaviour
 	int m_iPosPath;
 	double m_tPathingGiveUp;
 
-	sv m_yArcLast;
+	float m_yArcLast;
 
-	sv m_sMoveFromAnimator;
+	float m_sMoveFromAnimator;
 	bool m_fWalking = false;
 	double m_tLastMoving;
 	bool m_fMovedThisFrame;
@@ -3181,8 +3180,8 @@ public class BodyBuilder : MonoBehaviour
 	string m_strAnimIdleData = null;
 	string m_strAnimMove = null;
 
-	sv m_gAnimOffsetGenerated;
-	sv m_gAnimOffset;
+	float m_gAnimOffsetGenerated;
+	float m_gAnimOffset;
 	SoundSource m_sndsrc;
 
 	State m_state = State.Nil;
@@ -3207,7 +3206,7 @@ public class BodyBuilder : MonoBehaviour
 	public IBodyBuilderController bodyctrlScript { get; set; }
 
 
-	sv m_yActualLast;
+	float m_yActualLast;
 	#endregion
 
 	#region Callbacks

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 
-using MStd=System.Int32;
 using BranchScriptFlags = ScriptRunFlags;
 
 // used by OptionsMenu to control options
@@ -277,7 +276,7 @@ public class OptionsMenuOption : MonoBehaviour
     /// <summary>
     /// get the actual value of the specified option
     /// </summary>
-    public static MStd NGetOption(string strFlag)
+    public static int NGetOption(string strFlag)
     {
         return NRunScript(SCRIPT, GET, strFlag);
     }
@@ -292,11 +291,11 @@ public class OptionsMenuOption : MonoBehaviour
     }
 
     // same as above, but parses the result as an integer
-    static MStd NRunScript(string strScript, string strState, string strFlag)
+    static int NRunScript(string strScript, string strState, string strFlag)
     {
         string str;
         ScriptContext.CallFunction(s_ectx, strScript, strState, new string[] { strFlag }, out str);
-        MStd n;
+        int n;
         // An unparsable result becomes 0, selecting the first dropdown entry.
         return MData.FTryParseInt(str, out n) ? n : 0;
     }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.UI;
 
-using MStd=System.Int32;
 using ScriptFlags = ScriptRunFlags;
 
 public class Popup : Dialog {

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using UnityEngine;
 using Steamworks;
 using Debug=UnityEngine.Debug;
-using speedystring = System.String;
 
 /*
   SOCIALLY 
@@ -162,7 +161,7 @@ public class SWOLE : MonoBehaviour {
   /// Calls vanish unless LOG_FOCUS is defined, and their arguments are not evaluated.
   /// </summary>
   [Conditional("LOG_FOCUS")]
-  void Log(speedystring str)
+  void Log(string str)
   {
     Debug.Log(str);
   }
@@ -383,7 +382,7 @@ public class SWOLE : MonoBehaviour {
     return true;
   }
 
-  bool FTryExitMenuOverlay(speedystring strName)
+  bool FTryExitMenuOverlay(string strName)
   {
     GameState state = GameStateMachine.state;
     if (state == null)
@@ -409,7 +408,7 @@ public class SWOLE : MonoBehaviour {
     return strName == null || fIsNamed;
   }
 
-  void RunScriptNoSideEffects(speedystring strScript)
+  void RunScriptNoSideEffects(string strScript)
   {
     ScriptContext.RunScript("hotkey", ScriptRunFlags.None, strScript);
   }
@@ -446,7 +445,7 @@ public class SWOLE : MonoBehaviour {
   // -------------------------------------------------------------------------
   // named states
 
-  public void PushStateByName(speedystring strState)
+  public void PushStateByName(string strState)
   {
     Type tyState = null;
 
@@ -570,7 +569,7 @@ public class SWOLE : MonoBehaviour {
   }
 
   // This is called to exit the TitleScreenState and enter the GameplayState.
-  public void StartGameplay(speedystring strLoad)
+  public void StartGameplay(string strLoad)
   {
     // Pop all states before we start gameplay.
     GameStateMachine.PopAll();
@@ -665,7 +664,7 @@ public class SWOLE : MonoBehaviour {
       MaybeSave();
   }
 
-  static void LogSave(speedystring str)
+  static void LogSave(string str)
   {
     Debug.Log("[save] "+str);
   }
