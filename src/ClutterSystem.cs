@@ -195,9 +195,9 @@ public class ClutterSystem : MonoBehaviour
                }
 
             Vector3 pos;
-            pos.x = xLow + (int)m_rando.NRand(xRange);
+            pos.x = xLow + m_rando.NRand(xRange);
             pos.y = WorldConstants.ELEMENT_SPRITE_Y_OFFSET;
-            pos.z = yaLow + (int)m_rando.NRand(yaRange);
+            pos.z = yaLow + m_rando.NRand(yaRange);
 
             // The rect starts at the item's position instead of being centred on it, unlike the
             // world intersection check below.

@@ -85,7 +85,7 @@ public class CombatActionGrid : MonoBehaviour
 				{
 					continue;
 				}
-				Vector2 dif = (Vector2)tran.position - (Vector2)center;
+				Vector2 dif = (Vector2)tran.position - center;
 				float dot = Vector2.Dot(normal, dif);
 				// Only buttons ahead in the pressed direction qualify; the small margin also drops
 				// buttons level with the current one.

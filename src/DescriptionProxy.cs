@@ -132,7 +132,7 @@ public class DescriptionProxy : MonoBehaviour, IScriptHandler {
 		// dropped; AddText only ever uses upper alignments.
 		if (m_strbTextCur.Length > 0 && m_textalignCur != TextAnchor.MiddleCenter) {
 			// Actually show the text
-			Text textObj = Instantiate(textPrefab) as Text;
+			Text textObj = Instantiate(textPrefab);
 			textObj.alignment = m_textalignCur;
 			textObj.text = m_strbTextCur.ToString();
 			textObj.fontSize = m_nFontSizeBase;

@@ -189,7 +189,7 @@ public class DialogPrompt : MonoBehaviour {
 		int len = -1;
 		if (bk != null) {
 			for (int i=0; i<bk.lines.Count; ++i) {
-				string line = (string)bk.lines[i];
+				string line = bk.lines[i];
 				if (line.StartsWith("length:")) {
 					int len_val;
 					// The text after "length:" is parsed, and a line that does not parse leaves
@@ -241,7 +241,7 @@ public class DialogPrompt : MonoBehaviour {
 		// already at length limit
 		if (!string.IsNullOrEmpty(str) && str.Length >= maxLength) return '\0';
 		// not an allowed character
-		if (string.IsNullOrEmpty(allowedCharacters) && ! ( char.IsLetterOrDigit(c) || ((int)DEFAULT_ALLOWED_SYMBOLS.IndexOf(c))>=0 )) return '\0';
+		if (string.IsNullOrEmpty(allowedCharacters) && ! ( char.IsLetterOrDigit(c) || DEFAULT_ALLOWED_SYMBOLS.IndexOf(c)>=0 )) return '\0';
 		// With no character set configured, anything past the default filter is kept as typed.
 		if (string.IsNullOrEmpty(allowedCharacters)) return c;
 		// allowed as-is

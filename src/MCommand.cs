@@ -1988,7 +1988,7 @@ public class MCommand
                 speedstr strValue = StrArg(0);
                 if (strValue.StartsWith('='))
                 {
-                    strValue = (speedstr) MExpression.Evaluate((speedstr) strValue.Substring(1)).ToString();
+                    strValue = (speedstr) MExpression.Evaluate(strValue.Substring(1)).ToString();
                 }
                     
                 UnresolveArgs();

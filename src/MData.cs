@@ -109,7 +109,7 @@ public class MData : IEnumerable<speedstr>
 
 	public override string ToString()
 	{
-		return (string)(category + "(" + id + "," + name + ")");
+		return category + "(" + id + "," + name + ")";
 	}
 
 	public virtual string Dump()

@@ -345,7 +345,7 @@ public class MItem : MData
 	void OnAcquire(string strState)
 	{
 		string strScript = GetString("onacquire");
-		if (!string.IsNullOrEmpty((string)strScript))
+		if (!string.IsNullOrEmpty(strScript))
 		{
 			MScript script = ModelManager.GetScript(strScript);
 			if (script != null)

@@ -136,7 +136,7 @@ public class MRegEx
 					bool fSkip = false;
 					switch( transition.cc ) {
 					case CharacterClass.Nothing:
-						idNextState = (int)transition.idNextState;
+						idNextState = transition.idNextState;
 						fSkip = true;
 						break;
 					case CharacterClass.AnyCharacter:
@@ -144,18 +144,18 @@ public class MRegEx
 						// Groups below zero (NO_GROUP) still consume the character but are not
 						// reported.
 						if( transition.nGroup >= iStart && handleChar != null ) {
-							handleChar( ch, (int)transition.nGroup );
+							handleChar( ch, transition.nGroup );
 						}
-						idNextState = (int)transition.idNextState;
+						idNextState = transition.idNextState;
 						fSkip = true;
 						break;
 					case CharacterClass.Digit:
 						if( char.IsDigit(ch) ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;
@@ -163,9 +163,9 @@ public class MRegEx
 						if( char.IsLetterOrDigit(ch) ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;
@@ -173,9 +173,9 @@ public class MRegEx
 						if( char.IsWhiteSpace(ch) ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;
@@ -183,9 +183,9 @@ public class MRegEx
 						if( ch == '_' || ch == '.' || char.IsLetterOrDigit(ch) ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;
@@ -193,9 +193,9 @@ public class MRegEx
 						if( OPERATOR_CHARACTERS.IndexOf(ch) >= 0 ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;
@@ -203,9 +203,9 @@ public class MRegEx
 						if( ch == transition.ch ) {
 							ichStr++;
 							if( transition.nGroup >= iStart && handleChar != null ) {
-								handleChar( ch, (int)transition.nGroup );
+								handleChar( ch, transition.nGroup );
 							}
-							idNextState = (int)transition.idNextState;
+							idNextState = transition.idNextState;
 							fSkip = true;
 						}
 						break;

@@ -67,7 +67,7 @@ public class PrefabLoadRequest
 		m_fIsDone = true;
 		if (gobj == null)
 			return;
-		gameObject = Object.Instantiate(gobj) as GameObject;
+		gameObject = Object.Instantiate(gobj);
 	}
 
 	void OnCompleteAsyncLoad(AsyncOperation async)

@@ -9,7 +9,7 @@ public class PropRotating : PropAnimating
 			return;
 
 		// Rotates in local space by degreesPerSecond over one tick, e.g. 120 gives 1 degree.
-		float deltaDegree = (float)degreesPerSecond * dT;
+		float deltaDegree = degreesPerSecond * dT;
 		var localEulerAngles = m_xfm.localEulerAngles;
 		localEulerAngles.z += deltaDegree;
 		m_xfm.localEulerAngles = localEulerAngles;

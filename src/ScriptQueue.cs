@@ -531,7 +531,7 @@ public class ScriptQueue : MonoBehaviour {
 						// 2, beat 4 and uBeat 3, dT is (8-3)/2 = 2.5. It can be negative if that
 						// beat has already passed.
 						var dT = (dtBeat * SoundPlayer.bps - SoundPlayer.uBeat) / SoundPlayer.bps;
-						qe.dTBeatDelayTime = (float)dT;
+						qe.dTBeatDelayTime = dT;
 					}
 					else
 						qe.dTBeatDelayTime = 0.0f;

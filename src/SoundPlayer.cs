@@ -262,7 +262,7 @@ public class SoundPlayer : MonoBehaviour {
 	private int NGetParameterInternal(string strName) {
 		float value;
 		FMODUnity.RuntimeManager.StudioSystem.getParameterByName(strName, out value);
-		return (int)Mathf.RoundToInt(value);
+		return Mathf.RoundToInt(value);
 	}
 	private void LoadAudioConfig() {
 		var bkt = ModelManager.GetBucket(AUDIO_CONFIG_BUCKET);
