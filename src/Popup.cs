@@ -67,7 +67,8 @@ public class Popup : Dialog {
     {
         Vector3 pos;
         var fLeft = FGetReferencePosition(ele, eleParent, out pos);
-        // Elements that extend forward keep the computed depth; the others use zDefault for z.
+        // Elements that extend forward use zDefault for z, since their box reaches the front;
+        // the others keep the computed depth.
         if (!fLeft)
             pos.z = zDefault;
         s_tsPrimed = new TriggerStuff { posRef = pos, eleRef = eleParent != null ? eleParent : ele };
