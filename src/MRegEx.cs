@@ -83,10 +83,10 @@ public class MRegEx
 	private void AddTransitionInternal( CharacterClass cc, char ch, int nGroup, int idNextState )
 	{
 		Transition transition = new Transition() { cc=cc, ch=ch, nGroup=nGroup, idNextState=idNextState };
-		m_aryTransition.Add( transition );
 		if( m_aryState.Count == 0 ) {
 			AddState();
 		}
+		m_aryTransition.Add( transition );
 		State state = m_aryState[m_aryState.Count-1];
 		state.transitionLast = m_aryTransition.Count;
 		m_aryState[m_aryState.Count-1] = state;

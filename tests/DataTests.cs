@@ -118,5 +118,13 @@ namespace GameTests
 			string str = "Buy one/get one: 5% off, then 10% more.";
 			Assert.Equal(str, (string)Madlib.Str(str));
 		}
+
+		[Fact]
+		public void ATransitionAddedBeforeAnyStateBelongsToStateZero()
+		{
+			MRegEx mre = new MRegEx();
+			mre.AddTransition(MRegEx.CharacterClass.Digit, MRegEx.NO_GROUP, MRegEx.ID_SUCCEED);
+			Assert.True(mre.FTryMatch("5"));
+		}
 	}
 }
